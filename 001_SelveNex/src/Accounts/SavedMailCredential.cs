@@ -1,0 +1,3 @@
+namespace SelveNex.Accounts;
+
+internal sealed record SavedMailCredential(string Subject, string RefreshToken);

@@ -1,0 +1,11 @@
+namespace SelveNex.LocalStore;
+
+internal enum LocalMailFolder
+{
+    Inbox,
+    Sent,
+    Drafts,
+    Archive,
+    Junk,
+    Deleted
+}

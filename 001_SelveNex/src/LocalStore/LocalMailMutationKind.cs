@@ -1,0 +1,11 @@
+namespace SelveNex.LocalStore;
+
+internal enum LocalMailMutationKind
+{
+    SetUnread,
+    SetFlagged,
+    Archive,
+    Delete,
+    Restore,
+    SetProviderMissing
+}

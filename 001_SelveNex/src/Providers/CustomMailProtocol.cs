@@ -1,0 +1,8 @@
+namespace SelveNex.Providers;
+
+internal enum CustomMailProtocol
+{
+    Imap,
+    Pop3,
+    Exchange
+}
