@@ -1,5 +1,7 @@
 namespace Ixberex.Documents;
 
+using MigraDoc = MigraDocCore;
+
 public sealed class IxberexDocumentExportService : IIxberexDocumentExportService
 {
     public ValueTask<IxberexGeneratedDocument> ExportAsync(IxberexDocumentExportRequest request,
@@ -100,7 +102,8 @@ public sealed class IxberexDocumentExportService : IIxberexDocumentExportService
                 }
             }
         }
-        MigraDoc.Rendering.PdfDocumentRenderer renderer = new() { Document = document };
+        // Unicode, so text outside Windows-1252 (Greek, say) keeps its characters.
+        MigraDoc.Rendering.PdfDocumentRenderer renderer = new(unicode: true) { Document = document };
         renderer.RenderDocument();
         using MemoryStream output = new();
         // closeStream is false so the memory stream is still open for ToArray.
@@ -240,7 +243,8 @@ public sealed class IxberexDocumentExportService : IIxberexDocumentExportService
         {
             properties.ParagraphStyleId = new DocumentFormat.OpenXml.Wordprocessing.ParagraphStyleId
             {
-                Val = "Heading" + Math.Min(block.HeadingLevel, 3)
+                // As in the PDF, a level outside 1 and 2 takes Heading3 (a level below 1 named no style).
+                Val = "Heading" + (block.HeadingLevel is 1 or 2 ? block.HeadingLevel : 3)
                     .ToString(System.Globalization.CultureInfo.InvariantCulture)
             };
             // KeepNext stops a heading from being left alone at the bottom of a page, away from
