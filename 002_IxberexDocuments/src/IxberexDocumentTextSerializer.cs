@@ -61,8 +61,8 @@ internal static class IxberexDocumentTextSerializer
             {
                 IxberexDocumentBlockKind.Heading when markdown => new string('#', HeadingLevel(block)) + " ",
                 IxberexDocumentBlockKind.BulletedListItem => new string(' ', level * 4) + "- ",
-                IxberexDocumentBlockKind.NumberedListItem =>
-                    new string(' ', level * 4) + (++numbers[level]).ToString(System.Globalization.CultureInfo.InvariantCulture) + ". ",
+                IxberexDocumentBlockKind.NumberedListItem => new string(' ', level * 4)
+                    + (++numbers[level]).ToString(System.Globalization.CultureInfo.InvariantCulture) + ". ",
                 _ => string.Empty
             };
             // A numbered list restarts after any other block at its level or above.
@@ -70,7 +70,8 @@ internal static class IxberexDocumentTextSerializer
             Array.Clear(numbers, keep, numbers.Length - keep);
             string text = string.Concat(block.Runs.Select(run => markdown ? MarkdownRun(run) : PlainRun(run)));
             if (markdown && prefix.Length == 0)
-                text = Regex.Replace(text, @"^(?:(?=[#>+-])|(\d+)(?=[.)]))", "$1\\");
+                // A paragraph must not read as a heading, quote or list item: escape its first mark.
+                text = Regex.Replace(text, @"^(?:(?=[#>+-])|(\d+)(?=[.)](\s|$)))", "$1\\");
             // A line break inside a block stays inside it: a Markdown hard break, indented under
             // the item's text.
             string continuation = (markdown ? "  \n" : "\n") + new string(' ', isListItem ? prefix.Length : 0);
