@@ -16,6 +16,8 @@ hosts=(localhost
 
 need=()
 for tool in openssl update-ca-certificates; do command -v "$tool" >/dev/null || need+=(openssl ca-certificates); done
+# PdfSharpCore renders PDFs only with an installed font.
+[ -e /usr/share/fonts/truetype/dejavu/DejaVuSans.ttf ] || need+=(fonts-dejavu-core)
 if [ ${#need[@]} -gt 0 ]; then
   apt-get update -qq
   apt-get install -y -qq "${need[@]}" >/dev/null
