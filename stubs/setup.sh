@@ -42,3 +42,4 @@ fi
 # Map the fixed hosts to loopback (one managed line).
 sed -i '/# selvenex-stubs$/d' /etc/hosts
 echo "127.0.0.1 ${hosts[*]:1} # selvenex-stubs" >> /etc/hosts
+bash "$here/standins.sh"
