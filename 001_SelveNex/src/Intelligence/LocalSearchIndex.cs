@@ -146,10 +146,10 @@ internal sealed record LocalSearchClause(MailSearchField? Field, string Value, s
     /// <summary>
     /// Only sent-date clauses compute a boundary. For every other field it is 0.
     /// </summary>
-    internal long DateBoundary { get; } = Field is MailSearchField.SentSince or MailSearchField.SentBefore ? RetainedSearchRequest.Date(Value) : 0;
+    internal long DateBoundary { get; } = Field is MailSearchField.After or MailSearchField.Before ? RetainedSearchRequest.Date(Value) : 0;
     /// <summary>
     /// Size clauses must hold invariant-culture integer text, or construction throws.
     /// </summary>
-    internal long SizeBoundary { get; } = Field is MailSearchField.Size or MailSearchField.SmallerThan or MailSearchField.LargerThan ? long.Parse(Value, CultureInfo.InvariantCulture) : 0;
+    internal long SizeBoundary { get; } = Field is MailSearchField.Size or MailSearchField.Smaller or MailSearchField.Larger ? long.Parse(Value, CultureInfo.InvariantCulture) : 0;
     internal bool IsAddress { get; } = (Value.IndexOf('@') is var at and > 0) && at < Value.Length - 1 && MimeKit.MailboxAddress.TryParse(Value, out var address) && Value.Equals(address.Address, StringComparison.OrdinalIgnoreCase);
 }

@@ -18,6 +18,9 @@ internal sealed record RetainedSearchHit(
     internal bool IncludeDeletedOnOpen { get; init; }
     internal bool TrashOnlyOnOpen { get; init; }
     internal bool FolderScopedOnOpen { get; init; }
+    /// <summary>The saved original this hit stands for, when one is known.</summary>
+    internal Guid? OriginalId { get; init; }
+    internal bool PendingDelete { get; init; }
 
     public string FolderDisplay => Source?.Folder ?? RetainedFolder ?? "Local archive";
 }
@@ -30,9 +33,6 @@ internal sealed record RetainedSearchPage(
     /// <summary>The exact local revision represented by a non-durable cursor, when ownership changes can occur.</summary>
     internal (long RetainedRevision, long AccountRevision)? StartingRevision { get; init; }
 }
-
-/// <summary>Decoded local evidence for previewing a search hit.</summary>
-internal sealed record RetainedSearchPreview(string Text, Reading.HtmlMailDocument? Html = null);
 
 /// <summary>Raised when unscoped local ownership changes between search pages.</summary>
 internal sealed class SearchChangedException : InvalidOperationException

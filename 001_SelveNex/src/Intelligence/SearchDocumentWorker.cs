@@ -43,7 +43,7 @@ internal static partial class SearchDocumentWorker
             }
             data.Position = 0;
             StringBuilder text = new();
-            bool complete = format == "pdf" ? ReadPdf(data, text) : ReadOffice(format, data, text);
+            bool complete = !(format == "pdf" ? ReadPdf(data, text) : ReadOffice(format, data, text));
             byte[] result = Encoding.UTF8.GetBytes(text.ToString());
             using BinaryWriter writer = new(Console.OpenStandardOutput());
             // Wire frame: a 4-byte little-endian length, one completeness byte, then the UTF-8

@@ -54,6 +54,11 @@ internal sealed class LocalMailConflictException : InvalidOperationException
         : base("The local message changed. Reload before retrying.")
     {
     }
+
+    public LocalMailConflictException(string message)
+        : base(message)
+    {
+    }
 }
 
 internal sealed class LocalMailStoreException : IOException

@@ -54,8 +54,8 @@ internal sealed class MailboxSearchIndex : IDisposable
     {
         switch (mode)
         {
-            case LocalSearchIndexMode.Header:
-            case LocalSearchIndexMode.Full:
+            case LocalSearchIndexMode.Unencrypted:
+            case LocalSearchIndexMode.Private:
                 break;
             default:
                 throw new ArgumentOutOfRangeException(nameof(mode));
@@ -75,7 +75,7 @@ internal sealed class MailboxSearchIndex : IDisposable
         byte[]? key = null;
         try
         {
-            if (mode == LocalSearchIndexMode.Full)
+            if (mode == LocalSearchIndexMode.Private)
             {
                 var protectionContext = $"SelveNex.SearchIndex.v{Format}/{mailboxId:N}/{connectionId:N}";
                 if (File.Exists(path + ".key")) key = protection.Unprotect(ReadEnvelope(path + ".key"), protectionContext);

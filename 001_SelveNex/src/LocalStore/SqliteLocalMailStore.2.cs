@@ -17,8 +17,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
  // set stores no attachments. Blobs are shared per account by hash, so identical parts are stored
  // once.
  var messageId=previous?.Id??Guid.NewGuid();var rawHash=raw==null?previous?.Content.RawMimeHash:StoreBlob(connection,tx,message.AccountId,raw);var attachments=decoded == null ? previous?.Content.Attachments ?? [] : decoded.Select(a => new StoredMailAttachment(
-  AttachmentKey.Current, string.IsNullOrWhiteSpace(a.ContentId) && string.IsNullOrWhiteSpace(a.Name) ? "Attached message part" : a.Name.Trim(),
-  a.ContentType, a.Size, StoreBlob(connection, tx, message.AccountId, a.Bytes), a.ContentId, a.IsInline)).ToArray();var content=new StoredMailContent(headers,message.SourceNamespace,message.SourceId,rawHash,attachments);
+  a.Key, a.FileName, a.ContentType, a.Bytes?.LongLength, a.Bytes is null ? null : StoreBlob(connection, tx, message.AccountId, a.Bytes))).ToArray();var content=new StoredMailContent(headers,message.SourceNamespace,message.SourceId,rawHash,attachments);
   var payload=JsonSerializer.SerializeToUtf8Bytes(content,Json);
   var contentHash=Hash(payload);
   var currentHash=previous is null ? null : (string?)Scalar(connection,tx,"SELECT content_hash FROM contents WHERE account_id=$account AND message_id=$id AND revision=$revision;",
@@ -61,43 +60,16 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
 // cursor.
 var messages=ids.Take(limit).Select(id=>ReadMessage(connection,tx,accountId,id)).ToArray();tx.Commit();return new LocalMailPage(messages,ids.Count>limit?messages[^1].Sequence:null);
 },cancellationToken);}
- /// <summary>
- /// Versions start at 1, so an expected version below 1 can never match.
- /// </summary>
- public Task<StoredMailMessage> MutateAsync(LocalMailMutation mutation,CancellationToken cancellationToken=default){RequireId(mutation.AccountId);RequireId(mutation.MessageId);RequireId(mutation.OperationId);if(mutation.ExpectedVersion<1||!Enum.IsDefined(mutation.Kind))throw new ArgumentException("Invalid local mutation.");
-return RunAsync(connection=>{
-// If this operation id was already applied, the call is replayed instead of re-executed. The
-// expected version is not rechecked, so a retry after success still returns the message.
-using var tx=connection.BeginTransaction();var receipt=Scalar(connection,tx,"SELECT protected_receipt FROM operation_seen WHERE account_id=$a AND operation_id=$o;",("$a",Key(mutation.AccountId)),("$o",Key(mutation.OperationId))) as byte[];
-// The same operation id with a different receipt, or a message that no longer exists, is a
-// conflict rather than a replay.
-if(receipt!=null){var txReceipt=Unprotect<string>(receipt,JournalContext(mutation.AccountId,mutation.OperationId));var message=ReadMessage(connection,tx,mutation.AccountId,mutation.MessageId);if(message==null||txReceipt!=JournalReceipt(mutation))throw new LocalMailConflictException("The operation identifier conflicts with another local mutation.");tx.Commit();return message;}
-using var current=Command(connection,tx,"SELECT version,folder,restore_folder,is_unread,is_flagged,provider_missing FROM messages WHERE account_id=$a AND message_id=$m;",("$a",Key(mutation.AccountId)),("$m",Key(mutation.MessageId)));using var reader=current.ExecuteReader();if(!reader.Read())throw new KeyNotFoundException("Local message not found.");
-// This is an optimistic concurrency check. Any change since the caller read the version rejects
-// the mutation.
-long version=reader.GetInt64(0);if(version!=mutation.ExpectedVersion)throw new LocalMailConflictException("The local message changed before the mutation completed.");var folder=(LocalMailFolder)reader.GetInt32(1);var restore=reader.IsDBNull(2)?(LocalMailFolder?)null:(LocalMailFolder)reader.GetInt32(2);var unread=reader.GetBoolean(3);var stored=reader.GetBoolean(4);var missing=reader.GetBoolean(5);reader.Close();
-// A mutation that finds the state already in place leaves kind equal to the mutation's name.
-// Delete saves the current folder for Restore, and Restore clears it once used. Deleting a message
-// the provider no longer has is journaled as PermanentlyDeleted.
-string kind=mutation.Kind.ToString();switch(mutation.Kind){case LocalMailMutationKind.MarkRead:if(!unread)break;unread=false;kind="SetUnread";break;case LocalMailMutationKind.MarkUnread:if(unread)break;unread=true;kind="SetUnread";break;case LocalMailMutationKind.Archive:if(folder==LocalMailFolder.Archive)break;folder=LocalMailFolder.Archive;break;case LocalMailMutationKind.Unarchive:if(folder!=LocalMailFolder.Archive)break;if(!restore.HasValue)throw new LocalMailConflictException("No saved folder is available to restore.");folder=restore.Value;break;case LocalMailMutationKind.Delete:if(folder==LocalMailFolder.Deleted)break;restore=folder;folder=LocalMailFolder.Deleted;kind=missing?"PermanentlyDeleted":"Deleted";break;case LocalMailMutationKind.Restore:if(folder!=LocalMailFolder.Deleted)break;if(!restore.HasValue)throw new LocalMailConflictException("No saved folder is available to restore.");folder=restore.Value;restore=null;kind="RestoredFromBin";break;case LocalMailMutationKind.Flag:if(stored)break;stored=true;kind="Flagged";break;case LocalMailMutationKind.Unflag:if(!stored)break;stored=false;kind="Unflagged";break;}
-// The row, the attachment retention and the journal are written only when kind was renamed above,
-// so a no-op consumes no version. Retention roots are reassigned on delete, on restore from the
-// bin, or when the provider copy is missing.
-if(kind!=mutation.Kind.ToString()){Execute(connection,tx,"UPDATE messages SET folder=$f,restore_folder=$r,is_unread=$u,is_flagged=$s,version=version+1 WHERE account_id=$a AND message_id=$m;",("$f",(int)folder),("$r",(object?)(int?)restore??DBNull.Value),("$u",unread),("$s",stored),("$a",Key(mutation.AccountId)),("$m",Key(mutation.MessageId)));if(kind=="Deleted"||kind=="RestoredFromBin"||missing)Execute(connection,tx,"UPDATE attachments SET retention_root_id=$i WHERE account_id=$a AND message_id=$m;",("$i",Key(EffectiveAttachmentRoot(mutation.MessageId,folder,missing))),("$a",Key(mutation.AccountId)),("$m",Key(mutation.MessageId)));AppendJournal(connection,tx,mutation.AccountId,mutation.MessageId,mutation.OperationId,kind,version+1,JournalReceipt(mutation));}
-// The operation id is recorded even when nothing changed, so a retry is answered from
-// operation_seen. DO NOTHING keeps the first receipt if the id is already present.
-var receiptBytes=Protect(JournalReceipt(mutation),JournalContext(mutation.AccountId,mutation.OperationId));try{Execute(connection,tx,"INSERT INTO operation_seen(account_id,operation_id,message_id,protected_receipt) VALUES($a,$o,$m,$r) ON CONFLICT(account_id,operation_id) DO NOTHING;",("$a",Key(mutation.AccountId)),("$o",Key(mutation.OperationId)),("$m",Key(mutation.MessageId)),("$r",receiptBytes));var result=ReadMessage(connection,tx,mutation.AccountId,mutation.MessageId)??throw new KeyNotFoundException("Local message not found.");tx.Commit();return result;}finally{System.Security.Cryptography.CryptographicOperations.ZeroMemory(receiptBytes);}
-},cancellationToken);}
  public Task<StoredMailContent> GetContentRevisionAsync(Guid accountId,Guid messageId,int revision,CancellationToken cancellationToken=default){RequireId(accountId);RequireId(messageId);if(revision<1)throw new ArgumentOutOfRangeException(nameof(revision));return RunAsync(connection=>ReadContent(connection,null,accountId,messageId,revision),cancellationToken);}
  public Task<byte[]?> ReadRawMimeAsync(Guid accountId,Guid messageId,int? contentRevision=null,CancellationToken cancellationToken=default)=>ReadPartAsync(accountId,messageId,null,contentRevision,cancellationToken);
  public Task<byte[]?> ReadAttachmentAsync(Guid accountId,Guid messageId,string attachmentKey,int? contentRevision=null,CancellationToken cancellationToken=default){ValidateToken(attachmentKey);return ReadPartAsync(accountId,messageId,attachmentKey,contentRevision,cancellationToken);}
  /// <summary>
  /// Parts are served only from the current revision. A caller pinned to an older revision gets a
- /// conflict, not stale bytes. An attachment key matches the first attachment whose content id or
- /// name equals it. A part with no hash returns null. The decrypted bytes are rehashed before a
+ /// conflict, not stale bytes. An attachment key matches the first attachment stored under that
+ /// key. A part with no hash returns null. The decrypted bytes are rehashed before a
  /// copy is returned, and the buffer is then wiped.
  /// </summary>
- Task<byte[]?> ReadPartAsync(Guid accountId,Guid messageId,string? attachmentKey,int? revision,CancellationToken cancellationToken){RequireId(accountId);RequireId(messageId);if(revision.HasValue&&revision.Value<=0)throw new ArgumentOutOfRangeException(nameof(revision));return RunReadAsync(connection=>{using var tx=connection.BeginTransaction(true);var current=Scalar(connection,tx,"SELECT content_revision FROM messages WHERE account_id=$a AND message_id=$m;",("$a",Key(accountId)),("$m",Key(messageId)));if(current is not long currentRevision)throw new KeyNotFoundException("Local message not found.");if(revision is {} requested&&requested!=currentRevision)throw new LocalMailConflictException("The message moved to a new version during the read.");var content=ReadContent(connection,tx,accountId,messageId,(int)currentRevision)??throw new LocalMailStoreException("Retained message content is missing.",null);var hash=attachmentKey is null?content.RawMimeHash:content.Attachments.FirstOrDefault(a=>a.ContentId==attachmentKey||a.Name==attachmentKey)?.ContentHash;if(hash==null){tx.Commit();return null;}using var blob=Command(connection,tx,"SELECT protected_bytes FROM blobs WHERE account_id=$a AND content_hash=$h;",("$a",Key(accountId)),("$h",hash));var bytes=_protection.Unprotect(((byte[])(blob.ExecuteScalar()??throw new LocalMailStoreException("Retained message part is missing.",null))),$"blob/{accountId:N}/{hash}");try{if(Hash(bytes)!=hash)throw new LocalMailStoreException("Retained message part failed its integrity check.",null);var copy=bytes.ToArray();tx.Commit();return copy;}finally{System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);}},cancellationToken);}
+ Task<byte[]?> ReadPartAsync(Guid accountId,Guid messageId,string? attachmentKey,int? revision,CancellationToken cancellationToken){RequireId(accountId);RequireId(messageId);if(revision.HasValue&&revision.Value<=0)throw new ArgumentOutOfRangeException(nameof(revision));return RunReadAsync(connection=>{using var tx=connection.BeginTransaction(true);var current=Scalar(connection,tx,"SELECT content_revision FROM messages WHERE account_id=$a AND message_id=$m;",("$a",Key(accountId)),("$m",Key(messageId)));if(current is not long currentRevision)throw new KeyNotFoundException("Local message not found.");if(revision is {} requested&&requested!=currentRevision)throw new LocalMailConflictException("The message moved to a new version during the read.");var content=ReadContent(connection,tx,accountId,messageId,(int)currentRevision)??throw new LocalMailStoreException("Retained message content is missing.",null);var hash=attachmentKey is null?content.RawMimeHash:content.Attachments.FirstOrDefault(a=>a.Key==attachmentKey)?.BlobHash;if(hash==null){tx.Commit();return null;}using var blob=Command(connection,tx,"SELECT protected_bytes FROM blobs WHERE account_id=$a AND content_hash=$h;",("$a",Key(accountId)),("$h",hash));var bytes=_protection.Unprotect(((byte[])(blob.ExecuteScalar()??throw new LocalMailStoreException("Retained message part is missing.",null))),$"blob/{accountId:N}/{hash}");try{if(Hash(bytes)!=hash)throw new LocalMailStoreException("Retained message part failed its integrity check.",null);var copy=bytes.ToArray();tx.Commit();return copy;}finally{System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);}},cancellationToken);}
  /// <summary>
  /// An afterSequence of 0 reads the journal from its start, in ascending sequence order.
  /// </summary>
@@ -135,10 +107,8 @@ return new(id,account,sequence,version,revision,folder,restore,unread,flagged,mi
  {
   // Only the first call performs disposal, and later calls return at once.
   if (Interlocked.Exchange(ref _closing,1)!=0) return;
-  // This waits at most about 200 ms (20 × 10 ms) for a running write to finish. The writer is
-  // disposed only if the gate is free at the end, so a write still in progress keeps its
-  // connection.
-  try{for(var i=0;i<20&&_gate.CurrentCount<1;i++)await Task.Delay(10).ConfigureAwait(false);}finally{for(var i=0;i<20;i++)if(Interlocked.CompareExchange(ref _writer,null,null) is {} c){SqliteConnection.ClearPool(c);break;}else await Task.Delay(10).ConfigureAwait(false);if(_gate.CurrentCount==1)_writer?.Dispose();}_gate.Dispose();
+  // DisposeAsyncCore waits for the running write and every read before the writer closes.
+  await DisposeAsyncCore().ConfigureAwait(false);
  }
  static Microsoft.Data.Sqlite.SqliteCommand Command(SqliteConnection connection,SqliteTransaction? tx,string sql,params (string,object?)[] values){var command=connection.CreateCommand();command.Transaction=tx;command.CommandText=sql;foreach(var(name,value)in values)command.Parameters.AddWithValue(name,value??DBNull.Value);return command;}
  byte[] Protect<T>(T value,string context){var bytes=JsonSerializer.SerializeToUtf8Bytes(value,Json);try{return _protection.Protect(bytes,context);}finally{System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes);}}

@@ -77,37 +77,19 @@ internal sealed partial class SqliteLocalMailStore
   }
   return folder.ToString();
  }
- internal Task<IReadOnlyDictionary<string,(Guid Account,long Version,
+ internal Task<IReadOnlyDictionary<string,(Guid OriginalId,long Sequence,
   LocalMailFolder Folder)>> SearchSourceStatesAsync(Guid account,string? sourceNamespace,
   IReadOnlyList<string> sourceIds,CancellationToken token,
   RetainedSearchCursor? searchSnapshot=null)
  {
   // The limit is checked before deduplication, so 501 identical ids are still rejected.
   if(sourceIds.Count>500) throw new ArgumentException("Too many search candidates.");
-  var keys=sourceIds.Distinct(StringComparer.Ordinal).ToDictionary(s=>
-   LocalIndexDocument.CreateStableId(account,sourceNamespace,s),s=>s);
-  return RunReadAsync<IReadOnlyDictionary<string,(Guid Account,long Version,LocalMailFolder Folder)>>(c=>{
-   using var tx=c.BeginTransaction(true);
-   var result=new Dictionary<string,(Guid,long,LocalMailFolder)>(StringComparer.Ordinal);
-   var rows=Command(c,tx,
-    "SELECT m.message_id,m.version,m.folder,m.restore_folder "+
-    "FROM messages m WHERE m.account_id=$a AND m.message_id IN "+
-    "(SELECT value FROM json_each($ids));",("$a",Key(account)),
-    ("$ids",JsonSerializer.Serialize(keys.Keys)));
-   using(var r=rows.ExecuteReader()) while(r.Read())
-   {
-    var id=r.GetString(0);
-    var physical=(LocalMailFolder)r.GetInt32(2);
-    var restore=r.IsDBNull(3)?(int?)null:r.GetInt32(3);
-    // A restore folder in the range 0 to 5 takes priority over the physical folder. Any other
-    // value falls back to the physical one.
-    result[keys[id]]=(account,r.GetInt64(1),restore is >=0 and <=5
-     ? (LocalMailFolder)restore!.Value : physical);
-   }
-   return result;
-  },token);
+  var lookup=new OriginalIdLookup{sourceNamespace=sourceNamespace!,searchSnapshot=searchSnapshot!,account=account};
+  lookup.keys=sourceIds.Distinct(StringComparer.Ordinal).ToDictionary(lookup.HashOriginalId,s=>s,StringComparer.Ordinal);
+  return RunReadAsync<IReadOnlyDictionary<string,(Guid OriginalId,long Sequence,LocalMailFolder Folder)>>(
+   c=>(IReadOnlyDictionary<string,(Guid,long,LocalMailFolder)>)lookup.Lookup(c),token);
  }
- internal Task<(long JournalWatermark,long Ceiling)> SearchSnapshotAsync(
+ internal Task<(long OriginalWatermark,long MessageWatermark)> SearchSnapshotAsync(
   Guid account,CancellationToken token) => RunReadAsync(c=>{
    using var tx=c.BeginTransaction(true);return(
     Number(c,tx,"SELECT coalesce(max(sequence),0) FROM journal WHERE account_id=$a;",("$a",Key(account))),
@@ -272,69 +254,30 @@ internal sealed partial class SqliteLocalMailStore
   bool initial,long boundary,bool attachments,CancellationToken token,
   long? readBudget=null)
  {
-  var resources=LocalIndexResources.Current;long byteLimit=Math.Min(
-   resources.MaxReadBatchBytes,readBudget??resources.MaxReadBatchBytes);
-  var (inputs,more)=await RunReadAsync(c=>{
-   var list=new List<IndexOriginalInput>();long bytes=0;using var tx=c.BeginTransaction();
-   using var rows=Command(c,tx,
-    initial?"WITH initial_candidates(id) AS MATERIALIZED (SELECT id FROM (SELECT id,row_number() OVER (ORDER BY ordinal) rn FROM initial_seed) WHERE $attachments OR rn<=128) SELECT i.id,m.sequence,j.sequence,m.protected_payload FROM initial_candidates i JOIN messages m ON m.account_id=$a AND "+
-    "m.message_id=i.id LEFT JOIN journal j ON j.account_id=$a AND j.sequence<=$boundary AND j.sequence="+
-    "(SELECT min(j2.sequence) FROM journal j2 WHERE j2.account_id=$a AND j2.sequence<=$boundary AND j2.message_id=i.id AND ("+
-    "j2.kind='Imported' OR j2.kind='ChangedKey' OR j2.kind='Updated'))":
-    "WITH changed_ids(sequence,id) AS MATERIALIZED (SELECT MAX(sequence) sequence,message_id id FROM journal WHERE account_id=$a AND sequence>0 AND "+
-    "sequence<=$boundary AND (kind='Imported' OR kind='ChangedKey' OR kind='Updated') GROUP BY message_id ORDER BY MAX(sequence) DESC LIMIT 129) "+
-    "SELECT id,sequence,sequence,NULL FROM changed_ids "+(attachments?"":"ORDER BY sequence LIMIT 128"),
-    ("$a",Key(box.Id)),("$boundary",boundary),("$attachments",attachments));
-   // Rows that repeat an id are skipped. Reaching 128 rows reports that more are available.
-   using(var r=rows.ExecuteReader())while(r.Read())if(!list.Any(x=>x.Id==r.GetString(0))){
-     if(list.Count==128)return(list,true);
-     long position=r.GetInt64(2);
-     StoredMailMessage? value=null;
-     if(!r.IsDBNull(3) && list.Count<resources.MaxReadBatchItems)
-      value=Unprotect<StoredMailMessage>((byte[])r.GetValue(3),
-       $"local-search-index-original/{box.Id:N}/{Guid.Parse(r.GetString(0)):N}/{position}");
-     IndexOriginalInput input=new(r.GetString(0),r.GetInt64(1),position,value);
-     int bytes2=value is null?0:ProjectIndexInput(input).Document.EstimatedBytes;
-     // The first item is always accepted, even over budget, so a page always moves forward.
-     if(value is not null){bytes+=bytes2;if(list.Count>0 && bytes>byteLimit)return(list,true);}
-     else if(list.Count>0 && bytes+bytes2>byteLimit)return(list,true);
-     list.Add(input);
-    }
-   return(list,false);},token).ConfigureAwait(false);
-  var prepared=new PreparedOriginal[inputs.Count];
-  resources.For(inputs.Count,8L*1024*1024,token,i=>prepared[i]=ProjectIndexInput(inputs[i]));
-  string?[][] needs=new string[inputs.Count][];for(int i=0;i<inputs.Count;i++){var content=prepared[i].Message?.Content;
-   if(content is null){needs[i]=[];continue;}var set=new HashSet<string>(StringComparer.Ordinal);
-   if(content.RawMimeHash is not null)set.Add(content.RawMimeHash);
-   if(attachments)foreach(var at in content.Attachments)if(at.BlobHash is not null&&at.Length is<=25*1024*1024)set.Add(at.BlobHash);
-   needs[i]=set.ToArray();}
-  var allKeys=needs.SelectMany(s=>s).Distinct(StringComparer.Ordinal).ToArray();
-  int usable=inputs.Count;var blobs=new Dictionary<string,byte[]>(StringComparer.Ordinal);
-  if(allKeys.Length>0)(usable,blobs)=await RunReadAsync(c=>{using var tx=c.BeginTransaction();
-   var d=new Dictionary<string,byte[]>(StringComparer.Ordinal);long bytes=0;
-   int batchLimit=resources.MaxReadBatchItems;
-   for(int i=0;i<inputs.Count;i++){
-    // Blob reads stop at the byte or item limit. Only the first i inputs become usable, and the
-    // rest go to a later page.
-    if(i>0 && (bytes>=byteLimit || d.Count>=batchLimit))return(i,d);
-    foreach(var key in needs[i])if(key is not null && !d.ContainsKey(key)){
-     var value=ReadBlob(c,tx,box.Id,key);d[key]=value;bytes+=value.Length;}
-   }
-   return(inputs.Count,d);},token).ConfigureAwait(false);
-  var docs=new LocalIndexDocument[usable];long window=blobs.Values.Select(v=>(long)v.Length).DefaultIfEmpty(0).Max();
+  var resources=LocalIndexResources.Current;
+  var batch=new IndexBatch{initial=initial,box=box,boundary=boundary,resources=resources,token=token,
+   store=this,attachments=attachments,byteLimit=Math.Min(resources.MaxReadBatchBytes,readBudget??resources.MaxReadBatchBytes)};
+  var (inputs,more)=await RunReadAsync(batch.ReadInputs,token).ConfigureAwait(false);
+  batch.inputs=inputs;batch.prepared=new PreparedOriginal[inputs.Count];
+  resources.For(inputs.Count,8L*1024*1024,token,batch.PrepareInput);
+  // Each message needs its MIME for the headers and, with attachment contents on, every saved
+  // attachment of at most 25 MiB.
+  batch.needs=batch.prepared.Select(p=>p.Message?.Content is not { } content?Array.Empty<string>():
+   new[]{content.RawMimeHash}.Concat(attachments?content.Attachments.Where(a=>a.Length is<=25*1024*1024)
+    .Select(a=>a.BlobHash):[]).OfType<string>().Distinct(StringComparer.Ordinal).ToArray()).ToArray();
+  batch.allKeys=batch.needs.SelectMany(s=>s).Distinct(StringComparer.Ordinal).ToArray();
+  int usable=inputs.Count;batch.blobs=new Dictionary<string,byte[]>(StringComparer.Ordinal);
+  if(batch.allKeys.Length>0)(usable,batch.blobs)=await RunReadAsync(batch.ReadBlobs,token).ConfigureAwait(false);
+  batch.docs=new LocalIndexDocument[inputs.Count];
+  long window=batch.blobs.Values.Select(v=>(long)v.Length).DefaultIfEmpty(0).Max();
   // The per-worker memory estimate is three times the largest blob, but never less than 4 MiB.
-  resources.For(usable,Math.Max(4L*1024*1024,window*3),token,i=>{var item=prepared[i];token.ThrowIfCancellationRequested();
-   if(item.Message is null)return;
-   var (document,_)=ProjectOriginal(box,item.Message,attachments,token,true,
-    h=>blobs.TryGetValue(h,out var v)?v.ToArray():throw new InvalidDataException("Missing original body."));
-   docs[i]=document.WithCapability(item.Capability);});
-  // Inputs that have no message but do have a stable id are reported as removed from the index.
-  var removed=Enumerable.Range(0,usable).Where(i=>docs[i] is null && !string.IsNullOrEmpty(prepared[i].StableId))
-   .Select(i=>prepared[i].StableId!).Distinct().ToList();
+  resources.For(usable,Math.Max(4L*1024*1024,window*3),token,batch.ProjectInput);
+  // A journal entry whose message is gone or replaced leaves no document: its key is removed.
+  var pending=Enumerable.Range(0,usable).Where(batch.IsPending).ToArray();
   return new IndexSourcePage(
-   docs.OfType<LocalIndexDocument>().DistinctBy(d=>d.StableId).ToList(),
-   removed,
-   usable==0? boundary:inputs[usable-1].Position,more || usable<prepared.Length,
+   batch.docs.Take(usable).OfType<LocalIndexDocument>().DistinctBy(d=>d.Key).ToList(),
+   pending.Select(batch.InputKey).Distinct().ToList(),
+   usable==0?boundary:inputs[usable-1].Position,more||usable<inputs.Count,
    usable,usable==0?0L:inputs[0].Position);
  }
  private string SearchWithCompleteRecipients(SqliteConnection connection,

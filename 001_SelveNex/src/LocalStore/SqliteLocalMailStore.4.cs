@@ -240,8 +240,8 @@ CREATE TABLE IF NOT EXISTS source_replacements(
         ValidateTarget(capture.Target);
         ArgumentNullException.ThrowIfNull(capture.Evidence);
         ValidateArchiveValue(capture.Message.SourceNamespace, 64);
-        ValidateArchiveValue(capture.Message.SourceId);
-        if (capture.Evidence.SourceRevision is not null) { ValidateArchiveValue(capture.Evidence.SourceRevision); }
+        ValidateArchiveValue(capture.Message.SourceId, 1024);
+        if (capture.Evidence.SourceRevision is not null) { ValidateArchiveValue(capture.Evidence.SourceRevision, 1024); }
         if (capture.Message.RawMime is not { Length: > 0 and <= MaximumPartBytes })
         { throw new ArgumentException("A complete bounded original MIME message is required for archive capture."); }
         var evidence = SnapshotEvidence(capture.Evidence);

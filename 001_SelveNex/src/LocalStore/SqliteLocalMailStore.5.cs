@@ -149,7 +149,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
         Guid account,ArchiveUploadTarget target,DateTimeOffset now,CancellationToken token=default,
         bool consentHistory=false){
         RequireId(account);ValidateTarget(target);
-        return RunReadAsync(c=>{
+        return RunReadAsync<IReadOnlyList<LocalArchiveUploadStatus>>(c=>{
             using var tx=c.BeginTransaction(true);
             using var command=Command(c,tx,"SELECT sequence,upload_id,protected_payload,completed,blocked,attempts,accepted_bytes,"+
                 "next_retry_ms,lease_until_ms,last_error,protected_receipt "+

@@ -130,11 +130,6 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
         }, cancellationToken);
     }
 
-    private static readonly JsonSerializerOptions Json = new()
-    {
-        RespectNullableAnnotations = true,
-        RespectRequiredConstructorParameters = true
-    };
     /// <summary>
     /// Strict UTF-8 throws on invalid bytes instead of substituting replacement characters.
     /// </summary>

@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SelveNex.Intelligence;
-using SelveNex.MailProtocol;
 using UglyToad.PdfPig;
 using UglyToad.PdfPig.DocumentLayoutAnalysis.TextExtractor;
 using IxberexDocs = Ixberex.Documents;
@@ -16,11 +15,6 @@ namespace SelveNex.LocalStore;
 internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisposable, ILocalArchiveUploadStore, ILocalArchiveUploadStatusStore
 {
     private sealed partial record PreparedOriginal;
-
-    /// <summary>
-    /// Equality here also compares the recipient arrays by reference.
-    /// </summary>
-    private sealed record SearchRecipientsProjection(int Version, string[] To, string[] Cc, string[] Bcc);
 
     /// <summary>
     /// SourceNamespace and SourceId default to null when the capture has no source identity.

@@ -6,7 +6,6 @@ using System.Security;
 using System.Text.Json;
 using System.Runtime.InteropServices;
 using Microsoft.Data.Sqlite;
-using SelveNex.Accessibility;
 using SelveNex.Intelligence;
 using SelveNex.Providers;
 
@@ -16,129 +15,12 @@ namespace SelveNex.LocalStore;
 internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisposable, ILocalArchiveUploadStore, ILocalArchiveUploadStatusStore
 {
     /// <summary>
-    /// Imports a batch of messages for one account in a single transaction and returns the stored
-    /// messages in input order.
-    /// </summary>
-    public async Task<IReadOnlyList<StoredMailMessage>> ImportAsync(
-        IReadOnlyList<LocalMailImport> messages,
-        CancellationToken cancellationToken = default)
-    {
-        ArgumentNullException.ThrowIfNull(messages);
-        cancellationToken.ThrowIfCancellationRequested();
-        using SqliteConnection connection = await OpenAsync(false, cancellationToken);
-        return await Task.Run(() => ImportSync(connection, messages, cancellationToken), cancellationToken);
-    }
-
-    private IReadOnlyList<StoredMailMessage> ImportSync(
-        SqliteConnection connection,
-        IReadOnlyList<LocalMailImport> messages,
-        CancellationToken token)
-    {
-        // An empty batch returns at once without touching the database.
-        if (messages.Count == 0)
-        {
-            return [];
-        }
-
-        // Every message is compared with the first, so a batch that mixes accounts is rejected
-        // before any data is prepared.
-        if (messages.Any(m => m.AccountId != messages[0].AccountId))
-        {
-            throw new ArgumentException("All imported messages must belong to one account.", nameof(messages));
-        }
-
-        // Preparation validates and copies every message before the transaction starts, so a bad
-        // message fails the whole batch before any write.
-        PreparedLocalImport[] prepared = messages.Select(m => PrepareImport(m)).ToArray();
-        try
-        {
-            // A batch is atomic because one exact source message cannot be represented twice at once.
-            using SqliteTransaction transaction = connection.BeginTransaction();
-            StoredMailMessage[] result = prepared.Select(p => ImportPrepared(connection, transaction, p, token).Message).ToArray();
-            // Checking cancellation before the commit means a cancelled batch is rolled back when
-            // the transaction is disposed, and nothing from it is stored.
-            token.ThrowIfCancellationRequested();
-            transaction.Commit();
-            return result;
-        }
-        finally
-        {
-            // Runs whether the commit succeeded or not, so the prepared copies of message and
-            // attachment bytes never outlive the call.
-            foreach (PreparedLocalImport message in prepared)
-            {
-                CryptographicOperations.ZeroMemory(message.Bytes);
-                foreach (ImportedMailAttachment attachment in message.Attachments)
-                {
-                    if (attachment.Bytes is not null)
-                    {
-                        CryptographicOperations.ZeroMemory(attachment.Bytes);
-                    }
-                }
-            }
-        }
-    }
-
-    /// <summary>
-    /// Validates one import and returns a prepared copy whose message and attachment bytes belong
-    /// to this store.
-    /// </summary>
-    private static PreparedLocalImport PrepareImport(LocalMailImport m, String[]? providerParts = null)
-    {
-        ArgumentNullException.ThrowIfNull(m);
-        ValidateToken(m.SourceNamespace);
-        ValidateToken(m.SourceId);
-        ValidateToken(m.ProviderItemIdentity);
-        ValidateContent(m.Content, providerParts);
-        ValidateAddress(m.Sender);
-        ValidateAddresses(m.Recipients);
-        ValidateIndex(m.IndexDocuments);
-        // The limits are checked on the incoming bytes before any copy is made. The combined size
-        // of all attachments has the same cap as a single part, so one attachment at the cap
-        // leaves no room for others.
-        if (m.Attachments.Count > MaximumAttachments || m.Attachments.Sum(a => a.Bytes?.LongLength ?? 0) > MaximumPartBytes ||
-            m.Attachments.Any(a => a.Bytes?.LongLength > MaximumPartBytes))
-        {
-            throw new ArgumentException("Message attachments exceed the local limits.", nameof(m));
-        }
-
-        ImportedMailAttachment[] attachments = m.Attachments.Select(item => {
-            ArgumentNullException.ThrowIfNull(item);
-            ValidateToken(item.Key);
-            ValidateToken(item.FileName);
-            ValidateToken(item.ContentType);
-            return item with { Bytes = CopyPart(item.Bytes, MaximumPartBytes) };
-        }).ToArray();
-        // Attachment keys are compared ordinally, so keys that differ only in case count as
-        // distinct.
-        if (attachments.Select(item => item.Key).Distinct(StringComparer.Ordinal).Count() != attachments.Length)
-        {
-            // Before throwing, this clears the incoming message bytes and the attachment copies
-            // already made, because the caller gets no prepared result to clean up.
-            CryptographicOperations.ZeroMemory(m.Bytes);
-            foreach (ImportedMailAttachment attachment in attachments)
-            {
-                if (attachment.Bytes is not null)
-                {
-                    CryptographicOperations.ZeroMemory(attachment.Bytes);
-                }
-            }
-
-            throw new ArgumentException("Message attachments must have unique keys.", nameof(m));
-        }
-
-        return PreparedLocalImport.Create(m with
-        {
-            Bytes = CopyPart(m.Bytes) ?? throw new ArgumentNullException(nameof(m))
-        }, attachments);
-    }
-
-    /// <summary>
     /// Reports for each reference whether its saved raw original is still held locally. Each source
     /// id in the result starts as absent and becomes present only when its metadata verifies and
     /// the matching blob has bytes.
     /// </summary>
-    public async Task<LocalOriginalPresences> OriginalPresencesAsync(
+    public async Task<IReadOnlyDictionary<string, LocalOriginalPresence>> OriginalPresencesAsync(
+        Guid account,
         string sourceNamespace,
         IReadOnlyList<LocalOriginalReference> references,
         CancellationToken token = default)
@@ -165,11 +47,9 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
         }
 
         token.ThrowIfCancellationRequested();
-        using SqliteConnection connection = await OpenAsync(false, token);
-        Guid account = connection.CurrentAccount();
         // All reads run inside one transaction so the message rows and the blob rows are checked
         // against the same state of the database.
-        return await Task.Run(() => {
+        return await RunReadAsync(connection => {
             using SqliteTransaction tx = connection.BeginTransaction(true);
             // Missing means absent; no placeholder row or guessed equivalent exists.
             Dictionary<string, LocalOriginalPresence> result = references.ToDictionary(
@@ -295,13 +175,12 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
     /// Applies one local change under optimistic concurrency and records it in the journal under
     /// its operation id.
     /// </summary>
-    public async Task<StoredMailMessage?> MutateAsync(
+    public Task<StoredMailMessage> MutateAsync(
         LocalMailMutation mutation,
         CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(mutation);
-        using SqliteConnection connection = await OpenAsync(false, cancellationToken);
-        return await Task.Run(() =>
+        return RunAsync(connection =>
         {
             using SqliteTransaction transaction = connection.BeginTransaction();
             StoredMailMessage? current = ReadMessage(connection, transaction, mutation.AccountId, mutation.MessageId)

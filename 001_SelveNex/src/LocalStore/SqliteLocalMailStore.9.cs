@@ -14,7 +14,6 @@ using System.Threading.Channels;
 using MimeKit;
 using SelveNex.Intelligence;
 using SelveNex.Providers;
-using SelveNex.Storage;
 using UglyToad.PdfPig;
 
 namespace SelveNex.LocalStore;

@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using SelveNex.Documents;
 using SelveNex.Intelligence;
 using SelveNex.Providers;
 using System.IO;
@@ -8,7 +7,6 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using static SelveNex.Intelligence.LocalSearchText;
 namespace SelveNex.LocalStore;
 
 internal sealed partial class SqliteLocalMailStore : ILocalMailStore, ILocalArchiveUploadStore, ILocalArchiveUploadStatusStore
@@ -176,73 +174,6 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, ILocalArch
       return true;
     }, token);
 
-  internal Task<IReadOnlyDictionary<string, LocalOriginalPresence>> ReadOriginalPresenceAsync(
-    Guid account, string sourceNamespace, IReadOnlyList<LocalOriginalReference> references,
-    CancellationToken token)
-  {
-    RequireId(account);
-    ValidateToken(sourceNamespace);
-    // At most 100000 references are accepted; every source id is validated before any database
-    // work starts.
-    if (references.Count > 100000)
-    { throw new ArgumentException("Too many original-presence references."); }
-    foreach (LocalOriginalReference reference in references)
-    { ValidateToken(reference.SourceId); }
-    // ToDictionary throws on a duplicate source id under ordinal comparison, so a batch with
-    // repeated ids is rejected whole.
-    Dictionary<string, LocalOriginalReference> identities = references
-      .ToDictionary(item => item.SourceId, item => item, StringComparer.Ordinal);
-    return RunReadAsync(connection =>
-    {
-      var result = new Dictionary<string, LocalOriginalPresence>(StringComparer.Ordinal);
-      using SqliteTransaction tx = connection.BeginTransaction(true);
-      foreach (KeyValuePair<string, LocalOriginalReference> pair in identities)
-      {
-        LocalOriginalReference reference = pair.Value;
-        using SqliteCommand cmd = Command(connection, tx,
-          "SELECT state,selected_revision,updated_sequence FROM original_presence_v1\r\n" +
-          "WHERE account_id=$account AND source_namespace=$namespace AND source_id=$source;",
-          ("$account", Key(account)), ("$namespace", sourceNamespace),
-          ("$source", reference.SourceId));
-        using SqliteDataReader reader = cmd.ExecuteReader();
-        // A missing row and any state other than "present" are both reported as Missing.
-        if (!reader.Read() || reader.GetString(0) != "present")
-        {
-          result[reference.SourceId] = new LocalOriginalPresence(
-            LocalOriginalPresenceKind.Missing, null, "Presence has not been checked");
-          continue;
-        }
-        long revision = reader.GetInt64(1);
-        long updatedSequence = reader.GetInt64(2);
-        // Only an exact revision match counts as retained; any other stored revision falls through
-        // to the coverage probe below.
-        if (revision == reference.Revision)
-        {
-          result[reference.SourceId] = new LocalOriginalPresence(
-            LocalOriginalPresenceKind.ExactlyRetained,
-            revision.ToString(System.Globalization.CultureInfo.InvariantCulture), null,
-            updatedSequence);
-          continue;
-        }
-        using SqliteCommand cover = Command(connection, tx,
-          "SELECT 1 FROM messages WHERE account_id=$account AND provider_id=$source AND\r\n" +
-          "message_rowid_sha256=$row LIMIT 1;", ("$account", Key(account)),
-          ("$source", reference.SourceId),
-          ("$row", ProviderRowDigest(sourceNamespace, reference.SourceId)));
-        // If a message row still carries this provider id and row digest, the mismatch is reported
-        // as Missing with an epoch reason; otherwise as Changed.
-        bool covered = cover.ExecuteScalar() != null;
-        result[reference.SourceId] = new LocalOriginalPresence(
-          covered ? LocalOriginalPresenceKind.Missing : LocalOriginalPresenceKind.Changed,
-          revision.ToString(System.Globalization.CultureInfo.InvariantCulture),
-          covered ? "The reference has not matched the current source epoch" :
-            "A different source revision now retains this email", updatedSequence);
-      }
-      token.ThrowIfCancellationRequested();
-      return (IReadOnlyDictionary<string, LocalOriginalPresence>)result;
-    }, token);
-  }
-
   internal Task<IReadOnlyList<StoredMailMessage>> ResponderMessagesSinceAsync(
     Guid account, long after, CancellationToken token)
     => RunReadAsync(connection =>
@@ -271,7 +202,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, ILocalArch
     Guid account, RetainedSearchRequest input, RetainedSearchCursor cursor = null,
     CancellationToken token = default, IndexSearchScope indexed = null,
     bool attachmentContents = false, ProviderMailbox mailbox = null,
-    ProviderMailboxCatalog.SearchReadView view = null)
+    ILocalSearchReadView view = null)
   {
     RequireId(account);
     if (mailbox is not null && mailbox.Id != account)
@@ -285,100 +216,33 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, ILocalArch
     if (cursor is not null && (cursor.AccountId != account ||
       cursor.Fingerprint != request.Fingerprint || cursor.BeforeSequence <= 0))
     { throw new ArgumentException("Search continuation belongs to another query or mailbox."); }
-    var preparedRecipients = new Dictionary<string, byte[]>(StringComparer.Ordinal);
-    RetainedSearchPage page;
-    try
+    var search = new bjr
     {
-      page = await RunReadAsync(connection =>
-      {
-        using SqliteTransaction tx = connection.BeginTransaction(true);
-        // A merged mailbox request never borrows the caller's index scope.
-        IndexSearchScope effectiveIndex = mailbox is { RequestMergesLocalSearchIndex: true } ? null : indexed;
-        IndexSearchScope scope = LoadIndexScope(connection, tx, account, effectiveIndex);
-        string where = string.Empty; var args = new List<(string, object)>();
-        // When full text and a sender filter were parsed from the query, the SQL clause uses those
-        // parts instead of the raw request fields.
-        RetainedSearchRequest clauseRequest = query.FullTextQuery is not null && !string.IsNullOrEmpty(query.SenderFilter)
-          ? request with { Query = query.FullTextQuery, Sender = query.SenderFilter } : request;
-        SearchClause(ref where, args, "$query", clauseRequest);
-        int total = 0;
-        Execute(connection, tx, GeneratedDecryptFailureSchema());
-        // Filters that SQL cannot express are evaluated over the whole history.
-        string limit = query.UnparsedFilter ? string.Empty : " LIMIT 128";
-        using SqliteCommand count = Command(connection, tx,
-          AccountPartitionPrefix + "SELECT m.sequence FROM messages m WHERE account_id=$a" +
-          where + " ORDER BY m.sequence DESC" + limit + ";",
-          args.Prepend(("$a", Key(account))).ToArray());
-        using SqliteDataReader reader = count.ExecuteReader();
-        var candidates = new List<(long Sequence, RetainedSearchMatch Match)>();
-        while (reader.Read())
-        {
-          long sequence = reader.GetInt64(0);
-          // Reaching this line with a full page means another row exists, which marks the total as
-          // MaximumResults + 1.
-          if (candidates.Count == RetainedSearchRequest.MaximumResults)
-          { total = RetainedSearchRequest.MaximumResults + 1; break; }
-          total++;
-          // After cancellation the rows are still counted but no longer decrypted, so the loop
-          // ends quickly.
-          if (token.IsCancellationRequested) { continue; }
-          try
-          {
-            LocalSearchEvaluation evaluation = EvaluateCandidate(connection, tx, account, sequence, request, query, scope, attachmentContents);
-            if (evaluation.Matched)
-            { candidates.Add((sequence, Match(connection, tx, account, sequence, evaluation))); }
-          }
-          catch (LocalMailStoreCorruptException) { ExecuteWithoutTrigger("search_decrypt_failed"); throw; }
-          // With an unparsed filter the scan continues over the whole history instead of stopping
-          // at a full page.
-          if (candidates.Count == RetainedSearchRequest.MaximumResults && !query.UnparsedFilter)
-          {
-            // The page is complete. A single EXISTS probe reports another
-            // page without decrypting or scanning the remaining history.
-            if (cursor is not null &&
-              cursor.BeforeSequence <= candidates[^1].Sequence) { total = 0; break; }
-            using SqliteCommand more = Command(connection, tx,
-              AccountPartitionPrefix + @"SELECT EXISTS(SELECT 1 FROM messages m WHERE account_id=$a AND m.sequence<$next" + where + " LIMIT 1);",
-              args.Prepend(("$a", Key(account)))
-                .Append(("$next", candidates[^1].Sequence)).ToArray());
-            // 129 is one more than the 128-row limit, so the page reports more results without
-            // counting them.
-            if (Convert.ToBoolean(more.ExecuteScalar(), System.Globalization.CultureInfo.InvariantCulture)) { total = 129; }
-            break;
-          }
-        }
-        tx.Commit();
-        var rows = candidates.Select(row => row.Match).ToArray();
-        // Overflow applies only to a first page that filled up while more rows remained.
-        bool overflow = candidates.Count == RetainedSearchRequest.MaximumResults && cursor is null && total > RetainedSearchRequest.MaximumResults;
-        LocalSearchQueryEvidence evidence = query.Evidence(false) with { UnderlyingCandidates = total };
-        // The continuation is the last matched sequence, and only for a full page; it is withheld
-        // when the result overflows.
-        string next = overflow || total > RetainedSearchRequest.MaximumResults + 1 ? null :
-          (candidates.Count == RetainedSearchRequest.MaximumResults ? candidates[^1].Sequence.ToString(System.Globalization.CultureInfo.InvariantCulture) : null);
-        return new RetainedSearchPage(rows, request.Fingerprint, overflow ? null : next,
-          overflow || total > RetainedSearchRequest.MaximumResults + 1, total,
-          evidence);
-      }, token).ConfigureAwait(false);
-    }
-    catch (Exception) when (token.IsCancellationRequested)
-    { throw new OperationCanceledException(token); }
-
-    // A compare-and-swap leaves recipient rows that changed meanwhile untouched.
-    if (!_readOnlyCoverage && preparedRecipients.Count > 0)
-    {
-      await RunAsync(writable =>
-      {
-        using SqliteTransaction tx = writable.BeginTransaction();
-        // The update matches on the old protected value, so a row rewritten by another writer
-        // since it was read is left as it is.
-        foreach (KeyValuePair<string, byte[]> pair in preparedRecipients)
-        { Execute(writable, tx, "UPDATE recipients SET protected_value=$to WHERE recipient_rowid=$recipient AND protected_value=$from;", ("$to", (object)Protect(pair.Value,$"recipient:{account:N}:{pair.Key}")), ("$recipient", long.Parse(pair.Key, System.Globalization.CultureInfo.InvariantCulture)), ("$from", (object)pair.Value!)); }
-        tx.Commit();
-        return true;
-      }, token).ConfigureAwait(false);
-    }
+      rjd = this, account = account, cursor = cursor, indexed = indexed, request = request, query = query,
+      token = token, mailbox = mailbox, view = view, attachmentContents = attachmentContents,
+      preparedRecipients = new Dictionary<string, byte[]>(StringComparer.Ordinal)
+    };
+    RetainedSearchPage page = await RunReadAsync(search.SearchPage, token).ConfigureAwait(false);
+    // Recipient projections read from the originals are kept for the next search.
+    if (!_readOnlyCoverage && search.preparedRecipients.Count > 0)
+    { await RunAsync(search.StoreRecipients, token).ConfigureAwait(false); }
     return page;
+  }
+
+  /// <summary>One search page's inputs, read by SearchPage and StoreRecipients.</summary>
+  private sealed partial class bjr
+  {
+    internal SqliteLocalMailStore rjd = null!;
+    internal Guid account;
+    internal RetainedSearchCursor? cursor;
+    internal IndexSearchScope? indexed;
+    internal RetainedSearchRequest request = null!;
+    internal LocalSearchQuery query = null!;
+    internal CancellationToken token;
+    internal ProviderMailbox? mailbox;
+    internal ILocalSearchReadView? view;
+    internal bool attachmentContents;
+    internal Dictionary<string, byte[]>? preparedRecipients;
   }
 
   internal async Task<LocalArchiveCaptureResult> QueueExistingAsync(

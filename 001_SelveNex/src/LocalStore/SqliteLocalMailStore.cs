@@ -20,7 +20,7 @@ namespace SelveNex.LocalStore
         private readonly System.Collections.Concurrent.ConcurrentDictionary<(Guid Account, Guid Upload), CachedUploadPayload> _uploadPayloads = new();
         private readonly System.Collections.Concurrent.ConcurrentDictionary<(Guid Account, Guid Upload), CachedUploadReceipt> _uploadReceipts = new();
         private readonly object _uploadMetadataGate = new();
-        private readonly Queue<((Guid Account, Guid Upload), byte[] Digest, bool Receipt)> _uploadMetadataOrder = new();
+        private readonly Queue<((Guid Account, Guid Upload) Key, byte[] Digest, bool Receipt)> _uploadMetadataOrder = new();
         private long _uploadMetadataBytes;
         private const int MaximumCachedUploadMetadata = 50000;
         private const long MaximumCachedUploadMetadataBytes = 64L * 1024 * 1024;
@@ -182,26 +182,7 @@ ON CONFLICT(account_id,target_key,message_id) DO UPDATE SET revision=excluded.re
         internal Task<IReadOnlyDictionary<string, ArchiveCaptureSizeCounts>> ReadCaptureSizeExclusionsAsync(Guid account, ArchiveUploadTarget target, CancellationToken token)
         {
             RequireId(account); ValidateTarget(target);
-            return RunReadAsync(c => Read(c, null, db =>
-            {
-                // A database without the exclusion table gives an empty result instead of an
-                // error.
-                if (!HasCaptureSizeExclusions(db, null)) return (IReadOnlyDictionary<string, ArchiveCaptureSizeCounts>)new Dictionary<string, ArchiveCaptureSizeCounts>();
-                var rows = new List<(string Folder, long Bytes)>();
-                using (var command = Command(db, null,
-                    "SELECT protected_detail,message_id,revision FROM archive_capture_size_v1 WHERE account_id=$a AND target_key=$t;",
-                    ("$a", Key(account)), ("$t", TargetKey(target))))
-                using (var reader = command.ExecuteReader())
-                    while (reader.Read())
-                        rows.Add(ReadCaptureSizeExclusion(account, TargetKey(target), reader.GetGuid(1),
-                            reader.GetInt32(2), (byte[])reader.GetValue(0)).Pair);
-                var result = new Dictionary<string, ArchiveCaptureSizeCounts>(StringComparer.Ordinal);
-                // Folder names are grouped by ordinal comparison, so names that differ only in
-                // case are kept apart. Each folder gets its row count and byte total.
-                foreach (var g in rows.GroupBy(r => r.Folder, StringComparer.Ordinal))
-                    result[g.Key] = new(g.Count(), g.Sum(r => r.Bytes));
-                return result;
-            }), token);
+            return RunReadAsync(new CaptureSizeQuery { store = this, target = target, account = account, token = token }.Count, token);
         }
 
         private SqliteLocalMailStore(string path, ILocalMailProtection protection, bool readOnlyCoverage = false)
@@ -361,7 +342,7 @@ ON CONFLICT(account_id,target_key,message_id) DO UPDATE SET revision=excluded.re
             // All messages are prepared before the write lock is taken, so a bad message fails the
             // batch without touching the database.
             var prepared = messages.Select(m => PrepareImport(m, null)).ToArray();
-            return RunAsync(connection =>
+            return RunAsync<IReadOnlyList<StoredMailMessage>>(connection =>
             {
                 using var tx = connection.BeginTransaction();
                 var messages = prepared.Select(item =>
@@ -378,10 +359,10 @@ ON CONFLICT(account_id,target_key,message_id) DO UPDATE SET revision=excluded.re
             ValidateToken(message.SourceId);
             ArgumentNullException.ThrowIfNull(message.Content);
             var text = new[] { message.Content.Sender, message.Content.Address, message.Content.Subject,
-                message.Content.Preview, message.Content.Body, message.Content.Html,
-                message.Content.RfcMessageId, message.Content.DisplayReceived,
+                message.Content.Preview, message.Content.Body, message.Content.Html ?? "",
+                message.Content.RfcMessageId ?? "", message.Content.DisplayReceived,
                 message.Content.DisplaySize, message.Content.Category };
-            var addresses = new[] { message.Content.To, message.Content.Cc, message.Content.Bcc };
+            var addresses = new[] { message.Content.To ?? [], message.Content.Cc ?? [], message.Content.Bcc ?? [] };
             // Each address list holds at most 1000 entries. All text fields and addresses together
             // hold at most 4 Mi characters.
             if (addresses.Any(l => l.Length > 1000) || text.Sum(s => (long)s.Length)

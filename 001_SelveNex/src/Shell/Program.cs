@@ -6,6 +6,9 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // The local search document worker runs this program again to read one attachment.
+        if (args.Length == 2 && args[0] == SelveNex.Intelligence.SearchDocumentWorker.Argument)
+            return SelveNex.Intelligence.SearchDocumentWorker.Run(args[1]);
         return 0;
     }
 }
