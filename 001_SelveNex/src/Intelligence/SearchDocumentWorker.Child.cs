@@ -72,17 +72,31 @@ internal static partial class SearchDocumentWorker
     }
 
     /// <summary>
-    /// The program's own executable when this process is it (SelveNex.exe on Windows); otherwise the
-    /// running .NET host with the program's assembly, as when the code runs inside another host.
+    /// The program's own executable when this process is it (SelveNex.exe on Windows). Inside another
+    /// .NET host (a test runner) the host runs the program's assembly under this process's runtime
+    /// configuration and dependency files.
     /// </summary>
     private static ProcessStartInfo ChildStart(string format)
     {
         var assembly = typeof(SearchDocumentWorker).Assembly;
         var self = Environment.ProcessPath;
-        var start = self is not null && string.Equals(Path.GetFileNameWithoutExtension(self),
-            assembly.GetName().Name, StringComparison.OrdinalIgnoreCase)
-            ? new ProcessStartInfo(self)
-            : new ProcessStartInfo(HostPath(self), [assembly.Location]);
+        ProcessStartInfo start;
+        if (self is not null && string.Equals(Path.GetFileNameWithoutExtension(self),
+            assembly.GetName().Name, StringComparison.OrdinalIgnoreCase))
+            start = new ProcessStartInfo(self);
+        else
+        {
+            start = new ProcessStartInfo(HostPath(self), ["exec"]);
+            var deps = (AppContext.GetData("APP_CONTEXT_DEPS_FILES") as string)?.Split(';')[0];
+            var config = deps is { Length: > 0 } && deps.EndsWith(".deps.json", StringComparison.OrdinalIgnoreCase)
+                ? deps[..^".deps.json".Length] + ".runtimeconfig.json" : null;
+            if (config is not null && File.Exists(config) && File.Exists(deps))
+            {
+                start.ArgumentList.Add("--runtimeconfig"); start.ArgumentList.Add(config);
+                start.ArgumentList.Add("--depsfile"); start.ArgumentList.Add(deps!);
+            }
+            start.ArgumentList.Add(assembly.Location);
+        }
         start.ArgumentList.Add(Argument);
         start.ArgumentList.Add(format);
         start.UseShellExecute = false;
