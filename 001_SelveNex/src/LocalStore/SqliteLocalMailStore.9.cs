@@ -95,7 +95,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
                 if (query.NeedsBody && dto.BodyUnavailable) bodyUnavailable++;
                 string? matched = query.Match(dto, token);
                 if (matched is null) continue;
-                hits.Add(new RetainedSearchHit(id, rows.GetInt64(0), dto.DisplaySender, dto.DisplaySubject, dto.ReceivedAt?.ToLocalTime().ToString("g") ?? "Unknown", content.Attachments.Length, matched, null, folder, dto.ReceivedAt, new RetainedSearchOriginalSource(content.SourceNamespace, content.SourceId)));
+                hits.Add(new RetainedSearchHit(id, rows.GetInt64(0), dto.DisplaySender, dto.DisplaySubject, dto.ReceivedAt?.ToLocalTime().ToString("g") ?? "Unknown", content.Attachments.Length, matched, null, folder, dto.ReceivedAt, new RetainedSearchOriginalSource(content.SourceNamespace, content.SourceId)) { OriginalId = id });
             }
             token.ThrowIfCancellationRequested();
             transaction.Commit();

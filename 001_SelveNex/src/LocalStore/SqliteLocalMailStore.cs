@@ -80,12 +80,12 @@ FROM journal WHERE account_id=$owner AND sequence>$mark;
             => mark == -1 ? long.MaxValue
                 : mark < -1 ? -(mark + 2) : 0;
         /// <summary>
-        /// Content is nested at most four levels deep, so deeper input fails when serialized or
-        /// read back.
+        /// Stored values are nested at most five levels deep (an upload payload's folder evidence is
+        /// the deepest), so deeper input fails when serialized or read back.
         /// </summary>
         private static readonly System.Text.Json.JsonSerializerOptions Json = new()
         {
-            MaxDepth = 4,
+            MaxDepth = 5,
             Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping
         };
         private const string Schema = """
