@@ -104,6 +104,16 @@ public sealed class LocalSearchTests
             Assert.Equal([alice.Id.ToString("N")], keys);
             var scope = new IndexSearchScope(JsonSerializer.Serialize(keys), 0, watermark);
             Assert.Equal(["Quarterly report"], await Subjects(temp, "from:alice@example.com", indexed: scope));
+            Assert.Equal(4, (await temp.Store.CountOriginalIndexWorkAsync(temp.Account, true, -1, 0, default)).Total);
+
+            // Catch-up follows the journal: a replaced original leaves the index, its copy joins it.
+            var lunch = (await temp.Store.GetBySourceAsync(temp.Account, "test", "2", default))!;
+            var copy = await temp.Store.ImportAsync(temp.Message("2b", "bob@example.com", "Lunch", "pizza"));
+            await temp.Store.MarkSourceReplacedAsync(temp.Account, lunch.Id, copy.Id, default);
+            Assert.Equal(2, (await temp.Store.CountOriginalIndexWorkAsync(temp.Account, false, watermark, 0, default)).Total);
+            var next = await temp.Store.ReadSearchIndexOriginalsAsync(temp.Box, false, watermark, false, default);
+            Assert.Equal([lunch.Id.ToString("N")], next.Removed);
+            Assert.Equal([copy.Id.ToString("N")], next.Documents.Select(d => d.Key));
             index.TrimIdleCache();
         }
         MailboxSearchIndex.DeleteFiles(directory, temp.Account, temp.Box.ConnectionId);
