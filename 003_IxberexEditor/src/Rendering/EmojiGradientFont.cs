@@ -1,6 +1,7 @@
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
+using System.IO;
 using System.Windows;
 using System.Windows.Media;
 
@@ -49,6 +50,31 @@ internal sealed class EmojiGradientFont
             // If a glyph appears twice, the first record is kept.
             _roots.TryAdd(ReadUInt16(entry), ReadOffset32(glyphList, entry + 2));
         }
+    }
+
+    /// <summary>
+    /// Reads a version-1 COLR table with its CPAL palette and the head table's units per em.
+    /// Returns null for a font without them, a version-0 COLR table or malformed data.
+    /// </summary>
+    internal static EmojiGradientFont? FromTypeface(GlyphTypeface typeface)
+    {
+        try
+        {
+            using var stream = typeface.GetFontStream();
+            if (!EmojiColorFont.TryFindTables(stream, out var colr, out var cpal, out var head)
+                || colr.Length < 34 || colr.Length > MaximumTableBytes) return null;
+            Span<byte> unitsPerEm = stackalloc byte[2];
+            if (!EmojiColorFont.TryReadTablePart(stream, head, 18, unitsPerEm)) return null;
+            ushort units = BinaryPrimitives.ReadUInt16BigEndian(unitsPerEm);
+            var palette = EmojiColorFont.ReadPalette(stream, cpal);
+            byte[] paints = new byte[colr.Length];
+            if (units is < 16 or > 16384 || palette is null
+                || !EmojiColorFont.TryReadTablePart(stream, colr, 0, paints)
+                || BinaryPrimitives.ReadUInt16BigEndian(paints) != 1) return null;
+            return new EmojiGradientFont(typeface, paints, palette, units);
+        }
+        catch (Exception exception) when (exception is IOException or FormatException
+            or UnauthorizedAccessException or NotSupportedException) { return null; }
     }
 
     internal DrawingGroup? GetGlyphDrawing(ushort glyph, Brush foreground)

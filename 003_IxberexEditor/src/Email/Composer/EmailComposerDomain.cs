@@ -47,6 +47,8 @@ public enum EmailDraftPersistenceState
     Saved,
     SaveFailed,
     Conflict,
+    Dirty = Modified,
+    Failed = SaveFailed,
 }
 
 public enum EmailDraftTerminalState
@@ -61,17 +63,6 @@ public enum EmailDraftTerminalState
     Queued,
 }
 
-public enum EmailComposerActionStatus
-{
-    Completed,
-    ConfirmationRequired,
-    ValidationFailed,
-    Busy,
-    Unavailable,
-    Canceled,
-    Failed,
-}
-
 public enum EmailComposerOperationCompletion
 {
     Completed,
@@ -79,12 +70,19 @@ public enum EmailComposerOperationCompletion
     Conflict,
     Canceled,
     Failed,
+    /// <summary>A preview host's answer: nothing was delivered or stored, the draft stays editable.</summary>
+    Simulated,
+    Applied = Completed,
+    Succeeded = Completed,
+    NewlyCompleted = Completed,
 }
 
 public enum EmailAttachmentOpenDisposition
 {
     Preview,
     DefaultApplication,
+    /// <summary>The host chooses between preview and the default application.</summary>
+    Automatic,
 }
 
 public enum EmailDraftDocumentOutputFormat
@@ -95,6 +93,7 @@ public enum EmailDraftDocumentOutputFormat
     Markdown,
     Html,
     PlainText,
+    Word = WordOpenXml,
 }
 
 /// <summary>Fixed protocol limits for composer drafts.</summary>
@@ -115,6 +114,8 @@ internal enum EmailComposerBodyMode
     Visual,
     Html,
     Text,
+    PlainText = Text,
+    OriginalPlainText = Text,
 }
 
 internal enum EmailComposerFormattingCommand
@@ -124,12 +125,15 @@ internal enum EmailComposerFormattingCommand
     Link,
     BulletedList,
     NumberedList,
+    BulletList = BulletedList,
 }
 
 internal enum EmailComposerFormattingTarget
 {
     EmailNote,
     GeneratedDocument,
+    EmailBody = EmailNote,
+    Document = GeneratedDocument,
 }
 
 public interface IEmailComposerHost

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Ixberex.Editor.Documents;
 
 namespace Ixberex.Editor.Email.Composer;
 
@@ -91,7 +90,7 @@ public sealed class EmailDraftAttachment
         IsInline = isInline;
         // The Content-ID is held as one header line of up to 998 characters with no line breaks,
         // so the value cannot add another header.
-        ContentId = contentId is null ? null : EmailComposerGuard.HeaderText(contentId, nameof(contentId), 998, allowLineBreak: false);
+        ContentId = contentId is null ? null : EmailComposerGuard.HeaderText(contentId, nameof(contentId), 998, allowEmpty: false);
         Sha256Hex = EmailComposerGuard.OptionalSha256(sha256Hex, nameof(sha256Hex));
         // The check runs on the normalized ContentId, so an inline attachment with a null, empty
         // or whitespace Content-ID is rejected, because the HTML body can only point to it through

@@ -160,7 +160,7 @@ public sealed class EmailDraftWorkspace
     /// </summary>
     public bool InitializeHtmlBodyIfEmpty(string htmlBody)
     {
-        string initial = EmailComposerGuard.HtmlBodyText(htmlBody, nameof(htmlBody));
+        string initial = EmailComposerGuard.HtmlBodyText(htmlBody, nameof(htmlBody), 8388608);
         EmailDraftWorkspaceChangedEventArgs? notification = null;
         lock (_gate)
         {
@@ -201,24 +201,24 @@ public sealed class EmailDraftWorkspace
     public void SetSenderIdentity(string? identityId, string? historyKey = "sender-identity")
         => Mutate(state => state.Copy(
             senderIdentityId: NormalizeOptionalOpaque(identityId, nameof(identityId)),
-            replaceSenderIdentity: true),
+            replaceSenderIdentityId: true),
             historyKey);
 
     public void SetSubject(string? subject, string? historyKey = "subject-typing")
     {
-        string replacement = EmailComposerGuard.HeaderText(subject, nameof(subject));
+        string replacement = EmailComposerGuard.HeaderText(subject, nameof(subject), 65536, true);
         Mutate(state => state.Copy(subject: replacement), historyKey);
     }
 
     public void SetHtmlBody(string? htmlBody, string? historyKey = "html-body-typing")
     {
-        string replacement = EmailComposerGuard.BodyText(htmlBody, nameof(htmlBody));
+        string replacement = EmailComposerGuard.BodyText(htmlBody, nameof(htmlBody), 8388608);
         Mutate(state => state.Copy(htmlBody: replacement), historyKey);
     }
 
     public void SetPlainTextBody(string? plainTextBody, string? historyKey = "plain-body-typing")
     {
-        string replacement = EmailComposerGuard.BodyText(plainTextBody, nameof(plainTextBody));
+        string replacement = EmailComposerGuard.BodyText(plainTextBody, nameof(plainTextBody), 8388608);
         Mutate(state => state.Copy(plainTextBody: replacement), historyKey);
     }
 
@@ -229,7 +229,7 @@ public sealed class EmailDraftWorkspace
     public void SetDocumentContent(IxberexDocumentGraph document, string? historyKey = "document-body-typing")
     {
         ArgumentNullException.ThrowIfNull(document);
-        Mutate(state => state.Copy(documentPart: state.DocumentPart.With(content: document)), historyKey);
+        Mutate(state => state.Copy(documentPart: state.DocumentPart.With(document: document)), historyKey);
     }
 
     public void SetDocumentOutput(EmailDraftDocumentOutputFormat outputFormat, string? historyKey = "document-output")
@@ -245,10 +245,10 @@ public sealed class EmailDraftWorkspace
 
     public void SetBodiesAndSignature(string? htmlBody, string? plainTextBody, string? signatureId, string? historyKey = "signature")
     {
-        string html = EmailComposerGuard.HtmlBodyText(htmlBody, nameof(htmlBody));
-        string plain = EmailComposerGuard.BodyText(plainTextBody, nameof(plainTextBody));
+        string html = EmailComposerGuard.HtmlBodyText(htmlBody, nameof(htmlBody), 8388608);
+        string plain = EmailComposerGuard.BodyText(plainTextBody, nameof(plainTextBody), 8388608);
         string? signature = NormalizeOptionalOpaque(signatureId, nameof(signatureId));
-        Mutate(state => state.Copy(htmlBody: html, plainTextBody: plain, signatureId: signature, replaceSignature: true), historyKey);
+        Mutate(state => state.Copy(htmlBody: html, plainTextBody: plain, signatureId: signature, replaceSignatureId: true), historyKey);
     }
 
     public void ReplaceRecipients(EmailRecipientField field, IEnumerable<EmailRecipientToken?> recipients, string? historyKey = "recipient-edit")
@@ -359,7 +359,7 @@ public sealed class EmailDraftWorkspace
     }
 
     public void SetSignature(string? signatureId, string? historyKey = "signature")
-        => Mutate(state => state.Copy(signatureId: NormalizeOptionalOpaque(signatureId, nameof(signatureId)), replaceSignature: true), historyKey);
+        => Mutate(state => state.Copy(signatureId: NormalizeOptionalOpaque(signatureId, nameof(signatureId)), replaceSignatureId: true), historyKey);
 
     public void SetImportance(EmailDraftImportance importance, string? historyKey = "importance")
     {
