@@ -42,3 +42,36 @@ fi
 # Map the fixed hosts to loopback (one managed line).
 sed -i '/# selvenex-stubs$/d' /etc/hosts
 echo "127.0.0.1 ${hosts[*]:1} # selvenex-stubs" >> /etc/hosts
+
+# Mail servers: dovecot (IMAPS 127.0.0.1:993, POP3S 127.0.0.1:995) and postfix (submission with
+# STARTTLS on 127.0.0.1:587, TLS on 127.0.0.1:465, SASL through dovecot, delivery over LMTP into
+# the same mailboxes). Test users and passwords: stubs/mail/users (ada, pia, ron, act, fay, sam,
+# sam.smtp, wes, rex, sid @selvenex.test). Both servers are (re)started here, no systemd.
+need=()
+for tool in dovecot:dovecot-imapd dovecot:dovecot-pop3d dovecot:dovecot-lmtpd postfix:postfix; do
+  dpkg -s "${tool#*:}" >/dev/null 2>&1 || need+=("${tool#*:}")
+done
+if [ ${#need[@]} -gt 0 ]; then
+  apt-get update -qq
+  apt-get install -y -qq --no-install-recommends "${need[@]}" >/dev/null
+fi
+id selvenex-mail >/dev/null 2>&1 ||
+  useradd --system --user-group --home-dir /var/lib/selvenex-mail --shell /usr/sbin/nologin selvenex-mail
+mkdir -p "$state/mail" "$state/postfix" /var/log/selvenex-stubs /var/lib/selvenex-mail \
+  /var/spool/selvenex-postfix /var/lib/selvenex-postfix
+install -m 644 "$here/mail/users" "$here/mail/dovecot.conf" "$state/mail/"
+install -m 644 "$here/mail/postfix/main.cf" "$here/mail/postfix/master.cf" "$state/postfix/"
+chown selvenex-mail:selvenex-mail /var/lib/selvenex-mail
+chown postfix /var/lib/selvenex-postfix
+
+postfix -c "$state/postfix" stop >/dev/null 2>&1 || true
+if [ -s /run/selvenex-dovecot/master.pid ] && kill -0 "$(cat /run/selvenex-dovecot/master.pid)" 2>/dev/null; then
+  doveadm -c "$state/mail/dovecot.conf" stop
+  for _ in $(seq 50); do [ -e /run/selvenex-dovecot/master.pid ] || break; sleep 0.1; done
+fi
+dovecot -c "$state/mail/dovecot.conf"
+postfix -c "$state/postfix" set-permissions >/dev/null 2>&1
+postfix -c "$state/postfix" start >/dev/null 2>&1
+for port in 993 995 587 465; do
+  for _ in $(seq 50); do (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null && break; sleep 0.1; done
+done
