@@ -1,5 +1,3 @@
-using SelveNex.Core;
-
 namespace SelveNex.Providers;
 
 // One folder's retention work item. Pending UIDs are stored on the row so a restart resumes at the

@@ -68,5 +68,4 @@ internal static class MailFolderPresentation
     }
 }
 
-internal enum MailFolderSortField { Name, Count }
 internal sealed record MailFolderSort(MailFolderSortField Field, bool Descending = false);

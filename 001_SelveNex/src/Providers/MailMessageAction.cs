@@ -13,5 +13,18 @@ internal enum MailMessageAction
     MarkUnread,
     Flag,
     Unflag,
-    EmptyFolder
+    EmptyFolder,
+    // Other names the callers use for the actions above.
+    ClearFlag = Unflag,
+    Spam = Junk,
+    JunkSender = Junk,
+    Trash = Delete,
+    // Actions with no equivalent above.
+    Restore = EmptyFolder + 1,
+    PermanentDelete,
+    MoveToConversationFolder,
+    CopyToConversationFolder,
+    Put,
+    Search,
+    Copy
 }

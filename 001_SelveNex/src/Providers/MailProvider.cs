@@ -76,13 +76,6 @@ internal interface IRemoteMailboxTransport : IAsyncDisposable
         Task.FromException(new ProviderMailboxException("unsupported_action"));
 }
 
-internal sealed record StartupInboxFlagSnapshot(
-    string Folder,
-    uint Epoch,
-    uint Ceiling,
-    IReadOnlyList<RuleMessageFlag> Items,
-    int UnmappedUnread = 0);
-
 internal sealed class WorkMailProviderFactory : IBoundedMailProviderFactory, IReadOnlyMailProviderFactory, IScopedMailProviderFactory
 {
     public IReadOnlyMailProvider Create(
@@ -91,9 +84,9 @@ internal sealed class WorkMailProviderFactory : IBoundedMailProviderFactory, IRe
         int? maximumFolderWorkers)
     {
         // A null parse means a hosted region name rather than custom server settings; only then is
-        // the CPU-based worker count used, while custom Exchange settings default to 4.
+        // the CPU-based worker count used, while custom IMAP settings default to 4.
         var settings = CustomMailConnection.Parse(mailbox.Region);
-        if (settings is null || settings.Protocol is CustomMailProtocol.Exchange)
+        if (settings is null || settings.Protocol is CustomMailProtocol.Imap)
             return Create(mailbox.Region, maximumFolderWorkers
                 ?? (settings is null
                     ? MailDownloadConcurrency.ForCpu(Environment.ProcessorCount)

@@ -44,6 +44,10 @@ internal sealed class WorkMailImapProvider : IRecoverableActionConnection, IStar
     internal const int MaximumFolderActionUids = 1_000_000;
     internal const int MaximumFolderFlagBatch = 2000;
     /// <summary>
+    /// Most UIDs one folder batch command takes: the flag and purge batch limit.
+    /// </summary>
+    public int MaximumCommandBatch => MaximumFolderFlagBatch;
+    /// <summary>
     /// Folders carrying any of these attributes are refused for deletion: special-use folders,
     /// non-selectable folders and the inbox.
     /// </summary>
@@ -350,7 +354,7 @@ internal sealed class WorkMailImapProvider : IRecoverableActionConnection, IStar
     {
         _settings = CustomMailConnection.Parse(region);
         // Custom settings must describe an IMAP server. Any other incoming protocol is refused.
-        if (_settings is not null && _settings.Protocol != MailIncomingProtocol.Imap) throw new ProviderMailboxException("invalid_server", null);
+        if (_settings is not null && _settings.Protocol != CustomMailProtocol.Imap) throw new ProviderMailboxException("invalid_server", null);
         _host = MailProviderEndpoint.Host(region);
         _gmail = gmail;
         if ((region == "google-gmail") != (gmail is not null)) throw new ProviderMailboxException("gmail_authorization_required", null);
@@ -508,7 +512,7 @@ internal sealed class WorkMailImapProvider : IRecoverableActionConnection, IStar
     /// hint. Only UIDs below the cursor's starting UIDNEXT are returned, so mail arriving during
     /// the walk is left out.
     /// </summary>
-    public Task<RetentionPage> ReadRetentionPageAsync(string folder, RetentionCursor? cursor, CancellationToken token) => RunAsync(async ct =>
+    public Task<RetentionPage> ReadRetentionPageAsync(string folder, RetentionCursor? cursor, CancellationToken token) => RunAsync<RetentionPage>(async ct =>
     {
         ValidateFolder(folder); var source = await _client.GetFolderAsync(folder, ct).ConfigureAwait(false);
         await RefreshReadOnlyAsync(source, ct).ConfigureAwait(false);
@@ -1100,7 +1104,7 @@ internal sealed class WorkMailImapProvider : IRecoverableActionConnection, IStar
         return source;
     }
     private ProviderHeader HeaderFromSummary(string folder, uint epoch, MailKit.IMessageSummary value)
-        => new(folder, epoch, value.UniqueId.Id, Display(value.Envelope?.From?.ToString()), Display(value.Envelope?.From?.Mailboxes.FirstOrDefault()?.Address), Display(value.Envelope?.Subject), Display(value.Envelope?.To?.ToString()), value.InternalDate?.ToUniversalTime(), value.Size ?? throw new ProviderMailboxException("incomplete_headers", null), !(value.Flags ?? 0).HasFlag(MessageFlags.Seen), (value.Flags ?? 0).HasFlag(MessageFlags.Flagged), Cc: Display(value.Envelope?.Cc?.ToString()), SentDate: value.Envelope?.Date?.ToUniversalTime(),
+        => new(folder, epoch, value.UniqueId.Id, Display(value.Envelope?.From?.ToString()), Display(value.Envelope?.From?.Mailboxes.FirstOrDefault()?.Address), Display(value.Envelope?.Subject), Display(value.Envelope?.To?.ToString()), value.InternalDate?.ToUniversalTime(), value.Size ?? throw new ProviderMailboxException("incomplete_headers", null), !(value.Flags ?? 0).HasFlag(MessageFlags.Seen), (value.Flags ?? 0).HasFlag(MessageFlags.Flagged), Cc: Display(value.Envelope?.Cc?.ToString()), SentAt: value.Envelope?.Date?.ToUniversalTime(),
             GmailMessageId: _gmail is null ? null : value.GMailMessageId is > 0 ? value.GMailMessageId : throw new ProviderMailboxException("gmail_identity_unavailable", null));
     /// <summary>
     /// Fetches headers by UID. Recently failed UIDs are served from the placeholder cache with

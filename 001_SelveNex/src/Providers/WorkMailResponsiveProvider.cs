@@ -153,6 +153,19 @@ internal sealed class WorkMailResponsiveProvider
     private readonly ConcurrentDictionary<string, int> _startupFailures = new(StringComparer.Ordinal);
     private readonly ConcurrentDictionary<string, int> _workerFailures = new(StringComparer.Ordinal);
 
+    /// <summary>
+    /// A WorkMail region or a custom IMAP selector: four IMAP connections plus one extra download
+    /// connection per worker beyond the first, started 500 ms apart, as for Gmail.
+    /// </summary>
+    internal WorkMailResponsiveProvider(string region, int maximumFolderWorkers)
+        : this(new WorkMailImapProvider(region), new WorkMailImapProvider(region),
+            new WorkMailImapProvider(region), new WorkMailImapProvider(region),
+            Enumerable.Range(1, Math.Max(0, maximumFolderWorkers - 1))
+                .Select(_ => (IReadOnlyMailProvider)new WorkMailImapProvider(region))
+                .ToArray(), TimeSpan.FromMilliseconds(500))
+    {
+    }
+
     internal static WorkMailResponsiveProvider Gmail(GmailClientConfiguration client, int workers)
     {
         var auth = new GmailAccessSession(client);
