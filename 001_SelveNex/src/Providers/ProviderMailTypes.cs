@@ -83,6 +83,15 @@ internal static class WorkMailEndpoint
         return $"imap.mail.{region}.awsapps.com";
     }
 
+    /// <summary>
+    /// The region's SMTP submission host, checked against the same region list as Host.
+    /// </summary>
+    internal static string SmtpHost(string region)
+    {
+        if (!Regions.Contains(region, StringComparer.Ordinal)) throw new ProviderMailboxException("invalid_region");
+        return $"smtp.mail.{region}.awsapps.com";
+    }
+
     internal static void ValidateAddress(string value)
     {
         // The parsed address must equal the input exactly, which rejects display-name forms and
