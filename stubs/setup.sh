@@ -64,6 +64,8 @@ install -m 644 "$here/mail/postfix/main.cf" "$here/mail/postfix/master.cf" "$sta
 chown selvenex-mail:selvenex-mail /var/lib/selvenex-mail
 chown postfix /var/lib/selvenex-postfix
 
+# A package install may have started Debian's own dovecot, which would hold 993 and 995.
+if [ -s /run/dovecot/master.pid ] && kill -0 "$(cat /run/dovecot/master.pid)" 2>/dev/null; then doveadm stop; fi
 postfix -c "$state/postfix" stop >/dev/null 2>&1 || true
 if [ -s /run/selvenex-dovecot/master.pid ] && kill -0 "$(cat /run/selvenex-dovecot/master.pid)" 2>/dev/null; then
   doveadm -c "$state/mail/dovecot.conf" stop
