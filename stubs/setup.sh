@@ -65,7 +65,10 @@ chown selvenex-mail:selvenex-mail /var/lib/selvenex-mail
 chown postfix /var/lib/selvenex-postfix
 
 # A package install may have started Debian's own dovecot, which would hold 993 and 995.
-if [ -s /run/dovecot/master.pid ] && kill -0 "$(cat /run/dovecot/master.pid)" 2>/dev/null; then doveadm stop; fi
+if [ -s /run/dovecot/master.pid ] && kill -0 "$(cat /run/dovecot/master.pid)" 2>/dev/null; then
+  doveadm stop
+  for _ in $(seq 50); do [ -e /run/dovecot/master.pid ] || break; sleep 0.1; done
+fi
 postfix -c "$state/postfix" stop >/dev/null 2>&1 || true
 if [ -s /run/selvenex-dovecot/master.pid ] && kill -0 "$(cat /run/selvenex-dovecot/master.pid)" 2>/dev/null; then
   doveadm -c "$state/mail/dovecot.conf" stop
