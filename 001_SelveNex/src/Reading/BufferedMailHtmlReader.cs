@@ -240,7 +240,7 @@ internal sealed class BufferedMailHtmlReader : Grid, IMailHtmlReader
             : Task.FromResult(false);
 
     public bool TryPrint() =>
-        IsReady && _front is { } front && front.TryPrint();
+        IsReady && _front is { } front && ((IMailHtmlReader)front).TryPrint();
 
     public void Dispose()
     {

@@ -42,14 +42,13 @@ internal sealed class RecentMailImagePreloader
     {
         List<(ProviderHeader Header, (long Received, uint Uid) Recency)> candidates =
             [.. capture.Headers
-                .Where(header => header.AccountId == capture.AccountId
-                    && string.Equals(header.FolderPath, capture.FolderPath, StringComparison.Ordinal))
+                .Where(header => string.Equals(header.Folder, capture.Folder, StringComparison.Ordinal))
                 .Select(header => (Header: header, Recency: Recency(header)))
                 .OrderByDescending(item => item.Recency)];
 
         int rank = Array.FindIndex(
             candidates.ToArray(),
-            item => string.Equals(item.Header.SourceId, selectedSourceId, StringComparison.Ordinal));
+            item => string.Equals(WorkMailEndpoint.SourceId(item.Header), selectedSourceId, StringComparison.Ordinal));
         // The selected message is not in this folder's snapshot, so there is no neighbourhood to
         // warm.
         if (rank < 0)
@@ -69,20 +68,15 @@ internal sealed class RecentMailImagePreloader
         {
             token.ThrowIfCancellationRequested();
             HtmlMailDocument? saved = await readSavedHtml(header, token).ConfigureAwait(false);
-            if (saved is null || saved.BlockedImageCount == 0)
+            if (saved is null || !saved.HasBlockedImages)
             {
                 continue;
             }
 
-            RemoteMailImageLoadResult result = await remote.LoadAsync(
-                saved.RemoteImageReferences,
-                new Uri(saved.BaseHref, UriKind.Absolute),
-                mutations: [],
-                token,
-                null).ConfigureAwait(false);
-            if (result is { Status: RemoteMailImageLoadStatus.Completed, HasImages: true, HtmlDocument: not null })
+            RemoteMailImageLoadResult result = await remote.LoadAsync(saved, token).ConfigureAwait(false);
+            if (result.Loaded > 0)
             {
-                Remember(saved.MessageIdentity, result.HtmlDocument, Recency(header), token);
+                Remember(saved.MessageIdentity, result.Document, Recency(header), token);
             }
         }
     }
