@@ -238,3 +238,22 @@ return new MailAiResult(detected, text, notes);
 
 public void Dispose() => _http.Dispose();
 }
+
+/// <summary>One selected email to translate or answer; RequestId is echoed by the delegated service.</summary>
+internal sealed record MailAiRequest(
+    Guid RequestId,
+    MailAiOperation Operation,
+    string Subject,
+    string Sender,
+    string Text,
+    string Instructions,
+    string TargetLanguage);
+
+/// <summary>The checked answer: the language detected in the email, the text and a review note.</summary>
+internal sealed record MailAiResult(string DetectedLanguage, string Text, string Notes);
+
+/// <summary>The message text an AI request is made from, read once per review row.</summary>
+internal sealed record MailAiSource(string Subject, string Sender, string Text);
+
+/// <summary>A failure whose message is written for the user.</summary>
+internal sealed class MailAiException(string message) : Exception(message);

@@ -17,8 +17,10 @@ internal static class ResponderDocumentReader
             return extension switch
             {
                 ".txt" or ".md" or ".pdf" or ".odt" or ".fodt" or ".rtf" or ".docx" or ".xlsx" or ".pptx" or ".csv" or ".json" or ".xml" or ".html" or ".htm" or ".eml" or ".msg"
-                    => new(Path.GetFileName(path),
-                        string.Join("\n", ReferenceDocumentReader.Extract([path]).Select(document => document.Text))),
+                    => new KnowledgeDocument(Guid.NewGuid(), Path.GetFileName(path),
+                        string.Join("\n", ReferenceDocumentReader.Extract([path]).Select(document => document.Text)),
+                        Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(path))),
+                        KnowledgeDocumentState.Ready),
                 _ => throw new ResponderException("RESPONDER_UNSUPPORTED_KNOWLEDGE_DOCUMENT", "The file format is not supported as responder knowledge.")
             };
         }, token);

@@ -49,11 +49,11 @@ internal sealed class ResponderStore : IAsyncDisposable {
       }
       var store=new ResponderStore(path,guard,lease,state,deviceIdentity);
       // Recovery order matters: a Sending job always becomes Uncertain, even after a move, because
-      // a message may already have left. On a moved store, Prepared, Generating and NeedsAttention
+      // a message may already have left. On a moved store, Ready, Generating and NeedsAttention
       // jobs are cancelled before the Generating rule can turn them into NeedsAttention.
       var jobs=state.Jobs.Select(job=>job.State switch{
         ResponderJobState.Sending=>job with{State=ResponderJobState.Uncertain,Issue="The app stopped during sending. Check sent mail before resolving this attempt."},
-        _ when moved&&job.State is ResponderJobState.Prepared or ResponderJobState.Generating or ResponderJobState.NeedsAttention=>job with{State=ResponderJobState.Cancelled,Issue="Copied automation requires activation on this PC."},
+        _ when moved&&job.State is ResponderJobState.Ready or ResponderJobState.Generating or ResponderJobState.NeedsAttention=>job with{State=ResponderJobState.Cancelled,Issue="Copied automation requires activation on this PC."},
         ResponderJobState.Generating=>job with{State=ResponderJobState.NeedsAttention,Issue="Generation was interrupted. Cancel this attempt and generate again."},
         _=>job
       }).ToArray();

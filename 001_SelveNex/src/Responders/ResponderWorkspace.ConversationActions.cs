@@ -85,6 +85,6 @@ internal sealed partial class ResponderWorkspace
     /// limits.
     /// </summary>
     private static bool CountsAgainstLimit(ResponderReplyJob job) =>
-        job.State is ResponderJobState.Saving or ResponderJobState.AwaitingReview or ResponderJobState.Ready or
+        job.State is ResponderJobState.Generating or ResponderJobState.AwaitingReview or ResponderJobState.Ready or
             ResponderJobState.Sending or ResponderJobState.Sent or ResponderJobState.Uncertain;
 }

@@ -93,7 +93,7 @@ internal sealed partial class ResponderWorkspace
                 conversation.Revision,
                 responder.Revision,
                 profile?.Revision ?? 0,
-                ResponderJobState.Saving,
+                ResponderJobState.Generating,
                 "",
                 "Preparing a response from the selected context.",
                 _clock(),
@@ -122,7 +122,7 @@ internal sealed partial class ResponderWorkspace
                         : null,
                 conversation.WorkStatus,
                 conversation.MessageProcessingOwner);
-            // The Saving job is committed before the slow call so its trigger is reserved while
+            // The Generating job is committed before the slow call so its trigger is reserved while
             // generation runs.
             state = Activity(state with { Jobs = state.Jobs.Append(next).ToArray() }, conversationId, "Preparing a response.", "Generating");
             return (state, new Preparation(
@@ -187,7 +187,7 @@ internal sealed partial class ResponderWorkspace
                     p => p.Id == responder.KnowledgeProfileId);
                 // Revisions changed or the conversation left Active during generation: the result
                 // is discarded and the job left as found.
-                if (job.State != ResponderJobState.Saving ||
+                if (job.State != ResponderJobState.Generating ||
                     job.ConversationRevision != conversation.Revision ||
                     job.ResponderRevision != responder.Revision ||
                     job.KnowledgeRevision != (profile?.Revision ?? 0) ||
@@ -264,12 +264,12 @@ internal sealed partial class ResponderWorkspace
         }
         catch (Exception error)
         {
-            // Failures are recorded with CancellationToken.None so the Saving job never stays
+            // Failures are recorded with CancellationToken.None so the Generating job never stays
             // stuck; cancellation becomes Cancelled, anything else NeedsAttention.
             return await ChangeAsync(state =>
             {
                 ResponderReplyJob job = Need(state.Jobs, j => j.Id == prepared.Job.Id, "Reply job");
-                if (job.State != ResponderJobState.Saving) return (state, job);
+                if (job.State != ResponderJobState.Generating) return (state, job);
                 var next = job with
                 {
                     State = error is OperationCanceledException ? ResponderJobState.Cancelled : ResponderJobState.NeedsAttention,

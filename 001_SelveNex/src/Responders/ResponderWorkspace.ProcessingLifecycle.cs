@@ -25,7 +25,7 @@ internal sealed partial class ResponderWorkspace
             token = linked.Token;
             HashSet<Guid> expired = await _store.ReadAsync(state => state.Conversations.Where(c => c.ExpiresAt <= _clock()).Select(static c => c.Id).ToHashSet(), token).ConfigureAwait(false);
             if (expired.Count > 0 &&
-                await _store.ReadAsync(state => state.Jobs.Any(j => expired.Contains(j.ConversationId) && j.State is ResponderJobState.Saving or ResponderJobState.AwaitingReview or ResponderJobState.Ready), token).ConfigureAwait(false))
+                await _store.ReadAsync(state => state.Jobs.Any(j => expired.Contains(j.ConversationId) && j.State is ResponderJobState.Generating or ResponderJobState.AwaitingReview or ResponderJobState.Ready), token).ConfigureAwait(false))
                 await ChangeAsync(state => (Invalidate(state, expired, "Conversation expired before sending."), true), token).ConfigureAwait(false);
             ResponderConversation[] conversations = await _store.ReadAsync(state =>
             {

@@ -23,7 +23,7 @@ internal sealed partial class ResponderWorkspace
         return state with
         {
             Jobs = state.Jobs.Select(j => ids.Contains(j.ConversationId) && j.State is
-                ResponderJobState.Ready or ResponderJobState.Saving or ResponderJobState.AwaitingReview
+                ResponderJobState.Ready or ResponderJobState.Generating or ResponderJobState.AwaitingReview
                 ? j with { State = ResponderJobState.Cancelled, Issue = reason } : j).ToArray(),
             Conversations = state.Conversations.Select(c => !ids.Contains(c.Id) || c.LastAssessment.Length == 0 ? c : c with { LastAssessment = "" }).ToArray()
         };

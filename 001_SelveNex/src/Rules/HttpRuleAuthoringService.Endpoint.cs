@@ -15,7 +15,7 @@ using SelveNex.Accounts;
 
 namespace SelveNex.Rules;
 
-internal sealed class HttpRuleAuthoringService : IRuleAuthoringService
+internal sealed class HttpRuleAuthoringService : IRuleAuthoringService, IDisposable
 {
     internal static readonly Uri Origin = new("https://mail-api.example/");
     private readonly IMailAccountSession _owner;
