@@ -95,7 +95,7 @@ internal static class ProviderComposerDrafts
             EmailDraftId.Parse(saved.Id), saved.Identity,
             saved.Recipients.Select(r => EmailRecipientToken.Restore(r.Id, r.Field, r.Raw, r.Resolution, r.SuggestionId, r.Canonical)),
             saved.Subject, saved.Html, saved.Text, saved.Files.Select(f => f.Descriptor), saved.SignatureId, saved.Importance, saved.Sensitivity,
-            Revision: new EmailDraftHostRevision(info.Revision.ToString(CultureInfo.InvariantCulture)));
+            acknowledgedHostRevision: new EmailDraftHostRevision(info.Revision.ToString(CultureInfo.InvariantCulture)));
         return new ProviderComposerFactory(manager, box, seed, saved.MessageId, saved.InReplyTo, saved.References, saved.Files);
     }
 

@@ -59,5 +59,5 @@ internal sealed class ProviderComposerFactory : IMailComposerSessionFactory
                 inReplyTo,
                 references ?? System.Array.Empty<string>(),
                 files ?? System.Array.Empty<DraftFile>()),
-            references: new ProviderComposerReferenceNotes(manager.DraftCatalog, box, seed.DraftId.Value));
+            referenceNotes: new ProviderComposerReferenceNotes(manager.DraftCatalog, box, seed.DraftId.Value));
 }

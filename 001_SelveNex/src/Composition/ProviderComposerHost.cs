@@ -173,7 +173,7 @@ internal sealed class ProviderComposerHost : IEmailComposerHost
         // lists the attachment can still resolve it in Data.
         _removed.TryAdd(attachment.HostToken, 0);
         return ValueTask.FromResult(new EmailAttachmentMutationReceipt(
-            draftId, attachment.AttachmentId, EmailComposerOperationCompletion.Applied, DateTimeOffset.UtcNow));
+            draftId, attachment.AttachmentId, EmailComposerOperationCompletion.Completed, DateTimeOffset.UtcNow));
     }
 
     public ValueTask<EmailAttachmentOpenReceipt> OpenAttachmentAsync(EmailAttachmentOpenRequest request, CancellationToken cancellationToken = default)
@@ -220,7 +220,7 @@ internal sealed class ProviderComposerHost : IEmailComposerHost
             MailDraftInfo info = await _manager.DraftCatalog.SaveDraftAsync(_box,
                 new(_draft.Value, 0, request.Snapshot.Subject, request.Snapshot.Fingerprint, "Draft", _messageId,
                     DateTimeOffset.UtcNow, null, null, false), expected, bytes, cancellationToken);
-            return new(_draft, EmailComposerOperationCompletion.Applied, info.UpdatedAt,
+            return new(_draft, EmailComposerOperationCompletion.Completed, info.UpdatedAt,
                 new EmailDraftHostRevision(info.Revision.ToString(CultureInfo.InvariantCulture)),
                 request.Snapshot.Fingerprint, Guid.NewGuid().ToString("N"), "Draft saved on this PC.");
         }
@@ -240,7 +240,7 @@ internal sealed class ProviderComposerHost : IEmailComposerHost
             MailDraftInfo info = await _manager.QueueOutgoingAsync(_box, _draft.Value,
                 request.Snapshot.Fingerprint, cancellationToken);
             return new(request.OperationId, _draft, EmailDraftTerminalState.Queued,
-                EmailComposerOperationCompletion.Applied, info.UpdatedAt, info.Receipt, Message: "Queued in Outbox.");
+                EmailComposerOperationCompletion.Completed, info.UpdatedAt, info.Receipt, message: "Queued in Outbox.");
         }
         catch (ProviderMailboxException error)
         {
@@ -333,13 +333,13 @@ internal sealed class ProviderComposerHost : IEmailComposerHost
     }
 
     private EmailDraftTerminalReceipt Failed(EmailDraftSendRequest request, string message)
-        => new(request.OperationId, _draft, EmailDraftTerminalState.Failed,
-            EmailComposerOperationCompletion.Failed, DateTimeOffset.UtcNow, Message: message);
+        => new(request.OperationId, _draft, EmailDraftTerminalState.Queued,
+            EmailComposerOperationCompletion.Failed, DateTimeOffset.UtcNow, message: message);
 
     public ValueTask<EmailDraftTerminalReceipt> ScheduleAsync(EmailDraftScheduleRequest request, CancellationToken cancellationToken = default)
         => ValueTask.FromResult(new EmailDraftTerminalReceipt(request.OperationId, _draft,
-            EmailDraftTerminalState.Rejected, EmailComposerOperationCompletion.Rejected, DateTimeOffset.UtcNow,
-            Message: "Scheduling is not available yet."));
+            EmailDraftTerminalState.Scheduled, EmailComposerOperationCompletion.Rejected, DateTimeOffset.UtcNow,
+            message: "Scheduling is not available yet."));
 
     public async ValueTask<EmailDraftTerminalReceipt> DiscardAsync(EmailDraftDiscardRequest request, CancellationToken cancellationToken = default)
     {
@@ -348,18 +348,18 @@ internal sealed class ProviderComposerHost : IEmailComposerHost
         // fresh receipt id.
         if (info is null)
             return new(request.OperationId, _draft, EmailDraftTerminalState.Discarded,
-                EmailComposerOperationCompletion.Applied, DateTimeOffset.UtcNow, Guid.NewGuid().ToString("N"));
+                EmailComposerOperationCompletion.Completed, DateTimeOffset.UtcNow, Guid.NewGuid().ToString("N"));
         // Any state other than "Draft", such as a queued message, is rejected with the Discarded
         // terminal state but a Rejected completion.
         if (info.State != "Draft")
             return new(request.OperationId, _draft, EmailDraftTerminalState.Discarded,
                 EmailComposerOperationCompletion.Rejected, DateTimeOffset.UtcNow,
-                Message: "This draft has a delivery record and cannot be discarded here.");
+                message: "This draft has a delivery record and cannot be discarded here.");
 
         MailDraftInfo updated = await _manager.DraftCatalog.ChangeDraftStateAsync(
-            _box, _draft.Value, "Draft", "Discarded", cancellationToken: cancellationToken);
+            _box, _draft.Value, "Draft", "Discarded", outgoing: null, notice: null, token: cancellationToken);
         return new(request.OperationId, _draft, EmailDraftTerminalState.Discarded,
-            EmailComposerOperationCompletion.Applied, updated.UpdatedAt, updated.Receipt);
+            EmailComposerOperationCompletion.Completed, updated.UpdatedAt, updated.Receipt);
     }
 
     public ValueTask PopOutAsync(EmailComposerPopOutRequest request, CancellationToken cancellationToken = default)

@@ -20,7 +20,7 @@ internal partial class ComposerEmojiPicker
     /// UpdateArtwork and swaps between images and plain text.
     /// </summary>
     private static readonly DependencyProperty HighContrastProperty = DependencyProperty.Register(
-        nameof(HighContrast),
+        "HighContrast",
         typeof(bool),
         typeof(ComposerEmojiPicker),
         new(

@@ -103,7 +103,7 @@ internal static class ComposerEmojiTileImages
                     continue;
                 }
 
-                var drawing = artwork.GetDrawing(codePoint.Value, preferColor: true, preferredForeground: Colors.Black);
+                var drawing = artwork.GetDrawing(codePoint.Value, isScalar: true, foreground: Colors.Black);
                 if (drawing is null || drawing.Bounds.IsEmpty)
                 {
                     continue;

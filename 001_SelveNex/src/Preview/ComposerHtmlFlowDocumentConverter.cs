@@ -4,7 +4,6 @@ using AngleSharp;
 using AngleSharp.Dom;
 using AngleSharp.Html.Dom;
 using AngleSharp.Html.Parser;
-using SelveNex.Services;
 using WpfHyperlink = System.Windows.Documents.Hyperlink;
 using WpfParagraph = System.Windows.Documents.Paragraph;
 

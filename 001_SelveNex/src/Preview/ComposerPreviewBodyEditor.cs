@@ -146,7 +146,7 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
             finally { _suppressChanges = false; }
             _visualOwnsHtml = false;
         }
-        else if (mode == EmailComposerBodyMode.PlainText)
+        else if (mode == EmailComposerBodyMode.Visual)
             EnsureVisualProjection();
         _mode = mode;
 
@@ -154,10 +154,10 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
         HtmlEditor.Visibility = htmlMode ? Visibility.Visible : Visibility.Collapsed;
         if (htmlMode)
             BodyPlaceholder.Visibility = Visibility.Collapsed;
-        else if (mode == EmailComposerBodyMode.PlainText)
+        else if (mode == EmailComposerBodyMode.Visual)
             UpdatePlaceholder();
-        // OriginalPlainText switches the visible editor but leaves focus where it is.
-        if (mode != EmailComposerBodyMode.OriginalPlainText)
+        // Plain text switches the visible editor but leaves focus where it is.
+        if (mode != EmailComposerBodyMode.Text)
             (htmlMode ? (IInputElement)HtmlEditor : VisualEditor).Focus();
     }
 
@@ -165,7 +165,7 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
     {
         // Formatting commands act only on the visual editor, so they are ignored in the other
         // modes.
-        if (_mode != EmailComposerBodyMode.PlainText) return;
+        if (_mode != EmailComposerBodyMode.Visual) return;
         _suppressChanges = true;
         try
         {
@@ -177,7 +177,7 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
                 case EmailComposerFormattingCommand.Italic:
                     EditingCommands.ToggleItalic.Execute(null, VisualEditor);
                     break;
-                case EmailComposerFormattingCommand.BulletList:
+                case EmailComposerFormattingCommand.BulletedList:
                     EditingCommands.ToggleBullets.Execute(null, VisualEditor);
                     break;
                 case EmailComposerFormattingCommand.NumberedList:
@@ -267,7 +267,7 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
     {
         // Rich paste applies only in the visual view while it accepts input. Returning false lets
         // the default paste run.
-        if (_mode != EmailComposerBodyMode.PlainText || VisualEditor.IsReadOnly ||
+        if (_mode != EmailComposerBodyMode.Visual || VisualEditor.IsReadOnly ||
             !VisualEditor.IsEnabled)
             return false;
         var fragment = ComposerPasteFragment.Read(data, nativeFormat);
@@ -376,7 +376,7 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
     internal void UpdatePlaceholder()
     {
         if (BodyPlaceholder is null || VisualEditor is null) return;
-        BodyPlaceholder.Visibility = _mode == EmailComposerBodyMode.PlainText &&
+        BodyPlaceholder.Visibility = _mode == EmailComposerBodyMode.Visual &&
             string.IsNullOrWhiteSpace(VisualText)
                 ? Visibility.Visible : Visibility.Collapsed;
     }

@@ -7,7 +7,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Ixberex.Documents;
 using Ixberex.Editor.Email.Composer;
-using SelveNex.Ai;
 using SelveNex.Composition;
 
 namespace SelveNex.Preview;
@@ -206,11 +205,11 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
 
     public void FindNext(string query)
     {
-        var documentTarget = View.ActiveFormattingTarget == EmailComposerFormattingTarget.Document
+        var documentTarget = View.ActiveFormattingTarget == EmailComposerFormattingTarget.GeneratedDocument
             && _workspace.CreateSnapshot().DocumentPart.IsEnabled;
         var found = documentTarget
             ? DocumentEditor.FindNext(query)
-            : View.BodyMode == EmailComposerBodyMode.PlainText ? View.FindNextPlainText(query) : BodyEditor.FindNext(query);
+            : View.BodyMode == EmailComposerBodyMode.Text ? View.FindNextPlainText(query) : BodyEditor.FindNext(query);
         PublishStatus(found
             ? $"Found “{query}” in the {(documentTarget ? "document" : "message body")}."
             : $"No match for “{query}”.");
@@ -218,7 +217,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
 
     public void FocusBody()
     {
-        View.SetActiveFormattingTarget(EmailComposerFormattingTarget.EmailBody);
+        View.SetActiveFormattingTarget(EmailComposerFormattingTarget.EmailNote);
         View.FocusActiveFormattingEditor();
     }
 
@@ -351,7 +350,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         {
             View.SetSubject(snapshot.Subject);
         }
-        if (View.BodyMode == EmailComposerBodyMode.PlainText
+        if (View.BodyMode == EmailComposerBodyMode.Text
             && !_pendingEdits.HasFlag(EditorChanges.PlainBody)
             && !string.Equals(View.PlainTextBody, snapshot.PlainTextBody, StringComparison.Ordinal))
         {
@@ -412,7 +411,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         }, snapshot.DocumentPart.OutputFormat switch
         {
             EmailDraftDocumentOutputFormat.Pdf => "pdf",
-            EmailDraftDocumentOutputFormat.Word => "word",
+            EmailDraftDocumentOutputFormat.WordOpenXml => "word",
             EmailDraftDocumentOutputFormat.Markdown => "markdown",
             EmailDraftDocumentOutputFormat.Html => "html",
             EmailDraftDocumentOutputFormat.PlainText => "text",
@@ -444,7 +443,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         {
             EmailDraftPersistenceState.Saving => "Saving…",
             EmailDraftPersistenceState.Saved => "Saved just now",
-            EmailDraftPersistenceState.Failed => "Not saved — retry",
+            EmailDraftPersistenceState.SaveFailed => "Not saved — retry",
             EmailDraftPersistenceState.Conflict => "Updated elsewhere — review",
             _ => "Draft"
         });
@@ -724,7 +723,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         _workspace.SetDocumentOutput(args.Id switch
         {
             "pdf" => EmailDraftDocumentOutputFormat.Pdf,
-            "word" => EmailDraftDocumentOutputFormat.Word,
+            "word" => EmailDraftDocumentOutputFormat.WordOpenXml,
             "markdown" => EmailDraftDocumentOutputFormat.Markdown,
             "html" => EmailDraftDocumentOutputFormat.Html,
             "text" => EmailDraftDocumentOutputFormat.PlainText,
@@ -742,7 +741,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         // Switching body modes first publishes typing from the old editor; the plain editor is
         // reloaded from the stored body only when it has no edits of its own still pending.
         PublishPendingEdits();
-        if (args.Mode == EmailComposerBodyMode.PlainText && !_pendingEdits.HasFlag(EditorChanges.PlainBody))
+        if (args.Mode == EmailComposerBodyMode.Text && !_pendingEdits.HasFlag(EditorChanges.PlainBody))
         {
             View.SetPlainTextBody(_workspace.CreateSnapshot().PlainTextBody);
         }
@@ -751,7 +750,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
 
     private void View_FormattingRequested(object? sender, EmailComposerFormattingEventArgs args)
     {
-        if (args.Target == EmailComposerFormattingTarget.Document)
+        if (args.Target == EmailComposerFormattingTarget.GeneratedDocument)
         {
             DocumentEditor.ApplyFormatting(args.Command, args.Value);
         }
@@ -869,7 +868,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         }
         // The sent event fires only for a send or queue newly completed by this call, not a
         // repeated receipt, and never in preview or after disposal.
-        if (!IsPreview && Volatile.Read(ref _disposed) == 0 && result.TerminalReceipt is { Completion: EmailComposerOperationCompletion.NewlyCompleted } receipt
+        if (!IsPreview && Volatile.Read(ref _disposed) == 0 && result.TerminalReceipt is { Completion: EmailComposerOperationCompletion.Completed } receipt
             && receipt.TerminalState is EmailDraftTerminalState.Sent or EmailDraftTerminalState.Queued)
         {
             MessageSent?.Invoke(this, receipt.Message ?? result.Message ?? "Message sent.");

@@ -132,7 +132,7 @@ namespace SelveNex.Preview
                     case EmailComposerFormattingCommand.Italic:
                         EditingCommands.ToggleItalic.Execute(null, DocumentEditor);
                         break;
-                    case EmailComposerFormattingCommand.BulletList:
+                    case EmailComposerFormattingCommand.BulletedList:
                         EditingCommands.ToggleBullets.Execute(null, DocumentEditor);
                         break;
                     case EmailComposerFormattingCommand.NumberedList:
@@ -209,7 +209,7 @@ namespace SelveNex.Preview
                         or TextMarkerStyle.UpperLatin
                         or TextMarkerStyle.Decimal
                             ? IxberexDocumentBlockKind.NumberedListItem
-                            : IxberexDocumentBlockKind.BulletListItem;
+                            : IxberexDocumentBlockKind.BulletedListItem;
                     foreach (var item in list.ListItems)
                     {
                         // Only Paragraph children of a list item are read, so nested lists or
@@ -286,7 +286,7 @@ namespace SelveNex.Preview
             while (index < blocks.Count)
             {
                 var block = blocks[index];
-                if (block.Kind is not (IxberexDocumentBlockKind.BulletListItem or IxberexDocumentBlockKind.NumberedListItem))
+                if (block.Kind is not (IxberexDocumentBlockKind.BulletedListItem or IxberexDocumentBlockKind.NumberedListItem))
                 {
                     target.Add(CreateParagraph(block));
                     index++;

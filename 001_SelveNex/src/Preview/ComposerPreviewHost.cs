@@ -107,7 +107,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
         return new(
             draftId,
             attachment.AttachmentId,
-            EmailComposerOperationCompletion.Succeeded,
+            EmailComposerOperationCompletion.Completed,
             DateTimeOffset.UtcNow,
             "Preview attachment removed.");
     }
@@ -118,7 +118,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
         => ValueTask.FromResult(new EmailAttachmentOpenReceipt(
             request.DraftId,
             request.Attachment.AttachmentId,
-            EmailComposerOperationCompletion.Succeeded,
+            EmailComposerOperationCompletion.Completed,
             "Preview only — no external application was opened."));
 
     public async ValueTask<EmailDraftSaveReceipt> SaveDraftAsync(
@@ -131,7 +131,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
         var revision = Interlocked.Increment(ref _revision);
         return new(
             request.Snapshot.DraftId,
-            EmailComposerOperationCompletion.Succeeded,
+            EmailComposerOperationCompletion.Completed,
             DateTimeOffset.UtcNow,
             new EmailDraftHostRevision($"preview.revision.{revision}"),
             request.Snapshot.Fingerprint,

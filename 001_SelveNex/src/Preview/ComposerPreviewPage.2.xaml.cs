@@ -184,7 +184,7 @@ public partial class ComposerPreviewPage
             {
                 // Yields so the preparing label can render before PrepareAsync may block the
                 // dispatcher.
-                await Dispatcher.Yield(
+                await System.Windows.Threading.Dispatcher.Yield(
                     System.Windows.Threading.DispatcherPriority.Background);
             }
             cancellation.Token.ThrowIfCancellationRequested();

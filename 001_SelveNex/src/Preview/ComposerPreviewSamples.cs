@@ -56,12 +56,12 @@ internal static class ComposerPreviewSamples
         if (scenario == ComposerPreviewScenario.FreshBlank)
         {
             return new EmailDraftSeed(
-                Id: null,
-                IdentityId: null,
-                Recipients: null,
-                Subject: "",
-                HtmlBody: EmptyHtmlDocument,
-                PlainTextBody: "");
+                draftId: null,
+                senderIdentityId: null,
+                recipients: null,
+                subject: "",
+                htmlBody: EmptyHtmlDocument,
+                plainTextBody: "");
         }
 
         // Both recipients go through CreateRaw so the composer parses them itself; the
@@ -89,17 +89,17 @@ internal static class ComposerPreviewSamples
         // IdentityId and SignatureId must match ids listed in Identities and Signatures below, or
         // the composer has nothing to resolve them to.
         return new EmailDraftSeed(
-            Id: null,
-            IdentityId: "identity.ixberex",
-            Recipients: recipients,
-            Subject: Subject,
-            HtmlBody: HtmlBody,
-            PlainTextBody: PlainTextBody,
-            Attachments: CreateAttachments(),
-            SignatureId: "signature.ixberex",
-            Importance: EmailDraftImportance.Normal,
-            Sensitivity: EmailDraftSensitivity.Normal,
-            GeneratedDocument: generatedDocument);
+            draftId: null,
+            senderIdentityId: "identity.ixberex",
+            recipients: recipients,
+            subject: Subject,
+            htmlBody: HtmlBody,
+            plainTextBody: PlainTextBody,
+            attachments: CreateAttachments(),
+            signatureId: "signature.ixberex",
+            importance: EmailDraftImportance.Normal,
+            sensitivity: EmailDraftSensitivity.Normal,
+            documentPart: generatedDocument);
     }
 
     /// <summary>
@@ -109,27 +109,27 @@ internal static class ComposerPreviewSamples
     public static IReadOnlyList<EmailDraftAttachment> CreateAttachments() => new[]
     {
         new EmailDraftAttachment(
-            id: "attachment.vision",
-            binding: "preview.vision",
-            name: "SelveNex-Vision.pdf",
-            mediaType: "application/pdf",
+            attachmentId: "attachment.vision",
+            hostToken: "preview.vision",
+            fileName: "SelveNex-Vision.pdf",
+            contentType: "application/pdf",
             length: 2_516_582,
             isInline: false),
 
         new EmailDraftAttachment(
-            id: "attachment.preview",
-            binding: "preview.image",
-            name: "Composer-Preview.png",
-            mediaType: "image/png",
+            attachmentId: "attachment.preview",
+            hostToken: "preview.image",
+            fileName: "Composer-Preview.png",
+            contentType: "image/png",
             length: 1_887_437,
             isInline: true,
             contentId: "composer-preview@ixberex.example"),
 
         new EmailDraftAttachment(
-            id: "attachment.notes",
-            binding: "preview.notes",
-            name: "Launch-Notes.docx",
-            mediaType: "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
+            attachmentId: "attachment.notes",
+            hostToken: "preview.notes",
+            fileName: "Launch-Notes.docx",
+            contentType: "application/vnd.openxmlformats-officedocument.wordprocessingml.document",
             length: 88_064,
             isInline: false)
     };
@@ -156,13 +156,13 @@ internal static class ComposerPreviewSamples
             new[] { new IxberexDocumentRun("One draft, two clear parts", strong: true) },
             headingLevel: 2),
         new IxberexDocumentBlock(
-            IxberexDocumentBlockKind.ListItem,
+            IxberexDocumentBlockKind.BulletedListItem,
             new[] { new IxberexDocumentRun("Write the recipient-facing email note above.") }),
         new IxberexDocumentBlock(
-            IxberexDocumentBlockKind.ListItem,
+            IxberexDocumentBlockKind.BulletedListItem,
             new[] { new IxberexDocumentRun("Create the polished PDF or Word document below.") }),
         new IxberexDocumentBlock(
-            IxberexDocumentBlockKind.ListItem,
+            IxberexDocumentBlockKind.BulletedListItem,
             new[] { new IxberexDocumentRun("Switch output formats without losing either surface.") }),
         new IxberexDocumentBlock(
             IxberexDocumentBlockKind.Paragraph,
