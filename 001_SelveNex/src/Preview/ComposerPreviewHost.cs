@@ -245,7 +245,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
     }
 
     /// <summary>
-    /// Every terminal receipt is marked Simulated rather than Succeeded, so callers can tell that
+    /// Every terminal receipt is marked Simulated rather than Completed, so callers can tell that
     /// no delivery or discard really happened.
     /// </summary>
     private static EmailDraftTerminalReceipt PreviewOnlyTerminal(
