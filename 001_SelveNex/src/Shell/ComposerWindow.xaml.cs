@@ -30,6 +30,8 @@ internal partial class ComposerWindow : Window
         Composer.Configure(factory);
         Composer.SubjectChanged += Composer_SubjectChanged;
         Composer.MessageSent += Composer_MessageSent;
+        Composer.ReferenceNotesPresentationChanged += (_, _) => UpdateNotesButton();
+        UpdateNotesButton();
         Loaded += (_, _) =>
         {
             if (Owner is { } owner) ComposerWindowPlacement.TryApplyCentered(this, owner);
@@ -63,6 +65,19 @@ internal partial class ComposerWindow : Window
         Composer.FocusPrimaryField();
     }
 
+    /// <summary>The notes button opens the draft's private notes while the draft can take them.</summary>
+    private void UpdateNotesButton()
+    {
+        NotesButton.IsEnabled = Composer.ReferenceNotesAvailable || Composer.ReferenceNotesVisible;
+        NotesButton.IsChecked = Composer.ReferenceNotesVisible;
+    }
+
+    private async void NotesButton_Click(object sender, RoutedEventArgs e)
+    {
+        await Composer.ToggleReferenceNotesAsync();
+        UpdateNotesButton();
+    }
+
     private void Composer_MessageSent(object? sender, string message)
     {
         _notice?.Invoke(message);
@@ -89,18 +104,28 @@ internal partial class ComposerWindow : Window
         _closing = true;
         try
         {
-            bool saved;
+            bool draftSaved = true;
+            bool notesSaved = true;
             try
             {
-                saved = !Composer.NeedsSaveBeforeClose
-                    || (await Composer.SaveDraftBeforeCloseAsync() && await Composer.SaveReferenceNotesAsync());
+                if (Composer.NeedsSaveBeforeClose)
+                {
+                    draftSaved = await Composer.SaveDraftBeforeCloseAsync();
+                    notesSaved = draftSaved && await Composer.SaveReferenceNotesAsync();
+                }
             }
             catch (Exception)
             {
-                saved = false;
+                draftSaved = false;
             }
-            if (!saved && MessageBox.Show(this,
-                    "The draft could not be saved. Close it anyway and lose the latest changes?",
+            if (draftSaved && !notesSaved)
+            {
+                Composer.ShowReferenceNotesSaveFailure();
+            }
+            if ((!draftSaved || !notesSaved) && MessageBox.Show(this,
+                    draftSaved
+                        ? "The private notes could not be saved. Close the draft anyway and lose the latest notes?"
+                        : "The draft could not be saved. Close it anyway and lose the latest changes?",
                     "Close draft", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
             {
                 return;
