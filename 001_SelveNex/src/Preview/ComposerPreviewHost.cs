@@ -107,7 +107,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
         return new(
             draftId,
             attachment.AttachmentId,
-            EmailComposerOperationCompletion.Succeeded,
+            EmailComposerOperationCompletion.Completed,
             DateTimeOffset.UtcNow,
             "Preview attachment removed.");
     }
@@ -118,7 +118,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
         => ValueTask.FromResult(new EmailAttachmentOpenReceipt(
             request.DraftId,
             request.Attachment.AttachmentId,
-            EmailComposerOperationCompletion.Succeeded,
+            EmailComposerOperationCompletion.Completed,
             "Preview only — no external application was opened."));
 
     public async ValueTask<EmailDraftSaveReceipt> SaveDraftAsync(
@@ -131,7 +131,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
         var revision = Interlocked.Increment(ref _revision);
         return new(
             request.Snapshot.DraftId,
-            EmailComposerOperationCompletion.Succeeded,
+            EmailComposerOperationCompletion.Completed,
             DateTimeOffset.UtcNow,
             new EmailDraftHostRevision($"preview.revision.{revision}"),
             request.Snapshot.Fingerprint,
@@ -245,7 +245,7 @@ internal sealed class ComposerPreviewHost : IEmailComposerHost
     }
 
     /// <summary>
-    /// Every terminal receipt is marked Simulated rather than Succeeded, so callers can tell that
+    /// Every terminal receipt is marked Simulated rather than Completed, so callers can tell that
     /// no delivery or discard really happened.
     /// </summary>
     private static EmailDraftTerminalReceipt PreviewOnlyTerminal(
