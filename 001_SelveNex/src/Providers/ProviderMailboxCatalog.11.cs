@@ -20,14 +20,14 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 
    /// A content-stamp-driven paging page for the relevance search
    /// hydration. Unlike <see cref="HeaderMatchPage"/> the page KEEPS
-   /// <see cref="SelveNex.Intelligence.HeaderSearchMatch.UId"/> attached
+   /// <see cref="HeaderSearchMatch.UId"/> attached
    /// (the read model correlates its shards with the store INSTEAD of
    /// decoding the same catalogue blobs a second time): every match is a
    /// LIVE, current, non-suppressed header, and <see cref="Through"/> is the
    /// highest STAMP integer the batch covered — the caller's own
    /// high-watermark, never a manifest UID.
    internal sealed record HeaderDeltaPage(
-      List<SelveNex.Intelligence.HeaderSearchMatch> Matches,
+      List<HeaderSearchMatch> Matches,
       long Through, bool More, bool NeedsRefresh);
    internal sealed record SearchFolderInventory(ProviderMailbox Box,
       ProviderFolder[] Folders, string Fingerprint, DateTimeOffset? Stamp,

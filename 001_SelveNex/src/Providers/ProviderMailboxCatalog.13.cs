@@ -26,10 +26,10 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             a.review = this;
             using (SqliteTransaction tx = c.BeginTransaction(true))
             {
-                poe.RequireActiveProfile(c, tx, box);
+                catalog.RequireActiveProfile(c, tx, box);
                 string owner = Key(box.Id);
                 string folderKey = FolderKey(box, folder);
-                ProviderFolder current = poe.Get<ProviderFolder>(c, tx, "folder", owner, folderKey);
+                ProviderFolder current = catalog.Get<ProviderFolder>(c, tx, "folder", owner, folderKey);
                 if (current is null || !current.CanOpen || current.Path != folder)
                     throw new ProviderMailboxException("unsupported_folder");
                 if (resident is null)
@@ -37,16 +37,16 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     // The epoch falls back from the recorded current epoch to the snapshot
                     // manifest and then to the newest stored header; a folder with none of these
                     // uses epoch 1.
-                    uint epoch = poe.Get<uint>(c, tx, "folder-current-epoch", owner, folderKey);
+                    uint epoch = catalog.Get<uint>(c, tx, "folder-current-epoch", owner, folderKey);
                     if (epoch == 0)
-                        epoch = poe.Get<HeaderSnapshotManifest>(c, tx, SnapshotKind, owner, folderKey)?.Epoch ?? 0;
+                        epoch = catalog.Get<HeaderSnapshotManifest>(c, tx, SnapshotKind, owner, folderKey)?.Epoch ?? 0;
                     if (epoch == 0)
                         using (SqliteCommand lookup = Command(c, tx, "SELECT item_key,protected_value FROM provider_items WHERE kind='header' AND owner=$o AND item_key >= $s AND item_key < $e ORDER BY item_key DESC LIMIT 1;", ("$o", owner), ("$s", folderKey + "/"), ("$e", folderKey + "/~")))
                         using (SqliteDataReader reader = lookup.ExecuteReader())
                             if (reader.Read())
                             {
                                 string itemKey = reader.GetString(0);
-                                ProviderHeader last = poe.Decode<ProviderHeader>((byte[])reader.GetValue(1), "header", owner, itemKey);
+                                ProviderHeader last = catalog.Decode<ProviderHeader>((byte[])reader.GetValue(1), "header", owner, itemKey);
                                 // The newest header must map back to its own key and folder with a
                                 // nonzero UidValidity, or stored identity is inconsistent.
                                 if (HeaderKey(box, last) != itemKey || last.Folder != folder || last.UidValidity == 0) throw new ProviderMailboxException("identity_conflict");
@@ -54,21 +54,21 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                             }
                     resident = new LocalFolderHeaderSnapshot(box, folder, epoch is 0 ? 1 : epoch, 1, DateTimeOffset.UtcNow, Array.Empty<ProviderHeader>(), false);
                 }
-                List<FolderRemovalJob> jobs = poe.ReadRemovalJobs(c, tx, box);
+                List<FolderRemovalJob> jobs = catalog.ReadRemovalJobs(c, tx, box);
                 a.overlap = new HashSet<uint>();
                 // Claims already taken by an earlier pass are passed as keys so the same chunks
                 // are not claimed twice.
-                HashSet<(Guid Journal, int Attempt, Guid JobId)> keys = previousClaims?.Select(x => (x.Journal, x.Attempt, x.JobId)).ToHashSet();
-                IncomingPurgeChunk[] claims = poe.ReviewIncomingPurgeChunks(c, tx, box, folder, wire?.UidValidity ?? resident.UidValidity, jobs, a.overlap, token, keys);
-                HeaderSnapshotManifest capture = poe.Get<HeaderSnapshotManifest>(c, tx, SnapshotKind, owner, folderKey);
+                HashSet<(Guid Operation, int Index, Guid Receipt)> keys = previousClaims?.Select(x => (x.Operation, x.Index, x.Receipt)).ToHashSet();
+                IncomingPurgeChunk[] claims = catalog.ReviewIncomingPurgeChunks(c, tx, box, folder, wire?.UidValidity ?? resident.UidValidity, jobs, a.overlap, token, keys);
+                HeaderSnapshotManifest capture = catalog.Get<HeaderSnapshotManifest>(c, tx, SnapshotKind, owner, folderKey);
                 // The local list counts as verified only without a transferred plan, outside
                 // Gmail, when the capture's epoch matches and postdates the last unread
                 // observation, and pending destination unread exists with none unspent.
                 bool verified = wire is null && !box.IsGmail && capture is not null && capture.Epoch == resident.UidValidity &&
                     (current.UnreadObservedAt is null || current.UnreadObservedAt < capture.CapturedAt) &&
-                    poe.HasPendingDestinationUnread(c, tx, box, folderKey) && !poe.HasUnspentDestinationUnread(c, tx, box, folderKey);
+                    catalog.HasPendingDestinationUnread(c, tx, box, folderKey) && !catalog.HasUnspentDestinationUnread(c, tx, box, folderKey);
                 ProviderFolder listOnlyFolder = current;
-                RemovalIdentityScope? scope = wire is not null || verified ? null : poe.TryReviewManifestIds(c, tx, box, folder, resident.UidValidity, current.UnreadCount, claims, a.overlap, token);
+                RemovalIdentityScope? scope = wire is not null || verified ? null : catalog.TryReviewManifestIds(c, tx, box, folder, resident.UidValidity, current.UnreadCount, claims, a.overlap, token);
                 bool destinationUncertain = false;
                 uint[]? planned = wire?.UnreadUids;
                 if (planned is not null)
@@ -77,7 +77,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     // nonzero UidValidity and UidNext.
                     if (box.IsGmail || wire!.Folder != folder || wire.TrashFolder != folder || wire.UidValidity == 0 || wire.UidNext == 0)
                         throw new ProviderMailboxException("folder_action_plan_invalid");
-                    uint storedEpoch = poe.Get<uint>(c, tx, "folder-current-epoch", owner, folderKey);
+                    uint storedEpoch = catalog.Get<uint>(c, tx, "folder-current-epoch", owner, folderKey);
                     if (storedEpoch > 0 && storedEpoch != wire.UidValidity)
                         throw new ProviderMailboxException("identity_changed");
                     HashSet<uint> promised = wire.Uids.ToHashSet();
@@ -89,26 +89,26 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     // A transferred plan is not proof that the source action
                     // did not complete after Ixberex acknowledged its request.
                     // Only a destination-FETCH absence proof is authoritative.
-                    promised.ExceptWith(poe.ReadExplicitRemovalUids(c, tx, box, folder, wire.UidValidity, promised, token));
+                    promised.ExceptWith(catalog.ReadExplicitRemovalUids(c, tx, box, folder, wire.UidValidity, promised, token));
                     // UIDs already scheduled for removal or claimed by incoming purge chunks are
                     // left out so one message is not counted twice.
-                    if (poe.PendingRemovals(c, tx, box).Uids.TryGetValue((folder, wire.UidValidity), out HashSet<uint> pendingPlan))
+                    if (catalog.PendingRemovals(c, tx, box).Uids.TryGetValue((folder, wire.UidValidity), out HashSet<uint> pendingPlan))
                         promised.ExceptWith(pendingPlan);
                     promised.ExceptWith(a.overlap);
                     // When trash receipts are unsettled the scope is marked incomplete and the
                     // action state becomes NeedsAttention.
-                    destinationUncertain = poe.ExcludeUnsettledTrashReceipts(c, tx, box, folder, wire.UidValidity, promised, token);
+                    destinationUncertain = catalog.ExcludeUnsettledTrashReceipts(c, tx, box, folder, wire.UidValidity, promised, token);
                     RemovalMember[] members = wire.Uids.Where(promised.Contains).Select(uid => new RemovalMember(uid, unread.Contains(uid), null)).ToArray();
                     scope = new RemovalIdentityScope(box, folder, wire.UidValidity, wire.UidNext, !destinationUncertain,
-                        members, members.Count(x => x.Unread == true));
+                        members, members.Count(x => x.UnreadAtReview == true));
                 }
                 if (scope is null)
                 {
-                    LocalFolderHeaderSnapshot reconciled = poe.ReconcileRemovalSnapshot(c, tx, resident, token);
+                    LocalFolderHeaderSnapshot reconciled = catalog.ReconcileRemovalSnapshot(c, tx, resident, token);
                     if (wire is not null)
                     {
                         HashSet<uint> verifiedIds = resident.Headers.Select(h => h.Uid).ToHashSet();
-                        destinationUncertain = poe.ExcludeUnsettledTrashReceipts(c, tx, box, folder, resident.UidValidity, verifiedIds, token);
+                        destinationUncertain = catalog.ExcludeUnsettledTrashReceipts(c, tx, box, folder, resident.UidValidity, verifiedIds, token);
                         ProviderHeader[] retained = reconciled.Headers.Where(h => verifiedIds.Contains(h.Uid)).ToArray();
                         // Only headers still present in the resident snapshot are kept; dropping
                         // any marks the reconciled scope incomplete.
@@ -125,33 +125,33 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 }
                 // Scope members and claimed keys together are capped at one million; the sum is
                 // taken as long so it cannot overflow.
-                if (scope.Members.Length + claims.Sum(x => (long)x.Keys.Length) > 1_000_000L)
+                if (scope.Members.Length + claims.Sum(x => (long)x.Count) > 1_000_000L)
                     throw new ProviderMailboxException("folder_action_limit");
-                FolderRemovalJob[] activeActions = jobs.Where(pof ??= IsActiveFolderAction).ToArray();
+                FolderRemovalJob[] activeActions = jobs.Where(IsActiveFolderAction).ToArray();
                 // NeedsAttention outranks other states; an active EmptyFolder job shows
                 // InProgress, any other active job Blocked, and no active job leaves the state
                 // null.
                 FolderRemovalSyncState? actionState = destinationUncertain ? FolderRemovalSyncState.NeedsAttention
-                    : activeActions.Length > 0 ? activeActions.Any(j => j.Action == MailMessageAction.EmptyFolder) ? FolderRemovalSyncState.InProgress : FolderRemovalSyncState.Blocked : null;
-                DateTimeOffset? unmapped = poe.Get<DateTimeOffset?>(c, tx, UnmappedTrashObservationKind, owner, folderKey);
+                    : activeActions.Length > 0 ? activeActions.Any(j => j.Action == MailMessageAction.EmptyFolder) ? FolderRemovalSyncState.Working : FolderRemovalSyncState.NeedsAttention : null;
+                DateTimeOffset? unmapped = catalog.Get<DateTimeOffset?>(c, tx, UnmappedTrashObservationKind, owner, folderKey);
                 DateTimeOffset? lastSnapshot = a.lastSnapshot = capture?.CapturedAt;
                 // The destination counts as changed when anything is uncertain, claimed, seen
                 // after the last snapshot, undercounted against the folder's unread count, or
                 // touched by a newer delete into this folder.
                 bool destinationChanged = !scope.Complete || claims.Length > 0 || actionState == FolderRemovalSyncState.NeedsAttention ||
                     unmapped is not null && (lastSnapshot is null || unmapped > lastSnapshot) ||
-                    current.UnreadCount > scope.Members.Length + claims.Sum(x => (long)x.Keys.Length) ||
+                    current.UnreadCount > scope.Members.Length + claims.Sum(x => (long)x.Count) ||
                     jobs.Any(a.IsNewerDestinationDelete);
                 // An empty scope with no claims also counts as changed since capture, unlike the
                 // destination check.
                 bool changedSinceCapture = !scope.Complete || scope.Members.Length == 0 && claims.Length == 0 ||
                     unmapped is not null && (lastSnapshot is null || unmapped > lastSnapshot) ||
-                    current.UnreadCount > scope.Members.Length + claims.Sum(x => (long)x.Keys.Length);
+                    current.UnreadCount > scope.Members.Length + claims.Sum(x => (long)x.Count);
                 // A transferred plan updates the unread observation only when nothing observed
                 // later, no overlap, and no pending reads or unspent destination unread could
                 // contradict it.
                 if (wire is not null && !destinationUncertain && a.overlap.Count is 0 && (current.UnreadObservedAt is null || current.UnreadObservedAt <= wire.CapturedAt) &&
-                    !poe.HasUnspentDestinationUnread(c, tx, box, folderKey) && !HasPendingFolderRead(c, tx, box, folderKey))
+                    !catalog.HasUnspentDestinationUnread(c, tx, box, folderKey) && !HasPendingFolderRead(c, tx, box, folderKey))
                     listOnlyFolder = current with { UnreadCount = scope.ListedUnread, UnreadObservedAt = wire.CapturedAt };
                 // Membership is dated by the plan, else the snapshot capture, else the resident
                 // snapshot.

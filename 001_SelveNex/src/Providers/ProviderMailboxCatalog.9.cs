@@ -12,9 +12,7 @@ using System.Text;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using SelveNex.Intelligence;
-using SelveNex.Isolation;
 using SelveNex.LocalStore;
-using SelveNex.Mail;
 
 namespace SelveNex.Providers;
 internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable {

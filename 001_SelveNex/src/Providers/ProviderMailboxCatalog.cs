@@ -15,9 +15,6 @@ using System.Threading.Tasks;
 using System.Windows.Threading;
 using Microsoft.Data.Sqlite;
 using MimeKit;
-using SelveNex.Agent;
-using SelveNex.Auth;
-using SelveNex.Diagnostics;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
 
@@ -652,16 +649,6 @@ namespace SelveNex.Providers
             catch (SelveNex.Intelligence.SearchChangedException) { throw; }
             catch { throw new ProviderMailboxException("local_store_unavailable"); }
             finally { readers.Release(); }
-        }
-        public async ValueTask DisposeAsync()
-        {
-            _disposed = true;
-            // Setting _disposed before taking the gate stops new calls; waiting on the gate lets
-            // an in-flight write finish before the writer is closed.
-            await _gate.WaitAsync();
-            _writer?.Dispose();
-            _writer = null;
-            _gate.Dispose(); _readers.Dispose(); _foregroundReaders.Dispose();
         }
         private void SaveRemovalChunk(SqliteConnection c, SqliteTransaction tx,
             FolderRemovalJob parent, FolderRemovalChunk chunk)

@@ -30,7 +30,7 @@ internal sealed record MailRule(
             !Text(FromContains, 256, true) || !Text(SubjectContains, 256, true) ||
             DelayMinutes is < 0 or > 10080 ||
             !Enum.IsDefined(Trigger) || !Enum.IsDefined(Action) ||
-            Trigger == MailRuleTrigger.KeepMatchingRead && Action != MailRuleAction.None)
+            Trigger == MailRuleTrigger.KeepMatchingRead && Action != MailRuleAction.MarkRead)
         {
             throw new ProviderMailboxException("invalid_rule");
         }

@@ -7,15 +7,6 @@ internal enum MailboxApplyRunState
     Conflict
 }
 
-internal enum MailRuleJobState
-{
-    Pending,
-    InProgress,
-    Completed,
-    Blocked,
-    DeadLetter
-}
-
 /// <summary>
 /// Uids are only meaningful together with UidValidity for the same Folder.
 /// </summary>

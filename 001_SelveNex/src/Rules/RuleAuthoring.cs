@@ -1,12 +1,5 @@
 namespace SelveNex.Rules;
 
-internal enum RuleAuthoringAccess
-{
-    Supported,
-    UnsupportedByServer,
-    TemporarilyUnavailable
-}
-
 /// <summary>
 /// Message carries text for the user alongside the access state.
 /// </summary>
