@@ -15,4 +15,14 @@ internal sealed record ProviderFolder(
     /// Mail can only be moved into a folder that can be opened.
     /// </summary>
     internal bool CanMoveTo => CanOpen;
+
+    // What the catalog keeps beside the listing: the icon, the folder's last observed state and
+    // when the whole server list was observed (set on a complete inventory).
+    public string? IconKey { get; init; }
+    public string? Color { get; init; }
+    public bool Exists { get; init; } = true;
+    public uint UidValidity { get; init; }
+    public int Unread { get; init; }
+    public int? Unseen { get; init; }
+    public DateTimeOffset? ObservedAt { get; init; }
 }

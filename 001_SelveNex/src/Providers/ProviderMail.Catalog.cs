@@ -59,7 +59,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     if (!index.Uids.TryGetValue(key, out var uids)) index.Uids[key] = uids = [];
                     uids.UnionWith(move.DestinationUids.Values);
                     index.DestinationKeys.Add(FolderKey(box, move.Destination));
-                    if (box.IsGmail && move.GmailMessageIds is not null) index.GmailIds.UnionWith(move.GmailMessageIds.Values);
+                    if (box.IsGmail && move.GmailIds is not null) index.GmailIds.UnionWith(move.GmailIds.Values);
                 }
             if (job.NextChunk == job.Chunks || job.State == "Completed") continue;
             foreach (string folder in (job.AffectedFolders ?? []).Append(job.Folder)) index.FolderKeys.Add(FolderKey(box, folder));

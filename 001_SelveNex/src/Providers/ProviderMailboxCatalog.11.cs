@@ -278,7 +278,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             document = document.WithFolder("Deleted");
          }
          else if (message.Folder is SelveNex.LocalStore.LocalMailFolder.Drafts
-            or SelveNex.LocalStore.LocalMailFolder.Spam)
+            or SelveNex.LocalStore.LocalMailFolder.Junk)
          {
             document = document.WithFolder(message.Folder.ToString());
          }

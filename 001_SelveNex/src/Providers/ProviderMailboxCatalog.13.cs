@@ -151,7 +151,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 // later, no overlap, and no pending reads or unspent destination unread could
                 // contradict it.
                 if (wire is not null && !destinationUncertain && a.overlap.Count is 0 && (current.UnreadObservedAt is null || current.UnreadObservedAt <= wire.CapturedAt) &&
-                    !catalog.HasUnspentDestinationUnread(c, tx, box, folderKey) && !HasPendingFolderRead(c, tx, box, folderKey))
+                    !catalog.HasUnspentDestinationUnread(c, tx, box, folderKey) && !catalog.HasPendingFolderRead(c, tx, box, folderKey))
                     listOnlyFolder = current with { UnreadCount = scope.ListedUnread, UnreadObservedAt = wire.CapturedAt };
                 // Membership is dated by the plan, else the snapshot capture, else the resident
                 // snapshot.

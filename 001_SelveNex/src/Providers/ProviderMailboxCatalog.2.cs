@@ -62,7 +62,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 var identity = new ProviderHeader(
                     folder, destinationEpoch, destination, "", "", "", "",
                     null, 0, false, false, null, null, null, null,
-                    GmailMessageId: null, IdentityExact: true);
+                    GmailMessageId: null, SizeIsExact: true);
                 var key = HeaderKey(box, identity);
                 var retained = Get<ProviderHeader>(c, tx, "header", Key(box.Id), key);
                 var explicitState = Get<ProviderExplicitState>(
@@ -70,7 +70,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 if (retained is null || retained.Folder != folder ||
                     retained.Uid != destination || retained.UidValidity != destinationEpoch ||
                     box.IsGmail && retained.GmailMessageId !=
-                        move.GmailMessageIds?.GetValueOrDefault(source) ||
+                        move.GmailIds?.GetValueOrDefault(source) ||
                     explicitState?.Removed == true ||
                     pendingMask?.Contains(destination) == true)
                 {
@@ -209,7 +209,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         ProviderMailbox box, CancellationToken token) =>
         RunRead(c =>
         {
-            using var tx = c.BeginTransaction(readOnly: true);
+            using var tx = c.BeginTransaction(deferred: true);
             RequireProfile(c, tx, box);
             var owner = Key(box.Id);
             var inventory = Get<DownloadFolderInventory>(
@@ -297,7 +297,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         ProviderMailbox box, string folder, CancellationToken token) =>
         RunRead(c =>
         {
-            using var tx = c.BeginTransaction(readOnly: true);
+            using var tx = c.BeginTransaction(deferred: true);
             RequireProfile(c, tx, box);
             var owner = Key(box.Id);
             var sourceEpoch = Get<uint>(c, tx, "folder-current-epoch",
@@ -335,7 +335,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
     internal Task<MailDraftInfo?> DraftInfoAsync(ProviderMailbox box, string id,
         CancellationToken token) => RunRead(c =>
     {
-        using var tx = c.BeginTransaction(readOnly: true);
+        using var tx = c.BeginTransaction(deferred: true);
         RequireProfile(c, tx, box);
         return Get<MailDraftInfo>(c, tx, DraftInfoKind, Key(box.Id), PayloadKey(box, id));
     }, token);
@@ -552,7 +552,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
     internal Task<IReadOnlyList<MailDraftInfo>> DraftsAsync(ProviderMailbox box, CancellationToken token) =>
         RunRead<IReadOnlyList<MailDraftInfo>>(c =>
         {
-            using var tx = c.BeginTransaction(readOnly: true);
+            using var tx = c.BeginTransaction(deferred: true);
             RequireProfile(c, tx, box);
             var owner = Key(box.Id);
             var connection = Key(box.ConnectionId) + '/';
@@ -595,7 +595,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         }
         var legacy = await RunRead(c =>
         {
-            using var tx = c.BeginTransaction(readOnly: true);
+            using var tx = c.BeginTransaction(deferred: true);
             RequireProfile(c, tx, box);
             return ReadDraftRange(c, tx, box, owner, connection, DraftInfoKind, token)
                 .Where(draft => !draft.IsAutomaticReply && IsOutboxState(draft.State))
@@ -635,7 +635,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         ProviderMailbox box, string owner, string connection, CancellationToken token) =>
         RunRead<IReadOnlyList<MailDraftInfo>?>(c =>
         {
-            using var tx = c.BeginTransaction(readOnly: true);
+            using var tx = c.BeginTransaction(deferred: true);
             RequireProfile(c, tx, box);
             return Get<bool>(c, tx, OutgoingDraftIndexKind, owner, connection)
                 ? ReadDraftRange(c, tx, box, owner, connection,

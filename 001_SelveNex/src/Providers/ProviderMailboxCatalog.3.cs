@@ -341,7 +341,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                      result.DestinationUids.Count != receipt.Uids.Length ||
                      result.DestinationUids.Any(p => !receipt.Uids.Contains(p.Key) || p.Value == 0) ||
                       result.DestinationUids.Values.Distinct().Count() != result.DestinationUids.Count)) ||
-                (receipt.Mailbox.IsGmail && !EqualIds(receipt.GmailIds, result.GmailMessageIds)))
+                (receipt.Mailbox.IsGmail && !EqualIds(receipt.GmailIds, result.GmailIds)))
                 throw new ProviderMailboxException("action_uncertain");
         }
     }

@@ -43,7 +43,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             using var transaction = connection.BeginTransaction(deferred: true);
             var profiles = ReadMailboxProfiles(connection, transaction, false);
             return ReadMailboxPresentation(connection, transaction, profiles);
-        }, token, writable: false);
+        }, token, foreground: false);
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 return SelveNex.Composition.ComposerReferenceNotes.Empty;
             }
             return ReadDraftNote(connection, transaction, owner, key);
-        }, token, writable: true);
+        }, token, foreground: true);
 
     internal Task<SelveNex.Composition.ComposerReferenceNote> SaveDraftNotesAsync(
         ProviderMailbox box,

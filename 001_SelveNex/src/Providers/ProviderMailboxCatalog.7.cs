@@ -164,7 +164,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 throw new ProviderMailboxException("responder_source_changed");
         }
         return value;
-    }, token, write: false);
+    }, token, foreground: false);
 
     internal Task<long?> ResponderCursorAsync(ProviderMailbox box, CancellationToken token)
         => RunRead(c =>
@@ -172,7 +172,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             using var tx = c.BeginTransaction(deferred: true);
             RequireProfile(c, tx, box);
             return Get<long?>(c, tx, "responder-observation-v1", Key(box.Id), Key(box.ConnectionId));
-        }, token, write: false);
+        }, token, foreground: false);
 
     internal Task SaveResponderCursorAsync(
         ProviderMailbox box,
@@ -308,7 +308,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     throw new ProviderMailboxException("identity_conflict");
             }
             return value;
-        }, token, write: false);
+        }, token, foreground: false);
 
     internal Task SaveRuleFlagExecutionAsync(
         RuleFlagExecution value,
@@ -350,7 +350,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             if (value is not null && (value.Mailbox != box || value.Operation != operation))
                 throw new ProviderMailboxException("identity_conflict");
             return value;
-        }, token, write: false);
+        }, token, foreground: false);
 
     private static void ValidateRuleExecution(RuleFlagExecution value)
     {
@@ -402,7 +402,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             .OrderBy(value => value.Name, StringComparer.CurrentCultureIgnoreCase)
             .ThenBy(value => value.Id)
             .ToArray();
-    }, token, write: false);
+    }, token, foreground: false);
 
     internal Task<MailRule> SaveRuleAsync(
         ProviderMailbox box,

@@ -109,7 +109,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 			values.Add(value);
 		}
 		return (IReadOnlyList<Rules.MailRuleJob>)values;
-	},token,write:false);
+	},token,foreground:false);
 
 	internal Task<Rules.MailRuleJob?> StartRuleJobAsync(ProviderMailbox box,
 		Rules.MailRuleJob expected,CancellationToken token)=>Run<Rules.MailRuleJob?>(connection=>
@@ -206,7 +206,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 		RequireActiveProfile(connection,transaction,box);
 		// The newest 200 entries, matching the cap AddRuleActivity keeps.
 		return (IReadOnlyList<Rules.MailRuleActivity>)ReadRuleItems<Rules.MailRuleActivity>(connection,transaction,RuleActivityKind,box,200,descending:true);
-	},token,write:false);
+	},token,foreground:false);
 
 	internal Task<bool> HasPendingRuleJobsAsync(ProviderMailbox box,Guid ruleId,
 		CancellationToken token)=>RunRead(connection=>
@@ -214,7 +214,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 		using var transaction=connection.BeginTransaction(deferred:true);
 		RequireActiveProfile(connection,transaction,box);
 		return PendingRuleCount(connection,transaction,box,RuleKey(box,ruleId))>0;
-	},token,write:false);
+	},token,foreground:false);
 
 	internal Task<int> RulePendingCountAsync(ProviderMailbox box,CancellationToken token)=>RunRead(connection=>
 	{
@@ -222,7 +222,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 		RequireActiveProfile(connection,transaction,box);
 		// The "/total" key holds the sum of all per-rule pending counters for the box.
 		return PendingRuleCount(connection,transaction,box,Key(box.ConnectionId)+"/total");
-	},token,write:false);
+	},token,foreground:false);
 
 	internal Task RecordRuleActivityAsync(ProviderMailbox box,Rules.MailRule rule,string outcome,int count,
 		string? issue,CancellationToken token)=>Run(connection=>

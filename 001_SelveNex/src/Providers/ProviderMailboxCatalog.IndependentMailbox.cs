@@ -279,22 +279,22 @@ internal sealed partial class ProviderMailboxCatalog
                 Put(c, tx, "mailbox-plan-v1", Key(box.Id), ManifestKey(current.Id, entry.Index), entry with
                 { State = outcome, Discovered = folder?.Discovered ?? 0,
                   Retained = folder?.Retained ?? 0,
-                  Failed = folder?.RetentionFailed ?? 0 });
+                  Failed = folder?.Failed ?? 0 });
                 // Totals build up from each folder's stored counts, and Ended is set once the last
                 // index has been recorded.
                 current = current with { NextIndex = delta.NextIndex, Excluded = delta.Excluded, Unavailable = delta.Unavailable,
                     Changed = delta.Changed, Adopted = delta.Adopted,
                     Discovered = current.Discovered + (folder?.Discovered ?? 0),
                     Retained = current.Retained + (folder?.Retained ?? 0),
-                    Failed = current.Failed + (folder?.RetentionFailed ?? 0),
+                    Failed = current.Failed + (folder?.Failed ?? 0),
                     Ended = delta.NextIndex == current.FolderCount,
-                    StopCode = stopCode ?? current.StopCode, Revision = current.Revision + 1, Updated = DateTimeOffset.UtcNow };
+                    StopCode = stopCode ?? current.StopCode, Revision = current.Revision + 1, UpdatedAt = DateTimeOffset.UtcNow };
                 ValidateMailboxRetention(box, current); Put(c, tx, "mailbox-retention-v1", Key(box.Id), Key(box.ConnectionId), current);
             }
             else if (stopCode != ScannerCancelled) throw new ProviderMailboxException("retention_conflict");
             else
             {
-                current = current with { Ended = true, Cancelled = true, StopCode = stopCode, Revision = current.Revision + 1, Updated = DateTimeOffset.UtcNow };
+                current = current with { Ended = true, Cancelled = true, StopCode = stopCode, Revision = current.Revision + 1, UpdatedAt = DateTimeOffset.UtcNow };
                 ValidateMailboxRetention(box, current); Put(c, tx, "mailbox-retention-v1", Key(box.Id), Key(box.ConnectionId), current);
             }
             token.ThrowIfCancellationRequested(); tx.Commit(); return current;
@@ -456,11 +456,11 @@ internal sealed partial class ProviderMailboxCatalog
     /// </summary>
     static MailboxPresentationPreferences LegacyMailboxPresentation(IReadOnlyList<ProviderMailbox> profiles)
         => new(
-            Version: 0,
-            AccountOrder: profiles
+            Revision: 0,
+            MailboxOrder: profiles
                 .OrderBy(box => box.Name, StringComparer.CurrentCulture)
                 .ThenBy(box => box.Id.ToString("N"), StringComparer.Ordinal)
                 .Select(box => box.Id)
                 .ToArray()!,
-            LastMailboxId: null);
+            MainMailboxId: null);
 }

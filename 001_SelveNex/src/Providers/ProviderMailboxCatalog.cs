@@ -75,7 +75,7 @@ namespace SelveNex.Providers
                 // Read transactions are opened deferred so the read-only connection takes no write
                 // lock.
                 using var tx = c.BeginTransaction(true);
-                var boxes = ReadMailboxProfiles(c, tx, installRemainder: false);
+                var boxes = ReadMailboxProfiles(c, tx, includeRemoved: false);
                 MailboxPresentationPreferences preferences;
                 try
                 {
@@ -97,74 +97,26 @@ namespace SelveNex.Providers
                 using var tx = c.BeginTransaction();
                 // The whole check and write run inside one write transaction, so the
                 // duplicate-address test and the save cannot interleave with another writer.
-                var profile = ReadMailboxProfiles(c, tx, installRemainder: true);
-                ValidateSnapshotProfile(box, profile);
-                // Only an enabled mailbox is tested; another active profile with the same trimmed
-                // address, compared case-insensitively, blocks the save.
-                if (ProviderMailboxEnabled(box) &&
-                    profile.Any(x => x.Id != box.Id && ProviderMailboxActive(x) &&
+                var profile = ReadMailboxProfiles(c, tx, includeRemoved: false);
+                var owner = Key(box.Id);
+                // A removed mailbox stays removed; it is never saved as active again.
+                if (Get<RemovedMailboxProfile>(c, tx, RemovedMailboxKind, owner, Key(box.ConnectionId)) is not null)
+                    throw new ProviderMailboxException("mailbox_removed");
+                // Another active profile with the same trimmed address, compared
+                // case-insensitively, blocks the save.
+                if (profile.Any(x => x.Id != box.Id &&
                         string.Equals(x.Address.Trim(), box.Address.Trim(),
                             StringComparison.OrdinalIgnoreCase)))
                 {
                     throw new ProviderMailboxException("duplicate_active_address");
                 }
-                MailboxPresentationPreferences preferences;
-                try
-                {
-                    preferences = ReadMailboxPresentation(c, tx, profile);
-                }
-                catch (ProviderMailboxException error) when (error.Code == "mailbox_presentation_corrupt")
-                {
-                    // Retain the validated profile order and replace the
-                    // damaged presentation record in this same transaction.
-                    preferences = LegacyMailboxPresentation(profile);
-                    SaveMailboxPresentation(c, tx, preferences);
-                }
                 var replaced = profile.FirstOrDefault(x => x.Id == box.Id);
-                var owner = Key(box.Id);
-
-                // A changed connection revision consumes one unit of the connection-mutation
-                // budget and drops accepted search results before anything else is written.
-                if (replaced != null && replaced.ConnectionRevision != box.ConnectionRevision)
-                {
-                    RequirePurposeBudget(c, tx,
-                        ConnectionMutationPurpose, ConnectionMutationLabel,
-                        expectedCount: 1);
-                    InvalidateAcceptedSearchResults(c, tx, box);
-                }
-                // When authorities differ, destructive work is cleared and, if name or colour
-                // changed, a fresh non-clashing name is picked.
-                if (replaced != null && !Authorities(replaced, box))
-                {
-                    SaveMailboxPresentation(c, tx,
-                        replaced.Name == box.Name &&
-                        replaced.AppearanceColor == box.AppearanceColor
-                            ? new(Candidate(box, box.Name), preferences.Remainder)
-                            : new(Candidate(box, NextName(profile, preferences.Order, box.Name)),
-                           preferences.Remainder));
-                    ClearDestructiveWorkForIdentityChange(c, tx, box, cancelUsable: false);
-                }
-                else
-                {
-                    // replaced is null for a new mailbox, so this branch always saves presentation
-                    // for it.
-                    if (replaced?.Name != box.Name ||
-                        !string.Equals(replaced.AppearanceColor, box.AppearanceColor,
-                            StringComparison.Ordinal) ||
-                        replaced.HistoryEnabled != box.HistoryEnabled)
-                    {
-                        SaveMailboxPresentation(c, tx,
-                            new(box with
-                            {
-                                Name = replaced?.Name is { } existing &&
-                                    profile.Count(x => x.Id != box.Id &&
-                                        x.Name.Equals(box.Name, StringComparison.OrdinalIgnoreCase)) == 1
-                                    ? existing : NextName(profile, preferences.Order, box.Name)
-                            }, preferences.Remainder));
-                    }
-                    // Toggling history also clears pending destructive work for this mailbox.
-                    if (replaced?.HistoryEnabled != box.HistoryEnabled) ClearDestructiveWorkForIdentityChange(c, tx, box, false);
-                }
+                // A new mailbox joins the end of the saved order.
+                if (replaced is null) AppendMailboxPresentation(c, tx, box);
+                else if (replaced.ConnectionId != box.ConnectionId)
+                    Execute(c, tx, "DELETE FROM provider_items WHERE kind='mailbox' AND owner=$o AND item_key=$k;",
+                        ("$o", owner), ("$k", Key(replaced.ConnectionId)));
+                Put(c, tx, "mailbox", owner, Key(box.ConnectionId), box);
 
                 // A profile-only save with no folders commits here and skips all folder limits.
                 if (folders.Count == 0) { tx.Commit(); return true; }
@@ -229,25 +181,15 @@ namespace SelveNex.Providers
                     // duplicates before any provider item is written.
                     if (replacements.Count > ManagedMailboxFolderLimit)
                         throw new ProviderMailboxException("folder_limit");
-                    if (replaced is not null &&
-                        (replaced.ConnectionRevision != box.ConnectionRevision ||
-                         replaced.Name != box.Name))
-                    {
-                        // Renames or revision changes with a full inventory must fit the
-                        // unread-rebuild budget before folders are written.
-                        RequireUnreadRebuildBudget(c, tx, box, replacements);
-                    }
                 }
 
                 var saved = ReadSavedFolders(c, tx, box);
                 foreach (var folder in folders)
                 {
-                    var appearance = FolderAppearance(box, folder.Path);
                     var resolved = folder with
                     {
                         IconKey = string.Equals(folder.Path, "INBOX",
-                            StringComparison.OrdinalIgnoreCase) ? "inbox" : appearance.Icon,
-                        Color = appearance.Color
+                            StringComparison.OrdinalIgnoreCase) ? "inbox" : folder.IconKey
                     };
                     var reusable = saved.FirstOrDefault(x => x.Path == folder.Path);
                     // replaced! assumes a prior profile exists whenever no folder is observed; a
@@ -267,11 +209,6 @@ namespace SelveNex.Providers
                             Unread = reusable.Unread,
                             Unseen = reusable.Unseen
                         });
-                    ApplyPreferences(c, tx, box, resolved.Path, FolderPresentation(
-                        box, resolved.Path, folder.ObservedAt is not null ||
-                        (usableReplace && replaced is not null &&
-                             SameServer(replaced, box) && replaced.Address == box.Address),
-                        DateTimeOffset.UtcNow, observationStartedAt: folderObservationStartedAt));
                     if (wholeInventory)
                     {
                         // Never advertise a completed folder as backfilling.

@@ -387,7 +387,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 tx,
                 "folder-committed-snapshot",
                 owner,
-                Key(membership.Name)) ??
+                Key(membership.Folder)) ??
                 throw new ProviderMailboxException("stale_membership");
             foreach (var id in ids)
             {
@@ -399,7 +399,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 var entry = Get<RemoteIdEntry>(c, tx, "pop3-location-v1", owner, key);
                 // Snapshot headers carry the membership's folder name, so the stored header is
                 // compared after taking that name.
-                if (entry == null || header != entry.Header with { Folder = membership.Name })
+                if (entry == null || header != entry.Header with { Folder = membership.Folder })
                     throw new ProviderMailboxException("identity_changed");
                 var folder = destination ?? entry.Header.Folder;
                 var updated = entry with
@@ -417,7 +417,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     tx,
                     "remote-uid-v1",
                     owner,
-                    RemotePrefix(box, membership.Name, membership.Identity.Epoch) +
+                    RemotePrefix(box, membership.Folder, membership.UidValidity) +
                         "u/" + id.ToString("D10"),
                     updated);
             }
@@ -515,7 +515,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         RunRead(c =>
         {
             using var tx = c.BeginTransaction(deferred: true);
-            var profiles = ReadMailboxProfiles(c, tx, activeOnly: true);
+            var profiles = ReadMailboxProfiles(c, tx, includeRemoved: false);
             var active = profiles.Where(box => Removal(c, tx, box) == null).ToArray();
             MailboxPresentationPreferences? presentation;
             try
@@ -546,7 +546,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             // Removing a mailbox twice returns false and changes nothing.
             if (Removal(c, tx, box) != null)
                 return false;
-            var mailboxes = ReadMailboxProfiles(c, tx, activeOnly: false);
+            var mailboxes = ReadMailboxProfiles(c, tx, includeRemoved: true);
             MailboxPresentationPreferences? presentation = null;
             try
             {
