@@ -431,7 +431,7 @@ internal sealed class ExchangeMailboxTransport(
             item.Element(T+"DateTimeReceived")),size,
          !True(item.Element(T+"IsRead")?.Value),flagged,
          Cc:Recipients(item.Element(T+"CcRecipients")),
-         SentDate:DateValue(item.Element(T+"DateTimeSent")));
+         SentAt:DateValue(item.Element(T+"DateTimeSent")));
       return new(id,change,header);
    }
    internal static DateTimeOffset? DateValue(XElement? e)=>
