@@ -129,6 +129,29 @@ public sealed class ExchangeTransportTests
     }
 
     [Fact]
+    public async Task AWholeFolderIsMarkedReadMovedToTheTrashAndPurgedOnlyFromTheTrash()
+    {
+        var name = "batch-" + Guid.NewGuid().ToString("N")[..8];
+        for (var i = 0; i < 3; i++) await DeliverAsync("max", "max-exchange-pass", name, name + "-" + i);
+        var (transport, folders) = await ConnectAsync("max", "max-exchange-pass");
+        await using var _ = transport;
+        var trash = folders.Values.Single(f => f.Role == "trash");
+        var entries = (await transport.ReadItemsAsync(folders[name], None)).Select(Entry).ToArray();
+
+        await transport.SetReadBatchAsync(entries, false, None);
+        Assert.Equal(0, await transport.ReadUnreadAsync(folders[name], None));
+        var outside = await Assert.ThrowsAsync<ProviderMailboxException>(() => transport.DeleteBatchAsync(entries, trash, true, None));
+        Assert.Equal(("action_not_started", "safe_empty_unavailable"), (outside.Code, outside.DetailCode));
+
+        await transport.DeleteBatchAsync(entries, trash, false, None);
+        Assert.Empty(await transport.ReadItemsAsync(folders[name], None));
+        var trashed = (await transport.ReadItemsAsync(trash, None)).Where(i => i.Header.Subject.StartsWith(name)).Select(Entry).ToArray();
+        Assert.Equal(3, trashed.Length);
+        await transport.DeleteBatchAsync(trashed, trash, true, None);
+        Assert.DoesNotContain(await transport.ReadItemsAsync(trash, None), i => i.Header.Subject.StartsWith(name));
+    }
+
+    [Fact]
     public async Task ASentCopyIsCreatedReadInSentItems()
     {
         var subject = "sent-" + Guid.NewGuid().ToString("N");
