@@ -193,39 +193,42 @@ internal sealed class ArchiveUploadProcessor
     internal async Task<ArchiveUploadOutcome> ProcessOneAsync(Guid localAccount, ArchiveUploadTarget target,
         CancellationToken token = default, Guid? onlyUploadId = null)
     {
-        var lease = await _store.ClaimNextAsync(localAccount, target, _clock(), LeaseDuration, token, onlyUploadId);
+        var lease = (await _store.LeasePendingAsync(localAccount, target, _clock(), LeaseDuration, 1, token, onlyUploadId))
+            .FirstOrDefault();
         if (lease is null) return ArchiveUploadOutcome.NoWork;
-        var attempt = lease.Attempt;
+        var attempt = lease.Payload;
         // Each renewal replaces the lease, so calls made after it use the newest lease token.
         async Task RenewAsync() => lease = await _store.RenewLeaseAsync(localAccount, target,
             attempt.UploadId, lease.LeaseToken, _clock(), LeaseDuration, token);
         try
         {
-            var payload = await _store.LoadPayloadAsync(localAccount, target, attempt.UploadId,
-                lease.LeaseToken, _clock(), LeaseDuration, token);
-            ArchiveIngestionStatus result;
+            var payload = lease.Payload;
+            var bytes = await _store.ReadUploadMimeAsync(localAccount, target, attempt.UploadId,
+                lease.LeaseToken, _clock(), token);
+            ArchiveIngestionStatus? result = null;
             // A message no longer than one chunk goes in a single request when the transport
             // offers it; otherwise it takes the begin, chunk and commit path.
             if (_transport.SupportsSmallOriginal && payload.RawLength <= ArchiveIngestionWire.ChunkBytes)
             {
-                await RenewAsync(); result = await _transport.RetainSmallOriginalAsync(payload, payload.Bytes, token);
+                await RenewAsync(); result = await _transport.RetainSmallOriginalAsync(payload, bytes, token);
             }
-            else
+            // A null result means the service has no small-original endpoint (404), so the
+            // message takes the chunked path instead.
+            if (result is null)
             {
                 await RenewAsync(); result = await _transport.BeginAsync(payload, token);
                 ValidateStatus(result, payload);
                 if (result.RetentionState != "original_retained")
                 {
                     var nextOffset = result.ReceivedBytes;
-                    await _store.MarkUploadingAsync(localAccount, target, payload.UploadId, lease.LeaseToken, nextOffset, _clock(), LeaseDuration, token);
-                    using var stream = await _store.OpenUploadContentAsync(localAccount, target, payload.UploadId,
-                        lease.LeaseToken, _clock(), LeaseDuration, token);
+                    await _store.RecordProgressAsync(localAccount, target, payload.UploadId, lease.LeaseToken, nextOffset, _clock(), token);
+                    using var stream = new MemoryStream(bytes, false);
                     // Reading resumes where the service reports it stopped, so an interrupted
                     // upload continues without resending earlier chunks.
                     stream.Position = nextOffset;
                     // The offset fits in an int because the payload is capped at MaximumMimeBytes.
                     var buffer = new byte[ArchiveIngestionWire.ChunkBytes]; var offset = (int)nextOffset;
-                    while (offset < payload.Bytes.Length)
+                    while (offset < bytes.Length)
                     {
                         var count = await stream.ReadAsync(buffer.AsMemory(), token);
                         // The stream ending before the payload length means the stored content is
@@ -261,21 +264,17 @@ internal sealed class ArchiveUploadProcessor
                 case "uploading":
                     // A permanent failure is due immediately; otherwise retry waits for
                     // RetryAfter, or 30 seconds by default.
-                    await _store.FailUploadingAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
-                        error.Code,
-                        error.Permanent ? _clock().UtcDateTime :
-                            _clock().Add(error.RetryAfter ?? TimeSpan.FromSeconds(30)).UtcDateTime,
-                        _clock(), token);
-                    break;
-                case "not_retained":
-                    await _store.MarkNotRetainedAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
+                    await _store.RetryAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
+                        error.Permanent ? _clock() : _clock().Add(error.RetryAfter ?? TimeSpan.FromSeconds(30)),
                         error.Code, _clock(), token);
                     break;
+                case "not_retained":
+                    await _store.BlockAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
+                        _clock(), error.Code, token);
+                    break;
                 default:
-                    await _store.DeferWorkAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
-                        error.Code,
-                        _clock().Add(error.RetryAfter ?? TimeSpan.FromSeconds(30)).UtcDateTime,
-                        _clock(), token);
+                    await _store.RetryAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
+                        _clock().Add(error.RetryAfter ?? TimeSpan.FromSeconds(30)), error.Code, _clock(), token);
                     break;
             }
             LastErrorCode = error.Code; return ArchiveUploadOutcome.Failed;
@@ -284,14 +283,14 @@ internal sealed class ArchiveUploadProcessor
         {
             // No token is passed here, so recording the deferral is not itself cancelled by the
             // token that stopped the work.
-            await _store.DeferWorkAsync(localAccount, target, attempt.UploadId, lease.LeaseToken, "canceled",
-                _clock().Add(TimeSpan.FromSeconds(30)).UtcDateTime, _clock());
+            await _store.RetryAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
+                _clock().Add(TimeSpan.FromSeconds(30)), "canceled", _clock());
             throw;
         }
         catch (Exception error) when (error is ArgumentException or FormatException or InvalidDataException or OutOfMemoryException)
         {
-            await _store.MarkNotRetainedAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
-                "invalid_payload", _clock());
+            await _store.BlockAsync(localAccount, target, attempt.UploadId, lease.LeaseToken,
+                _clock(), "invalid_payload");
             LastErrorCode = "invalid_payload"; return ArchiveUploadOutcome.Failed;
         }
         static void ValidateStatus(ArchiveIngestionStatus result, LocalArchiveUploadPayload expected)

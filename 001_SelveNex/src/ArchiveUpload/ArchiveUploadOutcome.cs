@@ -11,5 +11,6 @@ internal enum ArchiveUploadOutcome
     RetryScheduled,
     RequiresAttention,
     LeaseLost,
-    StorageUnavailable
+    StorageUnavailable,
+    Failed
 }

@@ -178,4 +178,10 @@ internal sealed class ArchiveIngestionException : Exception
     internal string Code { get; }
     internal bool Retryable { get; }
     internal TimeSpan? RetryAfter { get; }
+    internal bool Permanent => !Retryable;
+    /// <summary>
+    /// A failure that may pass on a later try leaves the upload resumable on the service; any
+    /// other leaves the original not retained there until the user retries.
+    /// </summary>
+    internal string RetentionState => Retryable ? "uploading" : "not_retained";
 }

@@ -2,6 +2,8 @@ using System.Globalization;
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
+using SelveNex.ArchiveRead;
 using SelveNex;
 using SelveNex.LocalStore;
 using SelveNex.Providers;
@@ -39,7 +41,7 @@ internal static class ImapCaptureIdentity
                         throw new DatabaseArchiveException("invalid_source_identity");
                     string? parent = inventory.TryGetValue(name, out ProviderFolder? folder) &&
                         !string.IsNullOrEmpty(folder.ParentPath) ? folder.ParentPath : null;
-                    chain.Add(new(FolderId(name), parent is null ? null : FolderId(parent), name));
+                    chain.Add(new(FolderId(name), parent is null ? null : FolderId(parent), name, "folder"));
                     if (parent is null) return chain.ToArray();
                     name = parent;
                 }
@@ -58,7 +60,30 @@ internal static class ImapCaptureIdentity
         "{\"mailbox\":\"" + folder.Replace("\\", "\\\\", StringComparison.Ordinal)
             .Replace("\"", "\\\"", StringComparison.Ordinal) + "\",\"uid\":\"" + uid +
         "\",\"uidvalidity\":\"" + validity + "\"}";
-    internal static (string SourceId, ArchiveSourceEvidence Source)? FromRetained(
+    /// <summary>
+    /// The wire form is exactly what Canonical writes: a mailbox path of 1 to 512 characters
+    /// without control characters and nonzero 32-bit uid and uidvalidity without leading zeros.
+    /// </summary>
+    internal static void ValidateWire(string sourceId)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(sourceId);
+            var root = document.RootElement;
+            ArchiveReadJson.Exact(root, "mailbox", "uid", "uidvalidity");
+            var path = root.GetProperty("mailbox").GetString();
+            if (path is null || path.Length is < 1 or > 512 || path.Any(char.IsControl) ||
+                !uint.TryParse(root.GetProperty("uid").GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out uint uid) || uid == 0 ||
+                !uint.TryParse(root.GetProperty("uidvalidity").GetString(), NumberStyles.None, CultureInfo.InvariantCulture, out uint validity) || validity == 0 ||
+                Canonical(path, uid.ToString(CultureInfo.InvariantCulture), validity.ToString(CultureInfo.InvariantCulture)) != sourceId)
+                throw new ArchiveIngestionException("invalid_payload", false);
+        }
+        catch (Exception error) when (error is JsonException or InvalidOperationException or ArchiveReadException)
+        {
+            throw new ArchiveIngestionException("invalid_payload", false);
+        }
+    }
+    internal static (string SourceId, ArchiveSourceEvidence Evidence)? FromRetained(
         ProviderMailbox box, StoredMailMessage message, IReadOnlyList<ProviderFolder> folders, DateTimeOffset now)
     {
         // Messages from another account or another source namespace yield null, while a malformed
@@ -100,7 +125,7 @@ internal static class ImapCaptureIdentity
             if (!seen.Add(current) || seen.Count > 64) throw new DatabaseArchiveException("invalid_source_identity");
             string? parent = inventory.TryGetValue(current, out ProviderFolder? folder) &&
                 !string.IsNullOrEmpty(folder.ParentPath) ? folder.ParentPath : null;
-            chain.Add(new(FolderId(current), parent is null ? null : FolderId(parent), current));
+            chain.Add(new(FolderId(current), parent is null ? null : FolderId(parent), current, "folder"));
             if (parent is null) break;
             current = parent;
         }

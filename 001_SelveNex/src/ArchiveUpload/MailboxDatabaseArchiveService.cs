@@ -898,7 +898,7 @@ internal sealed class MailboxDatabaseArchiveService : IMailboxDatabaseArchive, I
                     var folder = mapped.Value.Evidence.Folders.Single(location => mapped.Value.Evidence.FolderIds.Contains(location.Id)).Name;
                     if (!selection.IncludesFolder(folder)) continue;
                     candidates.Add(new(mailbox.Id, source.Id, source.ContentRevision, target,
-                        binding.SourceNamespace, mapped.Value.SourceMessageId, mapped.Value.Evidence));
+                        binding.SourceNamespace, mapped.Value.SourceId, mapped.Value.Evidence));
                     if (folder == preferred) foundPreferred = true;
                 }
                 var results = candidates.Count == 0
