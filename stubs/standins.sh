@@ -9,7 +9,7 @@ pidfile=/var/lib/selvenex-stubs/standins.pid
 log=/tmp/selvenex-standins.log
 
 command -v curl >/dev/null || { apt-get update -qq; apt-get install -y -qq curl >/dev/null; }
-mkdir -p "$out"
+rm -rf "$out"; mkdir -p "$out"
 dotnet build -c Release "$here/StandIns/StandIns.csproj" -o "$out" -nologo -v q
 
 if [ -s "$pidfile" ] && kill -0 "$(cat "$pidfile")" 2>/dev/null; then
