@@ -6,7 +6,7 @@ namespace SelveNex.Providers;
 // Binds the existing Unlock/Create Local action to the provider account model without allowing a
 // mailbox to be added to a portable archive that is not open.
 internal sealed class PortableMailboxManagerFactory(PortableArchiveService archives, IReadOnlyMailProviderFactory? providers = null, Func<bool>? getMailAtStartup = null) :
-    IProviderMailboxManagerFactory
+    IProviderMailboxManagerFactory, IAsyncDisposable
 {
     private readonly object _sync = new();
     private Task<ProviderMailboxManager>? _opening;
@@ -36,7 +36,7 @@ internal sealed class PortableMailboxManagerFactory(PortableArchiveService archi
                 // Paths are checked before the database is opened, since opening would follow a
                 // redirected file.
                 EnsureSafeArchiveStoragePaths(root);
-                _opening = ProviderMailboxManager.OpenAsync(root, providers ?? new WorkMailProviderFactory(), protection: protection);
+                _opening = ProviderMailboxManager.OpenAsync(root, providers ?? new WorkMailProviderFactory(), CancellationToken.None, protection);
             }
             opening = _opening;
         }
@@ -44,7 +44,7 @@ internal sealed class PortableMailboxManagerFactory(PortableArchiveService archi
         // Automatic sync runs only with the built-in provider factory and a known archive id.
         if (providers is null && archives.State.ArchiveId is { } archiveId)
         {
-            manager.StartAutomaticSync(new DeviceMailboxCredentials(archiveId), getMailAtStartup: getMailAtStartup?.Invoke() ?? true);
+            manager.StartAutomaticSync(new DeviceMailboxCredentials(archiveId), startAutomatically: getMailAtStartup?.Invoke() ?? true);
         }
         return manager;
     }

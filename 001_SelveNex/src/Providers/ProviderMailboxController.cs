@@ -1,7 +1,6 @@
 namespace SelveNex.Providers;
 
 using System.Text.Json;
-using SelveNex.Mail;
 using SelveNex.Responders;
 using SelveNex.Rules;
 

@@ -4,7 +4,6 @@ using MailKit;
 using MimeKit;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
-using SelveNex.Security;
 
 namespace SelveNex.Providers;
 

@@ -25,7 +25,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             {
                 await store.ApplyFolderReadStateAsync(
                         box.Id,
-                        id,
+                        [id],
                         action == MailMessageAction.MarkUnread,
                         attempt.Operation,
                         _lifetime.Token)
@@ -35,7 +35,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             {
                 await store.ApplyFollowUpFlagAsync(
                         box.Id,
-                        id,
+                        [id],
                         action == MailMessageAction.Flag,
                         attempt.Operation,
                         _lifetime.Token)
@@ -104,7 +104,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         };
                         await _catalog.SaveHeadersAsync(
                                 box,
-                                target,
+                                [target],
                                 _lifetime.Token)
                             .ConfigureAwait(false);
                         // The import works from the stored raw MIME, so the new copy matches the

@@ -7,13 +7,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using MimeKit;
-using SelveNex.Imap;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
-using SelveNex.Mail;
-using SelveNex.RegistrySync;
-using SelveNex.Smtp;
-using SelveNex.Storage;
 
 namespace SelveNex.Providers;
 

@@ -12,16 +12,26 @@ namespace SelveNex.Providers;
 
 internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetainedMailSearch
 {
-    private async Task RetainPassAsync(ProviderConnectionManager.Lease run, ProviderSession session, string folder, MailboxCatalog.MailboxHandle box,
+    private async Task RetainPassAsync(RetentionRun run, Session session, string folder, ProviderMailbox box,
         Guid? passId, bool newPass, IReadOnlyMailProvider? folderProvider)
     {
         FolderRetention? job = null;
         var provider = folderProvider ?? session.Provider;
+        // Saves the next state of the pass over the stored one (one revision up) and makes it the
+        // current job, so every step continues from what was saved.
+        async Task StoreRetentionAsync(FolderRetention next, RetentionFailure? failure = null)
+        {
+            next = next with { Revision = (job?.Revision ?? 0) + 1, UpdatedAt = DateTimeOffset.UtcNow };
+            await _catalog.SaveRetentionAsync(box, job, next, failure, _lifetime.Token).ConfigureAwait(false);
+            job = next;
+            run.Observe?.Invoke(next);
+            NotifyRetention();
+        }
         try
         {
             // The folder must be listed for this mailbox before any retention state is read or
             // written.
-            if (!(await _catalog.FoldersAsync(box, _lifetime.Token).ConfigureAwait(false)).Any(f => f.Name == folder)) throw new ProviderMailboxException("unsupported_folder");
+            if (!(await _catalog.FoldersAsync(box, _lifetime.Token).ConfigureAwait(false)).Any(f => f.Path == folder)) throw new ProviderMailboxException("unsupported_folder");
             job = await _catalog.RetentionAsync(box, folder, _lifetime.Token).ConfigureAwait(false);
             // Resuming a specific pass requires that the stored job has the same id.
             if (passId.HasValue && !newPass && job?.Id != passId) throw new ProviderMailboxException("retention_conflict");

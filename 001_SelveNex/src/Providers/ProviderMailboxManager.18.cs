@@ -16,11 +16,9 @@ using MailKit.Net.Pop3;
 using MailKit.Search;
 using MailKit.Security;
 using MimeKit;
-using SelveNex.Authentication;
 using SelveNex.Composition;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
-using SelveNex.Security;
 namespace SelveNex.Providers;
 
 internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetainedMailSearch

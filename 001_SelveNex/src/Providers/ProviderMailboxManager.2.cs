@@ -1,4 +1,3 @@
-using SelveNex.Hosting;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
 using System.Collections.Concurrent;
@@ -427,7 +426,7 @@ namespace SelveNex.Providers
                                     {
                                         await SaveOriginalAsync(
                                                 box, header, original, session,
-                                                includeAttachments: false)
+                                                includeHtml: false)
                                             .ConfigureAwait(false);
                                     }
                                 }
@@ -454,7 +453,7 @@ namespace SelveNex.Providers
                 if (_paused.ContainsKey(box.Id) || _disconnected.ContainsKey(box.Id)) return;
                 try
                 {
-                    await OpenMessageCoreAsync(box, header, session, includeAttachments: false, default)
+                    await OpenMessageCoreAsync(box, header, session, recoverConnection: false)
                         .ConfigureAwait(false);
                 }
                 catch (ProviderMailboxException exception) when (
@@ -483,16 +482,7 @@ namespace SelveNex.Providers
                         for (int index = 0; index < imports.Length; index++)
                         {
                             ProviderHeader header = headers[index];
-                            imports[index] = LocalMailParser.Parse(
-                                box.Id,
-                                RoleFolder(header.Folder) ?? MailFolderRole.Other,
-                                originals[header.Uid],
-                                header.Seen, header.Flagged, storeAsAttachedOriginal: false,
-                                folderPath: header.Folder, uidValidity: header.UidValidity,
-                                uid: header.Uid, storedSize: header.Size,
-                                flags: header.ProviderFlags, keywords: header.ProviderKeywords,
-                                providerIdentity: header.ProviderIdentity,
-                                deliveredAtSource: header.DeliveredAt);
+                            imports[index] = ParseOriginal(box, header, originals[header.Uid]);
                         }
                         return imports;
                     }, _lifetime.Token).ConfigureAwait(false);
@@ -500,16 +490,16 @@ namespace SelveNex.Providers
                     .ImportBatchAsync(parsed, _lifetime.Token).ConfigureAwait(false);
                 // Persist provider delivery progress before links/modeling.
                 await ApplyCapturedRemovalAsync(box, headers.Select((header, index) =>
-                    (header, saved[index].Message.Id)).ToArray()).ConfigureAwait(false);
+                    (header, saved[index].Id)).ToArray()).ConfigureAwait(false);
                 // Flags observed by IMAP/JMAP were read before this header item was enqueued. Apply them only
                 // after the corresponding local snapshot exists.
                 await ApplyCapturedFlagsAsync(box, headers.Select((header, index) =>
-                    (header, saved[index].Message.Id)).ToArray(), true).ConfigureAwait(false);
+                    (header, saved[index].Id)).ToArray(), true).ConfigureAwait(false);
                 // The session is checked again before linking, so originals are not linked against
                 // a session replaced during the import.
                 RequireSession(box, session);
                 await _catalog.LinkOriginalsAsync(box, headers.Select((header, index) =>
-                    (header, saved[index].Message.Id)).ToArray(), _lifetime.Token)
+                    (header, saved[index].Id)).ToArray(), _lifetime.Token)
                     .ConfigureAwait(false);
                 Interlocked.Add(ref session.SavedMessages, headers.Count);
                 Interlocked.Add(ref session.SavedBytes, headers.Sum(h => h.Size));

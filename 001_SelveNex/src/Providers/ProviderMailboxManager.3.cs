@@ -387,5 +387,5 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, Intelli
     /// The page read is given no token, so a caller's cancellation only abandons the wait.
     /// </summary>
     internal Task<ProviderPage> ReadPageAsync(ProviderMailbox box, string folder, ProviderPageCursor cursor, CancellationToken token)
-        => Track(ReadPageCoreAsync(box, folder, cursor), token);
+        => Track(ReadProviderPageAsync(box, folder, cursor), token);
 }

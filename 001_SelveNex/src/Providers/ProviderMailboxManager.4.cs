@@ -253,7 +253,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         if (expectedSession is not null && !ReferenceEquals(session, expectedSession)) throw new ProviderMailboxException("connection_changed");
         // The reservation is held until the fetch and save finish and is released even on failure.
         IDisposable? gmailReservation = box.IsGmail && expectedSession is null
-            ? await ReserveCaptureAsync(box, new(header), token).ConfigureAwait(false)
+            ? await ReserveCaptureAsync(box, [header], token).ConfigureAwait(false)
             : null;
         try
         {
@@ -284,8 +284,8 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             StoredMailMessage saved = await store.ImportAsync(prepared, _lifetime.Token).ConfigureAwait(false);
             // Removal and flag changes captured while the fetch was running are applied only after
             // the row has its stored ID.
-            await ApplyCapturedRemovalAsync(box, new(header, saved.Id)).ConfigureAwait(false);
-            await ApplyCapturedFlagsAsync(box, new(header, saved.Id), true).ConfigureAwait(false);
+            await ApplyCapturedRemovalAsync(box, [(header, saved.Id)]).ConfigureAwait(false);
+            await ApplyCapturedFlagsAsync(box, [(header, saved.Id)], true).ConfigureAwait(false);
             await _catalog.LinkOriginalAsync(box, header, saved.Id, _lifetime.Token).ConfigureAwait(false);
             // Counters are updated only after a successful import and link.
             Interlocked.Increment(ref session.SavedMessages);

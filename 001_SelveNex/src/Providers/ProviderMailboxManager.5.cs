@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
-using SelveNex.Utilities;
 
 namespace SelveNex.Providers;
 

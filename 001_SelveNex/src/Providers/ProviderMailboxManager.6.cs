@@ -10,7 +10,6 @@ using MailKit.Net.Imap;
 using MailKit.Security;
 using MimeKit;
 using MimeKit.Cryptography;
-using Ixberex.Editor.Services;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
 
@@ -371,7 +370,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
     }
 
     internal Task<FolderRemovalAdmission> QueueFolderRemovalAsync(FolderRemovalReview review, CancellationToken token)
-        => Track(QueueFolderRemovalCoreAsync(review, token));
+        => Track(QueueFolderRemovalCoreAsync(review, token), token);
 
     private async Task<FolderRemovalAdmission> QueueFolderRemovalCoreAsync(FolderRemovalReview review, CancellationToken token)
     {
@@ -393,7 +392,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         => CanQueueFolderRemoval(box) && !MailFolderPresentation.LooksLikeDeletedFolder(header.Folder);
 
     internal Task<FolderRemovalAdmission> QueueMessageDeleteAsync(ProviderMailbox box, ProviderHeader header, CancellationToken token)
-        => Track(QueueMessageDeleteCoreAsync(box, header, token));
+        => Track(QueueMessageDeleteCoreAsync(box, header, token), token);
 
     private async Task<FolderRemovalAdmission> QueueMessageDeleteCoreAsync(ProviderMailbox box, ProviderHeader header, CancellationToken token)
     {

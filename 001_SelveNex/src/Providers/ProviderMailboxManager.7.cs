@@ -108,7 +108,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         catch (ProviderMailboxException)
                         {
                         }
-                    }));
+                    }), CancellationToken.None);
         }
     }
 
@@ -119,7 +119,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         try { await _catalog.RequeueUnstartedFolderRemovalsAsync(box, _lifetime.Token).ConfigureAwait(false); StartFolderRemovalSync(box); }
         catch (OperationCanceledException) { }
         catch { RemovalNotice(box, "The saved folder change needs attention before synchronization can resume."); }
-    }));
+    }), CancellationToken.None);
 
     void StartFolderRemovalSync(ProviderMailbox box)
     {
@@ -171,8 +171,8 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         await Task.Delay(TimeSpan.FromSeconds(30), _lifetime.Token).ConfigureAwait(false);
                         continue;
                     }
-                    await ProcessFolderRemovalAsync(job, _lifetime.Token).ConfigureAwait(false);
-                    await ProjectFolderRemovalAsync(job, _lifetime.Token).ConfigureAwait(false);
+                    await ProcessFolderRemovalJobAsync(job, _lifetime.Token).ConfigureAwait(false);
+                    await RunFolderRemovalAsync(job, _lifetime.Token).ConfigureAwait(false);
                 }
             }
             catch (OperationCanceledException)
@@ -193,7 +193,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                     StartFolderRemovalSync(box);
                 else if (_removalWake.TryRemove(KeyValuePair.Create(box.Id, wake))) wake.Dispose();
             }
-        }));
+        }), CancellationToken.None);
     }
 
     async Task<(FolderRemovalJob? Job, bool Waiting)> NextPurgeInspectionAsync(
@@ -298,7 +298,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
          active.Mailbox == box && active.Provider is IWritableMailProvider);
 
     internal Task QueueFollowUpAsync(ProviderMailbox box, ProviderHeader header, bool flagged, CancellationToken token) =>
-        Track(QueueFollowUpCoreAsync(box, header, flagged, token));
+        Track(QueueFollowUpCoreAsync(box, header, flagged, token), token);
 
     async Task QueueFollowUpCoreAsync(
         ProviderMailbox box,
@@ -314,7 +314,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         StartFollowUpSync(box);
         // The retained copy is updated in the background; if it fails, only the follow-up status
         // changes, never the queued flag.
-        Track(Task.Run(() => ProjectMatchingFollowUpAsync(box, header)));
+        Track(Task.Run(() => ProjectMatchingFollowUpAsync(box, header)), CancellationToken.None);
     }
 
     async Task ProjectMatchingFollowUpAsync(ProviderMailbox box, ProviderHeader header)
@@ -680,7 +680,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         .ConfigureAwait(false) > 0)
                     StartFollowUpSync(box);
             }
-        }));
+        }), CancellationToken.None);
     }
 
     async Task<byte[]?> ReuseGmailOriginalAsync(
@@ -792,7 +792,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             secret,
             box,
             token,
-            rememberGmail: true).ConfigureAwait(false);
+            remember: true).ConfigureAwait(false);
         return true;
     }
 

@@ -17,11 +17,8 @@ using MailKit.Net.Imap;
 using MailKit.Net.Proxy;
 using MailKit.Security;
 using MimeKit;
-using Microsoft.Web.WebView2.Wpf;
-using SelveNex.Credentials;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
-using SelveNex.Network;
 using SelveNex.Responders;
 
 namespace SelveNex.Providers;

@@ -412,9 +412,9 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 { slot.ProgressBatch = null; slot.ProgressCountRetryAfter = now + 15000; }
             }
             else slot.ProgressBatch = null;
-            var moreHeaders = await PumpSearchStreamAsync(slot, engine, "headers", null, token).ConfigureAwait(false);
-            var originals = store is not null && await PumpSearchStreamAsync(
-                slot, engine, "originals", store, token).ConfigureAwait(false);
+            var moreHeaders = await UpdateSearchIndexAsync(null, slot, "headers", engine, token).ConfigureAwait(false);
+            var originals = store is not null && await UpdateSearchIndexAsync(
+                store, slot, "originals", engine, token).ConfigureAwait(false);
             // The engine cache is trimmed only when both streams are drained.
             if (!moreHeaders && !originals) engine.TrimIdleCache();
             if (moreHeaders || originals) slot.Progress = slot.ProgressBatch?.Snapshot() ?? MailboxIndexProgress.Indexing;

@@ -27,12 +27,11 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 // never covers more than 64 messages.
                 foreach (var uids in chunk.Uids.Chunk(64))
                 {
-                    var part = chunk with { Uids = uids };
                     // Gmail ids are narrowed to this slice's UIDs, so a slice only carries ids for
                     // the messages it holds; null stays null.
-                    part.GmailIds = chunk.GmailIds?
+                    var part = chunk with { Uids = uids, GmailIds = chunk.GmailIds?
                         .Where(p => uids.Contains(p.Key))
-                        .ToDictionary(p => p.Key, p => p.Value);
+                        .ToDictionary(p => p.Key, p => p.Value) };
                     // With no explicit destination, emptying a folder targets the folder itself
                     // and a removal targets "Trash".
                     await _catalog.MaterializeFolderRemovalChunkAsync(
@@ -55,9 +54,10 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         chunk.Uids,
                         "Started",
                         null,
+                        null,
                         GmailIds: chunk.GmailIds,
-                        Source: job.Action == MailMessageAction.EmptyFolder ? job.Folder : "Trash",
-                        Delete: job.Action == MailMessageAction.EmptyFolder);
+                        TrashFolder: job.Action == MailMessageAction.EmptyFolder ? job.Folder : "Trash",
+                        IsPurge: job.Action == MailMessageAction.EmptyFolder);
                     var headers = await _catalog.KnownFolderMoveHeadersAsync(receipt, token).ConfigureAwait(false);
                     // A set, because a message can be found both through its header and through
                     // its source state; duplicates collapse here.

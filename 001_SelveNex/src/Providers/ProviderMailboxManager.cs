@@ -4,10 +4,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
 using SelveNex.LocalStore;
-using SelveNex.Automation;
 using SelveNex.Intelligence;
-using SelveNex.Send;
-using SelveNex.Surface;
 
 namespace SelveNex.Providers;
 
@@ -433,7 +430,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         bool changesReadState = action is MailMessageAction.MarkRead or
             MailMessageAction.MarkUnread;
         using var ownership = await ReserveCaptureAsync(
-            box, new(header), _lifetime.Token).ConfigureAwait(false);
+            box, [header], _lifetime.Token).ConfigureAwait(false);
         // Read-state and conversation-folder actions skip opening the message. Every other action
         // opens it first through the current session.
         if (!changesReadState && action is not
@@ -447,7 +444,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         ProviderActionAttempt attempt = oldAttempt?.State == "ServerApplied"
             && oldAttempt.Result is not null
             ? oldAttempt
-            : new(Guid.NewGuid(), current, action, destination);
+            : new(Guid.NewGuid(), current, action, destination, "Started");
         if (attempt.Action != action || (action == MailMessageAction.Move
             && attempt.Destination != destination))
             throw new ProviderMailboxException("action_uncertain");
@@ -489,7 +486,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         // action.
         await _catalog.SaveActionAttemptAsync(
             box, attempt, CancellationToken.None).ConfigureAwait(false);
-        await FinalizeActionAsync(box, attempt).ConfigureAwait(false);
+        await ApplyDurableMailMutationAsync(attempt, box).ConfigureAwait(false);
         NotifyUserActionHeaders(box, true);
         return result;
         }
@@ -517,8 +514,8 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 // Holds capture ownership of the message while finalizing, the same as the live
                 // action path.
                 using var ownership = await ReserveCaptureAsync(
-                    box, new(attempt.Header), _lifetime.Token).ConfigureAwait(false);
-                await FinalizeActionAsync(box, attempt).ConfigureAwait(false);
+                    box, [attempt.Header], _lifetime.Token).ConfigureAwait(false);
+                await ApplyDurableMailMutationAsync(attempt, box).ConfigureAwait(false);
             }
             await RecoverFolderFlagReceiptsCoreAsync(box, true).ConfigureAwait(false);
             await RecoverFolderMoveReceiptsCoreAsync(box, true).ConfigureAwait(false);
