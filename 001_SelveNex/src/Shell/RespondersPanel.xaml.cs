@@ -1879,7 +1879,7 @@ internal partial class RespondersPanel : UserControl, IDisposable, IComponentCon
         SendReplyButton.IsEnabled = replyEditable && !string.IsNullOrWhiteSpace(ReplyDraft.Text)
             && _conversation is not null && WithinConversationLimits(_conversation);
         CancelReplyButton.IsEnabled = _reply?.State is ResponderJobState.Ready or ResponderJobState.AwaitingReview
-            or ResponderJobState.Approved or ResponderJobState.NeedsAttention;
+            or ResponderJobState.NeedsAttention;
         foreach (var button in _busyButtons)
         {
             button.IsEnabled = false;

@@ -190,7 +190,8 @@ internal partial class StatusEndpointLinkPanel : UserControl, IDisposable
                 var grant = tokenText.Length == 0
                     ? _access
                     : new OneTaskAccess(origin, task, tokenText);
-                using var reader = _readerFactory(origin, grant);
+                var reader = _readerFactory(origin, grant);
+                using var readerLifetime = reader as IDisposable;
                 var state = await reader.SnapshotAsync(task, _lifetime.Token).ConfigureAwait(false);
                 // The reply must name the requested task; a mismatch aborts before the token or
                 // the link is stored.
@@ -277,7 +278,8 @@ internal partial class StatusEndpointLinkPanel : UserControl, IDisposable
             {
                 // binding.Origin has no path, so new Uri yields the root of the same authority
                 // that was validated when the task was linked.
-                using var reader = _readerFactory(new Uri(binding.Origin), _access);
+                var reader = _readerFactory(new Uri(binding.Origin), _access);
+                using var readerLifetime = reader as IDisposable;
                 var state = await reader.SnapshotAsync(binding.TaskId, _lifetime.Token).ConfigureAwait(false);
                 await _workspace.ObserveWorkSnapshotAsync(_conversationId, state, _lifetime.Token, binding.Origin).ConfigureAwait(false);
                 return state;
@@ -405,14 +407,14 @@ internal partial class StatusEndpointLinkPanel : UserControl, IDisposable
     }
 
     /// <summary>
-    /// Follow-ups need processing authorization and a mode other than Off. When they are not
+    /// Follow-ups need processing authorization and an AI mode (not a saved response). When they are not
     /// allowed, the box is also unchecked so a stale tick cannot be saved.
     /// </summary>
     private void SetNotifyAvailability(ResponderConversation? conversation)
     {
         _notifyAllowed = conversation is not null &&
             conversation.MessageProcessingAuthorized &&
-            conversation.Mode != Responders.ResponderMode.Off;
+            conversation.Mode != Responders.ResponderMode.SavedResponse;
         if (!_notifyAllowed)
         {
             NotifyWhenReady.IsChecked = false;
