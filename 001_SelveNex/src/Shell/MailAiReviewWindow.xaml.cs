@@ -229,7 +229,7 @@ public partial class MailAiReviewWindow : Window
                     var result = await draft.Session.SendAsync(_lifetime.Token);
                     // Only these three statuses show nothing went out, so only they unlock the
                     // draft for editing and retry.
-                    if (result.Status is Ixberex.Editor.Email.Composer.EmailComposerActionStatus.Failed or Ixberex.Editor.Email.Composer.EmailComposerActionStatus.RetryPending or Ixberex.Editor.Email.Composer.EmailComposerActionStatus.Cancelled) row.SendAttempted = false;
+                    if (result.Status is Ixberex.Editor.Email.Composer.EmailComposerActionStatus.Failed or Ixberex.Editor.Email.Composer.EmailComposerActionStatus.Busy or Ixberex.Editor.Email.Composer.EmailComposerActionStatus.Canceled) row.SendAttempted = false;
                     row.Queued = result.Succeeded && result.TerminalReceipt?.TerminalState == Ixberex.Editor.Email.Composer.EmailDraftTerminalState.Queued;
                     row.Sent = result.Succeeded && result.TerminalReceipt?.TerminalState == Ixberex.Editor.Email.Composer.EmailDraftTerminalState.Sent;
                     row.Status = row.Queued ? "Queued in Outbox" : row.Sent ? "Sent" : result.Message ?? "Needs review in Saved drafts";

@@ -72,7 +72,7 @@ public partial class MailAiSettingsWindow : Window
         // SelectedIndex is -1 when nothing is selected; this clamps it to the first mode.
         var mode = (MailAiMode)Math.Max(0, ModePicker.SelectedIndex);
         KeyFields.Visibility = mode == MailAiMode.OpenAIKey ? Visibility.Visible : Visibility.Collapsed;
-        ConnectButton.Visibility = mode == MailAiMode.SignedInAccount ? Visibility.Visible : Visibility.Collapsed;
+        ConnectButton.Visibility = mode == MailAiMode.IxberexAI ? Visibility.Visible : Visibility.Collapsed;
         ConnectionDescription.Text = mode switch
         {
             MailAiMode.OpenAIKey => "Use your own OpenAI account for translations and replies.",

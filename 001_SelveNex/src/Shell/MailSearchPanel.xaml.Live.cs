@@ -15,7 +15,7 @@ public partial class MailSearchPanel
 {
     private ProviderMailbox? _liveBox;
     private RetainedSearchRequest? _liveQuery;
-    private (long PatternSequence, long RevisionSequence)? _observedRevision;
+    private (long Headers, long Originals)? _observedRevision;
 
     /// <summary>
     /// Live updates require a directory. Without one the panel only searches on demand, and index
@@ -70,12 +70,12 @@ public partial class MailSearchPanel
     }
     /// <summary>
     /// Takes the store revision from the first page only. Delta reading then starts from its
-    /// pattern sequence, so mail arriving during the search is not missed.
+    /// header sequence, so mail arriving during the search is not missed.
     /// </summary>
     private void SetInitialSearchRevision(RetainedSearchPage page)
     {
         if (_observedRevision is null && page.StartingRevision is { } revision)
-            _deltaSequence = (_observedRevision = revision).Value.PatternSequence;
+            _deltaSequence = (_observedRevision = (revision.AccountRevision, revision.RetainedRevision)).Value.Headers;
     }
     private void ResetLiveSearch()
     {
@@ -280,8 +280,8 @@ public partial class MailSearchPanel
             // is skipped.
             if (!ReferenceEquals(_liveWork, work) ||
                 (!_forceCheck && _observedRevision is { } observed &&
-                 observed.RevisionSequence == revision.RevisionSequence &&
-                 observed.PatternSequence == revision.PatternSequence)) return;
+                 observed.Originals == revision.Originals &&
+                 observed.Headers == revision.Headers)) return;
             _forceCheck = false;
             var (view, examined, unavailable, unavailableFiles) = await Task.Run(async () =>
             {
@@ -315,7 +315,7 @@ public partial class MailSearchPanel
             if (final != revision || !ReferenceEquals(_liveWork, work) ||
                 _maskVersion != maskVersion) return;
             _observedRevision = revision;
-            _deltaSequence ??= revision.PatternSequence;
+            _deltaSequence ??= revision.Headers;
             // Accepted removals are now reflected in the store's results, so their masks are no
             // longer needed.
             foreach (var accepted in _reviewMasks.Where(p => p.Value.Accepted)

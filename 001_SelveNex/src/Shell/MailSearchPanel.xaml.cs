@@ -654,7 +654,7 @@ public partial class MailSearchPanel : UserControl, IDisposable
         {
             // Snapshot makes the request immutable, so live checks and paging use the same
             // criteria even if the inputs change. Invalid criteria throw ArgumentException here.
-            request = new(Phrase.Text, [.. _fields.Select(f => new MailSearchFilter(f.Field, f.Input.Text))],
+            request = new RetainedSearchRequest(Phrase.Text, [.. _fields.Select(f => new MailSearchFilter(f.Field, f.Input.Text))],
                 IncludeDeleted.IsChecked == true,
                 [.. SelectedFolderPaths]).Snapshot();
         }

@@ -192,7 +192,7 @@ internal partial class RulesAssistantPanel : UserControl, IDisposable
                 Status("Your draft or prompt changed while AI was working. Your latest edits are kept. Ask again to use the current version.");
                 return;
             }
-            if (response.Status != RuleAuthoringOutcome.Suggestion)
+            if (response.Status != RuleAuthoringOutcome.Proposal)
             {
                 // A clarification or refusal must not carry a proposal. If it does, the whole
                 // reply is treated as invalid.

@@ -129,7 +129,7 @@ internal sealed partial class RulesPanel : UserControl, IDisposable
         SetBusy(true);
         try
         {
-            var folders = await _manager.FoldersAsync(mailbox);
+            var folders = await _manager.FoldersAsync(mailbox, CancellationToken.None);
             var rules = await _manager.ListRulesAsync(mailbox);
             var activity = await _manager.RuleActivityAsync(mailbox);
             // Folders, rules and activity are fetched one after another, and this single check
