@@ -74,11 +74,11 @@ public partial class MailSignInWindow : Window
         UserId.IsEnabled = Password.IsEnabled = enabled && !busy;
         SignInButton.IsEnabled = BrowserSignInButton.IsEnabled = CreateAccountButton.IsEnabled = enabled && !busy;
         SignOutButton.IsEnabled = !busy;
+        // The session's notice is shown unless this window already says something about the
+        // last attempt.
         if (!enabled)
             StatusText.Text = "Sign-in is not available in this preview.";
-        else if (busy)
-            StatusText.Text = "Signing in…";
-        else if (_session.Notice is { Length: > 0 } notice)
+        else if (!busy && StatusText.Text.Length == 0 && _session.Notice is { Length: > 0 } notice)
             StatusText.Text = notice;
     }
 
@@ -105,6 +105,7 @@ public partial class MailSignInWindow : Window
     {
         if (_working) return;
         _working = true;
+        StatusText.Text = "Signing out…";
         Present();
         try
         {
@@ -125,7 +126,7 @@ public partial class MailSignInWindow : Window
     {
         if (_working || _closed) return;
         _working = true;
-        StatusText.Text = "";
+        StatusText.Text = "Signing in…";
         Present();
         try
         {

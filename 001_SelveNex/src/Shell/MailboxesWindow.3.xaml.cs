@@ -8,7 +8,6 @@ using System.Windows.Controls;
 using SelveNex.Providers;
 using SelveNex.Scrolling;
 using Ixberex.Editor;
-using SelveNex.Rendering;
 using System.Security.Cryptography;
 using System.Diagnostics.CodeAnalysis;
 

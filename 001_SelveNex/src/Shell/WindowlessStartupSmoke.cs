@@ -69,8 +69,8 @@ internal static class WindowlessStartupSmoke
                 var grid = page.MessageGrid;
                 // The bottom reader must hold in the page layout and in the stored preference, sit
                 // in a higher grid row than the list and get real height.
-                if (page.Layout.ReadingPane != ReadingPanePosition.Bottom ||
-                    preferences.LoadOrDefault().ReadingPane != ReadingPanePosition.Bottom ||
+                if (page.Layout.ReadingPane != ReadingPanePlacement.Bottom ||
+                    preferences.LoadOrDefault().ReadingPane != ReadingPanePlacement.Bottom ||
                     System.Windows.Controls.Grid.GetRow(page.ReadingPane) <=
                         System.Windows.Controls.Grid.GetRow(page.MessageListPane) ||
                     page.ReadingPane.ActualHeight <= 0)

@@ -2,7 +2,6 @@ using SelveNex.Accounts;
 using SelveNex.ArchiveUpload;
 using SelveNex.Composition;
 using SelveNex.Providers;
-using SelveNex.Rendering;
 using WpfClipboard = System.Windows.Clipboard;
 
 namespace SelveNex.Shell;
