@@ -34,6 +34,12 @@ internal sealed record ProviderHeader(
     // were never public MIME messages and would otherwise look valid.
     [JsonIgnore]
     internal bool CanDownload => !SizeIsExact || Size is > 0 and <= 67108864;
+    /// <summary>A header that names its folder generation and message: folder, UIDVALIDITY and UID.</summary>
+    [JsonIgnore]
+    internal bool HasCurrentFolderIdentity => !string.IsNullOrEmpty(Folder) && UidValidity != 0 && Uid != 0;
+    /// <summary>The header's stored (JSON) size, as the snapshot caps count it.</summary>
+    [JsonIgnore]
+    internal long? Bytes => System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(this).Length;
 }
 
 internal sealed record ProviderPageCursor(uint UidValidity, uint UidNext, int Count, int BeforeIndex);

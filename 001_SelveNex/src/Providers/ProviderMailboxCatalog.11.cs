@@ -39,7 +39,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
    /// through: foreground searches hold one snapshot connection for the whole
    /// query; background delivery attempts a bounded reader and yields
    /// <c>null</c> when none is available (saturation defers the attempt).</summary>
-   internal sealed class SearchReadView : IDisposable
+   internal sealed class SearchReadView : IDisposable, SelveNex.LocalStore.ILocalSearchReadView
    {
       private readonly ProviderMailboxCatalog _catalog;
       private readonly ProviderMailbox _box;
@@ -209,7 +209,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
       }
       /// <summary>One retained-result hydration record into a ranked-ready
       /// document, or null when suppression hides it.</summary>
-      internal LocalSearchDocument? Project(
+      public LocalSearchDocument? Project(
          SelveNex.LocalStore.StoredMailMessage message, LocalSearchDocument document,
          LocalSearchQuery query, bool includeDeleted)
       {

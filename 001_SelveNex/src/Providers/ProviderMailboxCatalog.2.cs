@@ -99,7 +99,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             DeferredAttention = unprovenMove, ObservedMoveThrough = Math.Min(
                 parent.ObservedMoveThrough, claim.Index),
             State = unprovenMove && parent.NextChunk == parent.Chunks
-                ? nameof(FolderMoveState.NeedsAttention) : parent.State,
+                ? nameof(FolderRemovalSyncState.NeedsAttention) : parent.State,
             Notice = unprovenMove ? MissingMoveProof : parent.Notice });
         return debited;
     }
@@ -198,7 +198,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             }
             SaveDeferredParent(c, tx, parent with { DeferredMapped = false, DeferredAttention = true,
                 State = parent.NextChunk == parent.Chunks
-                    ? nameof(FolderMoveState.NeedsAttention) : parent.State,
+                    ? nameof(FolderRemovalSyncState.NeedsAttention) : parent.State,
                 Notice = MissingMoveProof });
             token.ThrowIfCancellationRequested();
             tx.Commit();
@@ -295,42 +295,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 
     internal Task<CatalogFolderDownloadStatus> DownloadFolderStatusAsync(
         ProviderMailbox box, string folder, CancellationToken token) =>
-        RunRead(c =>
-        {
-            using var tx = c.BeginTransaction(deferred: true);
-            RequireProfile(c, tx, box);
-            var owner = Key(box.Id);
-            var sourceEpoch = Get<uint>(c, tx, "folder-current-epoch",
-                owner, FolderKey(box, folder));
-            var job = MailboxJob(c, tx, box);
-            if (job is not null)
-            {
-                for (var index = 0; index < job.NextIndex; index++)
-                {
-                    token.ThrowIfCancellationRequested();
-                    var retained = MailboxEntry(c, tx, box, job, index);
-                    // A rerun is needed when a live entry for this folder matches the current
-                    // epoch, either directly or through a numeric ExpectedUidValidity. The uint
-                    // cast lets negative int text map to high validities.
-                    if (retained.Folder == folder && retained.State is not null and not
-                        ("folder_missing" or "unsupported_folder" or "identity_changed") &&
-                        (retained.UidValidity == sourceEpoch || retained.ExpectedUidValidity
-                        is "folder_missing" or "unsupported_folder" or "identity_changed" or null &&
-                        int.TryParse(retained.ExpectedUidValidity, out var expected) &&
-                        (uint)expected == sourceEpoch))
-                    {
-                        return CatalogFolderDownloadStatus.Rerun;
-                    }
-                }
-            }
-            using var status = Command(c, tx,
-                "SELECT state,notice FROM provider_mailboxes WHERE owner=$o AND folder_key=$k;",
-                ("$o", owner), ("$k", FolderKey(box, folder)));
-            using var reader = status.ExecuteReader();
-            return reader.Read() && reader.GetString(0) == nameof(FolderMoveState.NeedsAttention) &&
-                    reader.GetString(1) == MissingMoveProof
-                ? CatalogFolderDownloadStatus.Blocked : CatalogFolderDownloadStatus.None;
-        }, token);
+        RunRead(c => ReadFolderDownloadStatus(c, box, folder, token), token);
 
     internal Task<MailDraftInfo?> DraftInfoAsync(ProviderMailbox box, string id,
         CancellationToken token) => RunRead(c =>
@@ -341,132 +306,9 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
     }, token);
 
     internal Task<MailDraftInfo> SaveDraftAsync(ProviderMailbox box, MailDraftInfo draft,
-        long? expectedRevision, byte[]? payload, CancellationToken token) => Run(c =>
-    {
-        using var tx = c.BeginTransaction();
-        RequireProfile(c, tx, box);
-        var key = PayloadKey(box, draft.Id);
-        var owner = Key(box.Id);
-        var current = Get<MailDraftInfo>(c, tx, DraftInfoKind, owner, key);
-        // A supplied fingerprint must match the stored one. When no draft exists yet, any non-null
-        // fingerprint fails.
-        if (draft.ExpectedFingerprint is not null &&
-            draft.ExpectedFingerprint != current?.Fingerprint)
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        if (draft.State == "Queued" && draft.IncludeImages)
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        if (current is not null && current.State == "Sent")
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        if (draft.IsAutomaticReply && draft.AutomaticSource is null)
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        if (current is not null && (
-            current.IsAutomaticReply != draft.IsAutomaticReply ||
-            current.ConversationGuid != draft.ConversationGuid ||
-            current.AutomaticSource != draft.AutomaticSource))
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        // Creating a draft requires a null expected revision. Updating requires the exact current
-        // revision, which gives optimistic concurrency per draft.
-        if (current is null && expectedRevision is not null ||
-            current is not null && expectedRevision != current.Revision)
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        if (current is not null && !CanTransition(current.State, draft.State))
-        {
-            throw new ProviderMailboxException("draft_conflict");
-        }
-        // Only active states need bytes. Sent, Discarded or unknown states without a payload are
-        // rejected as corrupt, and when saved they are stored as Discarded.
-        var activeContent = draft.State is "Draft" or "Queued" or "Sending" or
-            "SendFailed" or "Uncertain";
-        if (payload is not null)
-        {
-            // Payloads must be 1 to MaximumDraftBytes bytes, inclusive.
-            if (payload.Length is < 1 or > MaximumDraftBytes)
-            {
-                throw new ProviderMailboxException("message_too_large");
-            }
-            WritePayload(c, tx, box, "outgoing", draft.Id, payload, token);
-        }
-        else if (activeContent)
-        {
-            // Existing bytes must be complete and still match their fingerprint.
-            _ = ReadPayload(c, tx, box, "outgoing", draft.Id);
-        }
-        else
-        {
-            throw new ProviderMailboxException("draft_corrupt");
-        }
-        // The automatic source is taken from the new draft only when queuing from no state, Draft
-        // or SendFailed; otherwise the stored source is kept.
-        var expectedSource = draft.IsAutomaticReply && draft.State == "Queued" &&
-            current?.State is null or "Draft" or "SendFailed"
-            ? draft.AutomaticSource : current?.AutomaticSource;
-        // The source message is rechecked when queuing or changing state. It must still exist with
-        // the same stored id, have no source issue, sit in the folder's current epoch, not be
-        // removed, and not be pending folder removal.
-        var validateSource = draft.IsAutomaticReply && (draft.State == "Queued" ||
-            current is not null && draft.State != current.State);
-        if (validateSource)
-        {
-            RequireActiveProfile(c, tx, box);
-            var source = expectedSource ??
-                throw new ProviderMailboxException("responder_source_changed");
-            var headerKey = HeaderKey(box, source);
-            var header = Get<ProviderHeader>(c, tx, "header", owner, headerKey);
-            if (current is not null && draft.AutomaticSource != current.AutomaticSource ||
-                source.StoredMessageId is null || header is null ||
-                header.StoredMessageId != source.StoredMessageId ||
-                header.SourceIssue is not null || header.UidValidity !=
-                    Get<uint>(c, tx, "folder-current-epoch", owner,
-                        FolderKey(box, header.Folder)) ||
-                Get<ProviderExplicitState>(c, tx, "explicit-state-v1", owner,
-                    headerKey)?.Removed == true ||
-                PendingFolderRemoval(c, tx, box, header))
-            {
-                throw new ProviderMailboxException("responder_source_changed");
-            }
-        }
-        var saved = draft with
-        {
-            State = activeContent ? draft.State : "Discarded",
-            UpdatedAt = DateTimeOffset.UtcNow,
-            Receipt = Guid.NewGuid().ToString("N"),
-            AutomaticSource = expectedSource,
-            CommandNotice = activeContent ? draft.CommandNotice : null,
-        };
-        Put(c, tx, DraftInfoKind, owner, key, saved);
-        // The outgoing index holds only non-automatic drafts in outbox states. Leaving an outbox
-        // state removes the index row in the same transaction.
-        if (!saved.IsAutomaticReply)
-        {
-            if (IsOutboxState(draft.State))
-            {
-                Put(c, tx, OutgoingDraftKind, owner, key, saved);
-            }
-            else if (IsOutboxState(current?.State))
-            {
-                DeleteOutgoingDraft(c, tx, owner, key);
-            }
-        }
-        if (draft.State is "Sent" or "Discarded")
-        {
-            DeleteDraftNotes(c, tx, owner, key);
-        }
-        token.ThrowIfCancellationRequested();
-        tx.Commit();
-        return saved;
-    }, token);
+        long? expectedRevision, byte[]? payload, CancellationToken token) =>
+        Run(c => StoreDraft(c, box, draft, expectedRevision,
+            payload ?? throw new ProviderMailboxException("draft_corrupt"), token), token);
 
     internal Task<MailDraftInfo> ChangeDraftStateAsync(ProviderMailbox box, string id,
         string expected, string next, byte[]? outgoing, string? notice,

@@ -391,7 +391,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         using var tx = c.BeginTransaction(deferred: true);
         RequireActiveProfile(c, tx, box);
         // One row beyond the limit is read so that going over 100 rules can be detected.
-        var values = ReadRuleItems<MailRule>(c, tx, RuleKind, box, max: 101, follow: false);
+        var values = ReadRuleItems<MailRule>(c, tx, RuleKind, box, 101);
         if (values.Count > 100) throw new ProviderMailboxException("rule_limit");
         foreach (var value in values)
         {
@@ -438,7 +438,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             // The limit applies only to new rules, so editing an existing rule still works when
             // 100 exist.
             if (current is null &&
-                ReadRuleItems<MailRule>(c, tx, RuleKind, box, 101, follow: false).Count >= 100)
+                ReadRuleItems<MailRule>(c, tx, RuleKind, box, 101).Count >= 100)
                 throw new ProviderMailboxException("rule_limit");
             var saved = rule with { Revision = expectedRevision + 1 };
             Put(c, tx, RuleKind, Key(box.Id), RuleKey(box, saved.Id), saved);

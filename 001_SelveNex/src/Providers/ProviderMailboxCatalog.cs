@@ -42,10 +42,6 @@ namespace SelveNex.Providers
                     """, ("$kind", kind), ("$owner", owner), ("$key", key),
                     ("$value", encrypted));
                 command.ExecuteNonQuery();
-                if (kind == "explicit-state-v1" && value is ProviderExplicitState state)
-                {
-                    IndexExplicitRemoval(c, tx, owner, key, state, encrypted);
-                }
                 // Writing any removal job, chunk or index version drops the cached removal index
                 // for this transaction and marks it dirty, so later reads in the same transaction
                 // rebuild it.

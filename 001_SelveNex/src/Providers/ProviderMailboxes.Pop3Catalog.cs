@@ -334,33 +334,11 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         string destination,
         bool hidden,
         CancellationToken token) =>
-        Run(c =>
+        Run(new HeaderStateWriter
         {
-            using var tx = c.BeginTransaction();
-            var owner = Key(box.Id);
-            var locationKey = FolderKey(box, header.Folder) + "/" + header.Uid.ToString("D10");
-            var entry = Get<RemoteIdEntry>(c, tx, "pop3-location-v1", owner, locationKey);
-            // The caller's header must match the stored one except for folder. A stale view is
-            // rejected rather than overwriting newer state.
-            if (entry == null ||
-                entry.Hidden ||
-                entry.Header != header with { Folder = entry.Header.Folder })
-                throw new ProviderMailboxException("identity_changed");
-            var updated = entry.Header with
-            {
-                Folder = destination ?? entry.Header.Folder,
-                Unread = unread ?? entry.Header.Unread,
-                Flagged = flagged ?? entry.Header.Flagged,
-            };
-            var revised = entry with { Header = updated, Hidden = hidden };
-            Put(c, tx, "pop3-location-v1", owner, locationKey, revised);
-            // The UID index is keyed by the header's original folder and epoch, because that is
-            // where MapRemoteItemsAsync wrote it.
-            Put(c, tx, "remote-uid-v1", owner, RemotePrefix(box, header.Folder, header.UidValidity) + "u/" + header.Uid.ToString("D10"), revised);
-            token.ThrowIfCancellationRequested();
-            tx.Commit();
-            return updated;
-        }, token);
+            box = box, header = header, catalog = this, destination = destination, unread = unread,
+            flagged = flagged, hidden = hidden, token = token
+        }.Write, token);
 
     internal Task SetPop3ReadBatchAsync(
         ProviderMailbox box,
@@ -378,53 +356,11 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         string destination,
         bool hidden,
         CancellationToken token) =>
-        Run(c =>
+        Run(new MembershipStateWriter
         {
-            using var tx = c.BeginTransaction();
-            var owner = Key(box.Id);
-            var snapshot = Get<IReadOnlyList<ProviderHeader>>(
-                c,
-                tx,
-                "folder-committed-snapshot",
-                owner,
-                Key(membership.Folder)) ??
-                throw new ProviderMailboxException("stale_membership");
-            foreach (var id in ids)
-            {
-                token.ThrowIfCancellationRequested();
-                // Single throws if an id is absent from the committed snapshot or appears more
-                // than once.
-                var header = snapshot.Single(value => value.Uid == id);
-                var key = FolderKey(box, header.Folder) + "/" + id.ToString("D10");
-                var entry = Get<RemoteIdEntry>(c, tx, "pop3-location-v1", owner, key);
-                // Snapshot headers carry the membership's folder name, so the stored header is
-                // compared after taking that name.
-                if (entry == null || header != entry.Header with { Folder = membership.Folder })
-                    throw new ProviderMailboxException("identity_changed");
-                var folder = destination ?? entry.Header.Folder;
-                var updated = entry with
-                {
-                    Header = entry.Header with
-                    {
-                        Folder = folder,
-                        Unread = unread ?? entry.Header.Unread,
-                    },
-                    Hidden = hidden,
-                };
-                Put(c, tx, "pop3-location-v1", owner, key, updated);
-                Put(
-                    c,
-                    tx,
-                    "remote-uid-v1",
-                    owner,
-                    RemotePrefix(box, membership.Folder, membership.UidValidity) +
-                        "u/" + id.ToString("D10"),
-                    updated);
-            }
-            token.ThrowIfCancellationRequested();
-            tx.Commit();
-            return true;
-        }, token);
+            box = box, membership = membership, catalog = this, ids = ids, token = token, unread = unread,
+            destination = destination, hidden = hidden
+        }.Write, token);
 
     private RemovedMailboxProfile? Removal(
         SqliteConnection c,
@@ -566,20 +502,26 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 Key(box.Id),
                 Key(box.ConnectionId),
                 new RemovedMailboxProfile(1, box, DateTimeOffset.UtcNow));
-            var selection = Get<MailboxDatabaseSelection>(
+            // The stored MailboxDatabaseSelection is switched off field by field: its record lives
+            // with the database archive, which this file is built without.
+            var selection = Get<System.Text.Json.Nodes.JsonObject>(
                 c,
                 tx,
                 "database-selection-v1",
                 Key(box.Id),
                 Key(box.ConnectionId));
             if (selection != null)
+            {
+                selection["Enabled"] = false;
+                selection["WithdrawalPending"] = false;
                 Put(
                     c,
                     tx,
                     "database-selection-v1",
                     Key(box.Id),
                     Key(box.ConnectionId),
-                    selection with { Enabled = false, WithdrawalPending = false });
+                    selection);
+            }
             Put(
                 c,
                 tx,
@@ -605,7 +547,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             tx.Commit();
             // Startup flag fences are cleared only after commit, so a failed removal leaves them
             // in place.
-            _startupFlagFences.Remove((box.Id, box.ConnectionId));
+            _startupFlagFences.TryRemove((box.Id, box.ConnectionId), out _);
             return true;
         }, token);
 
@@ -629,232 +571,11 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         CancellationToken token,
         FolderActionMembership? wire = null,
         IncomingPurgeChunk[] previousClaims = null) =>
-        RunRead(c =>
+        RunRead(c => new axw
         {
-            using var tx = c.BeginTransaction(deferred: true);
-            var reconciled = ReconcileRemovalSnapshot(c, tx, resident, token);
-            // When neither the wire membership nor the reconciled snapshot supplies an epoch, a
-            // fixed nonzero value stands in so that later key lookups still use a well-formed
-            // epoch.
-            var epoch = wire?.Identity.Epoch ??
-                reconciled.Epoch ??
-                (uint)0x4000_0001;
-            var (incoming, count, overflow, state, claim, stale, _, _) = ReadIncomingPurgeClaims(
-                c,
-                tx,
-                box,
-                folder,
-                epoch,
-                wire,
-                previousClaims,
-                token);
-            if (stale)
-                return (null!, Array.Empty<IncomingPurgeChunk>(), state, false);
-
-            var identityId = wire?.Identity.Id;
-            var reviewUnread = wire?.UnreadCount;
-            var overlap = new HashSet<uint>();
-            var listing = wire?.Items ?? Array.Empty<(uint Uid, bool Unread)>();
-            var claimed = claim == null ?
-                listing :
-                listing.Skip(claim.CompletedUidCount).ToArray();
-            // The already completed part of the listing must match the claim's exact UIDs, each
-            // paired with unread=false, and in the same order. Any difference means the listing
-            // was replayed against another claim.
-            if (claim != null && listing.Take(claim.CompletedUidCount).ToArray() is { Length: > 0 } replayed &&
-                !replayed.SequenceEqual(claim.ExactUids.Select(uid => (uid, false))))
-                throw new ProviderMailboxException("trash_listing_replay_conflict");
-            // An ordinary move counts as listed only for non-Gmail POP3 mailboxes whose claimed
-            // items include at least one unread item and overlap UIDs that are already confirmed
-            // as moved.
-            var ordinaryMoveListed = box.IsPop3 &&
-                !box.IsGmail &&
-                claimed.Any(item => item.Unread) &&
-                ConfirmedMoveUids(c, tx, box, folder)
-                    .Overlaps(claimed.Select(item => item.Uid));
-            var reviewManifest = TryReviewManifestIds(
-                c,
-                tx,
-                box,
-                folder,
-                epoch,
-                ordinaryMoveListed ? null : wire?.UnreadCount,
-                incoming,
-                claim == null && wire != null && !ordinaryMoveListed ?
-                    movedDraftWitness(c, tx, box, folder, epoch, wire.Identity.NextUid) :
-                    overlap,
-                token);
-            // A usable review manifest takes the place of the member computation below. Incoming
-            // chunks are passed on only while a sequence is indeterminate or chunks are counted.
-            if (reviewManifest != null)
-                return (
-                    reviewManifest,
-                    claim is { IndeterminateSequence.HasValue: true } || count > 0 ? incoming : Array.Empty<IncomingPurgeChunk>(),
-                    state,
-                    state?.Initialized == true);
-
-            // If a repair-pending UID appears in the claimed listing, the predictive remote count
-            // is taken as zero and is not read.
-            long predictive = claim == null && mutationRepairUids(c, tx).Overlaps(claimed.Select(item => item.Uid)) ?
-                0 :
-                predictiveRemote(c, tx, box, folder, epoch);
-            // Catalog members are read without a wire listing only when the projected total stays
-            // within the one-million-item ceiling; otherwise the pair (false, null) leaves Members
-            // null.
-            var members = ordinaryMoveListed ?
-                null :
-                wire == null ?
-                    predictive / FolderActionMembershipReader.ItemBytes + (long)count <= 1_000_000 ?
-                        ReadOnlyCatalogTrashMembers(c, tx, box, folder, epoch) :
-                        (false, null) :
-                    listed(c, tx, box, folder, epoch, wire.Items.Count > 0 ? wire.Items : incoming);
-            long complete;
-            // The sum is checked, so an overflow throws instead of wrapping below the limit test.
-            checked
-            {
-                // Worked example: a predictive count of 10, 5 members and 3 incoming chunks give
-                // 18, which is then compared with 1,000,000.
-                complete = predictive + (members.Members?.Length ?? 0) + count;
-            }
-            if (complete > 1_000_000 || members.Unbounded)
-                throw new ProviderMailboxException("selection_exceeds_limit", null);
-
-            if (ordinaryMoveListed)
-            {
-                IReadOnlyList<RemovalMember> listed;
-                if (claim == null && wire != null && client(box) == null)
-                    throw new ProviderMailboxException("unauthenticated", null);
-                if (claim != null || claimed.Count > 0)
-                    listed = claimed.Select(item => new RemovalMember(item.Uid, item.Unread))
-                        .OrderBy(item => item.Uid)
-                        .ToArray();
-                else if (!box.IsPop3 && client(box) != null)
-                {
-                    RemovalMember[] orderedListed;
-                    using (var publication = client(box).AcquirePublicationOwnership(folder))
-                    {
-                        var refresh = publication.Client.BeginRefresh(identityId);
-                        var class_ = refresh.TranscriptClass;
-                        var summary = class_ is RemoteTranscriptClass.InitializingIdentity or RemoteTranscriptClass.SelectOnly ?
-                            publication.Client.SelectIdentity(folder, identityId) :
-                            class_ is RemoteTranscriptClass.SearchClamped ?
-                                throw new InvalidOperationException() :
-                                publication.Client.ListHeaders(folder, false, identityId);
-                        orderedListed = publication.Client.HeadersSince(summary.Folder, summary.Epoch, summary.UidNextBeforeListing, honorWindow: false)
-                            .Where(header => !header.Flagged &&
-                                header.Unread && !header.Folder.StartsWith("drafts/", StringComparison.OrdinalIgnoreCase))
-                            .Select(header => new RemovalMember(header.Uid, true))
-                            .OrderBy(item => item.Uid)
-                            .ToArray();
-                        orderedListed = confirmedOrdinaryUnreadMoveLocations(c, tx, box, folder, orderedListed, token)
-                            .Select(item => new RemovalMember(item.Uid, true))
-                            .OrderBy(item => item.Uid)
-                            .ToArray();
-                        publication.Advance();
-                    }
-                    listed = orderedListed;
-                }
-                else
-                {
-                    // Pending removals narrow the catalog members. UID 0 is added to the pending
-                    // set so that membership also accepts it.
-                    var pending = PendingRemovals(c, tx, box).Uids.TryGetValue((folder, epoch), out var ids) ?
-                        ids : new HashSet<uint>();
-                    pending.Add(0);
-                    var readOnlyMembers = ReadOnlyCatalogTrashMembers(c, tx, box, folder, epoch);
-                    var confirmedMembers = confirmedOrdinaryUnreadMoveLocations(c, tx, box, folder, readOnlyMembers.Members, token);
-                    listed = readOnlyMembers.Members
-                        .Except(confirmedMembers)
-                        .Where(member => pending.Contains(member.Uid))
-                        .OrderBy(item => item.Uid)
-                        .ToArray();
-                }
-                // Without a wire identity, the next-UID bound is taken as the first listed UID
-                // plus 1000. This indexes listing[0], so an empty listing on this path throws.
-                var scope = new RemovalIdentityScope(
-                    box,
-                    folder,
-                    epoch,
-                    wire?.Identity.NextUid ?? listing[0].Uid + (uint)1000,
-                    false,
-                    listed,
-                    listed.Sum(member => member.Unread == true ? 1 : 0));
-                return (scope, count > 0 ? incoming : Array.Empty<IncomingPurgeChunk>(), state, state?.Initialized == true);
-            }
-            // Members is non-null here because the ordinary-move branch, the only one that sets it
-            // to null, has already returned.
-            var scoped = members.Members!.Select(member => member.Uid).ToHashSet();
-            ExcludeUnsettledTrashReceipts(
-                c,
-                tx,
-                box,
-                folder,
-                epoch,
-                scoped,
-                token);
-            // receiptScoped keeps the catalog order of members but drops the UIDs that an
-            // unsettled purge receipt removed from the scope.
-            var receiptScoped = members.Members.Where(member => scoped.Contains(member.Uid)).ToArray();
-            var metadata = client(box);
-            // Unread state that the catalog does not know is filled in from a live header listing.
-            // This requires an authenticated client, so without one the call fails.
-            if (wire == null && members.HasUnknownUnread)
-            {
-                if (metadata == null)
-                    throw new ProviderMailboxException("unauthenticated");
-                using var publication = metadata.AcquirePublicationOwnership(folder);
-                var refresh = publication.Client.BeginRefresh();
-                var summary = refresh.TranscriptClass is RemoteTranscriptClass.InitializingIdentity or RemoteTranscriptClass.SelectOnly ?
-                    publication.Client.SelectIdentity(folder) :
-                    publication.Client.ListHeaders(folder, false);
-                var current = publication.Client.HeadersSince(
-                    summary.Folder,
-                    summary.Epoch,
-                    summary.UidNextBeforeListing,
-                    honorWindow: false)
-                    .ToDictionary(header => header.Uid, header => header.Unread);
-                foreach (var member in members.Members.Where(member => member.Unread == null))
-                    publication.CancellationToken.ThrowIfCancellationRequested();
-                members = members with
-                {
-                    Members = members.Members.Select(member =>
-                        member.Unread == null && current.TryGetValue(member.Uid, out var unread) ?
-                            member with { Unread = unread } :
-                            member)
-                        .ToArray(),
-                    HasUnknownUnread = members.Members.Any(member => member.Unread == null),
-                };
-                receiptScoped = members.Members.Where(member => scoped.Contains(member.Uid)).ToArray();
-                publication.Advance();
-            }
-            // Any unread value still unknown after the refresh leaves the scope incomplete, so the
-            // call throws instead of returning it.
-            if (members.HasUnknownUnread) throw new InvalidOperationException();
-            var returned = receiptScoped.Select(member =>
-                member with
-                {
-                    SizeOctets = RemovalSizeOctets.Read(
-                        c,
-                        tx,
-                        box,
-                        folder,
-                        epoch,
-                        (uint)member.Uid,
-                        member.SizeOctets),
-                })
-                .ToArray();
-            var identity = new RemovalIdentityScope(
-                box,
-                folder,
-                epoch,
-                wire?.Identity.NextUid ?? (uint)((identityId == null ? 1 : 2) * 1000),
-                wire != null,
-                returned,
-                wire != null ?
-                    Math.Clamp(reviewUnread!.Value - incoming.Sum(chunk => chunk.Unread), 0, returned.Length) :
-                    receiptScoped.Count(member => member.Unread == true));
-            return (identity, count > 0 ? incoming : Array.Empty<IncomingPurgeChunk>(), state, state?.Initialized == true);
-        }, token, true);
+            catalog = this, box = box, folder = folder, resident = resident, token = token, wire = wire,
+            previousClaims = previousClaims
+        }.ReviewFolderRemoval(c), token, true);
 
     private bool ExcludeUnsettledTrashReceipts(
         SqliteConnection c,
