@@ -237,7 +237,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 var native = RemoteNativeKey(prefix, entry.Id);
                 // Every stored entry must round-trip to its key and agree with this folder, epoch
                 // and UID before the folder is marked initialized.
-                if (entry.Id != native[prefix.Length..] ||
+                if (reader.GetString(0) != native ||
                     entry.Header.Folder != folder ||
                     entry.Header.UidValidity != epoch ||
                     entry.Header.Uid != entry.Uid)
