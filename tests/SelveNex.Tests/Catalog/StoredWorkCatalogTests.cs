@@ -130,4 +130,22 @@ public sealed class StoredWorkCatalogTests
             ProviderMailboxCatalog.OpenAsync(temp.Root, temp.Protection, None));
         Assert.Equal("catalog_format", format.Code);
     }
+
+    [Fact]
+    public async Task A_mailbox_download_pass_plans_its_folders_inbox_first_and_ends_on_cancel()
+    {
+        await using var temp = await TempCatalog.OpenAsync();
+        var folders = TempCatalog.Folders("Trash", "Archive", "INBOX");
+        var pass = await temp.Catalog.CreateMailboxRetentionAsync(temp.Box, folders, None);
+        Assert.Equal(["INBOX", "Archive", "Trash"], (await temp.Catalog.MailboxCoverageAsync(temp.Box, pass.Id, 0, None)).Select(f => f.Folder));
+        await Assert.ThrowsAsync<ProviderMailboxException>(() => temp.Catalog.CreateMailboxRetentionAsync(temp.Box, folders, None));
+        Assert.Equal(["INBOX", "Trash"], (await temp.Catalog.DownloadInventoryAsync(temp.Box, None)).Folders.Select(f => f.Path));
+
+        var ended = await temp.Catalog.UpdateMailboxRetentionAsync(temp.Box, pass, "cancelled", "clean", true, None);
+        Assert.True(ended.Ended && ended.Cancelled);
+        // A writer holding the stale revision is refused.
+        await Assert.ThrowsAsync<ProviderMailboxException>(() =>
+            temp.Catalog.UpdateMailboxRetentionAsync(temp.Box, pass, "cancelled", "clean", true, None));
+        Assert.NotNull(await temp.Catalog.CreateMailboxRetentionAsync(temp.Box, folders, None));
+    }
 }
