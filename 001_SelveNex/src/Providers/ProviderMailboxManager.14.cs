@@ -35,7 +35,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         {
             var frontier = store == null
                                     ? await _catalog.SearchHeaderSequenceAsync(box, token).ConfigureAwait(false)
-                                    : (await store.SearchSnapshotAsync(box.Id, token).ConfigureAwait(false)).Highest;
+                                    : (await store.SearchSnapshotAsync(box.Id, token).ConfigureAwait(false)).OriginalWatermark;
             toKnown = frontier;
             // The frontier is fixed before the base pass starts, so the restore has a stable
             // target even if new mail arrives meanwhile.
@@ -65,7 +65,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                     {
                         var latest = store == null
                             ? await _catalog.SearchHeaderSequenceAsync(box, token).ConfigureAwait(false)
-                            : (await store.SearchSnapshotAsync(box.Id, token).ConfigureAwait(false)).Highest;
+                            : (await store.SearchSnapshotAsync(box.Id, token).ConfigureAwait(false)).OriginalWatermark;
                         // An empty final page means nothing is left to read. If the recorded
                         // frontier is above the source's current highest sequence, the source was
                         // rolled back.

@@ -370,10 +370,9 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             // Only the first 128 attachments are recorded, and indexes follow the message order.
             attachments = mime.Attachments.Take(128).Select((part, index) =>
             {
-                string name = AttachmentName(part.FileName);
+                string name = AttachmentName((part as MimePart)?.FileName ?? part.ContentDisposition?.FileName ?? "");
                 return new ImportedMailAttachment(
-                    index, name, (part as MimePart)?.ContentId, part.ContentType.MimeType,
-                    part.IsInline, true, null, Ixberex.Documents.DocumentFormatDetector.Detect(name, null, part.ContentType.MimeType));
+                    index.ToString(System.Globalization.CultureInfo.InvariantCulture), name, part.ContentType.MimeType);
             }).ToArray();
         }
         catch (Exception) { /* Bounded fallback above keeps the original and envelope searchable. */ }

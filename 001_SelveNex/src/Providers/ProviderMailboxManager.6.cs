@@ -38,7 +38,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                     group.Select(WorkMailEndpoint.SourceId).ToArray(),
                     _lifetime.Token).ConfigureAwait(false);
                 foreach (var state in states.Values)
-                    ids.Add(state.Id);
+                    ids.Add(state.OriginalId);
             }
             // Local ids go through a HashSet, so an id reached through more than one header is
             // deleted once. The receipt's own Operation is reused, so reruns of the same receipt

@@ -330,7 +330,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 [source],
                 _lifetime.Token).ConfigureAwait(false);
             if (previous.TryGetValue(source, out var state))
-                await ApplyCapturedFlagsAsync(box, new[] { (header, state.MessageId) }, notify: false)
+                await ApplyCapturedFlagsAsync(box, new[] { (header, state.OriginalId) }, includeUnread: false)
                     .ConfigureAwait(false);
         }
         catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
@@ -698,7 +698,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             message.Content.SourceNamespace != WorkMailEndpoint.SourceNamespace(box) ||
             message.Content.SourceId != WorkMailEndpoint.SourceId(reference))
             throw new ProviderMailboxException("identity_conflict");
-        var raw = await store.ReadRawMimeAsync(box.Id, message.Id, token: token).ConfigureAwait(false) ??
+        var raw = await store.ReadRawMimeAsync(box.Id, message.Id, cancellationToken: token).ConfigureAwait(false) ??
             throw new ProviderMailboxException("local_original_missing");
         // The size must equal the header size exactly; a mismatched buffer is zeroed before the
         // throw.

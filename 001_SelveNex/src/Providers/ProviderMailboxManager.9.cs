@@ -302,7 +302,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         if (HasRetainedStore(box))
         {
             var store = await StoreAsync(box).ConfigureAwait(false);
-            originals = (await store.SearchSnapshotAsync(box.Id, token).ConfigureAwait(false)).Sequence;
+            originals = (await store.SearchSnapshotAsync(box.Id, token).ConfigureAwait(false)).OriginalWatermark;
         }
         return (headers, originals);
     }

@@ -80,7 +80,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                             token).ConfigureAwait(false);
                         foreach (var state in states.Values)
                         {
-                            ids.Add(state.MessageId);
+                            ids.Add(state.OriginalId);
                         }
                     }
                     foreach (var batch in ids.Chunk(500))

@@ -57,4 +57,52 @@ internal sealed partial class ProviderMailboxManager
     internal Task<IReadOnlyList<MailDraftInfo>> DraftsAsync(ProviderMailbox box, CancellationToken token) => _catalog.DraftsAsync(box, token);
     internal Task<IReadOnlyList<MailDraftInfo>> OutgoingDraftsAsync(ProviderMailbox box, CancellationToken token) => _catalog.OutgoingDraftsAsync(box, token);
     internal ProviderMailboxCatalog DraftCatalog => _catalog;
+
+    internal event EventHandler? PresentationChanged;
+    internal event EventHandler? InboxUnreadObservationChanged;
+
+    private void NotifyInboxUnreadObservationChanged(ProviderMailbox box)
+    {
+        // A failing subscriber must not stop the work that observed the count.
+        try { InboxUnreadObservationChanged?.Invoke(this, EventArgs.Empty); } catch { }
+    }
+
+    /// <summary>
+    /// Commits what a live session observed under the mailbox action gate, and only while that
+    /// session is still the mailbox's current one, so a replaced connection never writes.
+    /// </summary>
+    private async Task CommitObservationAsync(ProviderMailbox box, Session session, Func<Task> commit, CancellationToken token)
+    {
+        var gate = ActionGate(box);
+        await gate.WaitAsync(token).ConfigureAwait(false);
+        try
+        {
+            RequireSession(box, session);
+            await commit().ConfigureAwait(false);
+        }
+        finally { gate.Release(); }
+    }
+
+    /// <summary>Saves headers a live session read; true when the cache changed.</summary>
+    private async Task<bool> SaveObservedHeadersAsync(ProviderMailbox box, Session session, IReadOnlyList<ProviderHeader> headers,
+        CancellationToken token, DateTimeOffset? observedAt = null)
+    {
+        var changed = false;
+        await CommitObservationAsync(box, session, async () =>
+            changed = await _catalog.SaveHeadersAsync(box, headers, token, observedAt).ConfigureAwait(false), token).ConfigureAwait(false);
+        return changed;
+    }
+
+    internal Task<MailboxRetentionProgress?> MailboxRetentionStatusAsync(ProviderMailbox box, CancellationToken token)
+        => _catalog.MailboxRetentionAsync(box, token);
+
+    /// <summary>A retention page must stay in its folder and epoch and move strictly forward.</summary>
+    private static void ValidateRetentionPage(string folder, RetentionCursor? previous, RetentionPage page)
+    {
+        if (page.Cursor is null || page.Items.Count > 50 ||
+            page.Items.Any(x => x.Folder != folder || x.Uid == 0 || x.UidValidity != page.Cursor.UidValidity || x.Uid >= page.Cursor.UidNext) ||
+            previous is not null && (page.Cursor.UidValidity != previous.UidValidity || page.Cursor.AfterUid < previous.AfterUid ||
+                page.Items.Any(x => x.Uid <= previous.AfterUid)))
+            throw new ProviderMailboxException("invalid_page");
+    }
 }

@@ -47,8 +47,8 @@ internal sealed partial class ProviderMailboxManager
 
     private sealed record PreparedFolderDeletion(FolderDeletionReview Review, Session Session, DateTimeOffset Expires);
 
-    private sealed record PreparedRemoval(FolderRemovalReview Review, LocalFolderHeaderSnapshot? Snapshot, string? Destination,
-        bool Incoming, DateTimeOffset Expires);
+    private sealed record PreparedRemoval(FolderRemovalReview Review, RemovalIdentityScope Snapshot, string Destination,
+        IncomingPurgeChunk[]? Incoming, DateTimeOffset Expires);
 
     /// <summary>Counts the documents of one index pass against the totals read when it began.</summary>
     private sealed class IndexProgressBatch(bool backfill, long headerTotal, long originalTotal)

@@ -111,12 +111,12 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         provider.UnreadObservedAt ?? started);
             }
             RequireSession(box, session);
-            if (count is null || count.Folder != folder || count.UnreadCount < 0)
+            if (count is null || count.Folder != folder || count.Unread < 0)
                 throw new ProviderMailboxException("invalid_folder_count");
             await _catalog.SetFolderUnreadObservationAsync(
                 box,
                 folder,
-                count.UnreadCount,
+                count.Unread,
                 count.ObservedAt,
                 _lifetime.Token).ConfigureAwait(false);
         }
