@@ -188,9 +188,9 @@ namespace SelveNex.Providers
                             StringComparison.OrdinalIgnoreCase) ? "inbox" : folder.IconKey
                     };
                     var reusable = saved.FirstOrDefault(x => x.Path == folder.Path);
-                    // replaced! assumes a prior profile exists whenever no folder is observed; a
-                    // non-observed save for a new mailbox would dereference null.
-                    bool usableReplace = folder.ObservedAt is not null || Authorities(replaced!, box);
+                    // A folder that was not observed keeps its counters only when a prior profile of
+                    // the same server account exists.
+                    bool usableReplace = folder.ObservedAt is not null || replaced is not null && Authorities(replaced, box);
                     // Without a usable replacement, cached counters come from the saved folder, or
                     // are reset to zero when none is saved, so a partial list never invents server
                     // counts.

@@ -178,8 +178,9 @@ internal sealed class Pop3MailboxTransport(CustomMailConnection settings, Func<I
             if (headers.Count != indexes.Length) throw new ProviderMailboxException("headers_incomplete");
             for (var i = 0; i < headers.Count; i++)
             {
-                using var message = new MimeMessage();
-                foreach (var entry in headers[i]) message.Headers.Add(entry);
+                // Built from the listed headers alone: a default MimeMessage already holds an empty
+                // Subject, a Date and a Message-Id that would shadow the server's.
+                using var message = new MimeMessage(headers[i].Cast<object>().ToArray());
                 var index = indexes[i];
                 if (sizes[index] < 1) throw new ProviderMailboxException("unsupported_size");
                 // A POP3 listing size is only approximate, so the header is marked as not exact;
