@@ -47,8 +47,6 @@ public enum EmailDraftPersistenceState
     Saved,
     SaveFailed,
     Conflict,
-    Dirty = Modified,
-    Failed = SaveFailed,
 }
 
 public enum EmailDraftTerminalState
@@ -72,9 +70,6 @@ public enum EmailComposerOperationCompletion
     Failed,
     /// <summary>A preview host's answer: nothing was delivered or stored, the draft stays editable.</summary>
     Simulated,
-    Applied = Completed,
-    Succeeded = Completed,
-    NewlyCompleted = Completed,
 }
 
 public enum EmailAttachmentOpenDisposition
@@ -93,7 +88,6 @@ public enum EmailDraftDocumentOutputFormat
     Markdown,
     Html,
     PlainText,
-    Word = WordOpenXml,
 }
 
 /// <summary>Fixed protocol limits for composer drafts.</summary>
@@ -114,8 +108,6 @@ internal enum EmailComposerBodyMode
     Visual,
     Html,
     Text,
-    PlainText = Text,
-    OriginalPlainText = Text,
 }
 
 internal enum EmailComposerFormattingCommand
@@ -125,15 +117,12 @@ internal enum EmailComposerFormattingCommand
     Link,
     BulletedList,
     NumberedList,
-    BulletList = BulletedList,
 }
 
 internal enum EmailComposerFormattingTarget
 {
     EmailNote,
     GeneratedDocument,
-    EmailBody = EmailNote,
-    Document = GeneratedDocument,
 }
 
 public interface IEmailComposerHost

@@ -84,7 +84,7 @@ internal sealed partial class EmailComposerView : UserControl, IAsyncDisposable
 
     public EmailComposerBodyMode BodyMode { get; private set; } = EmailComposerBodyMode.Visual;
 
-    public EmailComposerFormattingTarget ActiveFormattingTarget { get; private set; } = EmailComposerFormattingTarget.EmailBody;
+    public EmailComposerFormattingTarget ActiveFormattingTarget { get; private set; } = EmailComposerFormattingTarget.EmailNote;
 
     public void SetSubject(string subject) => Update(() => SubjectTextBox.Text = subject);
 
@@ -135,8 +135,8 @@ internal sealed partial class EmailComposerView : UserControl, IAsyncDisposable
         if (!DocumentFileNameTextBox.IsKeyboardFocusWithin)
             DocumentFileNameTextBox.Text = documentPart.AttachmentBaseName;
         DocumentFileText.Text = documentPart.GeneratedFileName ?? string.Empty;
-        if (!documentPart.IsEnabled && ActiveFormattingTarget == EmailComposerFormattingTarget.Document)
-            ActiveFormattingTarget = EmailComposerFormattingTarget.EmailBody;
+        if (!documentPart.IsEnabled && ActiveFormattingTarget == EmailComposerFormattingTarget.GeneratedDocument)
+            ActiveFormattingTarget = EmailComposerFormattingTarget.EmailNote;
     }
 
     /// <summary>Shows the requested delivery time, or tomorrow at 9:00 as the suggestion.</summary>
@@ -199,7 +199,7 @@ internal sealed partial class EmailComposerView : UserControl, IAsyncDisposable
 
     public void FocusActiveFormattingEditor()
     {
-        if (ActiveFormattingTarget == EmailComposerFormattingTarget.Document) _focusDocument();
+        if (ActiveFormattingTarget == EmailComposerFormattingTarget.GeneratedDocument) _focusDocument();
         else if (BodyMode == EmailComposerBodyMode.Text) PlainTextBodyEditor.Focus();
         else _focusBody();
     }
@@ -339,10 +339,10 @@ internal sealed partial class EmailComposerView : UserControl, IAsyncDisposable
     }
 
     private void BodyHost_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs args)
-        => ActiveFormattingTarget = EmailComposerFormattingTarget.EmailBody;
+        => ActiveFormattingTarget = EmailComposerFormattingTarget.EmailNote;
 
     private void DocumentHost_GotKeyboardFocus(object sender, KeyboardFocusChangedEventArgs args)
-        => ActiveFormattingTarget = EmailComposerFormattingTarget.Document;
+        => ActiveFormattingTarget = EmailComposerFormattingTarget.GeneratedDocument;
 
     private void Send_Click(object sender, RoutedEventArgs args) => SendRequested?.Invoke(this, EventArgs.Empty);
 

@@ -456,7 +456,7 @@ public sealed class EmailDraftWorkspace
                 throw new InvalidOperationException("No host draft save is awaiting completion.");
             }
 
-            if (receipt.Completion == EmailComposerOperationCompletion.Applied)
+            if (receipt.Completion == EmailComposerOperationCompletion.Completed)
             {
                 // A receipt marked Applied must name the exact fingerprint that was sent.
                 // Otherwise the acknowledged markers would claim content the host never stored.
@@ -473,7 +473,7 @@ public sealed class EmailDraftWorkspace
                     // draft Dirty instead of Saved.
                     _persistenceState = string.Equals(_state.Fingerprint, _acknowledgedFingerprint, StringComparison.Ordinal)
                     ? EmailDraftPersistenceState.Saved
-                    : EmailDraftPersistenceState.Dirty;
+                    : EmailDraftPersistenceState.Modified;
             }
             else
             {
@@ -481,7 +481,7 @@ public sealed class EmailDraftWorkspace
                 // case the previous acknowledgement is kept unchanged.
                 _persistenceState = receipt.Completion == EmailComposerOperationCompletion.Conflict
                     ? EmailDraftPersistenceState.Conflict
-                    : EmailDraftPersistenceState.Failed;
+                    : EmailDraftPersistenceState.SaveFailed;
             }
 
             // The in-flight flag is cleared on every completion path. After this, a new save or a
@@ -630,7 +630,7 @@ public sealed class EmailDraftWorkspace
 
             // A non-Applied completion returns the draft to Active and clears the pending ID, so
             // it can be edited and retried.
-            _terminalState = receipt.Completion == EmailComposerOperationCompletion.Applied
+            _terminalState = receipt.Completion == EmailComposerOperationCompletion.Completed
                 ? receipt.TerminalState
                 : EmailDraftTerminalState.Active;
             _pendingTerminalOperationId = null;
@@ -804,7 +804,7 @@ public sealed class EmailDraftWorkspace
             ? EmailDraftPersistenceState.Saved
             : _acknowledgedHostRevision is null && _acknowledgedFingerprint is null
                 ? EmailDraftPersistenceState.NeverSaved
-                : EmailDraftPersistenceState.Dirty;
+                : EmailDraftPersistenceState.Modified;
     }
 
     private EmailDraftSnapshot CreateSnapshotUnderLock()
