@@ -1,6 +1,7 @@
 using Microsoft.Data.Sqlite;
 using SelveNex.Providers;
 using System.Data;
+using System.Text;
 
 namespace SelveNex.Workspace;
 

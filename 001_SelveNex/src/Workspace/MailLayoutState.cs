@@ -34,7 +34,7 @@ public sealed record MailLayoutState(
     MailColumnWidths? MaximizedColumns = null,
     bool LoadExternalImagesAutomatically = true,
     bool GetMailAtStartup = true,
-    Composition.MailMessageColumnLayout? MessageColumns = null,
+    MailMessageColumnLayout? MessageColumns = null,
     bool ShowAllMailboxes = false,
     double ExpandedFolderWidth = 240,
     bool PreloadExternalImages = false,

@@ -13,6 +13,6 @@ interface IMailFolderSortPreferencesStore
 	/// <summary>
 	/// Sort order is kept for each mailbox and folder pair.
 	/// </summary>
-	Providers.MailFolderSort Load(Guid mailbox, string folder);
+	Providers.MailFolderSort? Load(Guid mailbox, string folder);
 	bool TrySave(Guid mailbox, string folder, Providers.MailFolderSort sort);
 }
