@@ -10,7 +10,6 @@ using MailKit.Net.Imap;
 using MailKit.Security;
 using MimeKit;
 using MimeKit.Cryptography;
-using Ixberex.Editor.Services;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
 
@@ -39,7 +38,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                     group.Select(WorkMailEndpoint.SourceId).ToArray(),
                     _lifetime.Token).ConfigureAwait(false);
                 foreach (var state in states.Values)
-                    ids.Add(state.Id);
+                    ids.Add(state.OriginalId);
             }
             // Local ids go through a HashSet, so an id reached through more than one header is
             // deleted once. The receipt's own Operation is reused, so reruns of the same receipt
@@ -371,7 +370,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
     }
 
     internal Task<FolderRemovalAdmission> QueueFolderRemovalAsync(FolderRemovalReview review, CancellationToken token)
-        => Track(QueueFolderRemovalCoreAsync(review, token));
+        => Track(QueueFolderRemovalCoreAsync(review, token), token);
 
     private async Task<FolderRemovalAdmission> QueueFolderRemovalCoreAsync(FolderRemovalReview review, CancellationToken token)
     {
@@ -393,7 +392,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         => CanQueueFolderRemoval(box) && !MailFolderPresentation.LooksLikeDeletedFolder(header.Folder);
 
     internal Task<FolderRemovalAdmission> QueueMessageDeleteAsync(ProviderMailbox box, ProviderHeader header, CancellationToken token)
-        => Track(QueueMessageDeleteCoreAsync(box, header, token));
+        => Track(QueueMessageDeleteCoreAsync(box, header, token), token);
 
     private async Task<FolderRemovalAdmission> QueueMessageDeleteCoreAsync(ProviderMailbox box, ProviderHeader header, CancellationToken token)
     {
