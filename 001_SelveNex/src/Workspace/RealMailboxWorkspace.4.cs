@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using Microsoft.Web.WebView2.Wpf;
 using MimeKit;
 using SelveNex.Providers;
-using SelveNex.Workflow;
 
 namespace SelveNex.Workspace;
 

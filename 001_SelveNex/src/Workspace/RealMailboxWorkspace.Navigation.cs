@@ -1,5 +1,4 @@
 using SelveNex.Providers;
-using SelveNex.ViewModels;
 using System.Runtime.CompilerServices;
 using System.Linq;
 using System.Threading;
