@@ -54,8 +54,9 @@ internal interface IRealMailboxWorkspace : IMailboxDataSource
     Task MarkSelectedMessageReadAsync(MailMessageItem row);
     Task ConfirmDisplayedAsync(MailMessageItem row, CancellationToken token = default);
     MailMessageWindowSession? CreateMessageWindowSession(MailMessageItem row);
-    string? ImagePreloadSourceId(MailMessageItem row);
-    Task<Reading.HtmlMailDocument?> ReadSavedHtmlForPreloadAsync(MailMessageItem row, CancellationToken token);
+    LocalFolderHeaderSnapshot? ImagePreloadCapture { get; }
+    string? ImagePreloadSourceId(MailMessageItem? row);
+    Task<Reading.HtmlMailDocument?> ReadSavedHtmlForPreloadAsync(ProviderMailbox box, ProviderHeader header, CancellationToken token);
 
     // Actions.
     bool CanChangeServer { get; }
