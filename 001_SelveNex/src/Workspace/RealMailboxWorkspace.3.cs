@@ -95,7 +95,7 @@ private async Task SortCoreAsync(MailFolderSort sort,bool refresh,CancellationTo
                 : await _manager.LocalFolderHeadersAsync(box,folder,cancel);
             cancel.ThrowIfCancellationRequested();
             var priorCapture=quiet?_sortIndex?.Capture:null;
-            bool alreadyCurrent=priorCapture!=null&&await Task.Run(()=>LocalFolderSortIndex.IsPrefixConsistent(priorCapture,snapshot),cancel);
+            bool alreadyCurrent=priorCapture!=null&&await Task.Run(()=>SameCapture(priorCapture,snapshot),cancel);
             cancel.ThrowIfCancellationRequested();
             if(alreadyCurrent&&_projectedUnreadBrowsing==unread&&PaginationEnabled==paginationPreference)
             {
@@ -104,7 +104,7 @@ private async Task SortCoreAsync(MailFolderSort sort,bool refresh,CancellationTo
             if(!quiet){Status=$"Ordering {snapshot.TotalCount:N0} local folder headers…";_sortNotice=Status;Notify();}
             await _sortBuild.WaitAsync(cancel);
             try{
-                candidate=await Task.Run(()=>LocalFolderSortIndex.Build(snapshot,sort,priorCapture),cancel);
+                candidate=await Task.Run(()=>new LocalFolderSortIndex(snapshot),cancel);
             }
             finally{_sortBuild.Release();}
             cancel.ThrowIfCancellationRequested();
@@ -113,18 +113,15 @@ private async Task SortCoreAsync(MailFolderSort sort,bool refresh,CancellationTo
         }
         if(background)await WaitForListRefreshAsync(cancel);
         var prior=index.Count==0?new(StringComparer.Ordinal):_rows.ToDictionary(r=>r.Key,r=>r.Value,StringComparer.Ordinal);
-        var prepared2=await Task.Run<(PreparedHeaderRows,MailMessageItem[],int,string?,MailTableArrival)>(()=>
+        // Normal browsing publishes the table page; unread browsing lists every unread header.
+        var prepared2=await Task.Run(()=>
         {
-            if(!unread)return (PreparedHeaderRows.Prepare(box,Array.Empty<ProviderHeader>(),prior),Array.Empty<MailMessageItem>(),0,null,PagedMessageList?MailTableArrival.Preserve:MailTableArrival.Automatic);
-            var availability=index.ReadIndex.UnreadAvailability;
-            var unreadHeaders=availability.Index>0
-                ?index.ReadOrder.TakeWhile(item=>(item.Header.Flags&ProviderMessageFlags.Read)==0).Prepend(availability).ToArray()
-                :index.ReadOrder.Where(item=>(item.Header.Flags&ProviderMessageFlags.Read)==0).ToArray();
-            int offset=PagedMessageList?Math.Min(_sortOffset,Math.Max(0,unreadHeaders.Length-1)/50*50):0;
-            int unreadCount=unreadHeaders.Length;
-            MailMessageItem[] unreadRows=PagedMessageList?unreadHeaders.Skip(offset).Take(50).Select(item=>index.ReadIndex.RowAt(item.Position,prior)).ToArray():Array.Empty<MailMessageItem>();
-            var arrival=PagedMessageList?(offset==_sortOffset?MailTableArrival.Preserve:MailTableArrival.Up):MailTableArrival.Automatic;
-            return (PreparedHeaderRows.Prepare(box,unreadRows.Select(r=>r.Header),prior),unreadRows,offset,null,arrival);
+            var page=PrepareTablePage(box,index,sort,unread,paginated,refresh,restorePage,previous,prior,cancel);
+            if(!unread)return page;
+            var rows=new PreparedHeaderRows();
+            foreach(var row in page.Items.Where(item=>item.IsUnread))rows.Add(row.Id,page.Rows[row.Id]);
+            foreach(var id in page.Rows.PresentationChanges.Where(rows.ContainsKey))rows.PresentationChanges.Add(id);
+            return (rows,rows.Values.Select(r=>r.Row).ToArray(),0,page.NewestId,page.Arrival);
         },cancel);
         if(refresh)await WaitForListRefreshAsync(cancel);cancel.ThrowIfCancellationRequested();if(_disposed||generation!=_generation)return;
         if(background&&revision<_manager.PerMailboxActionRevision(box.Id)){_explicitRefreshPending=_headersDirty=true;_hasMore=oldMore;QueueProgress();return;}

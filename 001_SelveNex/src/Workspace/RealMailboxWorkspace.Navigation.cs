@@ -87,10 +87,7 @@ internal sealed partial class RealMailboxWorkspace
                 {
                     await SortCoreAsync(
                         navigationView.Order ?? new MailFolderSort(MailFolderSortField.Received, true),
-                        invalidateSnapshot: true,
-                        token,
-                        localFirstPage: false,
-                        allowLocalStaleRetry: true);
+                        true, token);
                 }
                 else
                 {
@@ -152,7 +149,7 @@ internal sealed partial class RealMailboxWorkspace
                     ? "Checking saved local messages…"
                     : $"{previewHeaders.Count:N0} saved messages ready · Preparing complete local order…",
                 previewRows,
-                previewHeaders.Select(header => previewRows[HeaderRowId(box, header)].Item).ToArray());
+                previewHeaders.Select(header => previewRows[HeaderRowId(box, header)].Row).ToArray());
             // The full local header read starts now, so it runs while the preview is on screen and
             // is awaited after.
             Task<LocalFolderHeaderSnapshot>? localListingCapture = folder is null
@@ -199,7 +196,7 @@ internal sealed partial class RealMailboxWorkspace
             {
                 // ownedBuild holds the index until a view takes it. The finally block disposes it
                 // if any step before the hand-off fails or returns.
-                ownedBuild = await Task.Run(() => LocalFolderSortIndex.Create(localListing.Capture, cancel), cancel);
+                ownedBuild = await Task.Run(() => new LocalFolderSortIndex(localListing), cancel);
             }
             finally
             {
@@ -226,10 +223,7 @@ internal sealed partial class RealMailboxWorkspace
                 _navigating = false;
                 await SortCoreAsync(
                     sort,
-                    invalidateSnapshot: true,
-                    token,
-                    localFirstPage: false,
-                    allowLocalStaleRetry: true);
+                    true, token);
                 return;
             }
 
@@ -252,11 +246,7 @@ internal sealed partial class RealMailboxWorkspace
             {
                 await SortCoreAsync(
                     sort,
-                    invalidateSnapshot: false,
-                    token,
-                    localFirstPage: false,
-                    allowLocalStaleRetry: false,
-                    maintenanceSilent: true);
+                    false, token, null, false, true);
             }
 
             StartSelectedFolderPreparation(box, folder.Path);

@@ -103,8 +103,7 @@ internal sealed partial class RealMailboxWorkspace : IRealMailboxWorkspace, IMai
             if (next && IsLocallySorted) LoadNextSortedPage(token);
             else
             {
-                await SortCoreAsync(sort ?? new MailFolderSort(MailFolderSortField.Received, true), true, token,
-                    markedVersion: false);
+                await SortCoreAsync(sort ?? new MailFolderSort(MailFolderSortField.Received, true), true, token);
                 StartSelectedFolderPreparation(box, folder);
             }
             return;
@@ -114,7 +113,7 @@ internal sealed partial class RealMailboxWorkspace : IRealMailboxWorkspace, IMai
             if (next) LoadNextSortedPage(token);
             else
             {
-                await SortCoreAsync(Sort, true, token, markedVersion: false);
+                await SortCoreAsync(Sort, true, token);
                 StartSelectedFolderPreparation(box, folder);
             }
             return;
