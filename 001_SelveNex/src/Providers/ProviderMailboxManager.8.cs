@@ -315,8 +315,8 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         var store = await StoreAsync(box).ConfigureAwait(false);
         var workspaceState = await workspace.SnapshotAsync(token).ConfigureAwait(false);
         var rules = (workspaceState.ActivationRules ?? (IReadOnlyList<ResponderActivationRule>)Array.Empty<ResponderActivationRule>())
-            .Where(r => box.Enabled && r.Enabled && r.AccountId == box.Id &&
-                r.ConnectionId == box.ConnectionId && r.SourceNamespace == WorkMailEndpoint.SourceNamespace(box)).ToArray();
+            .Where(r => r.Enabled && r.MailboxId == box.Id &&
+                r.ConnectionId == box.ConnectionId).ToArray();
         var messages = await store.ResponderMessagesSinceAsync(box.Id, after.Value, token).ConfigureAwait(false);
         foreach (var stored in messages)
         {
