@@ -412,4 +412,37 @@ internal sealed partial class ProviderMailboxManager
         }
         finally { CryptographicOperations.ZeroMemory(raw); }
     }
+
+    // ---- Search ----
+
+    /// <summary>How long a search page may run without hits before it returns its progress.</summary>
+    private static readonly TimeSpan SearchProgressInterval = TimeSpan.FromMilliseconds(250);
+
+    /// <summary>
+    /// A hit for a header found in the catalog: it carries the stored copy's id when there is one,
+    /// and always the server source, so it can be opened from the header.
+    /// </summary>
+    private static RetainedSearchHit CreateHeaderSearchHit(ProviderMailbox box, ProviderHeader header, string evidence,
+        Guid? storedId) => new(
+        storedId ?? Guid.Empty,
+        0,
+        string.IsNullOrWhiteSpace(header.Sender) ? header.Address : header.Sender,
+        header.Subject,
+        header.ReceivedAt?.ToLocalTime().ToString("g", System.Globalization.CultureInfo.CurrentCulture) ?? "",
+        0,
+        evidence,
+        new RetainedSearchSource(box.ConnectionId, header.Folder, header.UidValidity, header.Uid),
+        header.Folder,
+        header.ReceivedAt,
+        new RetainedSearchOriginalSource(WorkMailEndpoint.SourceNamespace(box), WorkMailEndpoint.SourceId(header)));
+
+    /// <summary>The cached header a search hit points at; a header no longer cached is reported as such.</summary>
+    private async Task<ProviderHeader> ResolveSearchHeaderAsync(ProviderMailbox box, RetainedSearchSource source,
+        CancellationToken token)
+    {
+        if (source.ConnectionId != box.ConnectionId) throw new ProviderMailboxException("body_not_cached");
+        var headers = await _catalog.KnownFolderActionHeadersAsync(box, source.Folder, source.Epoch, [source.Uid], token)
+            .ConfigureAwait(false);
+        return headers.SingleOrDefault() ?? throw new ProviderMailboxException("body_not_cached");
+    }
 }
