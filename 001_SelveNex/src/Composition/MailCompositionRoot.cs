@@ -177,7 +177,7 @@ internal static class MailCompositionRoot
                     new RenewingSessionArchiveReadAuthorizationProvider(
                         renewableAccount,
                         DatabaseArchiveFeature.Origin)),
-                storageVisible: true);
+                automaticUploads: true);
         }
         return new MailApplicationServices(
             workspace,
@@ -224,7 +224,7 @@ internal static class MailCompositionRoot
                     new LoopbackMailAuthorizationFactory(),
                     new ProtectedMailRefreshTokenStore())
                 : null,
-            providerFactory: new WorkMailManagerFactory());
+            providerMailboxes: new WorkMailManagerFactory());
     }
 
     public static MailApplicationServices CreatePreview()
