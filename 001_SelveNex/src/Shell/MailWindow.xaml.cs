@@ -372,10 +372,10 @@ public partial class MailWindow : Window
     {
         if (SidePanelHost.Content is FrameworkElement previous) ClosePanel(previous);
         _panels[panel] = new PanelSlot(title, setDetached);
-        Dock(panel);
+        DockSide(panel);
     }
 
-    private void Dock(FrameworkElement panel)
+    private void DockSide(FrameworkElement panel)
     {
         SidePanelHost.Content = panel;
         SidePanelFrame.Visibility = Visibility.Visible;
@@ -394,7 +394,7 @@ public partial class MailWindow : Window
     {
         if (!_panels.TryGetValue(panel, out var slot)) return;
         if (slot.Window is { } window) window.Activate();
-        else if (!ReferenceEquals(SidePanelHost.Content, panel)) Dock(panel);
+        else if (!ReferenceEquals(SidePanelHost.Content, panel)) DockSide(panel);
     }
 
     private void TogglePanel(FrameworkElement panel)
@@ -407,7 +407,7 @@ public partial class MailWindow : Window
             detached.Content = null;
             detached.Close();
             if (SidePanelHost.Content is FrameworkElement other) ClosePanel(other);
-            Dock(panel);
+            DockSide(panel);
             return;
         }
         Undock();
