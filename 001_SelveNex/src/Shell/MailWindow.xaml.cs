@@ -518,6 +518,8 @@ public partial class MailWindow : Window
     private void ManageMailboxes_Click(object sender, RoutedEventArgs e) => Run(() => OpenMailboxesAsync(null));
     private void Archive_Click(object sender, RoutedEventArgs e) => OpenArchive();
     private void Outbox_Click(object sender, RoutedEventArgs e) => ShowOutbox();
+    private void ArchiveStatus_Click(object sender, RoutedEventArgs e) => Run(async () =>
+        new MailInformationWindow("Archive status", await _services.ArchiveStatus.ReadAsync(_lifetime.Token)) { Owner = this }.Show());
     private void Search_Click(object sender, RoutedEventArgs e) => Run(() => OpenSearchAsync(null, null));
     private void Rules_Click(object sender, RoutedEventArgs e) => Run(() => OpenRulesAsync(null, null));
     private void Responders_Click(object sender, RoutedEventArgs e) => Run(() => OpenRespondersAsync(null, default));
