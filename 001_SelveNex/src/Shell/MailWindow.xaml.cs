@@ -21,6 +21,7 @@ public partial class MailWindow : Window
 {
     private readonly MailApplicationServices _services;
     private readonly bool _verificationOnly;
+    private static readonly TimeSpan SplashLimit = TimeSpan.FromSeconds(20);
     private readonly CancellationTokenSource _lifetime = new();
     private readonly Dictionary<FrameworkElement, PanelSlot> _panels = [];
     private MailLaunchSplash? _splash;
@@ -460,6 +461,8 @@ public partial class MailWindow : Window
                 Dispatcher.BeginInvoke(CloseSplash);
             }
             real.Changed += Checked;
+            // A check that never settles (a failed open) still lets the window come forward.
+            _ = Task.Delay(SplashLimit).ContinueWith(_ => Dispatcher.BeginInvoke(CloseSplash), TaskScheduler.Default);
             return;
         }
         CloseSplash();
