@@ -14,10 +14,7 @@ using SelveNex.Providers;
 using SelveNex.Workspace;
 
 namespace SelveNex.Shell;
-public partial class MailboxesWindow { private SelveNex.ArchiveUpload.IMailboxDatabaseArchive? _databaseArchive; private Guid? _coverageRun; private int _coverageNext; private SelveNex.Providers.MailboxPresentationPreferences? _presentation; private MailboxOrderWindow? _orderWindow; private bool _updatingMain, _savingMain; private int _presentationGeneration;
-private RemoveMailboxWindow? _removeWindow; private Task? _removalTask; private bool _removalActive;
-// Get Mail is mailbox-wide, so changing the selected folder must not disturb its pass.
-private System.Windows.Threading.DispatcherTimer? _retentionTimer; private bool _retentionRefreshing; private string? _shownFolderRemovalStatus; private Guid? _shownFolderRemovalOwner; private SelveNex.Providers.FolderRetention? _shownRetention; private MailSearchPanel? _searchPanel; private MailSearchWindow? _searchWindow;
+public partial class MailboxesWindow {
 internal event EventHandler? ConnectedAndReturning;
 /// <summary>
 /// Saved and failed totals add the in-flight folder pass to the job's committed totals, so counts

@@ -1,0 +1,141 @@
+using SelveNex.Intelligence;
+using SelveNex.Rules;
+using SelveNex.Workspace;
+
+namespace SelveNex.Providers;
+
+// Manager members the Shell windows (MailboxesWindow, MailboxOrderWindow, MailSearchPanel,
+// RulesPanel) call that no part declared: forwarders to the catalog and the few members written
+// from those callers and the fields in ProviderMailboxManager.3.cs.
+internal sealed partial class ProviderMailboxManager
+{
+    /// <summary>Raised after a rule of any mailbox was saved or deleted.</summary>
+    internal event EventHandler? RulesChanged;
+
+    /// <summary>Raised with the mailbox id and folder once a Trash folder's members were read again.</summary>
+    internal event Action<Guid, string>? TrashMembershipRefreshed;
+
+    private void NotifyTrashMembershipRefreshed(ProviderMailbox box, string folder)
+    {
+        try { TrashMembershipRefreshed?.Invoke(box.Id, folder); } catch { }
+    }
+
+    private void NotifyRulesChanged()
+    {
+        try { RulesChanged?.Invoke(this, EventArgs.Empty); } catch { }
+    }
+
+    // ---- Mailbox presentation, removal and Get Mail coverage ----
+
+    internal Task<MailboxPresentationPreferences> MailboxPresentationAsync(CancellationToken token) =>
+        _catalog.MailboxPresentationAsync(token);
+
+    /// <summary>Saves the main mailbox and the order, then tells every window showing them.</summary>
+    internal async Task<MailboxPresentationPreferences> SaveMailboxPresentationAsync(MailboxPresentationPreferences expected,
+        IReadOnlyList<Guid> mailboxOrder, Guid? mainMailboxId, CancellationToken token)
+    {
+        var saved = await _catalog.SaveMailboxPresentationAsync(expected, mailboxOrder, mainMailboxId, token).ConfigureAwait(false);
+        try { PresentationChanged?.Invoke(this, EventArgs.Empty); } catch { }
+        return saved;
+    }
+
+    /// <summary>Removes the mailbox from this PC; tracked so disposal waits for it.</summary>
+    internal Task RemoveMailboxAsync(ProviderMailbox box, CancellationToken token) =>
+        Track(RemoveMailboxCoreAsync(box, token), token);
+
+    internal Task<IReadOnlyList<MailboxRetentionFolder>> MailboxCoverageAsync(ProviderMailbox box, Guid run, int start,
+        CancellationToken token) => _catalog.MailboxCoverageAsync(box, run, start, token);
+
+    /// <summary>
+    /// Ends the mailbox's Get Mail pass: a running pass is paused and awaited, then the stored pass
+    /// is closed as cancelled, so the next Get Mail starts a new one.
+    /// </summary>
+    internal async Task EndMailboxPassAsync(ProviderMailbox box)
+    {
+        ObjectDisposedException.ThrowIf(_disposed, this);
+        RetentionRun? run;
+        lock (_retentionLock)
+        {
+            _retentionRuns.TryGetValue(box.Id, out run);
+            if (run is not null) run.Pause = true;
+        }
+        if (run is not null) try { await run.Task.ConfigureAwait(false); } catch { }
+        var status = await _catalog.MailboxRetentionAsync(box, _lifetime.Token).ConfigureAwait(false);
+        if (status is { Job.Ended: false })
+            await _catalog.UpdateMailboxRetentionAsync(box, status.Job, "cancelled", "clean", true, _lifetime.Token).ConfigureAwait(false);
+        NotifyRetention();
+    }
+
+    // ---- Search ----
+
+    internal Task<IReadOnlySet<Guid>> HiddenSearchHitsAsync(ProviderMailbox box, IReadOnlyList<RetainedSearchHit> hits,
+        RetainedSearchRequest request, CancellationToken token) => _catalog.HiddenSearchHitsAsync(box, hits, request, token);
+
+    /// <summary>
+    /// A message window session for a search hit: a hit with a header source reads through the
+    /// mailbox like a listed message, a hit on a saved original reads that original.
+    /// </summary>
+    internal async Task<MailMessageWindowSession> CreateSearchMessageSessionAsync(Guid mailboxId, RetainedSearchHit hit,
+        CancellationToken token)
+    {
+        var boxes = await _catalog.RetainedMailboxesAsync(token).ConfigureAwait(false);
+        var box = boxes.SingleOrDefault(x => x.Id == mailboxId) ?? throw new ProviderMailboxException("unknown_mailbox");
+        Func<CancellationToken, Task<ProviderOpenedMessage>> read;
+        if (hit.Source is RetainedSearchSource source)
+        {
+            var header = await ResolveSearchHeaderAsync(box, source, token).ConfigureAwait(false);
+            read = t => OpenMessageAsync(box, header, t);
+        }
+        else
+        {
+            read = async t =>
+            {
+                var store = await StoreAsync(box).ConfigureAwait(false);
+                var saved = await OpenRetainedSearchHitAsync(box, store, hit, t).ConfigureAwait(false);
+                Reading.HtmlMailDocument? html = null;
+                try { html = await ReadHtmlPresentationAsync(box, store, saved, t).ConfigureAwait(false); } catch (LocalStore.LocalMailStoreException) { }
+                return Present(store, saved, true, html);
+            };
+        }
+        return new MailMessageWindowSession(hit.Id.ToString("N"), hit.Subject, hit.Received, read, _ => Task.CompletedTask);
+    }
+
+    // ---- Rules ----
+
+    internal Task<IReadOnlyList<MailRule>> ListRulesAsync(ProviderMailbox box, CancellationToken token = default) =>
+        _catalog.RulesAsync(box, token);
+
+    internal async Task<MailRule> SaveMailRuleAsync(ProviderMailbox box, MailRule rule, long expectedRevision,
+        CancellationToken token = default)
+    {
+        var saved = await _catalog.SaveRuleAsync(box, rule, expectedRevision, token).ConfigureAwait(false);
+        NotifyRulesChanged();
+        return saved;
+    }
+
+    internal async Task DeleteMailRuleAsync(ProviderMailbox box, Guid ruleId, long expectedRevision,
+        CancellationToken token = default)
+    {
+        await _catalog.DeleteRuleAsync(box, ruleId, expectedRevision, token).ConfigureAwait(false);
+        NotifyRulesChanged();
+    }
+
+    /// <summary>Counts the folder's known local headers the rule matches; nothing is changed.</summary>
+    internal async Task<MailRulePreview> PreviewMailRuleAsync(ProviderMailbox box, MailRule rule,
+        CancellationToken token = default)
+    {
+        rule.Validate();
+        if (rule.MailboxId != box.Id || rule.ConnectionId != box.ConnectionId) throw new ProviderMailboxException("invalid_rule");
+        var snapshot = await _catalog.LocalHeadersAsync(box, rule.Folder, token).ConfigureAwait(false);
+        return new MailRulePreview(snapshot.Headers.Count(rule.Matches), snapshot.Headers.Count, snapshot.Complete);
+    }
+
+    internal Task<IReadOnlyList<MailRuleActivity>> RuleActivityAsync(ProviderMailbox box, CancellationToken token = default) =>
+        _catalog.RuleActivityAsync(box, token);
+
+    /// <summary>The rule engine's last word on this mailbox, or the standing notice when it has none.</summary>
+    internal string RuleEngineStatus(ProviderMailbox box) =>
+        _ruleStatus.TryGetValue(box.Id, out var status) && !string.IsNullOrWhiteSpace(status)
+            ? status
+            : "Rules run on this PC while SelveNex is running.";
+}
