@@ -25,23 +25,9 @@ internal sealed partial class ProviderMailboxManager
         try { RulesChanged?.Invoke(this, EventArgs.Empty); } catch { }
     }
 
-    // ---- Mailbox presentation, removal and Get Mail coverage ----
-
-    internal Task<MailboxPresentationPreferences> MailboxPresentationAsync(CancellationToken token) =>
-        _catalog.MailboxPresentationAsync(token);
-
-    /// <summary>Saves the main mailbox and the order, then tells every window showing them.</summary>
-    internal async Task<MailboxPresentationPreferences> SaveMailboxPresentationAsync(MailboxPresentationPreferences expected,
-        IReadOnlyList<Guid> mailboxOrder, Guid? mainMailboxId, CancellationToken token)
-    {
-        var saved = await _catalog.SaveMailboxPresentationAsync(expected, mailboxOrder, mainMailboxId, token).ConfigureAwait(false);
-        try { PresentationChanged?.Invoke(this, EventArgs.Empty); } catch { }
-        return saved;
-    }
-
-    /// <summary>Removes the mailbox from this PC; tracked so disposal waits for it.</summary>
-    internal Task RemoveMailboxAsync(ProviderMailbox box, CancellationToken token) =>
-        Track(RemoveMailboxCoreAsync(box, token), token);
+    // ---- Get Mail coverage ----
+    // (MailboxPresentationAsync, SaveMailboxPresentationAsync and RemoveMailboxAsync, which the
+    // windows call too, are written with the workspace and manager parts.)
 
     internal Task<IReadOnlyList<MailboxRetentionFolder>> MailboxCoverageAsync(ProviderMailbox box, Guid run, int start,
         CancellationToken token) => _catalog.MailboxCoverageAsync(box, run, start, token);
