@@ -1,6 +1,5 @@
 using SelveNex.Intelligence;
 using SelveNex.Rules;
-using SelveNex.Workspace;
 
 namespace SelveNex.Providers;
 
@@ -58,32 +57,28 @@ internal sealed partial class ProviderMailboxManager
         RetainedSearchRequest request, CancellationToken token) => _catalog.HiddenSearchHitsAsync(box, hits, request, token);
 
     /// <summary>
-    /// A message window session for a search hit: a hit with a header source reads through the
-    /// mailbox like a listed message, a hit on a saved original reads that original.
+    /// How a message window reads a search hit: a hit with a header source reads through the
+    /// mailbox like a listed message, a hit on a saved original reads that original. The header is
+    /// resolved (and the mailbox found) before the reader is handed out.
     /// </summary>
-    internal async Task<MailMessageWindowSession> CreateSearchMessageSessionAsync(Guid mailboxId, RetainedSearchHit hit,
-        CancellationToken token)
+    internal async Task<Func<CancellationToken, Task<ProviderOpenedMessage>>> SearchHitReaderAsync(Guid mailboxId,
+        RetainedSearchHit hit, CancellationToken token)
     {
         var boxes = await _catalog.RetainedMailboxesAsync(token).ConfigureAwait(false);
         var box = boxes.SingleOrDefault(x => x.Id == mailboxId) ?? throw new ProviderMailboxException("unknown_mailbox");
-        Func<CancellationToken, Task<ProviderOpenedMessage>> read;
         if (hit.Source is RetainedSearchSource source)
         {
             var header = await ResolveSearchHeaderAsync(box, source, token).ConfigureAwait(false);
-            read = t => OpenMessageAsync(box, header, t);
+            return t => OpenMessageAsync(box, header, t);
         }
-        else
+        return async t =>
         {
-            read = async t =>
-            {
-                var store = await StoreAsync(box).ConfigureAwait(false);
-                var saved = await OpenRetainedSearchHitAsync(box, store, hit, t).ConfigureAwait(false);
-                Reading.HtmlMailDocument? html = null;
-                try { html = await ReadHtmlPresentationAsync(box, store, saved, t).ConfigureAwait(false); } catch (LocalStore.LocalMailStoreException) { }
-                return Present(store, saved, true, html);
-            };
-        }
-        return new MailMessageWindowSession(hit.Id.ToString("N"), hit.Subject, hit.Received, read, _ => Task.CompletedTask);
+            var store = await StoreAsync(box).ConfigureAwait(false);
+            var saved = await OpenRetainedSearchHitAsync(box, store, hit, t).ConfigureAwait(false);
+            Reading.HtmlMailDocument? html = null;
+            try { html = await ReadHtmlPresentationAsync(box, store, saved, t).ConfigureAwait(false); } catch (LocalStore.LocalMailStoreException) { }
+            return Present(store, saved, true, html);
+        };
     }
 
     // ---- Rules ----

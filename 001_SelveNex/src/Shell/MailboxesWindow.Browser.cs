@@ -828,3 +828,15 @@ public partial class MailboxesWindow
         search.Phrase.Focus();
     }
 }
+
+/// <summary>The message window session MailboxesWindow opens a search hit in.</summary>
+internal static class SearchMessageSessions
+{
+    /// <summary>Reads the hit as the manager resolves it; opening a hit marks nothing read.</summary>
+    internal static async Task<MailMessageWindowSession> CreateSearchMessageSessionAsync(this ProviderMailboxManager manager,
+        Guid mailboxId, SelveNex.Intelligence.RetainedSearchHit hit, CancellationToken token)
+    {
+        var read = await manager.SearchHitReaderAsync(mailboxId, hit, token);
+        return new MailMessageWindowSession(hit.Id.ToString("N"), hit.Subject, hit.Received, read, _ => Task.CompletedTask);
+    }
+}
