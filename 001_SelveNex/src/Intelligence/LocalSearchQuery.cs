@@ -14,6 +14,7 @@ internal sealed class LocalSearchQuery
     }
     internal bool HasFolderScope => _folders is not null;
     internal bool IncludesFolder(string path) => _folders is null || _folders.Contains(path);
+    internal bool ContainsFolder(string path, Func<string, string> normalize) => _folders is null || _folders.Any(f => normalize(f) == normalize(path));
     internal IReadOnlyList<LocalSearchClause> Clauses { get; }
     internal bool TargetsTrash =>
         Clauses.Any(c => c.Field == MailSearchField.Folder && IsTrash(c.Value));

@@ -525,4 +525,44 @@ internal sealed partial class ProviderMailboxCatalog
         tx.Commit();
         return true;
     }, token);
+
+    // ---- Search index source ----
+
+    /// <summary>
+    /// One page of the header stream for the search index. The initial pass walks the saved
+    /// headers newest row first from the boundary (positions are row ids, as the uncovered bound
+    /// of a header search expects); later passes follow search_header_changes after it. A change
+    /// whose header is gone is returned as removed; the folder-wide '#visibility' row only moves
+    /// the cursor.
+    /// </summary>
+    internal Task<IndexSourcePage> ReadSearchIndexHeadersAsync(ProviderMailbox box, bool initial, long boundary,
+        int limit, CancellationToken token) => RunRead(c =>
+    {
+        using var tx = c.BeginTransaction(true);
+        RequireProfile(c, tx, box);
+        string owner = Key(box.Id), prefix = Key(box.ConnectionId) + "/";
+        using var command = Command(c, tx, initial
+            ? "SELECT rowid,item_key,protected_value FROM provider_items WHERE kind='header' AND owner=$o AND rowid<=$b ORDER BY rowid DESC LIMIT $l;"
+            : "SELECT j.sequence,j.item_key,h.protected_value FROM search_header_changes j LEFT JOIN provider_items h ON h.kind='header' AND h.owner=j.owner AND h.item_key=j.item_key WHERE j.owner=$o AND j.sequence>$b ORDER BY j.sequence LIMIT $l;",
+            new (string, object)[] { ("$o", owner), ("$b", boundary), ("$l", limit + 1) });
+        using var reader = command.ExecuteReader();
+        var documents = new List<LocalIndexDocument>();
+        var removed = new List<string>();
+        long first = 0, last = boundary;
+        int rows = 0;
+        bool more = false;
+        while (reader.Read())
+        {
+            token.ThrowIfCancellationRequested();
+            if (rows == limit) { more = true; break; }
+            last = reader.GetInt64(0);
+            if (rows++ == 0) first = last;
+            string key = reader.GetString(1);
+            if (!key.StartsWith(prefix, StringComparison.Ordinal)) continue;
+            if (reader.IsDBNull(2)) { removed.Add(key); continue; }
+            var header = Decode<ProviderHeader>((byte[])reader.GetValue(2), "header", owner, key);
+            documents.Add(new LocalIndexDocument(key, LocalSearchDocument.FromHeader(header, box).ToIndexFields(), false));
+        }
+        return new IndexSourcePage(documents, removed, last, more, rows, first);
+    }, token, false);
 }

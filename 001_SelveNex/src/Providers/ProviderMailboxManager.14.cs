@@ -118,6 +118,15 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 catch (Exception) { }
             }
         }
+
+        // One source page: headers from the catalog, originals from the local store.
+        async Task<(IndexSourcePage Page, LocalSearchSourceWindow Source)> NextAsync(long begin, CancellationToken ct)
+        {
+            var page = store == null
+                ? await _catalog.ReadSearchIndexHeadersAsync(box, restore, begin, LocalIndexResources.Current.MaxReadBatchItems, ct).ConfigureAwait(false)
+                : await store.ReadSearchIndexOriginalsAsync(box, restore, begin, slot.Settings?.AttachmentContents == true, ct).ConfigureAwait(false);
+            return (page, new LocalSearchSourceWindow());
+        }
     }
 
     public async Task<ProviderPage> ReadProviderPageAsync(ProviderMailbox box, string folder, ProviderPageCursor cursor)
