@@ -11,6 +11,9 @@ internal sealed partial class ProviderMailboxManager
     Task<RetainedSearchPreview> IRetainedMailSearch.ReadPreviewAsync(Guid mailboxId, RetainedSearchHit hit, CancellationToken token)
         => ReadSearchPreviewAsync(mailboxId, hit, token);
 
+    /// <summary>Removes a mailbox, its session, saved mail and credential (RemoveMailboxCoreAsync in .8).</summary>
+    internal Task RemoveMailboxAsync(ProviderMailbox box, CancellationToken token) => Track(RemoveMailboxCoreAsync(box, token), token);
+
     private bool IsLocallyRemoved(ProviderMailbox box) => _removedMailboxPins.ContainsKey(box.Id);
 
     /// <summary>Throws when the mailbox's live session is no longer the one the work started with.</summary>

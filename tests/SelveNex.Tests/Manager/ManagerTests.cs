@@ -1,24 +1,29 @@
 using MailKit;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using SelveNex.Accounts;
+using SelveNex.Archives;
 using SelveNex.Providers;
+using SelveNex.Tests.Accounts;
 using static SelveNex.Tests.Providers.MailServers;
 
 namespace SelveNex.Tests.Manager;
 
 /// <summary>
-/// The mail engine (ProviderMailboxManager) opened through its factories as the composition root
+/// The mail engine (ProviderMailboxManager) opened through its factories as MailCompositionRoot
 /// opens it, against the local dovecot and postfix; each test has its own user (mgr1..mgr6).
 /// </summary>
 public sealed class ManagerTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
+    /// <summary>A WorkMailManagerFactory over a temporary root; a restart opens a new one on the same root.</summary>
     private sealed class Engine : IAsyncDisposable
     {
         internal readonly string Root = Path.Combine(Path.GetTempPath(), "selvenex-manager-" + Guid.NewGuid().ToString("N"));
         internal WorkMailManagerFactory Factory;
-        internal ProviderMailboxManager Manager = null!;
         internal Engine() => Factory = new WorkMailManagerFactory(Root);
-        internal async Task<ProviderMailboxManager> OpenAsync() => Manager = await Factory.OpenAsync(None);
+        internal Task<ProviderMailboxManager> OpenAsync() => Factory.OpenAsync(None);
         internal async Task<ProviderMailboxManager> RestartAsync()
         {
             await Factory.DisposeAsync();
@@ -32,35 +37,212 @@ public sealed class ManagerTests
         }
     }
 
-    private static Task<ProviderMailbox> ConnectImapAsync(ProviderMailboxManager manager, string user) =>
-        manager.ConnectAsync("Work", Address(user), Custom(user).Selector(), Secret(user + "-pass"), null, None);
+    private static Task<ProviderMailbox> ConnectImapAsync(ProviderMailboxManager manager, string user, ProviderMailbox? reconnect = null, bool? remember = null) =>
+        manager.ConnectAsync("Work", Address(user), Custom(user).Selector(), Secret(user + "-pass"), reconnect, None, remember);
 
-    private static async Task<ProviderHeader> FindAsync(ProviderMailboxManager manager, ProviderMailbox box, string folder, string subject)
+    private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> read, string what) where T : class
     {
-        for (var attempt = 0; attempt < 50; attempt++)
+        for (var attempt = 0; attempt < 100; attempt++)
         {
-            var page = await manager.ReadPageAsync(box, folder, null!, None);
-            if (page.Items.FirstOrDefault(h => h.Subject == subject) is { } found) return found;
+            if (await read() is { } value) return value;
             await Task.Delay(200);
         }
-        throw new Xunit.Sdk.XunitException("not found: " + subject);
+        throw new Xunit.Sdk.XunitException("Timed out waiting for " + what);
+    }
+
+    private static Task<ProviderHeader> FindAsync(ProviderMailboxManager manager, ProviderMailbox box, string folder, string subject) =>
+        EventuallyAsync(async () => (await manager.ReadPageAsync(box, folder, null!, None)).Items.FirstOrDefault(h => h.Subject == subject), subject);
+
+    private static async Task SendAsync(string user, string subject)
+    {
+        using var smtp = new SmtpClient();
+        await smtp.ConnectAsync("localhost", 587, SecureSocketOptions.StartTls);
+        await smtp.AuthenticateAsync(Address(user), user + "-pass");
+        await smtp.SendAsync(Message(user, user, subject));
+        await smtp.DisconnectAsync(true);
     }
 
     [Fact]
-    public async Task AConnectedImapMailboxBrowsesAndOpensAMessageOnceFromTheLocalStore()
+    public async Task TheFactoriesOpenTheEngineOnlyWhereTheyMay()
+    {
+        await using (var engine = new Engine())
+        {
+            var manager = await engine.OpenAsync();
+            Assert.Same(manager, await engine.Factory.OpenAsync(None));
+            Assert.Empty(await manager.MailboxesAsync(None));
+        }
+        var disabled = await Assert.ThrowsAsync<ProviderMailboxException>(() => new DisabledMailboxManagerFactory().OpenAsync(None));
+        Assert.Equal("not_enabled", disabled.Code);
+
+        using var temp = new TempFolder();
+        var (account, _, _) = await MailAccountSessionTests.SignedInAsync(temp);
+        await using var _1 = account;
+        // The composition root's key-access callback.
+        Func<CancellationToken, Task<ArchiveKeyAccess>> keys = async token =>
+        {
+            var access = await account.GetReadAccessAsync(account.Profile!.Subject, token);
+            return access is null ? null! : new ArchiveKeyAccess(access.Subject, access.Token, access.ExpiresAt, access.Revoked);
+        };
+        await using var archive = new PortableArchiveService(new ArchiveKeyRecoveryTransport(), keys, temp["device"]);
+        await using var portable = new PortableMailboxManagerFactory(archive, getMailAtStartup: () => false);
+        await Assert.ThrowsAsync<PortableArchiveException>(() => portable.OpenAsync(None));
+        await archive.CreateAsync(temp["archive"]);
+        var opened = await portable.OpenAsync(None);
+        Assert.True(File.Exists(Path.Combine(temp["archive"], "provider-catalog.db")));
+        Assert.Empty(await opened.MailboxesAsync(None));
+    }
+
+    [Fact]
+    public async Task ImapPop3AndWorkMailConnectReconnectDisconnectAndRemove()
+    {
+        await using var engine = new Engine();
+        var manager = await engine.OpenAsync();
+        var imap = await ConnectImapAsync(manager, "mgr2");
+        Assert.True(manager.CanAct(imap));
+        Assert.Equal(imap, await ConnectImapAsync(manager, "mgr2", imap));
+        var wrong = await Assert.ThrowsAsync<ProviderMailboxException>(() =>
+            manager.ConnectAsync("Work", Address("mgr2"), Custom("mgr2").Selector(), Secret("wrong"), imap, None));
+        Assert.Equal("authentication_failed", wrong.Code);
+
+        var pop = new CustomMailConnection(CustomMailProtocol.Pop3, "localhost", 995, MailTlsMode.SslOnConnect,
+            Address("mgr3"), "localhost", 587, MailTlsMode.StartTls, Address("mgr3"));
+        var pop3 = await manager.ConnectAsync("Pop", Address("mgr3"), pop.Selector(), Secret("mgr3-pass"), null, None);
+        Assert.Contains(await manager.FoldersAsync(pop3, None), f => f.Path == "INBOX");
+        var workMail = await manager.ConnectAsync("WorkMail", Address("mgr4"), "us-east-1", Secret("mgr4-pass"), null, None);
+        Assert.Equal(3, (await manager.MailboxesAsync(None)).Count);
+
+        await manager.DisconnectAsync(workMail);
+        Assert.False(manager.CanAct(workMail));
+        await manager.RemoveMailboxAsync(pop3, None);
+        Assert.DoesNotContain(pop3, await manager.MailboxesAsync(None));
+        Assert.True(await manager.IsRemovedAsync(pop3, None));
+    }
+
+    [Fact]
+    public async Task ARememberedPasswordReconnectsAfterARestart()
+    {
+        await using var engine = new Engine();
+        var credentials = new DeviceMailboxCredentials(Guid.NewGuid(), Path.Combine(engine.Root, "credentials"));
+        var manager = await engine.OpenAsync();
+        manager.StartAutomaticSync(credentials, startAutomatically: false);
+        var box = await ConnectImapAsync(manager, "mgr5", remember: true);
+
+        manager = await engine.RestartAsync();
+        Assert.False(manager.CanAct(box));
+        manager.StartAutomaticSync(credentials, TimeSpan.FromSeconds(1));
+        await EventuallyAsync(() => Task.FromResult(manager.CanAct(box) ? box : null), "automatic reconnect");
+    }
+
+    [Fact]
+    public async Task AMessageIsDownloadedOnceAndThenServedFromTheLocalStore()
     {
         await using var engine = new Engine();
         var manager = await engine.OpenAsync();
         using var raw = await RawAsync("mgr1", "mgr1-pass");
         var folder = await SeedAsync(raw, "mgr1", "browse", 2);
-
         var box = await ConnectImapAsync(manager, "mgr1");
-        Assert.Equal(box, Assert.Single(await manager.MailboxesAsync(None)));
         Assert.Contains(await manager.FoldersAsync(box, None), f => f.Path == folder);
         var header = await FindAsync(manager, box, folder, "browse1");
         Assert.Contains(await manager.CachedPageAsync(box, folder, null, None), h => h.Subject == "browse1");
 
-        var opened = await manager.OpenMessageAsync(box, header, None);
-        Assert.Contains("Body of browse1", opened.Body);
+        var first = await manager.OpenMessageAsync(box, header, None);
+        Assert.Contains("Body of browse1", first.Body);
+        await manager.DisconnectAsync(box);
+        var again = await manager.OpenMessageAsync(box, header, None);
+        Assert.True(again.FromCache);
+        Assert.Equal(first.Body, again.Body);
+        Assert.Contains((await manager.LocalFolderHeadersAsync(box, folder, None)).Headers, h => h.Subject == "browse1");
+    }
+
+    [Fact]
+    public async Task ActionsReachTheServerAndSurviveARestart()
+    {
+        await using var engine = new Engine();
+        var manager = await engine.OpenAsync();
+        using var raw = await RawAsync("mgr6", "mgr6-pass");
+        var folder = await SeedAsync(raw, "mgr6", "act", 3);
+        var box = await ConnectImapAsync(manager, "mgr6");
+        var read = await FindAsync(manager, box, folder, "act0");
+        var flag = await FindAsync(manager, box, folder, "act1");
+        var move = await FindAsync(manager, box, folder, "act2");
+
+        await manager.ExecuteActionAsync(box, read, MailMessageAction.MarkRead, null, None);
+        await manager.ExecuteActionAsync(box, flag, MailMessageAction.Flag, null, None);
+        var moved = await manager.ExecuteActionAsync(box, move, MailMessageAction.Move, "INBOX", None);
+        Assert.Equal("INBOX", moved.Destination);
+        Assert.Equal(2, await CountAsync(raw, folder));
+        var f = await raw.GetFolderAsync(folder);
+        await f.OpenAsync(FolderAccess.ReadOnly);
+        var flags = (await f.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope))
+            .ToDictionary(s => s.Envelope.Subject, s => s.Flags!.Value);
+        await f.CloseAsync();
+        Assert.True(flags["act0"].HasFlag(MessageFlags.Seen));
+        Assert.True(flags["act1"].HasFlag(MessageFlags.Flagged));
+
+        manager = await engine.RestartAsync();
+        await ConnectImapAsync(manager, "mgr6", box);
+        var cached = await manager.CachedPageAsync(box, folder, null, None);
+        Assert.False(cached.Single(h => h.Subject == "act0").Unread);
+        Assert.True(cached.Single(h => h.Subject == "act1").Flagged);
+        Assert.DoesNotContain(cached, h => h.Subject == "act2");
+    }
+
+    [Fact]
+    public async Task WholeFolderActionsAndServerFolderDeletion()
+    {
+        await using var engine = new Engine();
+        var manager = await engine.OpenAsync();
+        using var raw = await RawAsync("mgr1", "mgr1-pass");
+        var folder = await SeedAsync(raw, "mgr1", "whole", 3);
+        var doomed = await SeedAsync(raw, "mgr1", "doomed", 1);
+        var box = await ConnectImapAsync(manager, "mgr1");
+        await FindAsync(manager, box, folder, "whole0");
+
+        var discarded = await manager.PrepareFolderActionAsync(box, folder, MailMessageAction.MarkRead, null, None);
+        manager.DiscardFolderActionPlan(discarded);
+        await Assert.ThrowsAsync<ProviderMailboxException>(() => manager.ExecuteFolderActionAsync(discarded, null, None));
+        var plan = await manager.PrepareFolderActionAsync(box, folder, MailMessageAction.MarkRead, null, None);
+        Assert.Equal(3, plan.Count);
+        var result = await manager.ExecuteFolderActionAsync(plan, null, None);
+        Assert.True(result.Succeeded);
+        var f = await raw.GetFolderAsync(folder);
+        await f.OpenAsync(FolderAccess.ReadOnly);
+        Assert.Empty(await f.SearchAsync(MailKit.Search.SearchQuery.NotSeen));
+        await f.CloseAsync();
+
+        var review = await manager.ReviewFolderDeletionAsync(box, doomed, None);
+        await manager.DeleteReviewedFolderAsync(review, None);
+        Assert.DoesNotContain((await raw.GetFolder(raw.PersonalNamespaces[0]).GetSubfoldersAsync()), x => x.FullName == doomed);
+
+        var removal = await manager.PrepareFolderRemovalAsync(box, folder, MailMessageAction.Delete, None);
+        var queued = await manager.QueueFolderRemovalAsync(removal, None);
+        Assert.Equal(3, queued.Count);
+        await EventuallyAsync(async () => await CountAsync(raw, folder) == 0 ? "" : null, "queued delete synced");
+    }
+
+    [Fact]
+    public async Task GetMailRetainsFoldersAndPicksUpNewMail()
+    {
+        await using var engine = new Engine();
+        var manager = await engine.OpenAsync();
+        using var raw = await RawAsync("mgr3", "mgr3-pass");
+        var folder = await SeedAsync(raw, "mgr3", "keep", 3);
+        var box = await ConnectImapAsync(manager, "mgr3");
+        await manager.RetainFolderAsync(box, folder, true);
+        var job = await manager.RetentionStatusAsync(box, folder, None);
+        Assert.True(job!.Finished);
+        Assert.Equal(3, job.Retained);
+        Assert.Contains((await manager.DownloadCoverageAsync(box, None)).Folders, c => c.Path == folder);
+
+        manager.PauseRetention(box);
+        await Assert.ThrowsAnyAsync<Exception>(() => manager.RetainMailboxAsync(box, true, false));
+        manager.ResumeAutomaticSync(box);
+        await manager.RetainMailboxAsync(box, true, false);
+        Assert.True((await manager.MailboxRetentionStatusAsync(box, None))!.Job.Ended);
+
+        manager.StartAutomaticSync(new DeviceMailboxCredentials(Guid.NewGuid(), Path.Combine(engine.Root, "credentials")), TimeSpan.FromSeconds(1));
+        var subject = "auto-" + Guid.NewGuid().ToString("N");
+        await SendAsync("mgr3", subject);
+        await EventuallyAsync(async () => (await manager.CachedPageAsync(box, "INBOX", null, None)).FirstOrDefault(h => h.Subject == subject), "automatic sync");
     }
 }
