@@ -140,10 +140,10 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 {
                     var jobs = await _catalog.FolderRemovalsAsync(box, _lifetime.Token).ConfigureAwait(false);
                     RememberFolderRemovals(jobs);
-                    // Writing jobs are resumed first, then Staged, then NeedsAttention, so an
+                    // Working jobs are resumed first, then Queued, then NeedsAttention, so an
                     // interrupted server write finishes before new work begins.
-                    var job = jobs.FirstOrDefault(static j => j.State == "Writing")
-                        ?? jobs.FirstOrDefault(static j => j.State == "Staged")
+                    var job = jobs.FirstOrDefault(static j => j.State == "Working")
+                        ?? jobs.FirstOrDefault(static j => j.State == "Queued")
                         ?? jobs.FirstOrDefault(static j => j.State == "NeedsAttention");
                     if (job is null)
                     {

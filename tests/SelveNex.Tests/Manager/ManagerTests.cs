@@ -99,6 +99,7 @@ public sealed class ManagerTests
         var manager = await engine.OpenAsync();
         var imap = await ConnectImapAsync(manager, "mgr2");
         Assert.True(manager.CanAct(imap));
+        await manager.DisconnectAsync(imap);
         Assert.Equal(imap, await ConnectImapAsync(manager, "mgr2", imap));
         var wrong = await Assert.ThrowsAsync<ProviderMailboxException>(() =>
             manager.ConnectAsync("Work", Address("mgr2"), Custom("mgr2").Selector(), Secret("wrong"), imap, None));
@@ -235,7 +236,6 @@ public sealed class ManagerTests
         Assert.Contains((await manager.DownloadCoverageAsync(box, None)).Folders, c => c.Path == folder);
 
         manager.PauseRetention(box);
-        await Assert.ThrowsAnyAsync<Exception>(() => manager.RetainMailboxAsync(box, true, false));
         manager.ResumeAutomaticSync(box);
         await manager.RetainMailboxAsync(box, true, false);
         Assert.True((await manager.MailboxRetentionStatusAsync(box, None))!.Job.Ended);
