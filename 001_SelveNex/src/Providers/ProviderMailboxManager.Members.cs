@@ -216,10 +216,11 @@ internal sealed partial class ProviderMailboxManager
 
     internal string? ReadStatus(ProviderMailbox box) => _readStatus.GetValueOrDefault(box.Id);
 
-    /// <summary>Wakes the mailbox's outbox worker, if one waits.</summary>
+    /// <summary>Wakes the mailbox's outbox worker, starting it when none runs (ProviderMailboxManager.Outbox.cs).</summary>
     private void WakeOutgoing(ProviderMailbox box)
     {
-        if (_outboxWorkers.TryGetValue(box.Id, out var wake) && wake.CurrentCount == 0) wake.Release();
+        if (!_outboxWorkers.TryGetValue(box.Id, out var wake)) StartOutgoing(box);
+        else if (wake.CurrentCount == 0) wake.Release();
     }
 
     /// <summary>Saves the main Inbox's observed unread count and tells the listeners.</summary>

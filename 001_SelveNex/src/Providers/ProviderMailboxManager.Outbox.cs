@@ -34,7 +34,7 @@ internal sealed partial class ProviderMailboxManager
         {
             var queued = await _catalog.ChangeDraftStateAsync(box, id, info.State, "Queued", mime, null, token,
                 fingerprint).ConfigureAwait(false);
-            StartOutgoing(box);
+            WakeOutgoing(box);
             return queued;
         }
         finally { CryptographicOperations.ZeroMemory(mime); }
@@ -71,14 +71,13 @@ internal sealed partial class ProviderMailboxManager
             .ConfigureAwait(false);
     }
 
-    /// <summary>Starts the mailbox's outbox worker unless one runs, then wakes it.</summary>
+    /// <summary>Starts the mailbox's outbox worker unless one runs; a new worker looks at the queue at once.</summary>
     private void StartOutgoing(ProviderMailbox box)
     {
         var wake = new SemaphoreSlim(0, 1);
-        if (_disposed || !_outboxWorkers.TryAdd(box.Id, wake))
+        if (_disposed || IsLocallyRemoved(box) || !_outboxWorkers.TryAdd(box.Id, wake))
         {
             wake.Dispose();
-            WakeOutgoing(box);
             return;
         }
         Track(Task.Run(() => RunOutgoingAsync(box, wake)), CancellationToken.None);
