@@ -89,6 +89,12 @@ public sealed class OutboxTests : IAsyncLifetime
         var box = await ConnectAsync("out1");
         var subject = "outbox " + Guid.NewGuid();
         await using var composer = await ComposeAsync(box, "out2", subject);
+        // The draft's private note keeps its revision check, and is dropped once the draft is sent.
+        await composer.Session.FlushAsync();
+        var note = await composer.ReferenceNotes.SaveAsync("call back", 0, None);
+        Assert.Equal(("call back", 1L), (note.Text, note.Revision));
+        Assert.Equal("draft_notes_conflict", (await Assert.ThrowsAsync<ProviderMailboxException>(
+            () => composer.ReferenceNotes.SaveAsync("stale", 0, None))).Code);
 
         var result = await composer.Session.SendAsync();
         Assert.True(result.Succeeded, result.Message);
@@ -100,6 +106,7 @@ public sealed class OutboxTests : IAsyncLifetime
         Assert.Equal((Address("out1"), "Body of " + subject), (arrived.From.Mailboxes.Single().Address, arrived.TextBody.Trim()));
         Assert.Equal(arrived.MessageId, (await ArrivedAsync("out1", "Sent", subject)).MessageId);
         Assert.Equal(subject, (await _manager.ReadOutgoingAsync(box, id, None)).Subject);
+        Assert.Equal(0, (await composer.ReferenceNotes.ReadAsync(None)).Revision);
     }
 
     [Fact]
