@@ -505,11 +505,9 @@ internal sealed partial class RealMailboxWorkspace :
         Guid mailboxId, string folder, CancellationToken token,
         FolderRemovalAdmission? admission = null)
     {
-        if (_disposed || _manager is null || _selected?.Id != mailboxId ||
-            !SameConnection(_selected, _manager.Resolve(mailboxId))) { return; }
-        if (admission?.CloseRequestedAt is not null)
-        { ReplaceVisibleFolder(folder, true); }
-        await SelectFolderAsync(folder, token);
+        // ReconcileFolderRemovalAsync (.6) is the fuller form of this refresh: it settles the
+        // empty-folder preview, the counts and the open list against the admission.
+        await ReconcileFolderRemovalAsync(mailboxId, folder, admission, token);
     }
 
     public SelectedFolderDownloadCoverage? SelectedFolderCoverage { get; private set; }
@@ -568,7 +566,7 @@ internal sealed partial class RealMailboxWorkspace :
         var presentable = snapshot?.Complete == true && _folderPreparationIssue is null &&
             (_selectedExpectedMessages is null || _selectedExpectedMessages == total);
         var saved = savedCount ?? localIndex?.SavedOriginalCount ??
-            snapshot?.Headers.Count(item => item.IsOriginalForDownloadedMessage) ?? 0;
+            snapshot?.Headers.Count(item => item.StoredMessageId is not null) ?? 0;
         var checkedFolder = DownloadCoverage?.Folders.FirstOrDefault(f => f.Path == folder);
         // Verified saved counts replace the local count only when both the message total and
         // membership key still match what was checked; checked() throws if the count exceeds int

@@ -228,8 +228,8 @@ internal sealed partial class RealMailboxWorkspace
             }
 
             ShowNavigationView(new NavigationView(box, folder.Path, sidebarFolders, tree, index, index.Capture,
-                revision, sort, PaginationEnabled, firstPage.Total,
-                firstPage.Anchor, firstPage.Cached, null, null, browseUnreadForSort, "",
+                revision, sort, PaginationEnabled, firstPage.Offset,
+                firstPage.Anchor, firstPage.HasMore, null, null, browseUnreadForSort, "",
                 firstPage.Rows, firstPage.Page), false, null, false);
             // The view now owns the index. Clearing the local stops the finally block from
             // disposing an index that is in use.
