@@ -79,6 +79,7 @@ internal interface IRealMailboxWorkspace : IMailboxDataSource
     string? FolderRemovalStatus { get; }
     FolderRemovalPresentation? SelectedFolderRemoval { get; }
     string? SelectedFolderRemovalCheckIssue { get; }
+    RealMailboxWorkspace.FolderReadPresentation? BeginFolderReadPresentation(Guid mailbox, string folder, bool unread);
 
     // Get Mail and coverage.
     MailFetchProgress? FetchProgress { get; }

@@ -10,7 +10,6 @@ using System.Windows.Input;
 using System.Windows.Data;
 using System.Windows.Media;
 using SelveNex.Intelligence;
-using SelveNex.Preferences;
 using SelveNex.Shell;
 namespace SelveNex.Workspace;
 

@@ -14,17 +14,9 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using SelveNex.Accounts;
-using SelveNex.Accessibility;
-using SelveNex.Contacts;
 using SelveNex;
-using SelveNex.Documents;
-using SelveNex.Editor;
 using SelveNex.Intelligence;
-using SelveNex.Net;
-using SelveNex.Password;
 using SelveNex.Providers;
-using SelveNex.Security;
-using SelveNex.Mailboxes;
 
 namespace SelveNex.Workspace;
 

@@ -13,6 +13,10 @@ using SelveNex.Shell;
 namespace SelveNex.Workspace;
 public partial class MailWorkspacePage : UserControl
 {
+#if SELVENEX_OLDER_MESSAGE_MENU
+ // The older message menu (ShowMessageMenu and its move list) was written against types that exist
+ // nowhere and nothing calls it; the built copy of PopulateContextMoveAsync is in
+ // MailWorkspacePage.Commands.2.cs. It stays here out of the build.
  void ShowMessageMenu(MouseButtonEventArgs e, MessageContext context)
  {
   var row = context.Row;
@@ -104,6 +108,7 @@ public partial class MailWorkspacePage : UserControl
   // folders" appears only when the list is truly empty or loading was cancelled.
   if (moveItem.Items.Count == 0) moveItem.Items.Add(new MenuItem { Header = "No folders", IsEnabled = false });
  }
+#endif
 
  async Task ApplyRealFolderCommand(IRealMailboxWorkspace source, Guid? mailbox, MailboxFolderNode folder, MailMessageAction action)
  {

@@ -1,4 +1,3 @@
-using SelveNex.Contacts;
 using SelveNex.Providers;
 using SelveNex.Shell;
 using MailKit;

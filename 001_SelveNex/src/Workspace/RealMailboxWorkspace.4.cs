@@ -37,7 +37,7 @@ internal sealed partial class RealMailboxWorkspace : IRealMailboxWorkspace, IMai
         Dictionary<string, (ProviderMailbox Box, ProviderHeader Header, MailMessageItem Item)> Rows,
         IReadOnlyList<MailMessageItem> Ordered);
 
-    private sealed record PendingFolderRead(
+    internal sealed record PendingFolderRead(
         Guid Id,
         Guid Mailbox,
         string Folder,
