@@ -15,6 +15,8 @@ namespace SelveNex.Workspace;
 internal sealed class MailRowSurfaceAutomationPeer : FrameworkElementAutomationPeer {
   private readonly MailMessageRowSurface surface;
 
+  public MailRowSurfaceAutomationPeer(MailMessageRowSurface surface) : base(surface) => this.surface = surface;
+
   /// <summary>
   /// A cell is tied to one item and one column, and becomes unavailable once the row is reused for
   /// another item or the column leaves the grid.
