@@ -21,8 +21,19 @@ namespace SelveNex.Workspace
             // One review window is kept per mailbox, connection, folder and action. Opening the
             // same target again activates the existing window instead of creating a second one.
             var target = (session.MailboxId, session.ConnectionId, session.Folder, action);
+            // The window's handlers live on one subscription object (FolderActionSubscription),
+            // which carries the session and page state they need.
+            var subscription = new FolderActionSubscription
+            {
+                page = this,
+                source = source,
+                target = target,
+                session = session,
+                folderName = folderName,
+                action = action,
+            };
             var existing = _folderActionWindows
-                .FirstOrDefault(entry => entry.Value == target)
+                .FirstOrDefault(subscription.MatchesTarget)
                 .Key;
             if (existing is not null)
             {
@@ -38,68 +49,15 @@ namespace SelveNex.Workspace
             {
                 Owner = owner
             };
+            subscription.window = window;
             _folderActionWindows.Add(window, target);
             window.PreparePreviewAsync = PrepareEmptyFolderPreviewAsync;
-            // Captured at Confirming and read at Queued. Only an Empty Folder confirmation leads
-            // to the refresh after queuing.
-            SelveNex.Providers.FolderRemovalReview? confirmedEmpty = null;
-            window.Confirming += (_, review) =>
-            {
-                confirmedEmpty = action == SelveNex.Providers.MailMessageAction.EmptyFolder
-                    ? review
-                    : null;
-                BeginEmptyFolderPreview(review);
-            };
-            window.AdmissionFailed += (_, review) => RejectEmptyFolderPreview(review);
-            window.Queued += (_, admission) =>
-            {
-                if (confirmedEmpty is not null)
-                {
-                    FinishEmptyFolderPreviewAsync(confirmedEmpty, admission);
-                }
-            };
-            // Tracks the last feedback token marked, so repeated progress with the same token
-            // doesn't mark again. Guid.Empty means none has been marked, and then nothing is
-            // dismissed on close.
-            var backgroundFeedback = Guid.Empty;
-            window.ProgressChanged += (_, progress) =>
-            {
-                if (_real is null || progress.FolderFeedbackToken == backgroundFeedback)
-                {
-                    return;
-                }
-
-                backgroundFeedback = progress.FolderFeedbackToken;
-                _real.MarkFolderActionFeedback(
-                    progress.Mailbox,
-                    progress.Folder,
-                    progress.Action,
-                    progress.FolderFeedbackToken);
-            };
-            window.Closed += (_, _) =>
-            {
-                _folderActionWindows.Remove(window);
-                // Background feedback is dismissed on close unless the page is deactivated, so the
-                // folder doesn't keep showing progress for a closed window.
-                if (!_deactivated && backgroundFeedback != Guid.Empty)
-                {
-                    _real?.DismissFolderActionFeedback(session.MailboxId, session.Folder, backgroundFeedback);
-                }
-            };
-            window.Completed += (_, result) =>
-            {
-                if (_deactivated || _real is null)
-                {
-                    return;
-                }
-
-                // The folder refreshes when the action fully or partly succeeded, or when any
-                // message succeeded at all.
-                var refresh = result.Status is SelveNex.Providers.FolderActionStatus.Succeeded
-                                  or SelveNex.Providers.FolderActionStatus.PartiallyCompleted
-                              || result.SuccessCount > 0;
-                _real.CompleteFolderActionAsync(session.MailboxId, folderName, result, refresh, _lifetime.Token);
-            };
+            window.Confirming += subscription.OnEmptyConfirmed;
+            window.AdmissionFailed += subscription.OnEmptyRejected;
+            window.Queued += subscription.OnRemovalAdmitted;
+            window.ProgressChanged += subscription.OnProgress;
+            window.Closed += subscription.OnWindowClosed;
+            window.Completed += subscription.OnCompleted;
             window.Show();
         }
 
@@ -619,6 +577,9 @@ namespace SelveNex.Workspace
             // The notice token is linked to the load token, so cancelling the load also stops
             // progress updates. The finally block cancels it separately to end the notice.
             using var notice = System.Threading.CancellationTokenSource.CreateLinkedTokenSource(pending.Token);
+            // The load's notice, partial presentation and commit run on one RemoteImageLoad, which
+            // checks that the same row and source are still shown.
+            var imageLoad = new RemoteImageLoad { pending = pending, row = row, source = source, notice = notice, page = this };
             LoadMessageImagesButton.IsEnabled = false;
             // With automatic loading on and no visible button, the loading notice is delayed
             // through WaitAndShowImageLoadingAsync rather than shown at once.
@@ -628,16 +589,16 @@ namespace SelveNex.Workspace
             {
                 ShowImageLoadingNotice();
             }
-            var waiting = noticeVisible ? System.Threading.Tasks.Task.CompletedTask : WaitAndShowImageLoadingAsync();
+            var waiting = noticeVisible ? System.Threading.Tasks.Task.CompletedTask : imageLoad.DelayNoticeAsync();
             try
             {
                 try
                 {
                     var result = await _imageLoader!.LoadAsync(
                         displayed,
-                        images => UpdateImageLoadingNoticeAsync(images.Key, images.Failed, pending, notice.Token),
+                        imageLoad.ApplyPartialAsync,
                         pending.Token);
-                    await ImagesCommittedAsync(result.Document);
+                    await imageLoad.ApplyUpdatedImagesAsync(result.Document);
                     // Results are dropped when the load was cancelled or the selection moved on.
                     // They would otherwise describe a different message.
                     if (_deactivated || pending.IsCancellationRequested || !ReferenceEquals(_htmlSelectedRow, row))

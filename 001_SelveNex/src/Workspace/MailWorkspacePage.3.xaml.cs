@@ -241,7 +241,7 @@ public partial class MailWorkspacePage : UserControl
                 await Task.Delay(650, notice.Token);
                 if (!notice.IsCancellationRequested && IsCurrent())
                 {
-                    page.cii();
+                    page.ShowImageLoadingNotice();
                 }
             }
             catch (OperationCanceledException) when (notice.IsCancellationRequested)

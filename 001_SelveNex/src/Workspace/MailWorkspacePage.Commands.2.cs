@@ -515,10 +515,10 @@ public partial class MailWorkspacePage
             Command("ai-reply", "Generate AI response…", context.Session?.Commands is not null,
                 () => GenerateAiResponseContextAsync(context));
             Command("auto-respond", "Auto-_Respond…", context.Session is not null,
-                () => AutoRespondContextAsync(context, SelveNex.Responders.ResponderMode.Live),
+                () => AutoRespondContextAsync(context, SelveNex.Responders.ResponderMode.SendAutomatically),
                 "Choose a responder and confirm automatic replies for this conversation.");
             Command("prepare-ai-replies", "Set up automatic draft replies…", context.Session is not null,
-                () => AutoRespondContextAsync(context, SelveNex.Responders.ResponderMode.Draft),
+                () => AutoRespondContextAsync(context, SelveNex.Responders.ResponderMode.PrepareDrafts),
                 "Prepare responses for your review; nothing sends automatically.");
         }
         menu.Items.Add(new Separator());
