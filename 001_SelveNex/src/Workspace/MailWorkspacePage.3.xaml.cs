@@ -16,6 +16,9 @@ namespace SelveNex.Workspace;
 
 public partial class MailWorkspacePage : UserControl
 {
+#if SELVENEX_OLDER_FOLDER_MENU
+    // The same refresh as the folder menu's Opened handler in CreateFolderContextMenu, which is the
+    // built copy. Kept out of the build.
     private sealed partial class gj
     {
         internal async void RefreshDatabaseStatus(object sender, RoutedEventArgs e)
@@ -51,6 +54,7 @@ public partial class MailWorkspacePage : UserControl
             }
         }
     }
+#endif
 
     private sealed class FolderActionSubscription
     {

@@ -386,7 +386,6 @@ public partial class MailWorkspacePage
         RealFolders.PreviewMouseRightButtonDown += FolderContext_Down;
         RealFolders.PreviewMouseRightButtonUp += FolderContext_Up;
         RealFolders.PreviewKeyDown += FolderContext_Key;
-        RealFolders.PreviewMouseDown += RetrySelectedFolder_Click;
     }
 
     private void DeactivateFolderContextMenus()
@@ -399,9 +398,12 @@ public partial class MailWorkspacePage
         RealFolders.PreviewMouseRightButtonDown -= FolderContext_Down;
         RealFolders.PreviewMouseRightButtonUp -= FolderContext_Up;
         RealFolders.PreviewKeyDown -= FolderContext_Key;
-        RealFolders.PreviewMouseDown -= RetrySelectedFolder_Click;
     }
 
+#if SELVENEX_OLDER_FOLDER_RETRY
+    // Written for the other workspace design (tree items whose DataContext is a mailbox id, and
+    // RetryableSelectedFolderActionAt/ShowFolderAsync/SetFilterAsync on the workspace); this
+    // workspace retries a folder check from the empty-folder state instead. Kept out of the build.
     private async void RetrySelectedFolder_Click(object sender, MouseButtonEventArgs args)
     {
         // A retry click only acts when the pressed container is the selected mailbox. This avoids
@@ -424,6 +426,7 @@ public partial class MailWorkspacePage
         }
         catch (OperationCanceledException) { }
     }
+#endif
 
     private void FolderContext_Down(object sender, MouseButtonEventArgs args)
     {
@@ -496,29 +499,25 @@ public partial class MailWorkspacePage
         // A folder node with an empty mailbox id is resolved against the currently selected
         // mailbox.
         var mailbox = folder.MailboxId == Guid.Empty ? source?.SelectedMailbox?.Id : folder.MailboxId;
-        // This is re-evaluated on each call, so rules and resync read the list state at the time
-        // of use. It requires a truncated list with no pending searches, no text, sent or unread
-        // filter, no filtered count and the folder absent from source.Folders.
-        bool DownloadSelectionCovers() =>
-            source?.MessagesTruncated is true && !source.MessageSearchPending &&
-            !source.NewMessageSearchPending && _filteredMessageCount == 0 &&
-            !((_unreadOnly && !source.ListMessagesOnUnreadFolders) ||
-              !string.IsNullOrWhiteSpace(_messageText) || _sentSearch) &&
-            source.Folders.All(f => f.FullPath != folder.Path);
+        // FolderContextMenus.Create takes open, refresh, the folder commands, expand/collapse, the
+        // status line and search, in that order.
         var menu = FolderContextMenus.Create(folder.Name, folder.Path,
-            folder.CanOpen && DownloadSelectionCovers(), folder.Children.Count > 0,
-            () => PerformRealFolderActionAsync(MailFolderAction.ShowRestore),
-            () => PerformRealFolderActionAsync(MailFolderAction.RepairNotice),
-            action => PerformRealFolderActionAsync(action),
-            sortNewFirst => _ = source!.SetSortAsync(
-                new MailFolderSort(MailFolderSortField.Received, sortNewFirst, false),
-                _lifetime.Token).AsTask(), SetStatus,
-            async () => await Task.Run(() => source!.FolderResyncProposalText(mailbox!.Value,
-                folder.Path ?? folder.Name, DownloadSelectionCovers() &&
-                !_real!.AnyFolderActivityPending && _real.DownloadingAccount == null)),
-            () => CheckArchiveLocationAsync(folder.Path));
+            folder.CanOpen && mailbox is not null, folder.Children.Count > 0,
+            () => mailbox is Guid open ? source!.SelectMailboxFolderAsync(open, folder.Path, _lifetime.Token) : Task.CompletedTask,
+            async () =>
+            {
+                if (mailbox is not Guid refresh) return;
+                await source!.SelectMailboxFolderAsync(refresh, folder.Path, _lifetime.Token);
+                await source.LoadPageAsync(false, _lifetime.Token);
+            },
+            action => ApplyRealFolderCommand(source!, mailbox, folder, action),
+            expanded => { if (container is not null) container.IsExpanded = expanded; },
+            SetStatus,
+            mailbox is Guid searched
+                ? (Func<Task>)(() => { FolderSearchRequested?.Invoke(searched, folder.Path); return Task.CompletedTask; })
+                : null);
         menu.Items.Add(new Separator());
-        var rules = new MenuItem { Header = "Rules for this folder…", IsEnabled = folder.CanOpen && DownloadSelectionCovers() };
+        var rules = new MenuItem { Header = "Rules for this folder…", IsEnabled = folder.CanOpen };
         rules.Click += (_, _) =>
         {
             // Rules are raised only when a mailbox id could be resolved; otherwise the click does
