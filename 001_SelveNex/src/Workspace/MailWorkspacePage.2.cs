@@ -144,6 +144,8 @@ namespace SelveNex.Workspace
             }
 
             _real.BeginEmptyFolderPreview(review);
+            // Search results hide the reviewed messages while the empty is pending.
+            FolderRemovalCommand.ReportSearchVisibility(review, null);
         }
 
         internal void RejectEmptyFolderPreview(SelveNex.Providers.FolderRemovalReview review)
@@ -154,6 +156,7 @@ namespace SelveNex.Workspace
             }
 
             _real?.RejectEmptyFolderPreview(review);
+            FolderRemovalCommand.ReportSearchVisibility(review, false);
             // A selection is restored only when the view context is unchanged, nothing else got
             // selected, and the message still exists.
             if (_emptyFolderSelections.Remove(
@@ -177,13 +180,14 @@ namespace SelveNex.Workspace
             // The saved selection is dropped once the removal is admitted. It is no longer needed
             // for recovery.
             _emptyFolderSelections.Remove(review.ReviewId);
+            FolderRemovalCommand.ReportSearchVisibility(review, true);
             return _deactivated || _real is null
                 ? System.Threading.Tasks.Task.CompletedTask
-                : _real.RefreshAfterFolderRemovalAsync(
+                : FolderRemovalCommand.TrackConfirmedEmpty(_real.RefreshAfterFolderRemovalAsync(
                     review.Mailbox.Id,
                     review.Folder,
                     _lifetime.Token,
-                    admission);
+                    admission));
         }
 
         internal void RefreshFolderReadFilter(
