@@ -327,6 +327,12 @@ public partial class MailWorkspacePage : System.Windows.Controls.UserControl
       e.Handled = true;
       RealSearch_Click(sender, e);
     }
+    // The preview filters as the user types; Enter opens the full search.
+    else if (_real is null && e.Key == Key.Enter)
+    {
+      e.Handled = true;
+      SearchRequested?.Invoke(this, EventArgs.Empty);
+    }
   }
 
   private void RetryOriginal_Click(object sender, RoutedEventArgs args) => ReadRealSelection();
