@@ -1,5 +1,3 @@
-using MimeKit;
-
 namespace SelveNex.Providers;
 
 // Members the main mail workspace (Workspace/RealMailboxWorkspace) calls that no manager part
@@ -91,39 +89,6 @@ internal sealed partial class ProviderMailboxManager
         var bounded = MailDownloadConcurrency.ForCpu(limit);
         _folderWorkerLimits[box.Id] = bounded;
         _reconnectWorkerLimits[box.Id] = bounded;
-    }
-
-    /// <summary>
-    /// Presents a message waiting in the outbox (queued, sending or failed) from its saved outgoing
-    /// MIME, for the outbox's preview.
-    /// </summary>
-    internal async Task<ProviderOpenedMessage> ReadOutgoingAsync(ProviderMailbox box, string id, CancellationToken token)
-    {
-        var bytes = await _catalog.ReadPayloadAsync(box, "outgoing", id, token).ConfigureAwait(false)
-            ?? throw new ProviderMailboxException("draft_missing");
-        try
-        {
-            using var stream = new MemoryStream(bytes, false);
-            using var mime = await MimeMessage.LoadAsync(new ParserOptions { MaxMimeDepth = 32 }, stream, token)
-                .ConfigureAwait(false);
-            var html = await Task.Run(() => ReadHtmlPresentation(bytes), token).ConfigureAwait(false);
-            var recipients = string.Join(", ", mime.To.Mailboxes.Concat(mime.Cc.Mailboxes).Select(m => m.ToString()));
-            return new ProviderOpenedMessage(mime.Subject ?? "", mime.From.ToString(), recipients,
-                mime.TextBody ?? "", mime.Attachments.Count(), true, html);
-        }
-        finally { System.Security.Cryptography.CryptographicOperations.ZeroMemory(bytes); }
-    }
-
-    /// <summary>
-    /// Takes a queued or failed outgoing message back to the drafts, so it is not sent; a message
-    /// the outbox is sending, or whose send is uncertain, stays.
-    /// </summary>
-    internal async Task ReturnOutgoingToDraftAsync(ProviderMailbox box, string id, CancellationToken token)
-    {
-        var draft = await _catalog.DraftInfoAsync(box, id, token).ConfigureAwait(false)
-            ?? throw new ProviderMailboxException("draft_missing");
-        if (draft.State is not ("Queued" or "SendFailed")) throw new ProviderMailboxException("draft_conflict");
-        await _catalog.ChangeDraftStateAsync(box, id, draft.State, "Draft", null, null, token).ConfigureAwait(false);
     }
 
     /// <summary>The saved mailbox order and main mailbox, as the mailbox list and picker show them.</summary>
