@@ -58,7 +58,7 @@ internal sealed partial class ProviderMailboxManager
         if (_disposed || box.IsPop3) return false;
         if (!Connected(box))
         {
-            if (!_automaticGetEnabled || !CanRecoverConnection(box)) return false;
+            if (!AutomaticSyncEnabled || !CanRecoverConnection(box)) return false;
             await EnsureDownloadConnectionAsync(box, token).ConfigureAwait(false);
             if (!Connected(box)) return false;
         }
