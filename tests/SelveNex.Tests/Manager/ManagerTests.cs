@@ -18,7 +18,7 @@ public sealed class ManagerTests
     private static readonly CancellationToken None = CancellationToken.None;
 
     /// <summary>A WorkMailManagerFactory over a temporary root; a restart opens a new one on the same root.</summary>
-    private sealed class Engine : IAsyncDisposable
+    internal sealed class Engine : IAsyncDisposable
     {
         internal readonly string Root = Path.Combine(Path.GetTempPath(), "selvenex-manager-" + Guid.NewGuid().ToString("N"));
         internal WorkMailManagerFactory Factory;
@@ -37,10 +37,10 @@ public sealed class ManagerTests
         }
     }
 
-    private static Task<ProviderMailbox> ConnectImapAsync(ProviderMailboxManager manager, string user, ProviderMailbox? reconnect = null, bool? remember = null) =>
+    internal static Task<ProviderMailbox> ConnectImapAsync(ProviderMailboxManager manager, string user, ProviderMailbox? reconnect = null, bool? remember = null) =>
         manager.ConnectAsync("Work", Address(user), Custom(user).Selector(), Secret(user + "-pass"), reconnect, None, remember);
 
-    private static async Task<T> EventuallyAsync<T>(Func<Task<T?>> read, string what) where T : class
+    internal static async Task<T> EventuallyAsync<T>(Func<Task<T?>> read, string what) where T : class
     {
         for (var attempt = 0; attempt < 100; attempt++)
         {
@@ -50,10 +50,10 @@ public sealed class ManagerTests
         throw new Xunit.Sdk.XunitException("Timed out waiting for " + what);
     }
 
-    private static Task<ProviderHeader> FindAsync(ProviderMailboxManager manager, ProviderMailbox box, string folder, string subject) =>
+    internal static Task<ProviderHeader> FindAsync(ProviderMailboxManager manager, ProviderMailbox box, string folder, string subject) =>
         EventuallyAsync(async () => (await manager.ReadPageAsync(box, folder, null!, None)).Items.FirstOrDefault(h => h.Subject == subject), subject);
 
-    private static async Task SendAsync(string user, string subject)
+    internal static async Task SendAsync(string user, string subject)
     {
         using var smtp = new SmtpClient();
         await smtp.ConnectAsync("localhost", 587, SecureSocketOptions.StartTls);
