@@ -179,11 +179,12 @@ public sealed class ManagerPart2Tests
         Assert.Equal("responder_source_changed", changed.Code);
 
         using var protection = new PortableArchiveProtection(Guid.NewGuid(), "subject", RandomNumberGenerator.GetBytes(32));
-        await using var workspace = await ResponderWorkspace.OpenAsync(Path.Combine(engine.Root, "responders.dat"), null!, null!, protection);
+        await using var workspace = await ResponderWorkspace.OpenAsync(Path.Combine(engine.Root, "responders.dat"), null!, null!, protection, deviceIdentity: "this-pc");
         Assert.False(await manager.ObserveResponderMessagesAsync(box, workspace, None));
         Assert.True(await manager.ResponderObservationCaughtUpAsync(box, None));
-        var later = await SeedAsync(raw, "m2e", "later", 1);
-        await manager.RetainFolderAsync(box, later, true);
+        await SendAsync("m2e", "later-m2e");
+        await FindAsync(manager, box, "INBOX", "later-m2e");
+        await manager.RetainFolderAsync(box, "INBOX", true);
         Assert.False(await manager.ResponderObservationCaughtUpAsync(box, None));
         Assert.False(await manager.ObserveResponderMessagesAsync(box, workspace, None));
         Assert.True(await manager.ResponderObservationCaughtUpAsync(box, None));
