@@ -1,27 +1,18 @@
 using SelveNex.Intelligence;
-using SelveNex.Rules;
 
 namespace SelveNex.Providers;
 
-// Manager members the Shell windows (MailboxesWindow, MailboxOrderWindow, MailSearchPanel,
-// RulesPanel) call that no part declared: forwarders to the catalog and the few members written
-// from those callers and the fields in ProviderMailboxManager.3.cs.
+// Manager members the Shell windows (MailboxesWindow, MailboxOrderWindow, MailSearchPanel) call
+// that no part declared: forwarders to the catalog and the few members written from those callers
+// and the fields in ProviderMailboxManager.3.cs. The rules members stand with the engine (.Part2).
 internal sealed partial class ProviderMailboxManager
 {
-    /// <summary>Raised after a rule of any mailbox was saved or deleted.</summary>
-    internal event EventHandler? RulesChanged;
-
     /// <summary>Raised with the mailbox id and folder once a Trash folder's members were read again.</summary>
     internal event Action<Guid, string>? TrashMembershipRefreshed;
 
     private void NotifyTrashMembershipRefreshed(ProviderMailbox box, string folder)
     {
         try { TrashMembershipRefreshed?.Invoke(box.Id, folder); } catch { }
-    }
-
-    private void NotifyRulesChanged()
-    {
-        try { RulesChanged?.Invoke(this, EventArgs.Empty); } catch { }
     }
 
     // ---- Get Mail coverage ----
@@ -80,43 +71,4 @@ internal sealed partial class ProviderMailboxManager
             return Present(store, saved, true, html);
         };
     }
-
-    // ---- Rules ----
-
-    internal Task<IReadOnlyList<MailRule>> ListRulesAsync(ProviderMailbox box, CancellationToken token = default) =>
-        _catalog.RulesAsync(box, token);
-
-    internal async Task<MailRule> SaveMailRuleAsync(ProviderMailbox box, MailRule rule, long expectedRevision,
-        CancellationToken token = default)
-    {
-        var saved = await _catalog.SaveRuleAsync(box, rule, expectedRevision, token).ConfigureAwait(false);
-        NotifyRulesChanged();
-        return saved;
-    }
-
-    internal async Task DeleteMailRuleAsync(ProviderMailbox box, Guid ruleId, long expectedRevision,
-        CancellationToken token = default)
-    {
-        await _catalog.DeleteRuleAsync(box, ruleId, expectedRevision, token).ConfigureAwait(false);
-        NotifyRulesChanged();
-    }
-
-    /// <summary>Counts the folder's known local headers the rule matches; nothing is changed.</summary>
-    internal async Task<MailRulePreview> PreviewMailRuleAsync(ProviderMailbox box, MailRule rule,
-        CancellationToken token = default)
-    {
-        rule.Validate();
-        if (rule.MailboxId != box.Id || rule.ConnectionId != box.ConnectionId) throw new ProviderMailboxException("invalid_rule");
-        var snapshot = await _catalog.LocalHeadersAsync(box, rule.Folder, token).ConfigureAwait(false);
-        return new MailRulePreview(snapshot.Headers.Count(rule.Matches), snapshot.Headers.Count, snapshot.Complete);
-    }
-
-    internal Task<IReadOnlyList<MailRuleActivity>> RuleActivityAsync(ProviderMailbox box, CancellationToken token = default) =>
-        _catalog.RuleActivityAsync(box, token);
-
-    /// <summary>The rule engine's last word on this mailbox, or the standing notice when it has none.</summary>
-    internal string RuleEngineStatus(ProviderMailbox box) =>
-        _ruleStatus.TryGetValue(box.Id, out var status) && !string.IsNullOrWhiteSpace(status)
-            ? status
-            : "Rules run on this PC while SelveNex is running.";
 }
