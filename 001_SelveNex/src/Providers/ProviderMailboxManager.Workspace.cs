@@ -11,16 +11,6 @@ internal sealed partial class ProviderMailboxManager
     internal void ObserveMainInboxUnread(ProviderMailbox? box) => Volatile.Write(ref _observedMainInboxMailbox, box);
 
     /// <summary>
-    /// Starts the mail rule engine once for the manager's lifetime; later calls do nothing.
-    /// </summary>
-    internal void StartRuleEngine()
-    {
-        // Only the flag is kept here: the rule engine's own work (applying MailRule sets to the
-        // displayed folder) is written with the rules (issue 10).
-        Interlocked.Exchange(ref _ruleEngineStarted, 1);
-    }
-
-    /// <summary>
     /// Marks a message read because its body was shown. The original must be saved on this PC; the
     /// change is queued for the server and sent by the mailbox's read worker.
     /// </summary>
