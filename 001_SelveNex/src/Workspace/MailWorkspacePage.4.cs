@@ -14,17 +14,9 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Shapes;
 using SelveNex.Accounts;
-using SelveNex.Accessibility;
-using SelveNex.Contacts;
 using SelveNex;
-using SelveNex.Documents;
-using SelveNex.Editor;
 using SelveNex.Intelligence;
-using SelveNex.Net;
-using SelveNex.Password;
 using SelveNex.Providers;
-using SelveNex.Security;
-using SelveNex.Mailboxes;
 
 namespace SelveNex.Workspace;
 
@@ -334,6 +326,12 @@ public partial class MailWorkspacePage : System.Windows.Controls.UserControl
     {
       e.Handled = true;
       RealSearch_Click(sender, e);
+    }
+    // The preview filters as the user types; Enter opens the full search.
+    else if (_real is null && e.Key == Key.Enter)
+    {
+      e.Handled = true;
+      SearchRequested?.Invoke(this, EventArgs.Empty);
     }
   }
 
