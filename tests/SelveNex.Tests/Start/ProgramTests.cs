@@ -1,9 +1,11 @@
 using System.Text.Json;
 using SelveNex.Accounts;
 using SelveNex.Archives;
+using SelveNex.Composition;
 using SelveNex.Providers;
 using SelveNex.Shell;
 using SelveNex.Tests.Accounts;
+using SelveNex.Workspace;
 
 namespace SelveNex.Tests.Start;
 
@@ -12,8 +14,9 @@ namespace SelveNex.Tests.Start;
 public sealed class ProgramCollection;
 
 /// <summary>
-/// The program's command modes through its entry method, in this process. (The
-/// --extract-local-search-text child is driven through ExtractInChildAsync by the LocalStore tests.)
+/// The program's command modes through its entry method, in this process, and the services its
+/// start flags choose. (The --extract-local-search-text child is driven through ExtractInChildAsync
+/// by the LocalStore tests.)
 /// </summary>
 [Collection(nameof(ProgramCollection))]
 public sealed class ProgramTests
@@ -88,6 +91,19 @@ public sealed class ProgramTests
         var before = File.ReadAllText(output);
         Assert.Equal(2, Report(output));
         Assert.Equal(before, File.ReadAllText(output));
+    }
+
+    [Fact]
+    public async Task StartupFlagsChooseTheInMemoryPreviewOverAPreviewDatabase()
+    {
+        using var local = new LocalData();
+        var path = local.Temp["preview/mail.db"];
+        await using (var ephemeral = await MailCompositionRoot.CreateForStartupAsync(["--ephemeral-preview"], path))
+            Assert.IsType<PreviewMailboxDataSource>(ephemeral.Mailbox);
+        Assert.False(File.Exists(path));
+        await using (var preview = await MailCompositionRoot.CreateForStartupAsync([], path))
+            Assert.IsType<LocalPreviewMailboxDataSource>(preview.Mailbox);
+        Assert.True(File.Exists(path));
     }
 
     /// <summary>The composition root's archive key access for the signed-in account.</summary>
