@@ -7,6 +7,7 @@ using SelveNex.Intelligence;
 using SelveNex.LocalStore;
 using SelveNex.Providers;
 using SelveNex.Scrolling;
+using SelveNex.Workspace;
 using Hit = SelveNex.Intelligence.RetainedSearchHit;
 
 namespace SelveNex.Shell;

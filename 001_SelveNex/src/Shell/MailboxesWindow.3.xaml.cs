@@ -7,6 +7,7 @@ using MimeKit;
 using System.Windows.Controls;
 using SelveNex.Providers;
 using SelveNex.Scrolling;
+using SelveNex.Workspace;
 using Ixberex.Editor;
 using System.Security.Cryptography;
 using System.Diagnostics.CodeAnalysis;

@@ -1,13 +1,14 @@
 using System.Runtime.CompilerServices;
+using SelveNex.Composition;
 using SelveNex.Intelligence;
 
 namespace SelveNex.Shell;
 
 /// <summary>
 /// The program's entry point. The modes that need no window run first and touch no WPF type, so
-/// they also run where WPF is absent; the windowed start is compiled apart (Program.Window.cs).
+/// they also run where WPF is absent.
 /// </summary>
-public static partial class Program
+public static class Program
 {
     [STAThread]
     public static int Main(string[] args)
@@ -15,16 +16,15 @@ public static partial class Program
         // The local search document worker runs this program again to read one attachment.
         if (args.Length == 2 && args[0] == SearchDocumentWorker.Argument)
             return SearchDocumentWorker.Run(args[1]);
-        int? exit = null;
-        // --download-coverage-report <absolute .json path> (Program.Commands.cs).
-        RunCommand(args, ref exit);
-        if (exit is { } code) return code;
-        // The smoke, the in-memory preview and the normal start open WPF (Program.Window.cs).
-        RunWindows(args, ref exit);
-        return exit ?? 0;
+        if (args.Length == 2 && args[0] == DownloadCoverageReport.Argument)
+            return DownloadCoverageReport.RunAsync(args[1]).GetAwaiter().GetResult();
+        // The smoke, the in-memory preview and the normal start.
+        return RunWindows(args);
     }
 
-    static partial void RunCommand(string[] args, ref int? exit);
-
-    static partial void RunWindows(string[] args, ref int? exit);
+    /// <summary>
+    /// Kept out of Main's body so that Main never loads a WPF type: only reaching this method does.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    private static int RunWindows(string[] args) => App.Start(args);
 }
