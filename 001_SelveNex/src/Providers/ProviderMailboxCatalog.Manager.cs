@@ -413,23 +413,22 @@ internal sealed partial class ProviderMailboxCatalog
 
     // ---- Database archive selection ----
 
-    /// <summary>The mailbox's saved archive selection; a mailbox never chosen has a disabled one.</summary>
-    internal Task<MailboxDatabaseSelection> DatabaseSelectionAsync(ProviderMailbox box, CancellationToken token) => RunRead(c =>
+    /// <summary>The mailbox's saved archive selection; null for a mailbox never chosen.</summary>
+    internal Task<MailboxDatabaseSelection?> DatabaseSelectionAsync(ProviderMailbox box, CancellationToken token) => RunRead(c =>
     {
         using var tx = c.BeginTransaction(true);
         RequireProfile(c, tx, box);
-        return Get<MailboxDatabaseSelection>(c, tx, DatabaseSelectionKind, Key(box.Id), Key(box.ConnectionId)) ??
-            new MailboxDatabaseSelection("", default!, 0, false, false, []);
+        return Get<MailboxDatabaseSelection>(c, tx, DatabaseSelectionKind, Key(box.Id), Key(box.ConnectionId));
     }, token);
 
     /// <summary>Replaces the selection only while the saved one is still the one the caller read.</summary>
-    internal Task SaveDatabaseSelectionAsync(ProviderMailbox box, MailboxDatabaseSelection expected,
+    internal Task SaveDatabaseSelectionAsync(ProviderMailbox box, MailboxDatabaseSelection? expected,
         MailboxDatabaseSelection selected, CancellationToken token) => Run(c =>
     {
         using var tx = c.BeginTransaction();
         RequireActiveProfile(c, tx, box);
         var current = Get<MailboxDatabaseSelection>(c, tx, DatabaseSelectionKind, Key(box.Id), Key(box.ConnectionId));
-        if (current is null ? expected.Enabled || expected.Binding is not null : !current.SameAs(expected))
+        if (current is null ? expected is not null : !current.SameAs(expected))
             throw new ProviderMailboxException("selection_changed");
         Put(c, tx, DatabaseSelectionKind, Key(box.Id), Key(box.ConnectionId), selected with
         {

@@ -492,12 +492,12 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         finally { _configuration.Release(); _lifetime.Dispose(); }
     }
 
-    internal Task<MailboxDatabaseSelection> DatabaseSelectionAsync(
+    internal Task<MailboxDatabaseSelection?> DatabaseSelectionAsync(
         ProviderMailbox box, CancellationToken token)
         => _catalog.DatabaseSelectionAsync(box, token);
 
     internal Task SaveDatabaseSelectionAsync(
-        ProviderMailbox box, MailboxDatabaseSelection expected, MailboxDatabaseSelection selected,
+        ProviderMailbox box, MailboxDatabaseSelection? expected, MailboxDatabaseSelection selected,
         CancellationToken token)
         => _catalog.SaveDatabaseSelectionAsync(box, expected, selected, token);
 

@@ -14,50 +14,11 @@ namespace SelveNex.Tests.Archive;
 /// The database archive against its stand-in at DatabaseArchiveFeature.Origin, with the capture
 /// permission signed in against the sign-in stand-in and the clients built as
 /// MailCompositionRoot.CreateReal builds them. Each test does by hand the steps that
-/// MailboxDatabaseArchiveService takes for one mailbox (enrol, consent, queue, upload pass).
+/// MailboxDatabaseArchiveService takes for one mailbox (enrol, consent, queue, upload pass), for
+/// what DatabaseArchiveServiceTests cannot reach: a held upload, a restart mid-upload, the status line.
 /// </summary>
 public sealed class DatabaseArchiveTests
 {
-    [Fact]
-    public async Task WithoutTheSubscriptionEnablingIsRefusedAndNothingIsUploaded()
-    {
-        await using var rig = await Rig.StartAsync(paid: false);
-        var bindings = await rig.Api.BindingsAsync(rig.Subject, default);
-        Assert.False(bindings.DatabaseStorageAvailable);
-        var refused = await Assert.ThrowsAsync<DatabaseArchiveException>(() =>
-            rig.Api.EnrollAsync(rig.Subject, ArchiveMailboxRegistration.From(rig.Local.Box), default));
-        Assert.Equal("subscription_required", refused.Code);
-        Assert.Empty((await rig.Reader.AccountsAsync(rig.Subject)).AccountIds);
-    }
-
-    [Fact]
-    public async Task EnabledMailboxUploadsItsRetainedOriginalsInChunksAndTheServiceProcessesThem()
-    {
-        await using var rig = await Rig.StartAsync(paid: true);
-        var target = await rig.EnableAsync();
-        var small = await rig.ImportAsync(1, "Small note", "short body");
-        var large = await rig.ImportAsync(2, "Large report", new string('x', 600_000));
-        Assert.Equal(2, await rig.QueueAsync(target));
-
-        var processor = rig.Processor();
-        Assert.Equal(ArchiveUploadOutcome.OriginalRetained, await processor.ProcessOneAsync(rig.Account, target));
-        Assert.Equal(ArchiveUploadOutcome.OriginalRetained, await processor.ProcessOneAsync(rig.Account, target));
-        Assert.Equal(ArchiveUploadOutcome.NoWork, await processor.ProcessOneAsync(rig.Account, target));
-
-        var local = (await rig.Local.Store.ReadUploadStatusAsync(rig.Account, target, DateTimeOffset.UtcNow)).Items;
-        Assert.All(local, item => Assert.Equal("original_retained", item.State));
-        var processed = await rig.ProcessingAsync(target);
-        Assert.Equal(local.Select(i => (i.UploadId, i.TotalBytes)).Order(), processed.Items.Select(i => (i.UploadId, i.ReceivedBytes)).Order());
-        Assert.All(processed.Items, item => Assert.Equal("completed", item.ProjectionState));
-        Assert.Contains(local, item => item.TotalBytes > 2 * ArchiveIngestionWire.ChunkBytes);
-
-        var recovered = await rig.Reader.RecoveryAsync(rig.ReadTarget(target), "original-message", null, default);
-        Assert.Equal(["Large report", "Small note"], recovered.Items.Select(i => i.Subject).Order());
-        Assert.All(recovered.Items, item => Assert.Equal("INBOX", item.Folder));
-        Assert.Contains(recovered.Items, item => item.RetainedSha256 == small.Content.RawMimeHash!.ToLowerInvariant());
-        Assert.Contains(recovered.Items, item => item.RetainedSha256 == large.Content.RawMimeHash!.ToLowerInvariant());
-    }
-
     [Fact]
     public async Task FailedUploadIsHeldUntilRetriedAndThenRetained()
     {
@@ -109,29 +70,6 @@ public sealed class DatabaseArchiveTests
     }
 
     [Fact]
-    public async Task WithdrawnConsentStopsQueuedUploads()
-    {
-        await using var rig = await Rig.StartAsync(paid: true);
-        var target = await rig.EnableAsync();
-        await rig.ImportAsync(1, "Not after withdrawal", "body");
-        await rig.QueueAsync(target);
-
-        var consent = await rig.Api.ConsentAsync(rig.Subject, rig.Binding, default);
-        var withdrawn = await rig.Api.SetConsentAsync(rig.Subject, rig.Binding, consent.Version, false, default);
-        Assert.Equal((false, consent.Version + 1), (withdrawn.Enabled, withdrawn.Version));
-        // A second writer holding the old version is refused rather than applied.
-        var stale = await Assert.ThrowsAsync<DatabaseArchiveException>(() =>
-            rig.Api.SetConsentAsync(rig.Subject, rig.Binding, consent.Version, true, default));
-        Assert.Equal("consent_conflict", stale.Code);
-
-        var processor = rig.Processor();
-        Assert.Equal(ArchiveUploadOutcome.Failed, await processor.ProcessOneAsync(rig.Account, target));
-        Assert.Equal("conflict", processor.LastErrorCode);
-        Assert.Empty((await rig.ProcessingAsync(target)).Items);
-        Assert.False((await rig.Api.ConsentAsync(rig.Subject, rig.Binding, default)).Enabled);
-    }
-
-    [Fact]
     public async Task StatusLineTellsLocalAndServerStateOfEachUpload()
     {
         await using var rig = await Rig.StartAsync(paid: true);
@@ -150,6 +88,15 @@ public sealed class DatabaseArchiveTests
         var saved = await status.ReadAsync(default);
         Assert.Contains("Local: original retained", saved);
         Assert.Contains("Server: original retained · Processing: completed", saved);
+    }
+
+    /// <summary>The test's own call to the stand-in's control endpoint: this account has the plan.</summary>
+    internal static async Task SubscribeAsync(SharedMailCaptureSession capture, string subject)
+    {
+        using var http = new HttpClient();
+        using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(DatabaseArchiveFeature.Origin, "_test/archive/subscription"));
+        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (await capture.GetAccessAsync(subject, default))!.Token);
+        (await http.SendAsync(request)).EnsureSuccessStatusCode();
     }
 
     /// <summary>
@@ -184,14 +131,7 @@ public sealed class DatabaseArchiveTests
             rig.Reader = new HttpMailArchiveReader(DatabaseArchiveFeature.Origin,
                 new RenewingSessionArchiveReadAuthorizationProvider(rig._session, DatabaseArchiveFeature.Origin));
             rig.Local = await TempStore.OpenAsync();
-            if (paid)
-            {
-                // The test's own call to the stand-in's control endpoint: this account has the plan.
-                using var http = new HttpClient();
-                using var request = new HttpRequestMessage(HttpMethod.Post, new Uri(DatabaseArchiveFeature.Origin, "_test/archive/subscription"));
-                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", (await rig.Capture.GetAccessAsync(rig.Subject, default))!.Token);
-                (await http.SendAsync(request)).EnsureSuccessStatusCode();
-            }
+            if (paid) await SubscribeAsync(rig.Capture, rig.Subject);
             return rig;
         }
 

@@ -139,12 +139,12 @@ public sealed class ManagerPart2Tests
         await manager.RetainFolderAsync(box, folder, true);
 
         var empty = await manager.DatabaseSelectionAsync(box, None);
-        Assert.False(empty.Enabled);
+        Assert.Null(empty);
         var binding = new ArchiveCaptureBinding("account", "binding", 1, box.Address, "us-east-1",
             WorkMailEndpoint.SourceNamespace(box), ClientMailboxId: box.Id.ToString("N"));
         var selected = new MailboxDatabaseSelection("subject", binding, 1, true, false, [folder, folder]);
         await manager.SaveDatabaseSelectionAsync(box, empty, selected, None);
-        var saved = await manager.DatabaseSelectionAsync(box, None);
+        var saved = (await manager.DatabaseSelectionAsync(box, None))!;
         Assert.True(saved.IncludesFolder(folder));
         Assert.Equal([folder], saved.Folders);
         var stale = await Assert.ThrowsAsync<ProviderMailboxException>(() =>
