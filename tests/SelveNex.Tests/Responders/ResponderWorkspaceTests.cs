@@ -5,6 +5,7 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Wordprocessing;
 using SelveNex.Accounts;
 using SelveNex.Archives;
+using SelveNex.Providers;
 using SelveNex.Responders;
 using SelveNex.Tests.Accounts;
 
@@ -49,7 +50,9 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
 
     private DateTimeOffset Now() => DateTimeOffset.UtcNow + _shift;
 
-    // Delivery goes through the mailbox manager (ProviderResponderDelivery), which is not built yet.
+    // MailResponderCoordinator.OpenAsync opens the workspace with the default device identity,
+    // which needs WindowsIdentity: the tests open it as the coordinator does, naming the device.
+    // Delivery through the manager (ProviderResponderDelivery) is tested in OutboxTests.
     private Task<ResponderWorkspace> OpenAsync(string device = "this-pc", string? path = null) =>
         ResponderWorkspace.OpenAsync(path ?? State, _ai, null!, _protection, Now, deviceIdentity: device);
 
@@ -73,6 +76,15 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
             [Incoming("m1", "When does the shop open on weekdays?", Now().AddMinutes(-5))], MessageProcessingAuthorized: true,
             MessageProcessingOwner: Subject));
         return (profile, conversation);
+    }
+
+    [Fact]
+    public async Task TheCoordinatorOpensNoWorkspaceWithoutAnOpenLocalArchive()
+    {
+        await using var archive = new PortableArchiveService(new ArchiveKeyRecoveryTransport(), _ => Task.FromResult<ArchiveKeyAccess>(null!), _temp["device"]);
+        await using var factory = new PortableMailboxManagerFactory(archive, getMailAtStartup: () => false);
+        await using var coordinator = new MailResponderCoordinator(factory, archive, new HttpResponderAiService(_account, _permission));
+        Assert.Equal("archive_required", (await Assert.ThrowsAsync<ResponderException>(() => coordinator.OpenAsync(default))).Code);
     }
 
     [Fact]
