@@ -208,6 +208,9 @@ public partial class MailWindow : Window
     private Task<ProviderMailboxManager> ManagerAsync()
     {
         if (_manager is { IsFaulted: false, IsCanceled: false }) return _manager;
+        // The in-memory preview has no mailbox engine: its mail is the sample list on the page.
+        if (!_services.ProviderMailboxes.IsEnabled)
+            throw new InvalidOperationException("Mailboxes, saved-mail search and rules are not available in this preview.");
         return _manager = _services.ProviderMailboxes.OpenAsync(_lifetime.Token);
     }
 
