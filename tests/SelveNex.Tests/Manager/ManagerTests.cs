@@ -161,19 +161,35 @@ public sealed class ManagerTests
         await using var engine = new Engine();
         var manager = await engine.OpenAsync();
         using var raw = await RawAsync("mgr6", "mgr6-pass");
-        var folder = await SeedAsync(raw, "mgr6", "act", 3);
+        var folder = await SeedAsync(raw, "mgr6", "act", 7);
         var box = await ConnectImapAsync(manager, "mgr6");
         var read = await FindAsync(manager, box, folder, "act0");
         var flag = await FindAsync(manager, box, folder, "act1");
         var move = await FindAsync(manager, box, folder, "act2");
+        var pending = await FindAsync(manager, box, folder, "act6");
 
         await manager.ExecuteActionAsync(box, read, MailMessageAction.MarkRead, null, None);
         await manager.ExecuteActionAsync(box, flag, MailMessageAction.Flag, null, None);
         var moved = await manager.ExecuteActionAsync(box, move, MailMessageAction.Move, "INBOX", None);
         Assert.Equal("INBOX", moved.Destination);
-        Assert.Equal(2, await CountAsync(raw, folder));
+        // Delete, junk and archive land in the server's Trash, Junk and Archive folders.
+        foreach (var (subject, action, target) in new[] { ("act3", MailMessageAction.Delete, "Trash"),
+                     ("act4", MailMessageAction.Junk, "Junk"), ("act5", MailMessageAction.Archive, "Archive") })
+        {
+            var result = await manager.ExecuteActionAsync(box, await FindAsync(manager, box, folder, subject), action, null, None);
+            Assert.Equal(target, result.Destination);
+            var t = await raw.GetFolderAsync(target);
+            await t.OpenAsync(FolderAccess.ReadOnly);
+            Assert.Equal(subject, (await t.FetchAsync([new UniqueId(result.DestinationUid!.Value)], MessageSummaryItems.Envelope)).Single().Envelope.Subject);
+            await t.CloseAsync();
+        }
+        Assert.Equal(3, await CountAsync(raw, folder));
         var f = await raw.GetFolderAsync(folder);
-        await f.OpenAsync(FolderAccess.ReadOnly);
+        // An action the server applied but the engine stopped before finishing locally.
+        await f.OpenAsync(FolderAccess.ReadWrite);
+        await f.AddFlagsAsync(new UniqueId(pending.Uid), MessageFlags.Seen, true);
+        await manager.DraftCatalog.SaveActionAttemptAsync(box,
+            new(Guid.NewGuid(), pending, MailMessageAction.MarkRead, null!, "ServerApplied", new()), None);
         var flags = (await f.FetchAsync(0, -1, MessageSummaryItems.Flags | MessageSummaryItems.Envelope))
             .ToDictionary(s => s.Envelope.Subject, s => s.Flags!.Value);
         await f.CloseAsync();
@@ -186,6 +202,8 @@ public sealed class ManagerTests
         Assert.False(cached.Single(h => h.Subject == "act0").Unread);
         Assert.True(cached.Single(h => h.Subject == "act1").Flagged);
         Assert.DoesNotContain(cached, h => h.Subject == "act2");
+        Assert.Empty(await manager.DraftCatalog.AppliedActionsAsync(box, None));
+        Assert.False(cached.Single(h => h.Subject == "act6").Unread);
     }
 
     [Fact]
@@ -219,6 +237,11 @@ public sealed class ManagerTests
         var queued = await manager.QueueFolderRemovalAsync(removal, None);
         Assert.Equal(3, queued.Count);
         await EventuallyAsync(async () => await CountAsync(raw, folder) == 0 ? "" : null, "queued delete synced");
+
+        var empty = await manager.PrepareFolderActionAsync(box, "Trash", MailMessageAction.EmptyFolder, null, None);
+        Assert.True(empty.Count >= 3);
+        Assert.True((await manager.ExecuteFolderActionAsync(empty, null, None)).Succeeded);
+        Assert.Equal(0, await CountAsync(raw, "Trash"));
     }
 
     [Fact]
