@@ -125,7 +125,7 @@ public sealed class ManagerPart2Tests
         await UntilAsync(async () => (await FlagsBySubjectAsync(raw, folder))["follow0"].HasFlag(MessageFlags.Flagged), "flag set");
         await manager.QueueFollowUpAsync(box, header, false, None);
         await UntilAsync(async () => !(await FlagsBySubjectAsync(raw, folder))["follow0"].HasFlag(MessageFlags.Flagged), "flag cleared");
-        Assert.False((await manager.CachedPageAsync(box, folder, null, None)).Single().Flagged);
+        await UntilAsync(async () => !(await manager.CachedPageAsync(box, folder, null, None)).Single().Flagged, "flag cleared locally");
     }
 
     [Fact]
