@@ -51,7 +51,7 @@ public sealed class ManagerTests
     }
 
     internal static Task<ProviderHeader> FindAsync(ProviderMailboxManager manager, ProviderMailbox box, string folder, string subject) =>
-        EventuallyAsync(async () => (await manager.ReadPageAsync(box, folder, null!, None)).Items.FirstOrDefault(h => h.Subject == subject), subject);
+        EventuallyAsync(async () => (await PageUnlessChangedAsync(manager.ReadPageAsync(box, folder, null!, None)))?.Items.FirstOrDefault(h => h.Subject == subject), subject);
 
     internal static async Task SendAsync(string user, string subject)
     {

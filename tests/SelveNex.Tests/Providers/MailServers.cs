@@ -24,6 +24,13 @@ internal static class MailServers
 
     internal static string Address(string user) => user + "@selvenex.test";
 
+    /// <summary>A page read while mail is being delivered ends with folder_changed: the waiting loops read again.</summary>
+    internal static async Task<ProviderPage?> PageUnlessChangedAsync(Task<ProviderPage> read)
+    {
+        try { return await read; }
+        catch (ProviderMailboxException failure) when (failure.Code == "folder_changed") { return null; }
+    }
+
     /// <summary>Custom IMAP settings on localhost:993 (TLS on connect), SMTP on 587 (STARTTLS).</summary>
     internal static CustomMailConnection Custom(string user, string? smtpUser = null, bool separateSmtpPassword = false) =>
         new(CustomMailProtocol.Imap, "localhost", 993, MailTlsMode.SslOnConnect, Address(user),

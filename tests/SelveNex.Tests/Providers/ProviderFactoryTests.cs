@@ -42,8 +42,8 @@ public sealed class ProviderFactoryTests
         ProviderHeader? found = null;
         for (var attempt = 0; attempt < 50 && found is null; attempt++)
         {
-            var page = await provider.ReadPageAsync("INBOX", null, None);
-            found = page.Items.FirstOrDefault(h => h.Subject == subject);
+            var page = await PageUnlessChangedAsync(provider.ReadPageAsync("INBOX", null, None));
+            found = page?.Items.FirstOrDefault(h => h.Subject == subject);
             if (found is null) await Task.Delay(200);
         }
         Assert.NotNull(found);

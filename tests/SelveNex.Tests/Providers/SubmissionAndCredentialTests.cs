@@ -19,7 +19,7 @@ public sealed class SubmissionAndCredentialTests
         await using var _ = provider;
         for (var attempt = 0; ; attempt++)
         {
-            var found = (await provider.ReadPageAsync("INBOX", null!, None)).Items.FirstOrDefault(h => h.Subject == subject);
+            var found = (await PageUnlessChangedAsync(provider.ReadPageAsync("INBOX", null!, None)))?.Items.FirstOrDefault(h => h.Subject == subject);
             if (found is not null || attempt == 50) return found ?? throw new TimeoutException(subject);
             await Task.Delay(200);
         }
