@@ -21,7 +21,7 @@ internal sealed class ExchangeWebServices : IStandIn
     private static readonly XNamespace M = "http://schemas.microsoft.com/exchange/services/2006/messages";
     private static readonly XNamespace T = "http://schemas.microsoft.com/exchange/services/2006/types";
     private static readonly (string User, string Password)[] Users =
-        [("eve@selvenex.test", "eve-exchange-pass"), ("max@selvenex.test", "max-exchange-pass"), ("fen@selvenex.test", "fen-exchange-pass")];
+        [("eve@selvenex.test", "eve-exchange-pass"), ("max@selvenex.test", "max-exchange-pass"), ("fen@selvenex.test", "fen-exchange-pass"), ("tix@selvenex.test", "tix-exchange-pass")];
     private static readonly object Gate = new();
     private static readonly Dictionary<string, Mailbox> Mailboxes = new(StringComparer.OrdinalIgnoreCase);
     private static long _sequence;

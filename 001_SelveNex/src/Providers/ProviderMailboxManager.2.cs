@@ -178,6 +178,7 @@ namespace SelveNex.Providers
                             StartFollowUpSync(box);
                         }
                         StartFolderRemovalSync(box);
+                        await RefreshRequestedTrashAsync(box, token).ConfigureAwait(false);
                         // A full retention starts when none is running and either no pass has
                         // started yet or a folder reconciliation finished after the last start.
                         // Reconnecting sets reconciled back to MinValue, so the next five-minute

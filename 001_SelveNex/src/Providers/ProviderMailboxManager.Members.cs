@@ -98,6 +98,23 @@ internal sealed partial class ProviderMailboxManager
         if (_syncWake.TryGetValue(box.Id, out var wake) && wake.CurrentCount == 0) wake.Release();
     }
 
+    /// <summary>
+    /// Reads again each Trash folder a move asked for, then tells the windows showing it. A request
+    /// is cleared only once its folder was read, and a newer request for it stays.
+    /// </summary>
+    private async Task RefreshRequestedTrashAsync(ProviderMailbox box, CancellationToken token)
+    {
+        KeyValuePair<(Guid Account, string Folder), DateTimeOffset>[] requests;
+        lock (_trashRefreshLock) requests = [.. _trashRefreshRequests.Where(r => r.Key.Account == box.Id)];
+        foreach (var request in requests)
+        {
+            await CaptureSharedFolderHeadersAsync(box, request.Key.Folder, null, token).ConfigureAwait(false);
+            lock (_trashRefreshLock)
+                if (_trashRefreshRequests.GetValueOrDefault(request.Key) == request.Value) _trashRefreshRequests.Remove(request.Key);
+            NotifyTrashMembershipRefreshed(box, request.Key.Folder);
+        }
+    }
+
     /// <summary>Re-reads an uncertain purge batch of a job in the background and settles it from what the server still holds.</summary>
     private void InspectPurge(ProviderMailbox box, FolderRemovalJob job) => Track(Task.Run(async () =>
     {

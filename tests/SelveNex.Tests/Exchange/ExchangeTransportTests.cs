@@ -28,7 +28,7 @@ public sealed class ExchangeTransportTests
     }
 
     /// <summary>Mail arriving in a folder (a well-known id, or a top-level folder made on first use).</summary>
-    private static async Task DeliverAsync(string user, string password, string folder, string subject)
+    internal static async Task DeliverAsync(string user, string password, string folder, string subject)
     {
         using var http = new HttpClient();
         using var request = new HttpRequestMessage(HttpMethod.Post,

@@ -245,6 +245,28 @@ public sealed class ManagerTests
     }
 
     [Fact]
+    public async Task AQueuedDeleteOnAnExchangeMailboxReadsItsTrashAgainAndTellsTheWindows()
+    {
+        await using var engine = new Engine();
+        var manager = await engine.OpenAsync();
+        var folder = "gone-" + Guid.NewGuid().ToString("N")[..8];
+        await SelveNex.Tests.Exchange.ExchangeTransportTests.DeliverAsync("tix", "tix-exchange-pass", folder, folder);
+        var settings = new CustomMailConnection(CustomMailProtocol.Exchange, "https://localhost:443/EWS/Exchange.asmx", 443,
+            MailTlsMode.SslOnConnect, Address("tix"), "localhost", 587, MailTlsMode.StartTls, Address("tix"));
+        var box = await manager.ConnectAsync("Exchange", Address("tix"), settings.Selector(), Secret("tix-exchange-pass"), null, None, false);
+        var refreshed = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        manager.TrashMembershipRefreshed += (mailbox, trash) => { if (mailbox == box.Id) refreshed.TrySetResult(trash); };
+        manager.StartAutomaticSync(new DeviceMailboxCredentials(Guid.NewGuid(), Path.Combine(engine.Root, "credentials")), TimeSpan.FromSeconds(1));
+        await FindAsync(manager, box, folder, folder);
+
+        // The Exchange move gives the moved item a new id and no UID, so Trash is read again.
+        await manager.QueueFolderRemovalAsync(await manager.PrepareFolderRemovalAsync(box, folder, MailMessageAction.Delete, None), None);
+        var trash = await refreshed.Task.WaitAsync(TimeSpan.FromSeconds(30));
+        var snapshot = await manager.GetFolderHeaderSnapshotAsync(box, trash, false, null, None);
+        Assert.Contains(snapshot.Headers, h => h.Subject == folder);
+    }
+
+    [Fact]
     public async Task GetMailRetainsFoldersAndPicksUpNewMail()
     {
         await using var engine = new Engine();
