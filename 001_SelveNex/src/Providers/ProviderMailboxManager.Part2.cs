@@ -151,6 +151,62 @@ internal sealed partial class ProviderMailboxManager
     }
 
     /// <summary>
+    /// Tells the rule engine which folder the mailbox view shows (null when none). Leaving a folder
+    /// queues its AfterVisitAndLeave rules over the messages present when the visit began.
+    /// </summary>
+    internal Task ObserveDisplayedFolder(ProviderMailbox? box, string? folder)
+    {
+        var shown = box is null || folder is null ? null : new RuleDisplayedFolder(box, folder);
+        if (_readOnlyCoverage || _disposed || _ruleDisplayedFolder == shown) return Task.CompletedTask;
+        _ruleDisplayedFolder = shown;
+        return Track(Task.Run(SettleRuleVisitAsync), CancellationToken.None);
+    }
+
+    /// <summary>
+    /// Ends the recorded visit once another folder is shown, then starts a visit of the shown
+    /// folder when it has enabled AfterVisitAndLeave rules, with the local headers it holds now.
+    /// </summary>
+    private async Task SettleRuleVisitAsync()
+    {
+        var token = _lifetime.Token;
+        try { await _ruleVisitGate.WaitAsync(token).ConfigureAwait(false); }
+        catch (OperationCanceledException) { return; }
+        try
+        {
+            var shown = _ruleDisplayedFolder;
+            if (_ruleVisit is { } visit && (shown is null || shown.Box != visit.Box || shown.Folder != visit.Folder))
+            {
+                _ruleVisit = null!;
+                var now = DateTimeOffset.UtcNow;
+                foreach (var rule in visit.Rules)
+                {
+                    var uids = visit.Snapshot.Headers.Where(h => h.UidValidity == visit.Snapshot.UidValidity && rule.Matches(h))
+                        .Select(h => h.Uid).Distinct().Order().ToArray();
+                    if (uids.Length == 0) continue;
+                    var jobs = uids.Chunk(500).Select(group => new MailRuleJob(Guid.NewGuid(), rule.Id, rule.Revision,
+                        visit.Box.Id, visit.Box.ConnectionId, rule.Folder, visit.Snapshot.UidValidity, visit.Snapshot.UidNext,
+                        group, rule.Action, now.AddMinutes(rule.DelayMinutes))).ToArray();
+                    // A rule changed or disabled since the visit began queues nothing.
+                    try { await _catalog.QueueRuleJobsAsync(visit.Box, rule, jobs, token).ConfigureAwait(false); }
+                    catch (ProviderMailboxException) { }
+                }
+                WakeRuleEngine();
+            }
+            if (shown is not null && _ruleVisit is null)
+            {
+                var rules = (await _catalog.RulesAsync(shown.Box, token).ConfigureAwait(false))
+                    .Where(r => r.Enabled && r.Trigger == MailRuleTrigger.AfterVisitAndLeave && r.Folder == shown.Folder).ToArray();
+                if (rules.Length > 0)
+                    _ruleVisit = new RuleVisit(shown.Box, shown.Folder,
+                        await _catalog.LocalHeadersAsync(shown.Box, shown.Folder, token).ConfigureAwait(false), rules);
+            }
+        }
+        catch (Exception) when (!token.IsCancellationRequested) { }
+        catch (OperationCanceledException) { }
+        finally { _ruleVisitGate.Release(); }
+    }
+
+    /// <summary>
     /// Runs one rule job on the server: the messages whose read state differs from the rule's are
     /// frozen in a RuleFlagExecution, changed in command-sized batches, laid over the local copy
     /// through a folder flag receipt, and the job is finished with its activity. A failed attempt

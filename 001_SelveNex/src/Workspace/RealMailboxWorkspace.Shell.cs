@@ -260,7 +260,9 @@ internal sealed partial class RealMailboxWorkspace : IRealMailboxWorkspace, IMai
     private readonly SemaphoreSlim _sortBuild = new(1, 1);
     private long _sortRevision = -1;
     public MailboxChoice? SelectedMailbox => _selected is null ? null : Mailboxes.FirstOrDefault(b => b.Id == _selected.Id);
-    public string? FolderPath { get; private set; }
+    /// <summary>The folder shown; the manager's rule engine is told each change (rules that run after a visit).</summary>
+    public string? FolderPath { get => _folderPath; private set { _folderPath = value; _manager?.ObserveDisplayedFolder(_selected, value); } }
+    private string? _folderPath;
     public string DisplayName => "Your mail";
     public MailFetchProgress? FetchProgress { get; private set; }
     public int DownloadWorkerLimit => _selected is { } mailbox && _manager is not null

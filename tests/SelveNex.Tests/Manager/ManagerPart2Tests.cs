@@ -112,6 +112,30 @@ public sealed class ManagerPart2Tests
     }
 
     [Fact]
+    public async Task AnAfterVisitRuleMarksTheVisitedMessagesReadOnlyOnceTheFolderIsLeft()
+    {
+        await using var engine = new Engine();
+        var manager = await engine.OpenAsync();
+        using var raw = await RawAsync("m2g", "m2g-pass");
+        var folder = await SeedAsync(raw, "m2g", "visit", 2);
+        var box = await ConnectImapAsync(manager, "m2g");
+        await FindAsync(manager, box, folder, "visit1");
+        await manager.SaveMailRuleAsync(box, new MailRule(Guid.NewGuid(), 0, "Read visit1 after a visit", box.Id, box.ConnectionId,
+            folder, MailRuleTrigger.AfterVisitAndLeave, MailRuleAction.MarkRead, true, SubjectContains: "visit1"), 0);
+        manager.StartRuleEngine();
+
+        await manager.ObserveDisplayedFolder(box, folder);
+        await UntilAsync(async () => manager.RuleEngineStatus(box) == "Rules are up to date.", "a rule pass");
+        Assert.Empty(await manager.RuleActivityAsync(box));
+        await manager.ObserveDisplayedFolder(box, "INBOX");
+        var activity = await EventuallyAsync(async () => (await manager.RuleActivityAsync(box)).FirstOrDefault(), "rule activity");
+        Assert.Equal(("Completed", 1, 1), (activity.Outcome, activity.Completed, activity.Total));
+        var flags = await FlagsBySubjectAsync(raw, folder);
+        Assert.True(flags["visit1"].HasFlag(MessageFlags.Seen));
+        Assert.False(flags["visit0"].HasFlag(MessageFlags.Seen));
+    }
+
+    [Fact]
     public async Task AFollowUpFlagIsSetAndClearedOnTheServer()
     {
         await using var engine = new Engine();
