@@ -108,7 +108,9 @@ internal sealed partial class ProviderMailboxManager
         lock (_trashRefreshLock) requests = [.. _trashRefreshRequests.Where(r => r.Key.Account == box.Id)];
         foreach (var request in requests)
         {
-            await CaptureSharedFolderHeadersAsync(box, request.Key.Folder, null, token).ConfigureAwait(false);
+            // A Trash that cannot be read now is tried again on the next pass; the pass goes on.
+            try { await CaptureSharedFolderHeadersAsync(box, request.Key.Folder, null, token).ConfigureAwait(false); }
+            catch (ProviderMailboxException) { continue; }
             lock (_trashRefreshLock)
                 if (_trashRefreshRequests.GetValueOrDefault(request.Key) == request.Value) _trashRefreshRequests.Remove(request.Key);
             NotifyTrashMembershipRefreshed(box, request.Key.Folder);
