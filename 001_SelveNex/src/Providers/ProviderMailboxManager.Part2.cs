@@ -137,10 +137,7 @@ internal sealed partial class ProviderMailboxManager
                 .Where(h => h.Unread && h.UidValidity == snapshot.UidValidity && rule.Matches(h))
                 .Select(h => h.Uid).Distinct().Order().ToArray();
             if (uids.Length == 0) continue;
-            var jobs = uids.Chunk(500).Select(group => new MailRuleJob(Guid.NewGuid(), rule.Id, rule.Revision,
-                box.Id, box.ConnectionId, rule.Folder, snapshot.UidValidity, snapshot.UidNext, group, rule.Action,
-                now.AddMinutes(rule.DelayMinutes))).ToArray();
-            await _catalog.QueueRuleJobsAsync(box, rule, jobs, token).ConfigureAwait(false);
+            await _catalog.QueueRuleJobsAsync(box, rule, RuleJobs(box, rule, snapshot, uids, now), token).ConfigureAwait(false);
         }
         foreach (var job in await _catalog.DueRuleJobsAsync(box, DateTimeOffset.UtcNow, token).ConfigureAwait(false))
             await RunRuleJobAsync(box, session, job, token).ConfigureAwait(false);
@@ -149,6 +146,13 @@ internal sealed partial class ProviderMailboxManager
             ? "Rules are up to date."
             : $"{pending:N0} rule run{(pending == 1 ? "" : "s")} waiting.";
     }
+
+    /// <summary>The rule's jobs over the snapshot's UIDs, 500 a job, due after the rule's delay.</summary>
+    private static MailRuleJob[] RuleJobs(ProviderMailbox box, MailRule rule, LocalFolderHeaderSnapshot snapshot,
+        uint[] uids, DateTimeOffset now) =>
+        [.. uids.Chunk(500).Select(group => new MailRuleJob(Guid.NewGuid(), rule.Id, rule.Revision, box.Id,
+            box.ConnectionId, rule.Folder, snapshot.UidValidity, snapshot.UidNext, group, rule.Action,
+            now.AddMinutes(rule.DelayMinutes)))];
 
     /// <summary>
     /// Tells the rule engine which folder the mailbox view shows (null when none). Leaving a folder
@@ -183,11 +187,8 @@ internal sealed partial class ProviderMailboxManager
                     var uids = visit.Snapshot.Headers.Where(h => h.UidValidity == visit.Snapshot.UidValidity && rule.Matches(h))
                         .Select(h => h.Uid).Distinct().Order().ToArray();
                     if (uids.Length == 0) continue;
-                    var jobs = uids.Chunk(500).Select(group => new MailRuleJob(Guid.NewGuid(), rule.Id, rule.Revision,
-                        visit.Box.Id, visit.Box.ConnectionId, rule.Folder, visit.Snapshot.UidValidity, visit.Snapshot.UidNext,
-                        group, rule.Action, now.AddMinutes(rule.DelayMinutes))).ToArray();
                     // A rule changed or disabled since the visit began queues nothing.
-                    try { await _catalog.QueueRuleJobsAsync(visit.Box, rule, jobs, token).ConfigureAwait(false); }
+                    try { await _catalog.QueueRuleJobsAsync(visit.Box, rule, RuleJobs(visit.Box, rule, visit.Snapshot, uids, now), token).ConfigureAwait(false); }
                     catch (ProviderMailboxException) { }
                 }
                 WakeRuleEngine();
