@@ -47,8 +47,8 @@ echo "127.0.0.1 ${hosts[*]:1} # selvenex-stubs" >> /etc/hosts
 
 # Mail servers: dovecot (IMAPS 127.0.0.1:993, POP3S 127.0.0.1:995) and postfix (submission with
 # STARTTLS on 127.0.0.1:587, TLS on 127.0.0.1:465, SASL through dovecot, delivery over LMTP into
-# the same mailboxes). Test users and passwords: stubs/mail/users (ada, pia, ron, act, fay, sam, tix,
-# sam.smtp, wes, rex, sid @selvenex.test). Both servers are (re)started here, no systemd.
+# the same mailboxes). Test users and passwords: stubs/mail/users. Both servers are (re)started
+# here, no systemd.
 need=()
 for tool in dovecot:dovecot-imapd dovecot:dovecot-pop3d dovecot:dovecot-lmtpd postfix:postfix; do
   dpkg -s "${tool#*:}" >/dev/null 2>&1 || need+=("${tool#*:}")
