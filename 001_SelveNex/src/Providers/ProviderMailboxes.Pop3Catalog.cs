@@ -482,7 +482,8 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             // Removing a mailbox twice returns false and changes nothing.
             if (Removal(c, tx, box) != null)
                 return false;
-            var mailboxes = ReadMailboxProfiles(c, tx, includeRemoved: true);
+            // The stored order holds the active mailboxes, this one among them.
+            var mailboxes = ReadMailboxProfiles(c, tx);
             MailboxPresentationPreferences? presentation = null;
             try
             {
@@ -502,26 +503,20 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 Key(box.Id),
                 Key(box.ConnectionId),
                 new RemovedMailboxProfile(1, box, DateTimeOffset.UtcNow));
-            // The stored MailboxDatabaseSelection is switched off field by field: its record lives
-            // with the database archive, which this file is built without.
-            var selection = Get<System.Text.Json.Nodes.JsonObject>(
+            var selection = Get<MailboxDatabaseSelection>(
                 c,
                 tx,
                 "database-selection-v1",
                 Key(box.Id),
                 Key(box.ConnectionId));
             if (selection != null)
-            {
-                selection["Enabled"] = false;
-                selection["WithdrawalPending"] = false;
                 Put(
                     c,
                     tx,
                     "database-selection-v1",
                     Key(box.Id),
                     Key(box.ConnectionId),
-                    selection);
-            }
+                    selection with { Enabled = false, WithdrawalPending = false });
             Put(
                 c,
                 tx,

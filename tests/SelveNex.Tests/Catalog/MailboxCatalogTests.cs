@@ -12,27 +12,32 @@ public sealed class MailboxCatalogTests
     {
         await using var temp = await TempCatalog.OpenAsync();
         var second = new ProviderMailbox(Guid.NewGuid(), Guid.NewGuid(), "Home", "home@example.com", "eu-west-1");
+        var third = new ProviderMailbox(Guid.NewGuid(), Guid.NewGuid(), "Club", "club@example.com", "eu-west-1");
         await temp.Catalog.SaveConnectionAsync(second, TempCatalog.Folders("INBOX"), None);
-        Assert.Equal(2, (await temp.Catalog.MailboxesAsync(None)).Count);
+        await temp.Catalog.SaveConnectionAsync(third, TempCatalog.Folders("INBOX"), None);
+        Assert.Equal(3, (await temp.Catalog.MailboxesAsync(None)).Count);
         Assert.Equal(["INBOX", "Trash"], (await temp.Catalog.FoldersAsync(temp.Box, None)).Select(f => f.Path).Order());
 
         var presentation = await temp.Catalog.MailboxPresentationAsync(None);
-        var saved = await temp.Catalog.SaveMailboxPresentationAsync(presentation, [second.Id, temp.Box.Id], second.Id, None);
-        Assert.Equal([second.Id, temp.Box.Id], saved.MailboxOrder);
+        var saved = await temp.Catalog.SaveMailboxPresentationAsync(presentation, [third.Id, second.Id, temp.Box.Id], second.Id, None);
+        Assert.Equal([third.Id, second.Id, temp.Box.Id], saved.MailboxOrder);
         // A writer holding the old revision is refused.
         await Assert.ThrowsAsync<ProviderMailboxException>(() =>
-            temp.Catalog.SaveMailboxPresentationAsync(presentation, [temp.Box.Id, second.Id], null, None));
+            temp.Catalog.SaveMailboxPresentationAsync(presentation, [temp.Box.Id, second.Id, third.Id], null, None));
 
         Assert.True(await temp.Catalog.RemoveMailboxAsync(second, None));
         Assert.False(await temp.Catalog.RemoveMailboxAsync(second, None));
         Assert.True(await temp.Catalog.IsRemovedAsync(second, None));
-        Assert.Equal([second.Id], (await temp.Catalog.RemovedMailboxesAsync(None)).Select(b => b.Id));
+        // A second removal keeps the order and main mailbox readable and savable.
+        Assert.True(await temp.Catalog.RemoveMailboxAsync(third, None));
+        Assert.Equal(2, (await temp.Catalog.RemovedMailboxesAsync(None)).Count);
         Assert.Equal([temp.Box.Id], (await temp.Catalog.MailboxesAsync(None)).Select(b => b.Id));
         await Assert.ThrowsAsync<ProviderMailboxException>(() => temp.Catalog.RequireActiveMailboxAsync(second, None));
         await Assert.ThrowsAsync<ProviderMailboxException>(() => temp.Catalog.SaveConnectionAsync(second, TempCatalog.Folders("INBOX"), None));
         var after = await temp.Catalog.MailboxPresentationAsync(None);
         Assert.Equal([temp.Box.Id], after.MailboxOrder);
         Assert.Null(after.MainMailboxId);
+        Assert.Equal(temp.Box.Id, (await temp.Catalog.SaveMailboxPresentationAsync(after, [temp.Box.Id], temp.Box.Id, None)).MainMailboxId);
     }
 
     [Fact]
