@@ -267,6 +267,8 @@ internal sealed partial class ProviderMailboxCatalog
         using var tx = c.BeginTransaction();
         var box = job.Mailbox;
         var current = RequireRemovalJob(c, tx, box, job.Operation);
+        // An empty acts on the folder itself, which is the trash, and keeps no destination.
+        if (current.Action == MailMessageAction.EmptyFolder && destination == current.Folder) return current;
         if (current.Action != MailMessageAction.Delete || string.IsNullOrWhiteSpace(destination) || destination == current.Folder)
             throw new ProviderMailboxException("destination_unavailable");
         if (current.DestinationUnreadApplied && current.Destination is { } old && old != destination)

@@ -238,10 +238,12 @@ public sealed class ManagerTests
         Assert.Equal(3, queued.Count);
         await EventuallyAsync(async () => await CountAsync(raw, folder) == 0 ? "" : null, "queued delete synced");
 
-        var empty = await manager.PrepareFolderActionAsync(box, "Trash", MailMessageAction.EmptyFolder, null, None);
-        Assert.True(empty.Count >= 3);
-        Assert.True((await manager.ExecuteFolderActionAsync(empty, null, None)).Succeeded);
-        Assert.Equal(0, await CountAsync(raw, "Trash"));
+        // Empty Trash as the folder actions window runs it: reviewed, then queued.
+        await FindAsync(manager, box, "Trash", "whole0");
+        var trash = new FolderCommandSession(manager, box, "Trash");
+        var empty = await trash.PrepareRemovalAsync(MailMessageAction.EmptyFolder, None);
+        Assert.True((await trash.QueueRemovalAsync(empty, None)).Count >= 3);
+        await EventuallyAsync(async () => await CountAsync(raw, "Trash") == 0 ? "" : null, "queued empty synced");
     }
 
     [Fact]
