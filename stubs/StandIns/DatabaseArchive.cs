@@ -9,6 +9,8 @@
 // database_storage_available false and 403 subscription_required until a test's own call,
 // POST /_test/archive/subscription with that account's capture token, turns it on for that
 // account. Uploads need the binding's current, enabled consent (409 consent_conflict otherwise).
+// An original retained again for the same source (under a later consent version) is the same
+// archived message: its upload gets its own receipt and the earlier upload's email id.
 // The read side is DatabaseArchiveRead.cs. Everything is kept in memory.
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -262,7 +264,8 @@ internal sealed class DatabaseArchive : IStandIn
         if (upload.Data.Length != upload.Length || Convert.ToHexStringLower(SHA256.HashData(upload.Data.ToArray())) != upload.Sha256)
             return false;
         upload.ReceiptId = "rcpt_" + RandomNumberGenerator.GetHexString(24, true);
-        upload.EmailId = ++_nextEmail;
+        upload.EmailId = Uploads.Values.FirstOrDefault(u => u != upload && u.ReceiptId is not null && u.BindingId == upload.BindingId &&
+            u.Generation == upload.Generation && u.SourceId == upload.SourceId && u.Sha256 == upload.Sha256)?.EmailId ?? ++_nextEmail;
         return true;
     }
 

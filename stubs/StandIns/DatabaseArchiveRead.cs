@@ -3,8 +3,8 @@
 // accounts (the token's accounts), .../accounts/{a}/processing (its connections), .../connections/
 // {b}/generations/{g}/processing (every upload of the connection, paged by status id) and
 // .../processing/uploads/{id}, and the recovery list .../messages?include_recovery=true&
-// recovery_kind=original-message (retained originals, newest first, with Subject, From, To,
-// Message-ID and Date read from the original's header). Processing of a committed original is
+// recovery_kind=original-message (one item per archived message, newest first, with Subject,
+// From, To, Message-ID and Date read from the original's header). Processing of a committed original is
 // reported completed at once; an upload not yet committed is not_ready. Bearer tokens come from
 // the sign-in stand-in (mail/archive.read).
 using System.Globalization;
@@ -102,7 +102,7 @@ internal sealed class DatabaseArchiveRead : IStandIn
                 // Only originals are kept here, so the constructed kinds have nothing to recover.
                 var all = request.Query["recovery_kind"] != "original-message" ? [] : Uploads.Values
                     .Where(u => u.Account == a && u.ReceiptId is not null && u.EmailId < before)
-                    .OrderByDescending(u => u.EmailId).ToArray();
+                    .OrderByDescending(u => u.EmailId).DistinctBy(u => u.EmailId).ToArray();
                 var page = all.Take(limit.Value).ToArray();
                 return Results.Json(new
                 {

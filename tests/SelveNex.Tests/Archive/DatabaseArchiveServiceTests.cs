@@ -46,12 +46,17 @@ public sealed class DatabaseArchiveServiceTests
         await inbox.AppendAsync(large);
         await inbox.CloseAsync();
         await rig.Manager.RetainFolderAsync(rig.Box, folder, true);
+        await rig.Archive.SetFolderEnabledAsync(rig.Box, folder, true, None);
+        await rig.UntilAsync(s => s is { Retained: 2, Queued: 0 });
 
+        // The whole mailbox is enabled under a new consent version, which uploads the folder's
+        // originals again; the archive keeps one message for each.
         await rig.Archive.SetEnabledAsync(rig.Box, true, None);
-        var saved = await rig.UntilAsync(s => s is { Retained: 2, Projected: 2, Queued: 0 });
+        await rig.Archive.RunPassAsync(rig.Box, null, None);
+        var saved = await rig.UntilAsync(s => s is { Retained: 2, Queued: 0 });
         Assert.True(saved.Enabled);
         var processed = await rig.ProcessingAsync();
-        Assert.Equal(2, processed.Items.Count);
+        Assert.Equal(4, processed.Items.Count);
         Assert.All(processed.Items, item => Assert.Equal(("original_retained", "completed"), (item.RetentionState, item.ProjectionState)));
         Assert.Contains(processed.Items, item => item.ReceivedBytes > 2 * ArchiveIngestionWire.ChunkBytes);
         var recovered = await rig.Archive.RecoveryPageAsync(rig.Box, "original-message", null, None);
