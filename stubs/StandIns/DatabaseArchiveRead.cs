@@ -4,14 +4,15 @@
 // {b}/generations/{g}/processing (every upload of the connection, paged by status id) and
 // .../processing/uploads/{id}, and the recovery list .../messages?include_recovery=true&
 // recovery_kind=original-message (one item per archived message, newest first, with Subject,
-// From, To, Message-ID and Date read from the original's header). Processing of a committed original is
-// reported completed at once; an upload not yet committed is not_ready. Bearer tokens come from
-// the sign-in stand-in (mail/archive.read).
+// From, To, Message-ID and Date read from the original's header and its attachments counted by
+// MimeKit). Processing of a committed original is reported completed at once; an upload not yet
+// committed is not_ready. Bearer tokens come from the sign-in stand-in (mail/archive.read).
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using MimeKit;
 using static SelveNex.StandIns.DatabaseArchive;
 
 namespace SelveNex.StandIns;
@@ -164,7 +165,7 @@ internal sealed class DatabaseArchiveRead : IStandIn
         return new
         {
             email_id = upload.EmailId.ToString(CultureInfo.InvariantCulture), message_id = messageId, size_bytes = upload.Length,
-            attachment_count = 0, received_at = (string?)null, truncated_fields = Array.Empty<string>(),
+            attachment_count = MimeMessage.Load(new MemoryStream(mime)).Attachments.Count(), received_at = (string?)null, truncated_fields = Array.Empty<string>(),
             subject = Header("Subject"), from = Header("From"), to = Header("To"), body_formats = Array.Empty<string>(),
             recovery = new
             {
