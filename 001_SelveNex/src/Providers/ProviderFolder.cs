@@ -17,7 +17,7 @@ internal sealed record ProviderFolder(
     internal bool CanMoveTo => CanOpen;
 
     // What the catalog keeps beside the listing: the icon, the folder's last observed state and
-    // when the whole server list was observed (set on a complete inventory).
+    // when the whole server list was observed (set by the providers on each folder of a listing).
     public string? IconKey { get; init; }
     public string? Color { get; init; }
     public bool Exists { get; init; } = true;

@@ -100,6 +100,7 @@ internal sealed partial class ProviderMailboxCatalog
                     Removed = true, Destination = destination ?? "", AppliedAt = now, ServerConfirmed = true
                 });
                 Delete(c, tx, "header", owner, key);
+                DropSnapshotUids(c, tx, box, current.Folder, current.UidValidity, [current.Uid]);
                 break;
         }
         token.ThrowIfCancellationRequested();
@@ -222,6 +223,7 @@ internal sealed partial class ProviderMailboxCatalog
             Delete(c, tx, "header", owner, key);
             Delete(c, tx, "explicit-state-v1", owner, key);
         }
+        DropSnapshotUids(c, tx, box, receipt.Folder, receipt.Epoch, receipt.Uids);
         AdjustFolderUnread(c, tx, box, receipt.Folder, -unread, receipt.Epoch);
         tx.Commit();
         return true;
@@ -294,8 +296,10 @@ internal sealed partial class ProviderMailboxCatalog
         var current = RequireRemovalJob(c, tx, box, job.Operation);
         if (current.NextChunk != chunk.Index) throw new ProviderMailboxException("action_conflict");
         var prefix = ExplicitScopePrefix(box, current.Folder, current.Epoch);
-        foreach (var uid in ReadRemovalChunk(c, tx, current, chunk.Index).Uids)
+        var uids = ReadRemovalChunk(c, tx, current, chunk.Index).Uids;
+        foreach (var uid in uids)
             Delete(c, tx, "header", Key(box.Id), prefix + uid.ToString("D10", CultureInfo.InvariantCulture));
+        DropSnapshotUids(c, tx, box, current.Folder, current.Epoch, uids);
         int next = current.NextChunk + 1;
         Put(c, tx, RemovalJobs, Key(box.Id), RemovalKey(box, job.Operation), current with
         {

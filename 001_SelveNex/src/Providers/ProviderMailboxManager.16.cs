@@ -50,8 +50,9 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
 
             var snapshot = await _catalog.HeaderSnapshotAsync(box, folder, _lifetime.Token).ConfigureAwait(false);
             // A snapshot taken before this session connected is ignored, because UIDs from an
-            // earlier connection may no longer match the folder.
-            if (snapshot?.CapturedAt < session.ConnectedAt) snapshot = null;
+            // earlier connection may no longer match the folder, and so is one taken before this
+            // pass began, which would miss mail the server received since.
+            if (snapshot?.CapturedAt < session.ConnectedAt || snapshot?.CapturedAt < job.StartedAt) snapshot = null;
             while (true)
             {
             RequireSession(box, session);
@@ -262,8 +263,9 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             if (snapshot is null)
             {
                 var current = await _catalog.HeaderSnapshotAsync(box, folder, _lifetime.Token).ConfigureAwait(false);
-                // A snapshot is adopted again only if it was captured after the session connected.
-                if (current?.CapturedAt >= session.ConnectedAt) snapshot = current;
+                // A snapshot is adopted again only if it was captured after the session connected
+                // and the pass began.
+                if (current?.CapturedAt >= session.ConnectedAt && current.CapturedAt >= job.StartedAt) snapshot = current;
             }
             RetentionPage page;
             DateTimeOffset? snapshotCapturedAt;

@@ -442,7 +442,7 @@ internal sealed class WorkMailImapProvider : IRecoverableActionConnection, IStar
                 // anywhere fails the whole listing.
                 ValidateFolder(folder.FullName); if (folder.ParentFolder?.FullName is { Length: > 0 } parent) ValidateFolder(folder.ParentFolder.FullName);
                 var selectable = !folder.Attributes.HasFlag(FolderAttributes.NoSelect) && !folder.Attributes.HasFlag(FolderAttributes.NonExistent);
-                folders[folder.FullName] = new(folder.FullName, folder.ParentFolder?.FullName, selectable, selectable && countsAvailable ? folder.Unread : null, selectable && countsAvailable ? observedAt : null);
+                folders[folder.FullName] = new(folder.FullName, folder.ParentFolder?.FullName, selectable, selectable && countsAvailable ? folder.Unread : null, selectable && countsAvailable ? observedAt : null) { ObservedAt = observedAt };
                 // Limits memory on servers that report very large folder trees.
                 if (folders.Count > 5000) throw new ProviderMailboxException("folder_limit", null);
             }

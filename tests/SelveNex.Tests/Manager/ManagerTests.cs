@@ -167,6 +167,9 @@ public sealed class ManagerTests
         var flag = await FindAsync(manager, box, folder, "act1");
         var move = await FindAsync(manager, box, folder, "act2");
         var pending = await FindAsync(manager, box, folder, "act6");
+        // Both folders hold a complete snapshot, as the sorted list reads them.
+        await manager.GetFolderHeaderSnapshotAsync(box, folder, true, null, None);
+        await manager.GetFolderHeaderSnapshotAsync(box, "INBOX", true, null, None);
 
         await manager.ExecuteActionAsync(box, read, MailMessageAction.MarkRead, null, None);
         await manager.ExecuteActionAsync(box, flag, MailMessageAction.Flag, null, None);
@@ -184,6 +187,10 @@ public sealed class ManagerTests
             await t.CloseAsync();
         }
         Assert.Equal(3, await CountAsync(raw, folder));
+        // The sorted lists follow: the moved messages leave the folder and join INBOX once it is read.
+        Assert.Equal(["act0", "act1", "act6"], (await manager.LocalFolderHeadersAsync(box, folder, None)).Headers.Select(h => h.Subject).Order());
+        await FindAsync(manager, box, "INBOX", "act2");
+        Assert.Contains((await manager.LocalFolderHeadersAsync(box, "INBOX", None)).Headers, h => h.Subject == "act2");
         var f = await raw.GetFolderAsync(folder);
         // An action the server applied but the engine stopped before finishing locally.
         await f.OpenAsync(FolderAccess.ReadWrite);
@@ -281,11 +288,20 @@ public sealed class ManagerTests
         Assert.True(job!.Finished);
         Assert.Equal(3, job.Retained);
         Assert.Contains((await manager.DownloadCoverageAsync(box, None)).Folders, c => c.Path == folder);
+        // Get folder mail again discovers what the server received since the folder was last read.
+        await manager.GetFolderHeaderSnapshotAsync(box, folder, true, null, None);
+        var f = await raw.GetFolderAsync(folder);
+        await f.AppendAsync(Message("rex", "mgr3", "keep3"));
+        await f.AppendAsync(Message("rex", "mgr3", "keep4"));
+        await manager.RetainFolderAsync(box, folder, true);
+        Assert.Equal(5, (await manager.RetentionStatusAsync(box, folder, None))!.Retained);
 
         manager.PauseRetention(box);
         manager.ResumeAutomaticSync(box);
         await manager.RetainMailboxAsync(box, true, false);
         Assert.True((await manager.MailboxRetentionStatusAsync(box, None))!.Job.Ended);
+        // Once the folder list has stood unchanged for a moment, every saved folder makes the coverage complete.
+        await EventuallyAsync(async () => (await manager.DownloadCoverageAsync(box, None)).AllComplete ? "" : null, "complete coverage");
 
         manager.StartAutomaticSync(new DeviceMailboxCredentials(Guid.NewGuid(), Path.Combine(engine.Root, "credentials")), TimeSpan.FromSeconds(1));
         var subject = "auto-" + Guid.NewGuid().ToString("N");
