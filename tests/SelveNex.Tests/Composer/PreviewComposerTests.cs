@@ -56,6 +56,39 @@ public sealed class PreviewComposerTests
     }
 
     [Fact]
+    public async Task Preview_draft_autosaves_once_started_and_a_send_stops_when_its_save_or_the_host_fails()
+    {
+        var host = new ComposerPreviewHost();
+        var workspace = new EmailDraftWorkspace(ComposerPreviewSamples.CreateSeed(ComposerPreviewScenario.BeautifulDraft));
+        await using var session = new EmailComposerSession(workspace, host);
+
+        // A send whose save stops before the host answers sends nothing.
+        using var stop = new CancellationTokenSource();
+        workspace.Changed += (_, change) => { if (change.PersistenceState == EmailDraftPersistenceState.Saving) stop.Cancel(); };
+        Assert.Equal(EmailComposerActionStatus.Failed, (await session.SendAsync(stop.Token)).Status);
+        Assert.Equal(EmailDraftPersistenceState.SaveFailed, workspace.PersistenceState);
+        Assert.Null(host.LastSendSnapshot);
+
+        var notices = new List<string>();
+        var autosaved = new TaskCompletionSource();
+        session.Notice += (_, notice) => { lock (notices) notices.Add(notice.Message); autosaved.TrySetResult(); };
+        session.Start();
+        workspace.SetSubject("Plan for Monday");
+        await autosaved.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.False(workspace.HasUnacknowledgedChanges);
+
+        // The send saves the exact revision first; the host then fails over the total attachment
+        // limit, and the draft stays editable as it was.
+        workspace.AddAttachments([new EmailDraftAttachment("attachment.large", "preview.large", "Large.zip", "application/zip", 99L * 1024 * 1024)]);
+        Assert.Equal(EmailComposerActionStatus.Failed, (await session.SendAsync()).Status);
+        Assert.Equal(EmailDraftTerminalState.Active, workspace.TerminalState);
+        Assert.False(workspace.HasUnacknowledgedChanges);
+        Assert.Equal(workspace.CreateSnapshot().Fingerprint, host.LastSendSnapshot?.Fingerprint);
+        Assert.True(workspace.Undo());
+        Assert.Equal(["Saved in preview memory only.", "The action could not be completed. Your draft is still here."], notices);
+    }
+
+    [Fact]
     public async Task Draft_notes_save_only_against_the_revision_last_read()
     {
         IComposerReferenceNotes notes = new PreviewComposerReferenceNotes();
