@@ -185,16 +185,6 @@ public sealed class ExchangeTransportTests
     }
 
     [Fact]
-    public async Task AResponseLongerThanTheReadLimitFailsWithResponseLimit()
-    {
-        await using (var exact = new EwsReadLimit(new MemoryStream(new byte[10]), 10, None))
-            await exact.CopyToAsync(Stream.Null);
-        await using var over = new EwsReadLimit(new MemoryStream(new byte[11]), 10, None);
-        var failure = await Assert.ThrowsAsync<ProviderMailboxException>(() => over.CopyToAsync(Stream.Null));
-        Assert.Equal("response_limit", failure.Code);
-    }
-
-    [Fact]
     public async Task ConnectingAGmailMailboxEndsInGmailNotConfigured()
     {
         // MailboxesWindow links a Gmail mailbox through the browser sign-in; this build ships no

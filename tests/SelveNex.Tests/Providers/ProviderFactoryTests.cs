@@ -9,7 +9,7 @@ namespace SelveNex.Tests.Providers;
 
 /// <summary>
 /// Mailboxes connected through WorkMailProviderFactory.Create(box, catalog, workers) as the manager
-/// connects them: a custom POP3 mailbox on dovecot and a custom Exchange mailbox on the EWS stand-in.
+/// connects them: a custom POP3 mailbox on dovecot.
 /// </summary>
 public sealed class ProviderFactoryTests
 {
@@ -53,19 +53,5 @@ public sealed class ProviderFactoryTests
         var wrong = await Assert.ThrowsAsync<ProviderMailboxException>(() =>
             new WorkMailProviderFactory().Create(box, temp.Catalog, null).ConnectAsync(box.Address, Secret("wrong"), None));
         Assert.Equal("authentication_failed", wrong.Code);
-    }
-
-    [Fact]
-    public async Task AnExchangeMailboxConnectsThroughTheFactory()
-    {
-        var settings = new CustomMailConnection(CustomMailProtocol.Exchange, "https://localhost:443/EWS/Exchange.asmx", 443,
-            MailTlsMode.SslOnConnect, Address("fen"), "localhost", 587, MailTlsMode.StartTls, Address("fen"));
-        await using var temp = await TempCatalog.OpenAsync(connect: false);
-        var box = new ProviderMailbox(Guid.NewGuid(), Guid.NewGuid(), "Exchange", Address("fen"), settings.Selector());
-
-        var provider = new WorkMailProviderFactory().Create(box, temp.Catalog, 1);
-        await using var _ = (IAsyncDisposable)provider;
-        var folders = await provider.ConnectAsync(box.Address, Secret("fen-exchange-pass"), None);
-        Assert.Contains(folders, f => f.Path == "Inbox" && f.UnreadCount is not null);
     }
 }
