@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Text;
 using SelveNex.Accounts;
 using SelveNex.Intelligence;
 using SelveNex.Tests.Accounts;
@@ -81,23 +80,5 @@ public sealed class MailAiServiceTests
         using var service = new MailAiService(new MemoryMailAiSettingsStore(), new PreviewMailAccountSession(), null);
         var error = await Assert.ThrowsAsync<MailAiException>(() => service.GenerateAsync(Request(MailAiOperation.Reply, settings), default, settings));
         Assert.Equal(message, error.Message);
-    }
-
-    [Fact]
-    public async Task SettingsAreSavedAndReadBack()
-    {
-        using var temp = new TempFolder();
-        var saved = new MailAiSettings(MailAiMode.OpenAIKey, "gpt-5.4", "sk-secret-" + Guid.NewGuid().ToString("N"), "Be brief.\n  Sign as Ann.", "French");
-        var memory = new MemoryMailAiSettingsStore();
-        Assert.Equal(MailAiSettings.Default, await memory.LoadAsync());
-        await memory.SaveAsync(saved);
-        Assert.Equal(saved, await memory.LoadAsync());
-
-        var path = temp["ai-settings.protected"];
-        Assert.Equal(MailAiSettings.Default, await new ProtectedMailAiSettingsStore(path).LoadAsync());
-        await new ProtectedMailAiSettingsStore(path).SaveAsync(saved);
-        Assert.Equal(saved, await new ProtectedMailAiSettingsStore(path).LoadAsync());
-        // The key is stored encrypted, never as text.
-        Assert.DoesNotContain(saved.ApiKey, Encoding.UTF8.GetString(await File.ReadAllBytesAsync(path)));
     }
 }

@@ -1,6 +1,8 @@
+using System.Text;
 using SelveNex.Intelligence;
 using SelveNex.LocalStore;
 using SelveNex.Providers;
+using SelveNex.Themes;
 using SelveNex.Workspace;
 
 namespace SelveNex.Tests.Workspace;
@@ -70,12 +72,23 @@ public sealed class WorkspacePreviewTests : IDisposable
     }
 
     [Fact]
-    public void AppearancePreferencesRoundTripAndDamagedFileFallsBack()
+    public async Task PreferenceStoresSaveReadBackAndFallBackFromADamagedFile()
     {
+        var theme = Path.Combine(_root, "SelveNex", "theme.json");
+        Assert.Equal(MailThemePreference.Dark, new MailThemePreferenceStore(theme).LoadOrDefault(MailThemePreference.Dark));
+        Assert.True(new MailThemePreferenceStore(theme).TrySave(MailThemePreference.NeutralDark));
+        // An undefined value is not stored, so the earlier choice stays.
+        Assert.False(new MailThemePreferenceStore(theme).TrySave((MailThemePreference)42));
+        Assert.Equal(MailThemePreference.NeutralDark, new MailThemePreferenceStore(theme).LoadOrDefault());
+        foreach (var damaged in new[] { "{\"Theme\":\"7\"}", "{\"Theme\":\"Purple\"}", "not json" })
+        {
+            File.WriteAllText(theme, damaged);
+            Assert.Equal(MailThemePreference.Light, new MailThemePreferenceStore(theme).LoadOrDefault(MailThemePreference.Light));
+        }
+
         var path = Path.Combine(_root, "SelveNex", "appearance.json");
         var store = new MailAppearancePreferencesStore(path);
         Assert.Equal(MailLayoutState.ClassicBottom, store.LoadOrDefault());
-
         var layout = MailLayoutState.FocusedRight with
         {
             Separators = MessageSeparatorMode.Defined,
@@ -89,33 +102,35 @@ public sealed class WorkspacePreviewTests : IDisposable
         var read = new MailAppearancePreferencesStore(path).LoadOrDefault();
         Assert.Equal(layout with { NormalColumns = null }, read with { NormalColumns = null });
         Assert.Equal(layout.NormalColumns, read.NormalColumns);
+        foreach (var damaged in new[] { "{ \"ReadingPane\": \"Right\", ", "{ \"ReadingPane\": \"Sideways\", \"FolderPane\": \"Expanded\", \"Density\": \"Compact\", \"Separators\": \"None\" }" })
+        {
+            File.WriteAllText(path, damaged);
+            Assert.Equal(MailLayoutState.ClassicBottom, store.LoadOrDefault());
+        }
 
-        File.WriteAllText(path, "{ \"ReadingPane\": \"Right\", ");
-        Assert.Equal(MailLayoutState.ClassicBottom, store.LoadOrDefault());
-        File.WriteAllText(path, "{ \"ReadingPane\": \"Sideways\", \"FolderPane\": \"Expanded\", \"Density\": \"Compact\", \"Separators\": \"None\" }");
-        Assert.Equal(MailLayoutState.ClassicBottom, store.LoadOrDefault());
-    }
-
-    [Fact]
-    public void FolderSortPreferencesRoundTripAndDamagedFileFallsBack()
-    {
-        var path = Path.Combine(_root, "SelveNex", "folder-sort.json");
+        var sortPath = Path.Combine(_root, "SelveNex", "folder-sort.json");
         var mailbox = Guid.NewGuid();
-        var store = new MailFolderSortPreferencesStore(path);
-        Assert.Null(store.Load(mailbox, "INBOX"));
-
-        Assert.True(store.TrySave(mailbox, "INBOX", new MailFolderSort(MailFolderSortField.Subject)));
-        Assert.True(store.TrySave(mailbox, "Archive/2024", new MailFolderSort(MailFolderSortField.Received, true)));
-        var reopened = new MailFolderSortPreferencesStore(path);
+        var sorts = new MailFolderSortPreferencesStore(sortPath);
+        Assert.Null(sorts.Load(mailbox, "INBOX"));
+        Assert.True(sorts.TrySave(mailbox, "INBOX", new MailFolderSort(MailFolderSortField.Subject)));
+        Assert.True(sorts.TrySave(mailbox, "Archive/2024", new MailFolderSort(MailFolderSortField.Received, true)));
+        var reopened = new MailFolderSortPreferencesStore(sortPath);
         Assert.Equal(new MailFolderSort(MailFolderSortField.Subject), reopened.Load(mailbox, "INBOX"));
         Assert.Equal(new MailFolderSort(MailFolderSortField.Received, true), reopened.Load(mailbox, "Archive/2024"));
         Assert.Null(reopened.Load(Guid.NewGuid(), "INBOX"));
-        Assert.DoesNotContain("Archive", File.ReadAllText(path));
-
-        File.WriteAllText(path, "not json");
+        Assert.DoesNotContain("Archive", File.ReadAllText(sortPath));
+        File.WriteAllText(sortPath, "not json");
         Assert.Null(reopened.Load(mailbox, "INBOX"));
         // A save over a damaged file starts a fresh one.
         Assert.True(reopened.TrySave(mailbox, "INBOX", new MailFolderSort(MailFolderSortField.Size, true)));
-        Assert.Equal(new MailFolderSort(MailFolderSortField.Size, true), store.Load(mailbox, "INBOX"));
+        Assert.Equal(new MailFolderSort(MailFolderSortField.Size, true), sorts.Load(mailbox, "INBOX"));
+
+        var ai = Path.Combine(_root, "SelveNex", "ai-settings.protected");
+        var saved = new MailAiSettings(MailAiMode.OpenAIKey, "gpt-5.4", "sk-secret-" + Guid.NewGuid().ToString("N"), "Be brief.\n  Sign as Ann.", "French");
+        Assert.Equal(MailAiSettings.Default, await new ProtectedMailAiSettingsStore(ai).LoadAsync());
+        await new ProtectedMailAiSettingsStore(ai).SaveAsync(saved);
+        Assert.Equal(saved, await new ProtectedMailAiSettingsStore(ai).LoadAsync());
+        // The key is stored encrypted, never as text.
+        Assert.DoesNotContain(saved.ApiKey, Encoding.UTF8.GetString(await File.ReadAllBytesAsync(ai)));
     }
 }
