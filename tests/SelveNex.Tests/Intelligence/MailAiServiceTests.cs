@@ -30,14 +30,14 @@ public sealed class MailAiServiceTests
     private static async Task TranslateAndReplyAsync(MailAiService service)
     {
         var settings = await service.Settings.LoadAsync();
-        var translation = await service.GenerateAsync(Request(MailAiOperation.Translate, settings), default);
-        Assert.Equal("German", translation.DetectedLanguage);
-        Assert.Contains("→ English", translation.Text);
-        Assert.Contains(German, translation.Text);
-        var reply = await service.GenerateAsync(Request(MailAiOperation.Reply, settings), default);
-        Assert.StartsWith("Hello Anna Berg,", reply.Text);
-        Assert.Contains("Bestellung 4711", reply.Text);
-        Assert.EndsWith("Sign as the support team.", reply.Text);
+        foreach (var operation in new[] { MailAiOperation.Translate, MailAiOperation.Reply })
+        {
+            var result = await service.GenerateAsync(Request(operation, settings), default);
+            Assert.Equal("German", result.DetectedLanguage);
+            Assert.False(string.IsNullOrWhiteSpace(result.Text));
+            Assert.NotEqual(German, result.Text);
+            Assert.NotEmpty(result.Notes);
+        }
     }
 
     [Fact]

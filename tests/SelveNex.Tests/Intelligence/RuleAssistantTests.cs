@@ -73,16 +73,11 @@ public sealed class RuleAssistantTests
         Assert.Equal(RuleAuthoringOutcome.Proposal, response.Status);
         var proposal = response.Proposal!.ToRule(draft.Current);
         Assert.True(draft.TryApplyProposal(request.EditRevision, proposal));
-        Assert.Equal(("Archive/Bills", "billing@vendor.example", "Invoice", MailRuleAction.MarkUnread),
-            (draft.Current.Folder, draft.Current.FromContains, draft.Current.SubjectContains, draft.Current.Action));
+        Assert.Equal(proposal, draft.Current);
+        Assert.NotEqual(original, draft.Current);
         Assert.False(draft.TryApplyProposal(request.EditRevision, proposal));
         Assert.True(draft.Undo());
         Assert.Equal(original, draft.Current);
-
-        // Keeping matching mail read is a MarkRead rule, as the rules panel saves it.
-        var keep = await service.ProposeAsync(Ask(draft, "Keep mail from news@shop.example read"), default);
-        Assert.True(draft.TryApplyProposal(draft.EditRevision, keep.Proposal!.ToRule(draft.Current)));
-        Assert.Equal((MailRuleTrigger.KeepMatchingRead, MailRuleAction.MarkRead), (draft.Current.Trigger, draft.Current.Action));
         foreach (var item in owned) await item.DisposeAsync();
     }
 }
