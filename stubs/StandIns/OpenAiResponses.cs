@@ -2,7 +2,8 @@
 // MailAiService calls it with the user's own API key: a JSON-schema structured output
 // (text.format.type "json_schema") whose object is built from the schema the request sends, with
 // values computed from the request's input (the detected language, a marked translation or a reply
-// drawn from the message, and a note). Keys are made by a test-only call, POST /_test/keys; any
+// drawn from the message, and a note); a schema with a string property it has no value for gets 400
+// invalid_json_schema. Keys are made by a test-only call, POST /_test/keys; any
 // other key gets 401. Test-only controls per key: POST /_test/keys/{key}/rate-limit makes the next
 // request answer 429; POST /_test/keys/{key}/oversize pads the next answer past 512 KiB.
 using System.Security.Cryptography;
@@ -70,7 +71,12 @@ internal sealed class OpenAiResponses : IStandIn
             JsonObject mail;
             try { mail = JsonNode.Parse(input) as JsonObject ?? new JsonObject(); }
             catch (JsonException) { mail = new JsonObject { ["text"] = input }; }
-            var answer = Fill(schema, MailAnswer.For(mail));
+            JsonNode answer;
+            try { answer = Fill(schema, MailAnswer.For(mail)); }
+            catch (KeyNotFoundException missing)
+            {
+                return Error(400, "invalid_json_schema", $"No value can be given for the string property '{missing.Message}'.");
+            }
             var response = new JsonObject
             {
                 ["id"] = "resp_" + Guid.NewGuid().ToString("N"),
@@ -99,7 +105,10 @@ internal sealed class OpenAiResponses : IStandIn
         });
     }
 
-    /// <summary>An instance of the schema: objects with every property, strings from the answer.</summary>
+    /// <summary>
+    /// An instance of the schema: objects with every property, strings from the answer; a string
+    /// property the answer has no value for throws KeyNotFoundException with the property's name.
+    /// </summary>
     private static JsonNode Fill(JsonNode schema, IReadOnlyDictionary<string, string> values, string name = "")
     {
         switch (schema["type"]?.GetValue<string>())
@@ -116,7 +125,7 @@ internal sealed class OpenAiResponses : IStandIn
             case "boolean":
                 return JsonValue.Create(values.ContainsKey(name));
             default:
-                return JsonValue.Create(values.GetValueOrDefault(name) ?? name)!;
+                return JsonValue.Create(values.GetValueOrDefault(name) ?? throw new KeyNotFoundException(name))!;
         }
     }
 

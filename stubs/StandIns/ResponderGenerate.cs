@@ -4,7 +4,8 @@
 // ResponderGenerationRequest (camelCase, enums by name). The answer {jobId, outcome, draft,
 // explanation, sources} is computed from it: the sentences of the business facts and documents that
 // share words with the latest incoming message (or the test question), plus the linked work status,
-// each cited as a source; with nothing relevant the outcome is NeedsReview.
+// each cited as a source; with nothing relevant the outcome is NeedsReview. The draft greets the
+// display name of the latest message's sender, and has no greeting when the sender has none.
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -46,12 +47,14 @@ internal sealed class ResponderGenerate : IStandIn
                 sources.Add("status:" + fact["taskId"]!.GetValue<string>());
             }
             if (latest?["id"]?.GetValue<string>() is { } messageId && sources.Count > 0) sources.Add("message:" + messageId);
-            var name = latest?["sender"]?.GetValue<string>() is { } sender ? Regex.Replace(sender, @"\s*<.*>$", "") : "";
+            var name = Regex.Match(latest?["sender"]?.GetValue<string>() ?? "", @"^\s*""?([^""<]*?)""?\s*<").Groups[1].Value;
             return Results.Json(new
             {
                 jobId,
                 outcome = sources.Count > 0 ? "Draft" : "NeedsReview",
-                draft = sources.Count > 0 ? $"Hello {name},\n\n{answer.ToString().Trim()}\n\n{body["instructions"]?.GetValue<string>()}".Trim() : "",
+                draft = sources.Count > 0
+                    ? $"{(name.Length > 0 ? $"Hello {name},\n\n" : "")}{answer.ToString().Trim()}\n\n{body["instructions"]?.GetValue<string>()}".Trim()
+                    : "",
                 explanation = sources.Count > 0
                     ? $"Answered from {sources.Count} source(s) that match the request."
                     : "The supplied facts do not answer this request.",
