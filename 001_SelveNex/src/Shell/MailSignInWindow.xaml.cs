@@ -5,9 +5,9 @@ namespace SelveNex.Shell;
 
 /// <summary>
 /// Password sign-in for the account, and for the authorizations that need the account's password
-/// again (database capture, AI responses). The account form also offers browser sign-in, account
-/// creation and sign-out. The dialog result is true once the session holds a profile; callers that
-/// need an authorization read it again from its store.
+/// again (database capture, AI responses, AI rule assistance). The account form also offers
+/// browser sign-in, account creation and sign-out. The dialog result is true once the session
+/// holds a profile; callers that need an authorization read it again from its store.
 /// </summary>
 public partial class MailSignInWindow : Window
 {
@@ -34,6 +34,13 @@ public partial class MailSignInWindow : Window
         : this(new ResponderAuthorizationDialogSession(responder, subject, email), accountForm: false,
             "Authorize AI responses",
             $"Enter the password for {email} to allow IxberexAI to prepare replies from the messages you choose.", email)
+    {
+    }
+
+    internal MailSignInWindow(IMailRulesAuthorizationSession rules, string subject, string email)
+        : this(new ResponderAuthorizationDialogSession(rules, subject, email), accountForm: false,
+            "Authorize AI rule assistance",
+            $"Enter the password for {email} to allow IxberexAI to suggest rules from the descriptions you write.", email)
     {
     }
 

@@ -318,12 +318,19 @@ public partial class MailWindow : Window
             if (_services.RuleAuthoring is { } authoring) panel.ConfigureAssistant(authoring);
             panel.DockRequested += (_, _) => TogglePanel(panel);
             panel.HideRequested += (_, _) => ClosePanel(panel);
-            panel.AuthorizeAiRequested += (_, _) => Run(async () => { await AccountAsync(); await panel.RefreshAiCapabilityAsync(); });
+            panel.AuthorizeAiRequested += (_, _) => Run(async () => { await AuthorizeRulesAsync(); await panel.RefreshAiCapabilityAsync(); });
             _rules = panel;
             Present(panel, "Rules", panel.SetDetached);
         }
         else Reveal(_rules);
         await _rules.SetMailboxAsync(box, folder);
+    }
+
+    private async Task AuthorizeRulesAsync()
+    {
+        if (_services.RulesAuthorization is { } authorization && _services.AccountSession.Profile is { } profile)
+            new MailSignInWindow(authorization, profile.Subject, profile.Email) { Owner = this }.ShowDialog();
+        else await AccountAsync();
     }
 
     private async Task OpenRespondersAsync(MailMessageItem? row, ResponderMode mode)

@@ -4,13 +4,29 @@ using SelveNex.Accounts;
 namespace SelveNex.Shell;
 
 /// <summary>
-/// Password sign-in that authorizes AI responses for the signed-in account, shown by
-/// MailSignInWindow; the responder counterpart of CaptureAuthorizationDialogSession.
+/// Password sign-in that authorizes an AI permission (responses or rule assistance) for the
+/// signed-in account, shown by MailSignInWindow; the counterpart of
+/// CaptureAuthorizationDialogSession.
 /// </summary>
 internal sealed class ResponderAuthorizationDialogSession(
-    IMailResponderAuthorizationSession responder,
-    string expectedSubject, string accountEmail) : IMailAccountSession
+    Func<string, SecureString, CancellationToken, Task> authorize,
+    Func<CancellationToken, Task<string?>> accessSubject,
+    string expectedSubject, string accountEmail, string permission) : IMailAccountSession
 {
+    internal ResponderAuthorizationDialogSession(IMailResponderAuthorizationSession responder, string expectedSubject, string accountEmail)
+        : this((userId, password, token) => responder.AuthorizeAsync(userId, password, expectedSubject, token),
+            async token => (await responder.GetAccessAsync(expectedSubject, token))?.Subject,
+            expectedSubject, accountEmail, "AI responses")
+    {
+    }
+
+    internal ResponderAuthorizationDialogSession(IMailRulesAuthorizationSession rules, string expectedSubject, string accountEmail)
+        : this((userId, password, token) => rules.AuthorizeAsync(userId, password, expectedSubject, token),
+            async token => (await rules.GetAccessAsync(expectedSubject, token))?.Subject,
+            expectedSubject, accountEmail, "AI rule assistance")
+    {
+    }
+
     public bool IsEnabled => true;
     public bool IsBusy { get; private set; }
     public MailAccountProfile? Profile { get; private set; }
@@ -21,12 +37,11 @@ internal sealed class ResponderAuthorizationDialogSession(
         IsBusy = true; Notice = null; Changed?.Invoke(this, EventArgs.Empty);
         try
         {
-            await responder.AuthorizeAsync(userId, password, expectedSubject, cancellationToken);
+            await authorize(userId, password, cancellationToken);
             // Only stored access for the same subject counts as authorized.
-            var access = await responder.GetAccessAsync(expectedSubject, cancellationToken);
-            if (access is null || access.Subject != expectedSubject)
+            if (await accessSubject(cancellationToken) != expectedSubject)
                 throw new MailSignInException("AI authorization did not finish. Please try again.");
-            Profile = new MailAccountProfile(expectedSubject, accountEmail, "AI responses");
+            Profile = new MailAccountProfile(expectedSubject, accountEmail, permission);
         }
         finally { IsBusy = false; Changed?.Invoke(this, EventArgs.Empty); }
     }

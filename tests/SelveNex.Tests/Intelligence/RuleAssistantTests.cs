@@ -1,14 +1,16 @@
 using System.Net.Http.Headers;
 using SelveNex.Accounts;
 using SelveNex.Rules;
+using SelveNex.Shell;
 using SelveNex.Tests.Accounts;
 
 namespace SelveNex.Tests.Intelligence;
 
 /// <summary>
 /// The AI rule assistant as MailCompositionRoot.CreateReal builds it (HttpRuleAuthoringService on
-/// the account and its rules permission), against the rule authoring stand-in, where AI rules are a
-/// paid feature each test turns on for its own account.
+/// the account and its rules permission, authorized through the password dialog's session as
+/// MailWindow asks for it), against the rule authoring stand-in, where AI rules are a paid feature
+/// each test turns on for its own account.
 /// </summary>
 public sealed class RuleAssistantTests
 {
@@ -18,7 +20,7 @@ public sealed class RuleAssistantTests
         var rules = new SharedMailRulesSession(account, new MailOAuthTransport(rulesChoice: true),
             new ProtectedMailRefreshTokenStore(temp["rules-refresh-v1.protected"], rulesChoice: true));
         var subject = account.Profile!.Subject;
-        if (authorize) await rules.AuthorizeAsync(email, password, subject, default);
+        if (authorize) await new ResponderAuthorizationDialogSession(rules, subject, email).SignInWithPasswordAsync(email, password);
         async Task Subscribe()
         {
             using var http = new HttpClient();
