@@ -45,7 +45,7 @@ public partial class MailWindow : Window
         WorkspacePage.ConfigureImageLoader(new RemoteMailImageLoader());
         WorkspacePage.ComposeRequested += (_, _) => Run(ComposeAsync);
         WorkspacePage.SearchRequested += (_, _) => Run(() => OpenSearchAsync(null, null));
-        WorkspacePage.RetainedSearchRequested += (_, _) => Run(() => OpenSearchAsync(null, null));
+        WorkspacePage.RetainedSearchRequested += (_, _) => Run(() => OpenSearchAsync(null, null, WorkspacePage.SearchText));
         WorkspacePage.FolderSearchRequested += (mailbox, folder) => Run(() => OpenSearchAsync(mailbox, folder));
         WorkspacePage.AccountRequested += (_, _) => Run(AccountAsync);
         WorkspacePage.ManageMailboxesRequested += (_, _) => Run(() => OpenMailboxesAsync(null));
@@ -279,7 +279,7 @@ public partial class MailWindow : Window
 
     // Panels: docked at the right of the page, or detached into their own window.
 
-    private async Task OpenSearchAsync(Guid? mailbox, string? folder)
+    private async Task OpenSearchAsync(Guid? mailbox, string? folder, string? phrase = null)
     {
         var manager = await ManagerAsync();
         if (_search is null)
@@ -296,6 +296,7 @@ public partial class MailWindow : Window
         var selected = (await ChosenMailboxAsync(mailbox))?.Id;
         _search.SetMailboxes(boxes, selected);
         if (selected is { } id && folder is not null && _search.ChooseMailbox(id)) _search.SetFolderScope([folder]);
+        if (phrase is not null) _search.Phrase.Text = phrase;
     }
 
     private async Task OpenSearchResultAsync(ProviderMailboxManager manager, Guid mailbox, RetainedSearchHit hit)

@@ -33,6 +33,8 @@ public partial class MailWorkspacePage : UserControl
   }
   void AccountRailButton_Click(object sender, RoutedEventArgs args) => AccountRequested?.Invoke(this, EventArgs.Empty);
   public MailLayoutState Layout => _layout;
+  /// <summary>The text typed into the quick search of a connected mailbox, for the saved-mail search.</summary>
+  internal string SearchText => _searchText;
   public void AnnounceThemeChange(string message) => SetStatus(message);
   public void SetSearchText(string searchText, EmailSearchMode mode = EmailSearchMode.Smart)
   {
