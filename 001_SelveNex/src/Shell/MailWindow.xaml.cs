@@ -558,9 +558,23 @@ public partial class MailWindow : Window
     {
         if ((sender as MenuItem)?.Tag is not string tag || !Enum.TryParse<MailThemePreference>(tag, out var theme)) return;
         App.ApplyTheme(theme);
+        WorkspacePage.AnnounceThemeChange(((MenuItem)sender).Header.ToString()!.Replace("_", "") + " theme applied.");
         if (!_services.ThemePreferences.TrySave(theme)) ShowNotice("The theme is applied but could not be saved.");
         UpdateMenus();
     }
+
+    /// <summary>Runs a layout command of the page; the check marks then follow the layout it saved.</summary>
+    private void LayoutCommand_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as MenuItem)?.Tag is not string command) return;
+        Run(async () =>
+        {
+            try { await WorkspacePage.ExecuteMailboxCommandAsync(command); }
+            finally { UpdateMenus(); }
+        });
+    }
+
+    private void ViewMenu_Opened(object sender, RoutedEventArgs e) => UpdateMenus();
 
     private void ColumnsMenu_Opened(object sender, RoutedEventArgs e)
     {
@@ -575,6 +589,14 @@ public partial class MailWindow : Window
         foreach (var item in ThemeMenu.Items.OfType<MenuItem>()) item.IsChecked = Equals(item.Tag, theme.ToString());
         KeepInTrayItem.IsChecked = WorkspacePage.Layout.KeepRunningInTray;
         StartWithWindowsItem.IsChecked = _services.StartupRegistration?.IsEnabled == true;
+        var layout = WorkspacePage.Layout;
+        AutoFitColumnsItem.IsChecked = layout.AutoFitColumns;
+        PaginationItem.IsChecked = layout.PaginateMessages;
+        ExternalImagesItem.IsChecked = layout.LoadExternalImagesAutomatically;
+        PreloadImagesItem.IsChecked = layout.PreloadExternalImages;
+        GetMailAtStartupItem.IsChecked = layout.GetMailAtStartup;
+        foreach (var item in new[] { AutoFitColumnsItem, PaginationItem, ExternalImagesItem, PreloadImagesItem, GetMailAtStartupItem, ResetLayoutItem })
+            item.IsEnabled = WorkspacePage.CanExecuteMailboxCommand((string)item.Tag);
     }
 
     protected override void OnActivated(EventArgs e)
