@@ -69,4 +69,37 @@ internal static class FolderRemovalCommand
         if (review is not null) session.DiscardRemovalReview(review);
         return null;
     }
+
+    /// <summary>
+    /// Reviews the session's folder for deletion and, once confirmed, deletes it with its messages
+    /// from the server and the folder list; false when nothing was deleted (the reason has been
+    /// reported).
+    /// </summary>
+    internal static async Task<bool> DeleteFolderAsync(IFolderCommandSession session, Func<bool> confirm,
+        Action<string> report, CancellationToken token)
+    {
+        FolderDeletionReview? review = null;
+        try
+        {
+            review = await session.ReviewFolderDeletionAsync(token);
+            if (!confirm())
+            {
+                session.DiscardFolderDeletion(review);
+                return false;
+            }
+            await session.DeleteReviewedFolderAsync(review, token);
+            report($"{session.Folder}: folder deleted.");
+            return true;
+        }
+        catch (OperationCanceledException)
+        {
+            report($"{session.Folder}: stopped. The folder was not deleted.");
+        }
+        catch (Exception)
+        {
+            report($"{session.Folder}: the folder could not be deleted. Check the mailbox and try again.");
+        }
+        if (review is not null) session.DiscardFolderDeletion(review);
+        return false;
+    }
 }

@@ -500,7 +500,7 @@ public partial class MailWorkspacePage
         // mailbox.
         var mailbox = folder.MailboxId == Guid.Empty ? source?.SelectedMailbox?.Id : folder.MailboxId;
         // FolderContextMenus.Create takes open, refresh, the folder commands, expand/collapse, the
-        // status line and search, in that order.
+        // status line, search and folder deletion, in that order.
         var menu = FolderContextMenus.Create(folder.Name, folder.Path,
             folder.CanOpen && mailbox is not null, folder.Children.Count > 0,
             () => mailbox is Guid open ? source!.SelectMailboxFolderAsync(open, folder.Path, _lifetime.Token) : Task.CompletedTask,
@@ -515,6 +515,19 @@ public partial class MailWorkspacePage
             SetStatus,
             mailbox is Guid searched
                 ? (Func<Task>)(() => { FolderSearchRequested?.Invoke(searched, folder.Path); return Task.CompletedTask; })
+                : null,
+            mailbox is Guid deleted
+                ? (Func<Task>)(async () =>
+                {
+                    if (await source!.FolderCommandsAsync(deleted, folder.Path, _lifetime.Token) is not { } session)
+                    {
+                        SetStatus("This mailbox is unavailable for folder actions. Check it in Manage mailboxes.");
+                        return;
+                    }
+                    await FolderRemovalCommand.DeleteFolderAsync(session, () => MessageBox.Show(Window.GetWindow(this),
+                        $"Delete the folder “{folder.Name}” and every message in it from the server?", "Delete folder",
+                        MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes, SetStatus, _lifetime.Token);
+                })
                 : null);
         menu.Items.Add(new Separator());
         var rules = new MenuItem { Header = "Rules for this folder…", IsEnabled = folder.CanOpen };
