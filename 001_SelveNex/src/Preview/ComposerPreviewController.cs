@@ -400,15 +400,7 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
             new EmailComposerChoiceDisplayItem("low", "Low")
         }, snapshot.Importance.ToString().ToLowerInvariant());
         View.SetSensitivity(snapshot.Sensitivity);
-        View.SetDocumentOutputOptions(new[]
-        {
-            new EmailComposerChoiceDisplayItem("none", "Email only"),
-            new EmailComposerChoiceDisplayItem("pdf", "PDF document"),
-            new EmailComposerChoiceDisplayItem("word", "Word document"),
-            new EmailComposerChoiceDisplayItem("markdown", "Markdown document"),
-            new EmailComposerChoiceDisplayItem("html", "HTML document"),
-            new EmailComposerChoiceDisplayItem("text", "Text document")
-        }, snapshot.DocumentPart.OutputFormat switch
+        View.SetDocumentOutputOptions(DocumentOutputOptions(_host.Capabilities), snapshot.DocumentPart.OutputFormat switch
         {
             EmailDraftDocumentOutputFormat.Pdf => "pdf",
             EmailDraftDocumentOutputFormat.WordOpenXml => "word",
@@ -423,6 +415,17 @@ internal sealed class ComposerPreviewController : IAsyncDisposable
         View.SetScheduledTime(snapshot.RequestedSendAt);
         RefreshDeliveryState();
     }
+
+    /// <summary>Email only, and each document output the host's capabilities say it can generate.</summary>
+    internal static IEnumerable<EmailComposerChoiceDisplayItem> DocumentOutputOptions(EmailComposerHostCapabilities capabilities) => new[]
+    {
+        (true, new EmailComposerChoiceDisplayItem("none", "Email only")),
+        (capabilities.CanGeneratePdfDocument, new EmailComposerChoiceDisplayItem("pdf", "PDF document")),
+        (capabilities.CanGenerateWordDocument, new EmailComposerChoiceDisplayItem("word", "Word document")),
+        (capabilities.CanGenerateMarkdownDocument, new EmailComposerChoiceDisplayItem("markdown", "Markdown document")),
+        (capabilities.CanGenerateHtmlDocument, new EmailComposerChoiceDisplayItem("html", "HTML document")),
+        (capabilities.CanGeneratePlainTextDocument, new EmailComposerChoiceDisplayItem("text", "Text document"))
+    }.Where(option => option.Item1).Select(option => option.Item2);
 
     private void RefreshDeliveryState()
     {

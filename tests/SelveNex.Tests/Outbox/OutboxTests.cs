@@ -3,6 +3,7 @@ using MailKit;
 using MailKit.Search;
 using MimeKit;
 using SelveNex.Composition;
+using SelveNex.Preview;
 using SelveNex.Providers;
 using SelveNex.Responders;
 using static SelveNex.Tests.Providers.MailServers;
@@ -185,5 +186,16 @@ public sealed class OutboxTests : IAsyncLifetime
         Assert.Equal(ResponderJobState.Sent, sent.State);
         var arrived = await ArrivedAsync("out3", "INBOX", "Re: " + question.Subject);
         Assert.Equal((question.MessageId, "We open at nine."), (arrived.InReplyTo, arrived.TextBody.Trim()));
+    }
+
+    [Fact]
+    public async Task AMailboxDraftIsOfferedNoDocumentOutputAndThePreviewEachOne()
+    {
+        var box = await ConnectAsync("out1");
+        await using var composer = await ComposeAsync(box, "out2", "outputs " + Guid.NewGuid());
+        await using var preview = new PreviewComposerSessionFactory().Create(default);
+        Assert.Equal(["none"], ComposerPreviewController.DocumentOutputOptions(composer.Session.Host.Capabilities).Select(o => o.Id));
+        Assert.Equal(["none", "pdf", "word", "markdown", "html", "text"],
+            ComposerPreviewController.DocumentOutputOptions(preview.Session.Host.Capabilities).Select(o => o.Id));
     }
 }
