@@ -1,33 +1,42 @@
 using System.ComponentModel;
 using System.Windows;
 using SelveNex.Composition;
+using SelveNex.Intelligence;
 
 namespace SelveNex.Shell;
 
 /// <summary>
 /// A composer in its own window: hosts one ComposerPreviewPage configured with the given factory,
-/// shows the subject as its title and reports a sent message through notice before it closes.
+/// shows the subject as its title and reports a sent message through notice before it closes. A
+/// reply opened with the services offers an AI reply to its original, inserted above the body.
 /// </summary>
 internal partial class ComposerWindow : Window
 {
+    private readonly MailApplicationServices? _services;
     private readonly Action<string>? _notice;
-    private string? _reply;
+    private MailAiSource? _replySource;
     private bool _opened;
     private bool _closing;
     private bool _shutDown;
 
-    /// <param name="reply">Text inserted above the body once the draft has opened (an AI reply); null for none.</param>
-    internal ComposerWindow(IMailComposerSessionFactory factory, string? reply, Action<string>? notice)
+    /// <param name="services">The services the AI reply is prepared with; null offers none.</param>
+    internal ComposerWindow(IMailComposerSessionFactory factory, MailApplicationServices? services, Action<string>? notice)
     {
         ArgumentNullException.ThrowIfNull(factory);
         InitializeComponent();
-        _reply = reply;
+        _services = services;
         _notice = notice;
         if (factory.PreparingLabel is { } label)
         {
             Title = label;
         }
         Composer.Configure(factory);
+        // The prepared factory of a reply carries its original.
+        Composer.FactoryPrepared += prepared =>
+        {
+            _replySource = prepared.ReplySource;
+            AiReplyButton.Visibility = _services is not null && _replySource is not null ? Visibility.Visible : Visibility.Collapsed;
+        };
         Composer.SubjectChanged += Composer_SubjectChanged;
         Composer.MessageSent += Composer_MessageSent;
         Composer.ReferenceNotesPresentationChanged += (_, _) => UpdateNotesButton();
@@ -39,10 +48,10 @@ internal partial class ComposerWindow : Window
     }
 
     /// <summary>
-    /// The page raises SubjectChanged first when its draft has opened, so that is when the reply is
-    /// inserted and the subject focused.
+    /// The page raises SubjectChanged first when its draft has opened, so that is when the subject
+    /// is focused.
     /// </summary>
-    private async void Composer_SubjectChanged(object? sender, string subject)
+    private void Composer_SubjectChanged(object? sender, string subject)
     {
         Title = string.IsNullOrWhiteSpace(subject) ? "New message" : subject;
         if (_opened)
@@ -50,19 +59,18 @@ internal partial class ComposerWindow : Window
             return;
         }
         _opened = true;
-        if (_reply is { } reply)
-        {
-            _reply = null;
-            try
-            {
-                await Composer.InsertAiReplyAsync(reply);
-            }
-            catch (InvalidOperationException)
-            {
-                _notice?.Invoke("The reply could not be added to the draft.");
-            }
-        }
         Composer.FocusPrimaryField();
+    }
+
+    /// <summary>The review window prepares a reply to the original and hands the chosen text to this draft.</summary>
+    private void AiReplyButton_Click(object sender, RoutedEventArgs e)
+    {
+        if (_services is null || _replySource is not { } source)
+        {
+            return;
+        }
+        new MailAiReviewWindow(_services, MailAiOperation.Reply,
+            [new MailAiWorkItem("reply", source.Subject, _ => Task.FromResult(source))], Composer.InsertAiReplyAsync) { Owner = this }.Show();
     }
 
     /// <summary>The notes button opens the draft's private notes while the draft can take them.</summary>

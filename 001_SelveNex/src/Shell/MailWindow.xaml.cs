@@ -97,7 +97,7 @@ public partial class MailWindow : Window
 
     internal void OpenComposer(IMailComposerSessionFactory factory)
     {
-        var composer = new ComposerWindow(factory, null, ShowNotice) { Owner = this };
+        var composer = new ComposerWindow(factory, _services, ShowNotice) { Owner = this };
         composer.Show();
     }
 
