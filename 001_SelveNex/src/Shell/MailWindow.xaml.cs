@@ -115,7 +115,11 @@ public partial class MailWindow : Window
     /// <summary>The local Outbox: saved drafts and queued messages of the selected mailbox; one reopens in a composer.</summary>
     internal async void ShowOutbox()
     {
-        if (_services.Mailbox is not IRealMailboxWorkspace real) return;
+        if (_services.Mailbox is not IRealMailboxWorkspace real)
+        {
+            ShowNotice("Outbox and drafts are not available in this preview.");
+            return;
+        }
         try
         {
             var drafts = await real.SavedDraftsAsync(_lifetime.Token);
@@ -191,9 +195,6 @@ public partial class MailWindow : Window
 
     internal async Task<FolderDatabaseState> FolderDatabaseStatusAsync(Guid mailbox, string folder) =>
         await _services.DatabaseArchive.RefreshFolderAsync(await MailboxAsync(mailbox), folder, _lifetime.Token);
-
-    internal async Task<FolderDatabaseState> RefreshFolderDatabaseAsync(Guid mailbox, string folder, CancellationToken token) =>
-        await _services.DatabaseArchive.RefreshFolderAsync(await MailboxAsync(mailbox), folder, token, force: true);
 
     internal async Task ShowFolderDatabaseStatusAsync(Guid mailbox, string folder) =>
         new FolderDatabaseWindow(_services, await MailboxAsync(mailbox), folder) { Owner = this }.Show();
