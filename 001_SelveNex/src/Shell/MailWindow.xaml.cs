@@ -45,7 +45,7 @@ public partial class MailWindow : Window
         WorkspacePage.ConfigureImageLoader(new RemoteMailImageLoader());
         WorkspacePage.ComposeRequested += (_, _) => Run(ComposeAsync);
         WorkspacePage.SearchRequested += (_, _) => Run(() => OpenSearchAsync(null, null));
-        WorkspacePage.RetainedSearchRequested += (_, _) => Run(() => OpenSearchAsync(null, null));
+        WorkspacePage.RetainedSearchRequested += (_, _) => Run(() => OpenSearchAsync(null, null, WorkspacePage.SearchText));
         WorkspacePage.FolderSearchRequested += (mailbox, folder) => Run(() => OpenSearchAsync(mailbox, folder));
         WorkspacePage.AccountRequested += (_, _) => Run(AccountAsync);
         WorkspacePage.ManageMailboxesRequested += (_, _) => Run(() => OpenMailboxesAsync(null));
@@ -97,7 +97,7 @@ public partial class MailWindow : Window
 
     internal void OpenComposer(IMailComposerSessionFactory factory)
     {
-        var composer = new ComposerWindow(factory, null, ShowNotice) { Owner = this };
+        var composer = new ComposerWindow(factory, _services, ShowNotice) { Owner = this };
         composer.Show();
     }
 
@@ -115,7 +115,11 @@ public partial class MailWindow : Window
     /// <summary>The local Outbox: saved drafts and queued messages of the selected mailbox; one reopens in a composer.</summary>
     internal async void ShowOutbox()
     {
-        if (_services.Mailbox is not IRealMailboxWorkspace real) return;
+        if (_services.Mailbox is not IRealMailboxWorkspace real)
+        {
+            ShowNotice("Outbox and drafts are not available in this preview.");
+            return;
+        }
         try
         {
             var drafts = await real.SavedDraftsAsync(_lifetime.Token);
@@ -191,9 +195,6 @@ public partial class MailWindow : Window
 
     internal async Task<FolderDatabaseState> FolderDatabaseStatusAsync(Guid mailbox, string folder) =>
         await _services.DatabaseArchive.RefreshFolderAsync(await MailboxAsync(mailbox), folder, _lifetime.Token);
-
-    internal async Task<FolderDatabaseState> RefreshFolderDatabaseAsync(Guid mailbox, string folder, CancellationToken token) =>
-        await _services.DatabaseArchive.RefreshFolderAsync(await MailboxAsync(mailbox), folder, token, force: true);
 
     internal async Task ShowFolderDatabaseStatusAsync(Guid mailbox, string folder) =>
         new FolderDatabaseWindow(_services, await MailboxAsync(mailbox), folder) { Owner = this }.Show();
@@ -279,7 +280,7 @@ public partial class MailWindow : Window
 
     // Panels: docked at the right of the page, or detached into their own window.
 
-    private async Task OpenSearchAsync(Guid? mailbox, string? folder)
+    private async Task OpenSearchAsync(Guid? mailbox, string? folder, string? phrase = null)
     {
         var manager = await ManagerAsync();
         if (_search is null)
@@ -296,6 +297,7 @@ public partial class MailWindow : Window
         var selected = (await ChosenMailboxAsync(mailbox))?.Id;
         _search.SetMailboxes(boxes, selected);
         if (selected is { } id && folder is not null && _search.ChooseMailbox(id)) _search.SetFolderScope([folder]);
+        if (phrase is not null) _search.Phrase.Text = phrase;
     }
 
     private async Task OpenSearchResultAsync(ProviderMailboxManager manager, Guid mailbox, RetainedSearchHit hit)
@@ -318,12 +320,19 @@ public partial class MailWindow : Window
             if (_services.RuleAuthoring is { } authoring) panel.ConfigureAssistant(authoring);
             panel.DockRequested += (_, _) => TogglePanel(panel);
             panel.HideRequested += (_, _) => ClosePanel(panel);
-            panel.AuthorizeAiRequested += (_, _) => Run(async () => { await AccountAsync(); await panel.RefreshAiCapabilityAsync(); });
+            panel.AuthorizeAiRequested += (_, _) => Run(async () => { await AuthorizeRulesAsync(); await panel.RefreshAiCapabilityAsync(); });
             _rules = panel;
             Present(panel, "Rules", panel.SetDetached);
         }
         else Reveal(_rules);
         await _rules.SetMailboxAsync(box, folder);
+    }
+
+    private async Task AuthorizeRulesAsync()
+    {
+        if (_services.RulesAuthorization is { } authorization && _services.AccountSession.Profile is { } profile)
+            new MailSignInWindow(authorization, profile.Subject, profile.Email) { Owner = this }.ShowDialog();
+        else await AccountAsync();
     }
 
     private async Task OpenRespondersAsync(MailMessageItem? row, ResponderMode mode)
@@ -550,9 +559,23 @@ public partial class MailWindow : Window
     {
         if ((sender as MenuItem)?.Tag is not string tag || !Enum.TryParse<MailThemePreference>(tag, out var theme)) return;
         App.ApplyTheme(theme);
+        WorkspacePage.AnnounceThemeChange(((MenuItem)sender).Header.ToString()!.Replace("_", "") + " theme applied.");
         if (!_services.ThemePreferences.TrySave(theme)) ShowNotice("The theme is applied but could not be saved.");
         UpdateMenus();
     }
+
+    /// <summary>Runs a layout command of the page; the check marks then follow the layout it saved.</summary>
+    private void LayoutCommand_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as MenuItem)?.Tag is not string command) return;
+        Run(async () =>
+        {
+            try { await WorkspacePage.ExecuteMailboxCommandAsync(command); }
+            finally { UpdateMenus(); }
+        });
+    }
+
+    private void ViewMenu_Opened(object sender, RoutedEventArgs e) => UpdateMenus();
 
     private void ColumnsMenu_Opened(object sender, RoutedEventArgs e)
     {
@@ -567,6 +590,14 @@ public partial class MailWindow : Window
         foreach (var item in ThemeMenu.Items.OfType<MenuItem>()) item.IsChecked = Equals(item.Tag, theme.ToString());
         KeepInTrayItem.IsChecked = WorkspacePage.Layout.KeepRunningInTray;
         StartWithWindowsItem.IsChecked = _services.StartupRegistration?.IsEnabled == true;
+        var layout = WorkspacePage.Layout;
+        AutoFitColumnsItem.IsChecked = layout.AutoFitColumns;
+        PaginationItem.IsChecked = layout.PaginateMessages;
+        ExternalImagesItem.IsChecked = layout.LoadExternalImagesAutomatically;
+        PreloadImagesItem.IsChecked = layout.PreloadExternalImages;
+        GetMailAtStartupItem.IsChecked = layout.GetMailAtStartup;
+        foreach (var item in new[] { AutoFitColumnsItem, PaginationItem, ExternalImagesItem, PreloadImagesItem, GetMailAtStartupItem, ResetLayoutItem })
+            item.IsEnabled = WorkspacePage.CanExecuteMailboxCommand((string)item.Tag);
     }
 
     protected override void OnActivated(EventArgs e)
