@@ -5,8 +5,8 @@ using SelveNex.LocalStore;
 
 namespace SelveNex.Providers;
 
-// The catalog members the manager calls that no other part declared, written from their callers
-// (ProviderMailboxManager*.cs) over the same encrypted rows the other parts keep.
+// Catalog members for the manager's actions, removal queue, follow-ups and receipts, over the same
+// encrypted rows the other parts keep.
 internal sealed partial class ProviderMailboxCatalog
 {
     private const string ActionAttemptKind = "action-attempt-v1";

@@ -42,6 +42,13 @@ namespace SelveNex.Providers
                     """, ("$kind", kind), ("$owner", owner), ("$key", key),
                     ("$value", encrypted));
                 command.ExecuteNonQuery();
+#if SELVENEX_OLDER_CONNECTION_SAVE
+                // IndexExplicitRemoval belongs to the same fuller design and is declared nowhere.
+                if (kind == "explicit-state-v1" && value is ProviderExplicitState state)
+                {
+                    IndexExplicitRemoval(c, tx, owner, key, state, encrypted);
+                }
+#endif
                 // Writing any removal job, chunk or index version drops the cached removal index
                 // for this transaction and marks it dirty, so later reads in the same transaction
                 // rebuild it.
@@ -221,6 +228,212 @@ namespace SelveNex.Providers
                 tx.Commit();
                 return true;
             }, token);
+#if SELVENEX_OLDER_CONNECTION_SAVE
+        // The fuller save below names members declared nowhere (ValidateSnapshotProfile,
+        // ProviderMailboxEnabled, ProviderMailboxActive, SaveMailboxPresentation, RequirePurposeBudget,
+        // InvalidateAcceptedSearchResults, Candidate, NextName, ClearDestructiveWorkForIdentityChange,
+        // RequireUnreadRebuildBudget, FolderAppearance, ApplyPreferences, FolderPresentation and the
+        // presentation's Remainder), so the save above is built in its place and this one stays out.
+        internal Task SaveConnectionAsync(ProviderMailbox box,
+            IReadOnlyList<ProviderFolder> folders, CancellationToken token,
+            DateTimeOffset? folderObservationStartedAt = null) =>
+            Run(c =>
+            {
+                using var tx = c.BeginTransaction();
+                // The whole check and write run inside one write transaction, so the
+                // duplicate-address test and the save cannot interleave with another writer.
+                var profile = ReadMailboxProfiles(c, tx, installRemainder: true);
+                ValidateSnapshotProfile(box, profile);
+                // Only an enabled mailbox is tested; another active profile with the same trimmed
+                // address, compared case-insensitively, blocks the save.
+                if (ProviderMailboxEnabled(box) &&
+                    profile.Any(x => x.Id != box.Id && ProviderMailboxActive(x) &&
+                        string.Equals(x.Address.Trim(), box.Address.Trim(),
+                            StringComparison.OrdinalIgnoreCase)))
+                {
+                    throw new ProviderMailboxException("duplicate_active_address");
+                }
+                MailboxPresentationPreferences preferences;
+                try
+                {
+                    preferences = ReadMailboxPresentation(c, tx, profile);
+                }
+                catch (ProviderMailboxException error) when (error.Code == "mailbox_presentation_corrupt")
+                {
+                    // Retain the validated profile order and replace the
+                    // damaged presentation record in this same transaction.
+                    preferences = LegacyMailboxPresentation(profile);
+                    SaveMailboxPresentation(c, tx, preferences);
+                }
+                var replaced = profile.FirstOrDefault(x => x.Id == box.Id);
+                var owner = Key(box.Id);
+
+                // A changed connection revision consumes one unit of the connection-mutation
+                // budget and drops accepted search results before anything else is written.
+                if (replaced != null && replaced.ConnectionRevision != box.ConnectionRevision)
+                {
+                    RequirePurposeBudget(c, tx,
+                        ConnectionMutationPurpose, ConnectionMutationLabel,
+                        expectedCount: 1);
+                    InvalidateAcceptedSearchResults(c, tx, box);
+                }
+                // When authorities differ, destructive work is cleared and, if name or colour
+                // changed, a fresh non-clashing name is picked.
+                if (replaced != null && !Authorities(replaced, box))
+                {
+                    SaveMailboxPresentation(c, tx,
+                        replaced.Name == box.Name &&
+                        replaced.AppearanceColor == box.AppearanceColor
+                            ? new(Candidate(box, box.Name), preferences.Remainder)
+                            : new(Candidate(box, NextName(profile, preferences.Order, box.Name)),
+                           preferences.Remainder));
+                    ClearDestructiveWorkForIdentityChange(c, tx, box, cancelUsable: false);
+                }
+                else
+                {
+                    // replaced is null for a new mailbox, so this branch always saves presentation
+                    // for it.
+                    if (replaced?.Name != box.Name ||
+                        !string.Equals(replaced.AppearanceColor, box.AppearanceColor,
+                            StringComparison.Ordinal) ||
+                        replaced.HistoryEnabled != box.HistoryEnabled)
+                    {
+                        SaveMailboxPresentation(c, tx,
+                            new(box with
+                            {
+                                Name = replaced?.Name is { } existing &&
+                                    profile.Count(x => x.Id != box.Id &&
+                                        x.Name.Equals(box.Name, StringComparison.OrdinalIgnoreCase)) == 1
+                                    ? existing : NextName(profile, preferences.Order, box.Name)
+                            }, preferences.Remainder));
+                    }
+                    // Toggling history also clears pending destructive work for this mailbox.
+                    if (replaced?.HistoryEnabled != box.HistoryEnabled) ClearDestructiveWorkForIdentityChange(c, tx, box, false);
+                }
+
+                // A profile-only save with no folders commits here and skips all folder limits.
+                if (folders.Count == 0) { tx.Commit(); return true; }
+
+                // Any folder carrying ObservedAt marks the list as a complete server inventory,
+                // which triggers limit checks, history completion and folder replacement.
+                bool wholeInventory = folders.Any(x => x.ObservedAt is not null);
+                if (wholeInventory)
+                {
+                    // Refresh may discover several new mailbox folders. Enforce
+                    // the total cache and per-mailbox limits before any fold or
+                    // mail write so an initial mailbox with more than 5000
+                    // folders cannot commit a partial snapshot.
+                    var replacements = folders.ToDictionary(
+                        x => FolderKey(box, x.Path), StringComparer.Ordinal);
+                    int after = 0;
+                    // The page scan starts at the smallest incoming folder key; with after=0 the
+                    // first page includes that key itself, after=1 later pages resume strictly
+                    // past the last key read.
+                    var cursor = folders.Min(x => FolderKey(box, x.Path));
+                    while (true)
+                    {
+                        using var page = Command(c, tx, """
+                            SELECT item_key FROM provider_items
+                            WHERE kind=$kind AND owner=$owner
+                              AND (item_key>$cursor OR
+                                   (item_key=$cursor AND CAST($after AS INTEGER)=0))
+                            ORDER BY item_key LIMIT 513;
+                            """, ("$kind", FolderKind), ("$owner", Key(box.Id)),
+                            ("$cursor", cursor), ("$after", after));
+                        using var keys = page.ExecuteReader();
+                        var fetched = new List<string>();
+                        while (keys.Read()) fetched.Add(keys.GetString(0));
+                        // A single page holds at most 513 keys, so this trips only when the limit
+                        // is below 513; the running count below catches larger totals.
+                        if (fetched.Count > ManagedMailboxFolderLimit)
+                        {
+                            throw new ProviderMailboxException("folder_limit");
+                        }
+                        foreach (var fetchedKey in fetched)
+                        {
+                            // Keys already stored and also incoming are counted once; stored keys
+                            // absent from the incoming set are added as null placeholders so the
+                            // total reflects folders that survive the fold.
+                            if (!replacements.Remove(fetchedKey, out _))
+                            {
+                                if (replacements.Count + 1 > ManagedMailboxFolderLimit)
+                                {
+                                    throw new ProviderMailboxException("folder_limit");
+                                }
+                                replacements[fetchedKey] = null!;
+                            }
+                            cursor = fetchedKey;
+                        }
+                        after = 1;
+                        // A short page means the key range is exhausted; a full 513-row page may
+                        // have more rows after the cursor.
+                        if (fetched.Count < 513) break;
+                    }
+
+                    // The complete replacement must be counted with observed
+                    // duplicates before any provider item is written.
+                    if (replacements.Count > ManagedMailboxFolderLimit)
+                        throw new ProviderMailboxException("folder_limit");
+                    if (replaced is not null &&
+                        (replaced.ConnectionRevision != box.ConnectionRevision ||
+                         replaced.Name != box.Name))
+                    {
+                        // Renames or revision changes with a full inventory must fit the
+                        // unread-rebuild budget before folders are written.
+                        RequireUnreadRebuildBudget(c, tx, box, replacements);
+                    }
+                }
+
+                var saved = ReadSavedFolders(c, tx, box);
+                foreach (var folder in folders)
+                {
+                    var appearance = FolderAppearance(box, folder.Path);
+                    var resolved = folder with
+                    {
+                        IconKey = string.Equals(folder.Path, "INBOX",
+                            StringComparison.OrdinalIgnoreCase) ? "inbox" : appearance.Icon,
+                        Color = appearance.Color
+                    };
+                    var reusable = saved.FirstOrDefault(x => x.Path == folder.Path);
+                    // replaced! assumes a prior profile exists whenever no folder is observed; a
+                    // non-observed save for a new mailbox would dereference null.
+                    bool usableReplace = folder.ObservedAt is not null || Authorities(replaced!, box);
+                    // Without a usable replacement, cached counters come from the saved folder, or
+                    // are reset to zero when none is saved, so a partial list never invents server
+                    // counts.
+                    Put(c, tx, FolderKind, owner, FolderKey(box, folder.Path), usableReplace ? resolved :
+                        reusable is null ? resolved with
+                        {
+                            Exists = false, UidValidity = 0, Unread = 0, Unseen = null
+                        } : resolved with
+                        {
+                            Exists = reusable.Exists,
+                            UidValidity = reusable.UidValidity,
+                            Unread = reusable.Unread,
+                            Unseen = reusable.Unseen
+                        });
+                    ApplyPreferences(c, tx, box, resolved.Path, FolderPresentation(
+                        box, resolved.Path, folder.ObservedAt is not null ||
+                        (usableReplace && replaced is not null &&
+                             SameServer(replaced, box) && replaced.Address == box.Address),
+                        DateTimeOffset.UtcNow, observationStartedAt: folderObservationStartedAt));
+                    if (wholeInventory)
+                    {
+                        // Never advertise a completed folder as backfilling.
+                        Put(c, tx, HistoryKind, owner, FolderKey(box, folder.Path), new ProviderHistoryCoverage
+                        {
+                            Folder = folder.Path, Attempts = 1, LastState = ProviderHistoryCoverage.Complete,
+                            ExactMinimumUid = 1
+                        });
+                    }
+                }
+                // Folder replacement runs last so every incoming folder row exists before stale
+                // ones are dropped.
+                if (wholeInventory) ReplaceMailboxFolders(c, tx, box, folders.Select(x => x.Path));
+                tx.Commit();
+                return true;
+            }, token);
+#endif
         internal Task<IReadOnlyList<ProviderFolder>> FoldersAsync(ProviderMailbox box,
             CancellationToken token) => RunRead<IReadOnlyList<ProviderFolder>>(c =>
             {

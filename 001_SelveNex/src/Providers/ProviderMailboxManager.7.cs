@@ -438,6 +438,353 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         }), CancellationToken.None);
     }
 
+#if SELVENEX_OLDER_FOLLOW_UP_SYNC
+    // The fuller follow-up worker below (walk phases, Gmail backfill, retained-copy harvest) uses
+    // locals header and scopedState that it never declares and members declared nowhere
+    // (FollowUpWalkStateAsync, HarvestFollowUpPriorityAsync, SetFollowUpFlagAsync,
+    // RetainFollowUpAsync, SettleFollowUpBindingAsync and more), so the worker above is built in
+    // its place and this one stays out.
+    void StartFollowUpSync(ProviderMailbox box)
+    {
+        // The worker starts only with a live writable session whose action connection is ready.
+        if (_disposed || !CanQueueFollowUp(box) ||
+                !_sessions.TryGetValue(box.Id, out var session) ||
+                session.Provider is not IWritableMailProvider writer ||
+                !ActionConnectionReady(session.Provider)) return;
+        // Setting the wake entry makes a running worker wait a second and re-read the work before
+        // taking the gate.
+        _followUpWake[box.Id] = 0;
+        if (!_followUpWorkers.TryAdd(box.Id, 0)) return;
+        Track(Task.Run(async () =>
+        {
+            await Task.Yield();
+            try
+            {
+                while (!_lifetime.IsCancellationRequested)
+                {
+                    // Each pass gets its own linked source; a parallel check cancels it when the
+                    // catalog reports a change requested for the prepared job.
+                    using var iteration = CancellationTokenSource.CreateLinkedTokenSource(_lifetime.Token);
+                    var cancellation = Track(Task.Run(async () =>
+                    {
+                        try
+                        {
+                            var latest = await _catalog.FollowUpsAsync(box, _lifetime.Token).ConfigureAwait(false);
+                            if (Intelligence.CancellationDisposition.ChangeRequestedFor(
+                                    latest, FollowUpTransfer.Prepare) ==
+                                Intelligence.CancellationDisposition.Requested) iteration.Cancel();
+                        }
+                        catch { }
+                    }), _lifetime.Token);
+                    try
+                    {
+                        var jobs = await _catalog.FollowUpsAsync(box, iteration.Token).ConfigureAwait(false);
+                        if (jobs.Count > 0)
+                        {
+                            var job = FollowUpTransfer.Prepare(
+                                    jobs,
+                                    FollowUpMaintenanceBudget,
+                                    DateTimeOffset.UtcNow) ??
+                                throw new InvalidOperationException(
+                                    "follow_up_bounded_work_unavailable");
+                            // An uncertain job is not written again; it goes through the uncertain
+                            // path below.
+                            if (string.Equals(job.State, "Uncertain", StringComparison.Ordinal))
+                                throw new ProviderMailboxException("action_uncertain");
+                            await iteration.Token.WrapIdleAsync(box, () => !_sessions.TryGetValue(
+                                box.Id, out var active) || active.Provider != session.Provider).ConfigureAwait(false);
+                            var refreshed = (await _catalog.MailboxesAsync(iteration.Token)
+                                    .ConfigureAwait(false)).First(entry => entry.Id == box.Id);
+                            if (_followUpWake.ContainsKey(box.Id))
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1), iteration.Token)
+                                    .ConfigureAwait(false);
+                                continue;
+                            }
+                            var gate = ActionGate(refreshed);
+                            await gate.WaitAsync(iteration.Token).ConfigureAwait(false);
+                            try
+                            {
+                                // The session is checked again under the gate, so a write never
+                                // goes to a replaced connection or to a newer connection
+                                // generation.
+                                if (!_sessions.TryGetValue(box.Id, out var active) ||
+                                    active.Provider != session.Provider ||
+                                    active.ConnectionGeneration != session.ConnectionGeneration)
+                                    throw new ProviderMailboxException("connection_conflict");
+                            await _catalog.ClearFollowUpWaitAsync(
+                                    job,
+                                    FollowUpMaintenanceBudget,
+                                    iteration.Token).ConfigureAwait(false);
+                            job = await _catalog.FollowUpAttemptAsync(
+                                    job,
+                                    FollowUpMaintenanceBudget,
+                                    iteration.Token).ConfigureAwait(false);
+                            FollowUpInboundModification? applied = null;
+                            bool marked = false;
+                            try
+                            {
+                                var mutation = active.Provider.Settings.Protocol == InboundMessagingProtocol.ExchangeWebServices
+                                    ? await writer.SetFollowUpFlagAsync(
+                                            header.SourceNamespace,
+                                            header.Uid,
+                                            scopedState.Item2,
+                                            new Uri(job.BindingKey),
+                                            job.Application == "flag",
+                                            iteration.Token).ConfigureAwait(false)
+                                    : await writer.SetFollowUpFlagAsync(
+                                            header.SourceNamespace,
+                                            header.Uid,
+                                            scopedState.Item2,
+                                            job.Application == "flag",
+                                            iteration.Token).ConfigureAwait(false);
+                                // From here on the server may hold the flag, so failures keep the
+                                // binding state instead of discarding the job.
+                                marked = true;
+                                if (mutation.Application != job.Application)
+                                    throw new ProviderMailboxException("action_failed");
+                                applied = new FollowUpInboundModification(
+                                    active.Provider.Settings.Protocol == InboundMessagingProtocol.Imap
+                                        ? ImapConnectionBoundary.Validate(mutation.Binding)
+                                        : mutation.Binding.AsciiAbsoluteUri(),
+                                    active.Provider.Settings.Protocol == InboundMessagingProtocol.Imap
+                                        ? ImapConnectionBoundary.Validate(mutation.VerifiedBinding)
+                                        : mutation.VerifiedBinding.AsciiAbsoluteUri());
+                                applied.ConfirmedBindings.Add(active.Provider.Settings.Protocol ==
+                                        InboundMessagingProtocol.Imap
+                                    ? ImapConnectionBoundary.Validate(mutation.VerifiedBinding)
+                                    : mutation.VerifiedBinding.AsciiAbsoluteUri());
+                                try
+                                {
+                                    await VerifyInboundAccountBindingAsync(
+                                            active.Provider,
+                                            box.Address,
+                                            applied.VerifiedBindings,
+                                            iteration.Token,
+                                            true).ConfigureAwait(false);
+                                    var verification = await active.Provider.VerifyFollowUpFlagAsync(
+                                            header.SourceNamespace,
+                                            header.Uid,
+                                            scopedState.Item2,
+                                            job.Application,
+                                            iteration.Token).ConfigureAwait(false);
+                                    if (!await _catalog.FollowUpWriteSettledAsync(
+                                        applied,
+                                        verification.BindingConfirmed,
+                                        iteration.Token).ConfigureAwait(false))
+                                    {
+                                        // If the write cannot be settled, the job is finished
+                                        // without UIDs and this pass ends.
+                                        await _catalog.FollowUpFinishedAsync(
+                                            job,
+                                            Array.Empty<uint>(),
+                                            FollowUpMaintenanceBudget,
+                                            iteration.Token).ConfigureAwait(false);
+                                        iteration.Cancel();
+                                        break;
+                                    }
+                                    await _catalog.FollowUpFinishedAsync(
+                                            applied,
+                                            verification.BindingConfirmed,
+                                            FollowUpMaintenanceBudget,
+                                            iteration.Token).ConfigureAwait(false);
+                                    if (verification.BindingConfirmed)
+                                    {
+                                        if (await _catalog.SettleFollowUpBindingAsync(
+                                                box.ConnectionId,
+                                                applied.Bindings,
+                                                applied.VerifiedBindings,
+                                                iteration.Token).ConfigureAwait(false))
+                                        {
+                                            StartInboundBindingMigration(
+                                                box.ConnectionId,
+                                                session.Provider.Settings);
+                                            NotifyInboundBindings();
+                                        }
+                                    }
+                                    iteration.Cancel();
+                                    break;
+                                }
+                                catch
+                                {
+                                    // A cancelled pass is rethrown so no retry state is saved for
+                                    // it.
+                                    if (iteration.IsCancellationRequested) throw;
+                                    await _catalog.RetainFollowUpAsync(
+                                        job,
+                                        updated => job with { WriteState = updated.WriteState },
+                                        default).ConfigureAwait(false);
+                                    _followUpStatus[box.Id] =
+                                        "Follow-up flag saved locally · Mail will confirm the flag after the server replies.";
+                                    NotifyRetention();
+                                }
+                            }
+                            catch (ProviderMailboxException ex) when (ex.Code is "action_uncertain" or "current_action_unavailable")
+                            {
+                                // Before any write, an uncertain or busy session finishes the job
+                                // without UIDs; after a write, the job is kept with its settled
+                                // write state.
+                                if (!marked)
+                                {
+                                    _followUpStatus[box.Id] = ex.Code == "current_action_unavailable"
+                                        ? "Follow-up flag saved locally · Waiting for the mailbox session in use to finish."
+                                        : "Follow-up flag saved locally · Mail will confirm the flag after the server replies.";
+                                    await _catalog.FollowUpFinishedAsync(
+                                        job,
+                                        Array.Empty<uint>(),
+                                        FollowUpMaintenanceBudget,
+                                        iteration.Token).ConfigureAwait(false);
+                                    NotifyRetention();
+                                    iteration.Cancel();
+                                    break;
+                                }
+                                await _catalog.RetainFollowUpAsync(
+                                    job,
+                                    updated => _catalog.FollowUpWriteSettled(applied!, updated.WriteState),
+                                    default).ConfigureAwait(false);
+                                _followUpStatus[box.Id] =
+                                    "Follow-up flag saved locally · Mail will confirm the flag after the server replies.";
+                                NotifyRetention();
+                            }
+                            catch (ProviderMailboxException ex) when (ex.Code is "rate_limited" or "transient")
+                            {
+                                await _catalog.RetainFollowUpAsync(
+                                    job,
+                                    updated => job with
+                                    {
+                                        WriteState = updated.WriteState,
+                                        Bindings = updated.Bindings,
+                                        VerifiedBindings = updated.VerifiedBindings
+                                    },
+                                    ProviderRetry.Delay(job.Attempts, null, box.IsGmail)).ConfigureAwait(false);
+                                _followUpStatus[box.Id] =
+                                    "Follow-up flag saved locally · Mail will try the verified mailbox update again shortly.";
+                                NotifyRetention();
+                                iteration.Cancel();
+                                break;
+                            }
+                            catch
+                            {
+                                var applicationCode = GeneralActionFailureClassifier.Classify(active.Provider, job.Application);
+                                // The local job is discarded only after a write whose failure
+                                // class allows it; otherwise it is kept for a later attempt.
+                                if (!marked || !GeneralActionFailureClassifier.AllowsLocalDiscard(applicationCode))
+                                {
+                                    await _catalog.RetainFollowUpAsync(
+                                        job,
+                                        updated => applied is null
+                                            ? marked
+                                                ? job with { WriteState = updated.WriteState }
+                                                : updated
+                                            : _catalog.FollowUpWriteSettled(applied, updated.WriteState),
+                                        default).ConfigureAwait(false);
+                                    _followUpStatus[box.Id] = GeneralActionFailureClassifier.WaitingMessage(
+                                        applicationCode,
+                                        box.IsGmail ? "this Gmail account" : "the mailbox server",
+                                        "Follow-up flag");
+                                    NotifyRetention();
+                                    iteration.Cancel();
+                                    break;
+                                }
+                                await _catalog.FollowUpFinishedAsync(
+                                    job,
+                                    Array.Empty<uint>(),
+                                    FollowUpMaintenanceBudget,
+                                    iteration.Token).ConfigureAwait(false);
+                                _followUpStatus[box.Id] =
+                                    "Follow-up flag saved locally · The mailbox could not apply it, so Mail retained the copy.";
+                                NotifyRetention();
+                            }
+                            finally
+                            {
+                                // Retained messages touched by the job are released on every exit
+                                // from the attempt.
+                                await _catalog.ReleaseFollowUpTouchedRetainedMessagesAsync(
+                                    job,
+                                    iteration.Token).ConfigureAwait(false);
+                                NotifyFollowUpHeaders(box);
+                                NotifyRetention();
+                            }
+                            }
+                            finally
+                            {
+                                gate.Release();
+                            }
+                        }
+                        else if ((await _catalog.FollowUpWalkStateAsync(box.Id, iteration.Token)
+                                .ConfigureAwait(false))?.Phase is "Prepare" or "Catalog")
+                        {
+                            IncrementalRetentionWifiPosture observed;
+                            using (var operation = Disposition.BeginSchedulingOperation())
+                                observed = operation.Observed;
+                            if (await RunFollowUpTransferPlanningAsync(
+                                    box,
+                                    observed,
+                                    iteration.Token).ConfigureAwait(false))
+                                NotifyRetention();
+                        }
+                        else
+                        {
+                            if (await _catalog.GmailRequiredFollowUpBackfillAsync(
+                                    box,
+                                    iteration.Token).ConfigureAwait(false) > 0)
+                                NotifyRetention();
+                            // The wake entry is cleared before the last pending check, so a
+                            // request that comes in after that check restarts the loop.
+                            _followUpWake.TryRemove(box.Id, out _);
+                            if ((await _catalog.FollowUpWalkStateAsync(box.Id, iteration.Token)
+                                    .ConfigureAwait(false))?.Phase == "Harvest" ||
+                                await _catalog.FollowUpsAsync(box, iteration.Token).ConfigureAwait(false) is not [])
+                            {
+                                await Task.Delay(TimeSpan.FromSeconds(1), iteration.Token).ConfigureAwait(false);
+                                continue;
+                            }
+                            if (_followUpStatus.GetValueOrDefault(box.Id) ==
+                                    "Follow-up flag saved locally · Plan unavailable until attachment settings save." &&
+                                await _catalog.ReceiptWalkStateAsync(box.Id, iteration.Token).ConfigureAwait(false)
+                                    is ({ Phase: "Idle" or "Complete" }))
+                                await _catalog.DiscardReceiptMessagesAsync(box, "", iteration.Token)
+                                    .ConfigureAwait(false);
+                            if (await HarvestFollowUpPriorityAsync(
+                                    box,
+                                    session.Provider,
+                                    iteration.Token).ConfigureAwait(false))
+                                continue;
+                            // No pending work is left, so the worker exits; the finally block
+                            // restarts it if more work arrived.
+                            return;
+                        }
+                    }
+                    catch (OperationCanceledException) when (_lifetime.IsCancellationRequested)
+                    {
+                        break;
+                    }
+                    catch
+                    {
+                        // An unexpected failure backs off for 15 seconds before the next pass.
+                        if (!_lifetime.IsCancellationRequested)
+                            await Task.Delay(TimeSpan.FromSeconds(15), _lifetime.Token).ConfigureAwait(false);
+                    }
+                    finally { try { await cancellation.ConfigureAwait(false); } catch { } }
+                }
+            }
+            finally
+            {
+                Disposition.NotifyChanged();
+                _followUpWorkers.TryRemove(box.Id, out _);
+                // After exit, the worker restarts if a harvest, queued follow-ups or a Gmail
+                // backfill are still pending.
+                if ((await _catalog.FollowUpWalkStateAsync(box.Id, _lifetime.Token).ConfigureAwait(false))
+                        ?.Phase == "Harvest" ||
+                    await _catalog.FollowUpsAsync(box, _lifetime.Token).ConfigureAwait(false) is not [] ||
+                    await _catalog.GmailRequiredFollowUpBackfillAsync(box, _lifetime.Token)
+                        .ConfigureAwait(false) > 0)
+                    StartFollowUpSync(box);
+            }
+        }));
+    }
+#endif
+
     /// <summary>Follow-up changes reach the header lists like other user actions.</summary>
     void NotifyFollowUpHeaders(ProviderMailbox box) => NotifyUserActionHeaders(box);
 

@@ -4,8 +4,8 @@ using SelveNex.LocalStore;
 
 namespace SelveNex.Providers;
 
-// Members the other parts of the manager and its callers use that no part declared, written from
-// their callers and the fields that already exist (ProviderMailboxManager.3.cs).
+// Mailbox removal, sessions, observation commits and other members the manager's parts and its
+// callers share, over the fields in ProviderMailboxManager.3.cs.
 internal sealed partial class ProviderMailboxManager
 {
     Task<RetainedSearchPreview> IRetainedMailSearch.ReadPreviewAsync(Guid mailboxId, RetainedSearchHit hit, CancellationToken token)

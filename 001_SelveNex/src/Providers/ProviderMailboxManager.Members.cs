@@ -6,8 +6,8 @@ using SelveNex.Reading;
 
 namespace SelveNex.Providers;
 
-// Manager members the other parts call that no part declared (second batch), written from their
-// callers and the fields in ProviderMailboxManager.3.cs.
+// Whole-folder actions, removal review, download coverage, reading and the other manager members the
+// windows and the other parts call, over the fields in ProviderMailboxManager.3.cs.
 internal sealed partial class ProviderMailboxManager
 {
     private const long HtmlCacheLimit = 64L * 1024 * 1024;

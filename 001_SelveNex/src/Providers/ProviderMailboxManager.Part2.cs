@@ -3,8 +3,8 @@ using SelveNex.Rules;
 
 namespace SelveNex.Providers;
 
-// Manager members of issue 10 that no part declared: the read-only coverage open and the rule
-// engine over the catalog's rules, rule jobs, activity and RuleFlagExecution records.
+// The read-only coverage open and the rule engine over the catalog's rules, rule jobs, activity and
+// RuleFlagExecution records.
 internal sealed partial class ProviderMailboxManager
 {
     private static readonly TimeSpan RuleEngineInterval = TimeSpan.FromSeconds(15);

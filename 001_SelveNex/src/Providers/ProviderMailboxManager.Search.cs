@@ -4,8 +4,8 @@ using SelveNex.LocalStore;
 
 namespace SelveNex.Providers;
 
-// Local search members the other parts call that no part declared, written from their callers
-// (ProviderMailboxManager.9.cs, .14.cs, .17.cs) over the index engine and the catalog and store.
+// Local search members used by ProviderMailboxManager.9.cs, .14.cs and .17.cs, over the index engine
+// and the catalog and store.
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>IMAP names INBOX case-insensitively; every other folder name is compared as it is.</summary>

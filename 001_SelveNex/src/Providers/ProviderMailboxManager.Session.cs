@@ -3,8 +3,8 @@ using System.Security;
 
 namespace SelveNex.Providers;
 
-// The manager's nested session and small state records, written from their users in the other
-// parts of the class (the fields that hold them are declared in ProviderMailboxManager.3.cs).
+// The manager's nested session and small state records (the fields that hold them are declared in
+// ProviderMailboxManager.3.cs).
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>One live provider connection of a mailbox; counters are updated with Interlocked.</summary>

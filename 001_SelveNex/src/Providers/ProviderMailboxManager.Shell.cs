@@ -2,9 +2,9 @@ using SelveNex.Intelligence;
 
 namespace SelveNex.Providers;
 
-// Manager members the Shell windows (MailboxesWindow, MailboxOrderWindow, MailSearchPanel) call
-// that no part declared: forwarders to the catalog and the few members written from those callers
-// and the fields in ProviderMailboxManager.3.cs. The rules members stand with the engine (.Part2).
+// Manager members the Shell windows (MailboxesWindow, MailboxOrderWindow, MailSearchPanel) call:
+// mostly forwarders to the catalog, over the fields in ProviderMailboxManager.3.cs. The rules
+// members stand with the engine (.Part2).
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>Raised with the mailbox id and folder once a Trash folder's members were read again.</summary>

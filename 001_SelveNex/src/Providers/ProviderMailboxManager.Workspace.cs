@@ -1,7 +1,7 @@
 namespace SelveNex.Providers;
 
-// Members the main mail workspace (Workspace/RealMailboxWorkspace) calls that no manager part
-// declared, written from those callers and the fields that already exist.
+// Members the main mail workspace (Workspace/RealMailboxWorkspace) calls: the main inbox slot,
+// mailbox presentation and the workspace's reads.
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>

@@ -58,7 +58,6 @@ public partial class MailboxesWindow : Window
 	private RemoveMailboxWindow? _removeWindow;
 	private Task? _removalTask;
 	private bool _removalActive;
-	// Get Mail is mailbox-wide, so changing the selected folder must not disturb its pass.
 	private System.Windows.Threading.DispatcherTimer? _retentionTimer;
 	private bool _retentionRefreshing;
 	private string? _shownFolderRemovalStatus;

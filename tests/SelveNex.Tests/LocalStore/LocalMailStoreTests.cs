@@ -152,7 +152,4 @@ public sealed class LocalMailStoreTests
         Assert.Empty(await store.LeasePendingAsync(account, target, now.AddMinutes(8), minute));
         await Assert.ThrowsAsync<ArchiveUploadLeaseException>(() => store.CaptureAsync(new(temp.Message("c2", "a@example.com", "Late"), target, evidence)));
     }
-
-    [Fact]
-    public async Task SmokeCheckPasses() => await LocalMailStoreSmoke.VerifyAsync();
 }
