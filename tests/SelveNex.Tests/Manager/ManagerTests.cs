@@ -295,6 +295,7 @@ public sealed class ManagerTests
         await f.AppendAsync(Message("rex", "mgr3", "keep4"));
         await manager.RetainFolderAsync(box, folder, true);
         Assert.Equal(5, (await manager.RetentionStatusAsync(box, folder, None))!.Retained);
+        Assert.Contains((await manager.LocalFolderHeadersAsync(box, folder, None)).Headers, h => h.Subject == "keep4");
 
         manager.PauseRetention(box);
         manager.ResumeAutomaticSync(box);
