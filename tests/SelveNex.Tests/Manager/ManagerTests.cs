@@ -99,6 +99,9 @@ public sealed class ManagerTests
         var manager = await engine.OpenAsync();
         var imap = await ConnectImapAsync(manager, "mgr2");
         Assert.True(manager.CanAct(imap));
+        // Reconnecting the live mailbox and adding it a second time reach their own checks.
+        Assert.Equal(imap, await ConnectImapAsync(manager, "mgr2", imap));
+        Assert.Equal("already_configured", (await Assert.ThrowsAsync<ProviderMailboxException>(() => ConnectImapAsync(manager, "mgr2"))).Code);
         await manager.DisconnectAsync(imap);
         Assert.Equal(imap, await ConnectImapAsync(manager, "mgr2", imap));
         var wrong = await Assert.ThrowsAsync<ProviderMailboxException>(() =>
