@@ -72,24 +72,22 @@ internal static class FolderRemovalCommand
 
     /// <summary>
     /// Reviews the session's folder for deletion and, once confirmed, deletes it with its messages
-    /// from the server and the folder list; false when nothing was deleted (the reason has been
+    /// from the server and the folder list; otherwise the review is discarded (a failure has been
     /// reported).
     /// </summary>
-    internal static async Task<bool> DeleteFolderAsync(IFolderCommandSession session, Func<bool> confirm,
+    internal static async Task DeleteFolderAsync(IFolderCommandSession session, Func<bool> confirm,
         Action<string> report, CancellationToken token)
     {
         FolderDeletionReview? review = null;
         try
         {
             review = await session.ReviewFolderDeletionAsync(token);
-            if (!confirm())
+            if (confirm())
             {
-                session.DiscardFolderDeletion(review);
-                return false;
+                await session.DeleteReviewedFolderAsync(review, token);
+                report($"{session.Folder}: folder deleted.");
+                return;
             }
-            await session.DeleteReviewedFolderAsync(review, token);
-            report($"{session.Folder}: folder deleted.");
-            return true;
         }
         catch (OperationCanceledException)
         {
@@ -100,6 +98,5 @@ internal static class FolderRemovalCommand
             report($"{session.Folder}: the folder could not be deleted. Check the mailbox and try again.");
         }
         if (review is not null) session.DiscardFolderDeletion(review);
-        return false;
     }
 }
