@@ -223,11 +223,11 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
             _visualFindCharacterOffset = 0;
         }
 
-        for (int offset = 0; offset < paragraphs.Length; offset++)
+        for (int offset = 0; offset <= paragraphs.Length; offset++)
         {
             // Paragraphs are visited in a ring starting from the stored one. Only that first
             // paragraph honours the stored character offset, so a match before it in the same
-            // paragraph is not found on this pass.
+            // paragraph is found when the ring ends by revisiting that paragraph from its start.
             int index = (_visualFindParagraphIndex + offset) % paragraphs.Length;
             var paragraph = paragraphs[index];
             var text = new TextRange(paragraph.ContentStart, paragraph.ContentEnd).Text;
@@ -391,7 +391,8 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
             .Replace("  ", " ", StringComparison.Ordinal).Trim();
 
     /// <summary>
-    /// This walks forward by text symbols only, skipping element boundaries, so an offset counted
+    /// This walks forward by text symbols, skipping element boundaries except line breaks, which
+    /// count as a newline, so an offset counted
     /// in a paragraph's plain text maps onto its inline runs. It stops at the document end instead
     /// of returning null.
     /// </summary>
@@ -406,6 +407,12 @@ public sealed partial class ComposerPreviewBodyEditor : UserControl
                 int step = Math.Min(position.GetTextRunLength(LogicalDirection.Forward), remaining);
                 position = position.GetPositionAtOffset(step, LogicalDirection.Forward) ?? position;
                 remaining -= step;
+            }
+            else if (position.GetPointerContext(LogicalDirection.Forward) == TextPointerContext.ElementStart &&
+                position.GetAdjacentElement(LogicalDirection.Forward) is LineBreak lineBreak)
+            {
+                remaining -= Math.Min(remaining, Environment.NewLine.Length);
+                position = lineBreak.ElementEnd;
             }
             else
             {
