@@ -275,10 +275,9 @@ public sealed class IxberexDocumentExportService : IIxberexDocumentExportService
             else
             {
                 // Each link run gets its own external relationship, and the hyperlink element
-                // points to it by relationship id. The Uri constructor throws on a link that is
-                // not an absolute URI.
+                // points to it by relationship id. A relative link keeps its target as written.
                 DocumentFormat.OpenXml.Packaging.HyperlinkRelationship relationship = main
-                    .AddHyperlinkRelationship(new Uri(run.Hyperlink, UriKind.Absolute), isExternal: true);
+                    .AddHyperlinkRelationship(new Uri(run.Hyperlink, UriKind.RelativeOrAbsolute), isExternal: true);
                 paragraph.Append(new DocumentFormat.OpenXml.Wordprocessing.Hyperlink(wordRun)
                 {
                     Id = relationship.Id,

@@ -217,7 +217,8 @@ namespace SelveNex.Preview
                         // as 0.
                         foreach (var paragraphBlock in item.Blocks.OfType<Paragraph>())
                         {
-                            // A Tag on the item's paragraph wins over this fallback. Paragraphs
+                            // A Tag on the item's paragraph wins over this fallback when its kind
+                            // matches the list's kind. Paragraphs
                             // that the editor created inside a list have no Tag and take the
                             // list's kind.
                             yield return ReadParagraph(paragraphBlock, new BlockMetadata(kind, 0, 0));
@@ -231,9 +232,10 @@ namespace SelveNex.Preview
         {
             // Tag carries kind, heading level and list level through a round trip. Paragraphs
             // typed by the user have no Tag and become plain paragraphs.
-            var metadata = paragraph.Tag as BlockMetadata
-                ?? fallback
-                ?? new BlockMetadata(IxberexDocumentBlockKind.Paragraph, 0, 0);
+            var tagged = paragraph.Tag as BlockMetadata;
+            var metadata = fallback is not null && tagged?.Kind != fallback.Kind
+                ? fallback
+                : tagged ?? fallback ?? new BlockMetadata(IxberexDocumentBlockKind.Paragraph, 0, 0);
             var runs = ReadInlines(paragraph.Inlines).ToArray();
             return new IxberexDocumentBlock(metadata.Kind, runs, metadata.HeadingLevel, metadata.ListLevel);
         }
@@ -245,7 +247,7 @@ namespace SelveNex.Preview
                 // A Hyperlink without a NavigateUri keeps the link of the enclosing span, so
                 // nested inlines report the nearest link that has a target.
                 var hyperlink = inline is Hyperlink link
-                    ? link.NavigateUri?.AbsoluteUri ?? inheritedHyperlink
+                    ? (link.NavigateUri is { } uri ? (uri.IsAbsoluteUri ? uri.AbsoluteUri : uri.OriginalString) : null) ?? inheritedHyperlink
                     : inheritedHyperlink;
                 if (inline is Run run)
                 {
@@ -350,7 +352,7 @@ namespace SelveNex.Preview
                 {
                     paragraph.Inlines.Add(new Hyperlink(element)
                     {
-                        NavigateUri = new Uri(run.Hyperlink, UriKind.Absolute)
+                        NavigateUri = new Uri(run.Hyperlink, UriKind.RelativeOrAbsolute)
                     });
                 }
             }

@@ -73,6 +73,11 @@ public sealed class DocumentExportTests
         Hyperlink hyperlink = paragraphs[2].Elements<Hyperlink>().Single();
         Assert.Equal("the plan", hyperlink.InnerText);
         Assert.Equal(new Uri(Link), main.HyperlinkRelationships.Single(link => link.Id == hyperlink.Id).Uri);
+        // A relative link, as the composer's document editor keeps one pasted in, is written as it stands.
+        IxberexGeneratedDocument relative = await ExportAsync(IxberexDocumentExportFormat.WordOpenXml,
+            new([new(IxberexDocumentBlockKind.Paragraph, [new("notes", hyperlink: "notes/plan.html")])]));
+        using WordprocessingDocument relativeWord = WordprocessingDocument.Open(new MemoryStream(relative.CopyBytes()), false);
+        Assert.Equal("notes/plan.html", relativeWord.MainDocumentPart!.HyperlinkRelationships.Single().Uri.OriginalString);
 
         Numbering numbering = main.NumberingDefinitionsPart!.Numbering!;
         NumberFormatValues FormatOf(Paragraph paragraph)
