@@ -495,7 +495,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                                 box.Id, out var active) || active.Provider != session.Provider).ConfigureAwait(false);
                             var refreshed = (await _catalog.MailboxesAsync(iteration.Token)
                                     .ConfigureAwait(false)).First(entry => entry.Id == box.Id);
-                            if (_followUpWake.ContainsKey(box.Id))
+                            if (_followUpWake.TryRemove(box.Id, out _))
                             {
                                 await Task.Delay(TimeSpan.FromSeconds(1), iteration.Token)
                                     .ConfigureAwait(false);
