@@ -102,6 +102,11 @@ internal sealed class RecentMailImagePreloader
         {
             // Checked under the lock so nothing is evicted or added after cancellation.
             token.ThrowIfCancellationRequested();
+            if (_prepared.Remove(identity, out var previous))
+            {
+                _bytes -= previous.Bytes;
+            }
+
             while (_prepared.Count >= MessageLimit || _bytes + bytes > ByteLimit)
             {
                 KeyValuePair<Guid, (HtmlMailDocument Document, long Bytes, (long Received, uint Uid) Recency)> lowest = _prepared.MinBy(pair => pair.Value.Recency);
