@@ -38,9 +38,11 @@ internal sealed partial class HttpArchiveCaptureApi
         }
         try
         {
-            using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token)
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+            deadline.CancelAfter(_client.Timeout);
+            using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token)
                 .ConfigureAwait(false);
-            var bytes = await ReadBoundedAsync(response, token).ConfigureAwait(false);
+            var bytes = await ReadBoundedAsync(response, deadline.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode) throw Failure(response.StatusCode, bytes);
             if (!string.Equals(response.Content.Headers.ContentType?.MediaType, "application/json",
                     StringComparison.OrdinalIgnoreCase)) throw Invalid();

@@ -52,6 +52,7 @@ internal sealed class ArchiveKeyRecoveryTransport : IArchiveKeyRecovery, IDispos
     {
         // Either the caller's token or revocation of the access cancels the request.
         using var cancel = CancellationTokenSource.CreateLinkedTokenSource(token, access.Revoked);
+        cancel.CancelAfter(_client.Timeout);
         using (request)
         {
             request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", access.Token);

@@ -77,6 +77,7 @@ var bearer = delegated
 // Revoking delegated access cancels an in-flight request through the linked token.
 using var linked = CancellationTokenSource.CreateLinkedTokenSource(token,
 access?.Revoked ?? CancellationToken.None);
+linked.CancelAfter(_http.Timeout);
 var payload = new
 {
 requestId = input.RequestId,

@@ -39,7 +39,9 @@ namespace SelveNex.Providers
         {
             // Headers only are read first so size and media type can be checked before the body is
             // buffered.
-            using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
+            using var deadline = CancellationTokenSource.CreateLinkedTokenSource(token);
+            deadline.CancelAfter(_http.Timeout);
+            using var response = await _http.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, deadline.Token).ConfigureAwait(false);
             if (!response.IsSuccessStatusCode)
                 throw new ProviderMailboxException(response.StatusCode == System.Net.HttpStatusCode.TooManyRequests
                     ? "gmail_throttled" : "gmail_authorization_required");
@@ -48,11 +50,11 @@ namespace SelveNex.Providers
             if (response.Content.Headers.ContentType?.MediaType != "application/json" ||
                 response.Content.Headers.ContentLength > 16_384)
                 throw new ProviderMailboxException("gmail_invalid_response");
-            await using var input = await response.Content.ReadAsStreamAsync(token).ConfigureAwait(false);
+            await using var input = await response.Content.ReadAsStreamAsync(deadline.Token).ConfigureAwait(false);
             using var memory = new MemoryStream();
             var buffer = new byte[2048];
             int received;
-            while ((received = await input.ReadAsync(buffer, token).ConfigureAwait(false)) > 0)
+            while ((received = await input.ReadAsync(buffer, deadline.Token).ConfigureAwait(false)) > 0)
             {
                 // For example 16,000 bytes held plus a 2,048-byte read would pass 16,384, so the
                 // response is rejected before writing.

@@ -45,6 +45,7 @@ internal sealed class HttpResponderAiService(
         var access = await AccessAsync(subject, token).ConfigureAwait(false)
             ?? throw new ResponderException("ai_unavailable", "Authorize AI responses for your signed-in IxberexAI account.");
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, access.Revoked);
+        linked.CancelAfter(_http.Timeout);
         try
         {
             using var message = new HttpRequestMessage(HttpMethod.Post, Endpoint)

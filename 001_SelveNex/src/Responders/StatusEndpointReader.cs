@@ -138,6 +138,7 @@ internal sealed class StatusEndpointReader : IStatusEndpointReader, IDisposable
         // body read; the catch clauses below tell the two apart, so caller cancellation stays an
         // OperationCanceledException while revocation becomes authorization_required.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(token, grant.Revoked);
+        linked.CancelAfter(_http.Timeout);
         try
         {
             using var request = new HttpRequestMessage(HttpMethod.Get,

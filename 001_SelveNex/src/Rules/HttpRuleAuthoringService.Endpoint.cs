@@ -276,6 +276,7 @@ internal sealed class HttpRuleAuthoringService : IRuleAuthoringService, IDisposa
         // Revoking access also cancels the request and the body read.
         using var linked = CancellationTokenSource.CreateLinkedTokenSource(
             token, access.Revoked);
+        linked.CancelAfter(_client.Timeout);
         using var request = new HttpRequestMessage(
             method,
             new Uri(Origin, path));
