@@ -279,6 +279,7 @@ public partial class MailboxesWindow : Window
 		var generation = ++_databaseGeneration;
 		_databaseRefresh?.Cancel();
 		_databaseRefresh?.Dispose();
+		_databaseRefresh = null;
 		_databaseError = null;
 		if (_databaseArchive == null || Selected is not { } selected || _closed) { UpdateDatabaseArchive(); return; }
 		// The token is linked to the window lifetime, so closing the window cancels an in-flight
