@@ -48,6 +48,8 @@ internal sealed class MailRowDrawingContext : IDisposable
         _grid = grid;
         grid.Columns.CollectionChanged += ColumnsChanged;
         grid.ColumnReordered += ColumnReordered;
+        grid.Loaded += GridLoaded;
+        grid.Unloaded += GridUnloaded;
         ObserveColumns();
         grid.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(Scrolled));
     }
@@ -122,6 +124,26 @@ internal sealed class MailRowDrawingContext : IDisposable
     }
 
     private void ColumnChanged(object s, EventArgs e) => Changed();
+
+    private void GridLoaded(object s, RoutedEventArgs e)
+    {
+        ObserveColumns();
+        Changed();
+    }
+
+    private void GridUnloaded(object s, RoutedEventArgs e)
+    {
+        // Descriptor subscriptions are static roots, so they are dropped while the grid is
+        // unloaded and restored on Loaded.
+        foreach (DataGridColumn column in _observed)
+        {
+            foreach (DependencyProperty property in ColumnProperties)
+            {
+                DependencyPropertyDescriptor.FromProperty(property, typeof(DataGridColumn)).RemoveValueChanged(column, ColumnChanged);
+            }
+        }
+        _observed.Clear();
+    }
 
     private void Scrolled(object s, ScrollChangedEventArgs e)
     {
@@ -300,6 +322,8 @@ internal sealed class MailRowDrawingContext : IDisposable
         _disposed = true;
         _grid.Columns.CollectionChanged -= ColumnsChanged;
         _grid.ColumnReordered -= ColumnReordered;
+        _grid.Loaded -= GridLoaded;
+        _grid.Unloaded -= GridUnloaded;
         _grid.RemoveHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(Scrolled));
         foreach (DataGridColumn column in _observed)
         {
