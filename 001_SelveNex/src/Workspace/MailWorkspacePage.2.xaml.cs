@@ -272,7 +272,9 @@ public partial class MailWorkspacePage : UserControl
     FolderSubtitle.Text = folder.UnreadCount > 0 ? $"{folder.UnreadCount} unread · Preview folder" : "Preview folder";
     SetStatus(folder.Name + " · Local preview");
     if (!_configured) return; // XAML can invoke this during component construction before state exists.
+    if (_real is null) _matchingMessageIds = null;
     _messageView.Refresh(); MessageGrid.SelectedIndex = MessageGrid.Items.Count > 0 ? 0 : -1; UpdateCounts();
+    if (_real is null && _searchText.Length > 0) SetSearchText(_searchText, _searchMode);
   }
   void MessageGrid_SelectionChanged(object sender, SelectionChangedEventArgs args)
   {
