@@ -409,10 +409,10 @@ internal sealed partial class RealMailboxWorkspace :
                 {
                     isTarget = scopes[i].Hides(row.SourceUid, row.SourceEpoch);
                     containedReviewedRows[i] |= isTarget;
-                    // Records that a UID listed in the scope was kept because its epoch did not
-                    // match, which marks the preview as having hidden rows outside its reviewed
+                    // Records that a row whose UID is not listed in the scope was hidden, which
+                    // marks the preview as having hidden rows outside its reviewed
                     // set.
-                    containedAbsentRows[i] |= scopes[i].Uids.Contains(row.SourceUid) && !isTarget;
+                    containedAbsentRows[i] |= isTarget && !scopes[i].Uids.Contains(row.SourceUid);
                     if (isTarget) { break; }
                 }
                 if (!isTarget) { list.Add(row); }
