@@ -7,7 +7,7 @@ using SelveNex.Reading;
 namespace SelveNex.Providers;
 
 // Whole-folder actions, removal review, download coverage, reading and the other manager members the
-// windows and the other parts call, over the fields in ProviderMailboxManager.3.cs.
+// windows and the other parts call, over the fields in ProviderMailboxManager.Connections.cs.
 internal sealed partial class ProviderMailboxManager
 {
     private const long HtmlCacheLimit = 64L * 1024 * 1024;

@@ -6,7 +6,7 @@ using SelveNex.Responders;
 
 namespace SelveNex.Providers;
 
-// The outbox around SendPreparedAsync (ProviderMailboxManager.18.cs): a saved draft is queued with
+// The outbox around SendPreparedAsync (ProviderMailboxManager.SendPrepared.cs): a saved draft is queued with
 // the MIME the composer host builds, one worker per mailbox sends the queued drafts over SMTP and
 // saves the sent copy, and a responder reply goes out on the same path at once.
 internal sealed partial class ProviderMailboxManager

@@ -4,8 +4,8 @@ using SelveNex.LocalStore;
 
 namespace SelveNex.Providers;
 
-// Local search members used by ProviderMailboxManager.9.cs, .14.cs and .17.cs, over the index engine
-// and the catalog and store.
+// Local search members used by ProviderMailboxManager.SearchIndex.cs, .SearchIndexUpdate.cs and
+// .RetainedSearch.cs, over the index engine and the catalog and store.
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>IMAP names INBOX case-insensitively; every other folder name is compared as it is.</summary>

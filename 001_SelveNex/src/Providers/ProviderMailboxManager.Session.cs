@@ -4,7 +4,7 @@ using System.Security;
 namespace SelveNex.Providers;
 
 // The manager's nested session and small state records (the fields that hold them are declared in
-// ProviderMailboxManager.3.cs).
+// ProviderMailboxManager.Connections.cs).
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>One live provider connection of a mailbox; counters are updated with Interlocked.</summary>
@@ -20,7 +20,7 @@ internal sealed partial class ProviderMailboxManager
         internal long SavedBytes;
     }
 
-    /// <summary>Holds the responder source gate until disposed (Dispose is in ProviderMailboxManager.10.cs).</summary>
+    /// <summary>Holds the responder source gate until disposed (Dispose is in ProviderMailboxManager.NestedTypes.cs).</summary>
     private sealed partial class ResponderSourceLease(SemaphoreSlim gate)
     {
         private SemaphoreSlim? _gate = gate;

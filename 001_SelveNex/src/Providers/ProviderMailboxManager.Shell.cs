@@ -3,8 +3,8 @@ using SelveNex.Intelligence;
 namespace SelveNex.Providers;
 
 // Manager members the Shell windows (MailboxesWindow, MailboxOrderWindow, MailSearchPanel) call:
-// mostly forwarders to the catalog, over the fields in ProviderMailboxManager.3.cs. The rules
-// members stand with the engine (.Part2).
+// mostly forwarders to the catalog, over the fields in ProviderMailboxManager.Connections.cs. The rules
+// members stand with the engine (ProviderMailboxManager.RuleEngine.cs).
 internal sealed partial class ProviderMailboxManager
 {
     /// <summary>Raised with the mailbox id and folder once a Trash folder's members were read again.</summary>

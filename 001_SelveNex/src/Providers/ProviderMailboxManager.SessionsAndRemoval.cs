@@ -5,7 +5,7 @@ using SelveNex.LocalStore;
 namespace SelveNex.Providers;
 
 // Mailbox removal, sessions, observation commits and other members the manager's parts and its
-// callers share, over the fields in ProviderMailboxManager.3.cs.
+// callers share, over the fields in ProviderMailboxManager.Connections.cs.
 internal sealed partial class ProviderMailboxManager
 {
     Task<RetainedSearchPreview> IRetainedMailSearch.ReadPreviewAsync(Guid mailboxId, RetainedSearchHit hit, CancellationToken token)

@@ -16,7 +16,7 @@ public partial class MailWorkspacePage : UserControl
 #if SELVENEX_OLDER_MESSAGE_MENU
  // The older message menu (ShowMessageMenu and its move list) was written against types that exist
  // nowhere and nothing calls it; the built copy of PopulateContextMoveAsync is in
- // MailWorkspacePage.Commands.2.cs. It stays here out of the build.
+ // MailWorkspacePage.MessageContextMenus.cs. It stays here out of the build.
  void ShowMessageMenu(MouseButtonEventArgs e, MessageContext context)
  {
   var row = context.Row;

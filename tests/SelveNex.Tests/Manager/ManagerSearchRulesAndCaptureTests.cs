@@ -14,11 +14,11 @@ using static SelveNex.Tests.Providers.MailServers;
 namespace SelveNex.Tests.Manager;
 
 /// <summary>
-/// The mail engine's second part (search, rules, follow-ups, database capture selection,
-/// responder capture, coverage report open) through WorkMailManagerFactory, against the local
+/// The mail engine's search, rules, follow-ups, database capture selection,
+/// responder capture and coverage report open through WorkMailManagerFactory, against the local
 /// dovecot; each test has its own user (m2a..m2f).
 /// </summary>
-public sealed class ManagerPart2Tests
+public sealed class ManagerSearchRulesAndCaptureTests
 {
     private static readonly CancellationToken None = CancellationToken.None;
 
