@@ -20,7 +20,7 @@ namespace SelveNex.LocalStore;
 
 internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisposable, ILocalArchiveUploadStore, ILocalArchiveUploadStatusStore
 {
-    private sealed partial class bjr
+    private sealed partial class RetainedSearchPageQuery
     {
         internal RetainedSearchPage SearchPage(SqliteConnection connection)
         {
@@ -53,7 +53,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
                 bytes += length; candidateCount++; lastRevision = rows.GetInt64(0);
                 var id = Guid.Parse(rows.GetString(1));
                 int revision = rows.GetInt32(8);
-                var protectedContent = rjd._protection.Unprotect((byte[])rows.GetValue(11), ContentContext(account, id, revision));
+                var protectedContent = store._protection.Unprotect((byte[])rows.GetValue(11), ContentContext(account, id, revision));
                 StoredMailContent content;
                 try
                 {
@@ -61,7 +61,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
                     // surfaces as a cryptographic failure instead of a parse of untrusted bytes.
                     if (Hash(protectedContent) != rows.GetString(10)) throw new System.Security.Cryptography.CryptographicException();
                     content = mailbox is null && query.NeedsMimeHeaders
-                        ? JsonSerializer.Deserialize<StoredMailContent>(rjd.SearchWithCompleteRecipients(connection, transaction, account, id, revision, StrictUtf8.GetString(protectedContent), preparedRecipients!, token), Json) ?? throw new JsonException("Missing saved content.")
+                        ? JsonSerializer.Deserialize<StoredMailContent>(store.SearchWithCompleteRecipients(connection, transaction, account, id, revision, StrictUtf8.GetString(protectedContent), preparedRecipients!, token), Json) ?? throw new JsonException("Missing saved content.")
                         : JsonSerializer.Deserialize<StoredMailContent>(protectedContent, Json) ?? throw new JsonException("Missing saved content.");
                 }
                 finally
@@ -77,7 +77,7 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, IAsyncDisp
                 LocalSearchDocument dto;
                 if (mailbox is not null)
                 {
-                    var (original, retries) = rjd.ProjectIndexOriginal(connection, transaction, mailbox, message, attachmentContents && query.NeedsAttachmentText, token, query.NeedsMimeHeaders);
+                    var (original, retries) = store.ProjectIndexOriginal(connection, transaction, mailbox, message, attachmentContents && query.NeedsAttachmentText, token, query.NeedsMimeHeaders);
                     dto = original; originals += retries;
                 }
                 else dto = LocalSearchDocument.FromOriginal(message, null, null, folder);

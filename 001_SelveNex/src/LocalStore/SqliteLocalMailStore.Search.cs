@@ -216,9 +216,9 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, ILocalArch
     if (cursor is not null && (cursor.AccountId != account ||
       cursor.Fingerprint != request.Fingerprint || cursor.BeforeSequence <= 0))
     { throw new ArgumentException("Search continuation belongs to another query or mailbox."); }
-    var search = new bjr
+    var search = new RetainedSearchPageQuery
     {
-      rjd = this, account = account, cursor = cursor, indexed = indexed, request = request, query = query,
+      store = this, account = account, cursor = cursor, indexed = indexed, request = request, query = query,
       token = token, mailbox = mailbox, view = view, attachmentContents = attachmentContents,
       preparedRecipients = new Dictionary<string, byte[]>(StringComparer.Ordinal)
     };
@@ -230,9 +230,9 @@ internal sealed partial class SqliteLocalMailStore : ILocalMailStore, ILocalArch
   }
 
   /// <summary>One search page's inputs, read by SearchPage and StoreRecipients.</summary>
-  private sealed partial class bjr
+  private sealed partial class RetainedSearchPageQuery
   {
-    internal SqliteLocalMailStore rjd = null!;
+    internal SqliteLocalMailStore store = null!;
     internal Guid account;
     internal RetainedSearchCursor? cursor;
     internal IndexSearchScope? indexed;

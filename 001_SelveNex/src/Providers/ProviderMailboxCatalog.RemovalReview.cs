@@ -18,7 +18,7 @@ namespace SelveNex.Providers;
 
 internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 {
-    private sealed partial class axw
+    private sealed partial class TrashScopeReview
     {
         internal (RemovalIdentityScope Scope, IncomingPurgeChunk[] Batches, FolderRemovalSyncState? FolderState, bool DestinationChanged) ReviewFolderRemoval(SqliteConnection c)
         {
@@ -173,7 +173,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
     {
         public HashSet<uint> overlap;
         public DateTimeOffset? lastSnapshot;
-        public axw review;
+        public TrashScopeReview review;
 
         internal bool IsOutsideOverlap(ProviderHeader h) => !overlap.Contains(h.Uid);
         /// <summary>
@@ -343,7 +343,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         }
     }
 
-    private sealed partial class aze
+    private sealed partial class EncryptedHeaderRows
     {
         public List<(string Id, byte[] Value)> ciphertext;
     }

@@ -7,12 +7,12 @@ namespace SelveNex.Providers;
 
 internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
 {
-    private sealed partial class awr
+    private sealed partial class MailboxRetentionStep
     {
         internal MailboxRetention Advance(SqliteConnection c)
         {
             using var t = c.BeginTransaction();
-            var job = plw.MailboxJob(c, t, box) ?? throw new ProviderMailboxException("retention_conflict");
+            var job = catalog.MailboxJob(c, t, box) ?? throw new ProviderMailboxException("retention_conflict");
             // This is an optimistic concurrency check. A writer holding a stale Id or Revision, or
             // one racing a job that has already ended, is rejected rather than overwriting newer
             // progress.
@@ -25,14 +25,14 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             // FolderCount) only marks the job ended.
             if (cancel && job.NextIndex < job.FolderCount)
             {
-                var folder = plw.MailboxEntry(c, t, box, job, job.NextIndex);
-                var observed = plw.Get<FolderRetention>(c, t, "retention-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.FolderKey(box, folder.Folder));
+                var folder = catalog.MailboxEntry(c, t, box, job, job.NextIndex);
+                var observed = catalog.Get<FolderRetention>(c, t, "retention-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.FolderKey(box, folder.Folder));
                 if (observed is not null) ProviderMailboxCatalog.ValidateRetention(box, folder.Folder, observed);
                 // Counts are taken only when the stored retention pass belongs to this plan entry.
                 // A pass left from an earlier plan is ignored and adds nothing.
                 if (observed?.Id == folder.PassId)
                 {
-                    plw.Put(c, t, "mailbox-plan-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.ManifestKey(job.Id, job.NextIndex),
+                    catalog.Put(c, t, "mailbox-plan-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.ManifestKey(job.Id, job.NextIndex),
                         folder with
                         {
                             State = "cancelled",
@@ -53,8 +53,8 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             if (outcome is not null)
             {
                 if (outcome is not ("retained" or "excluded" or "folder_missing" or "identity_changed" or "unsupported_folder")) throw new ProviderMailboxException("retention_conflict");
-                var entry = plw.MailboxEntry(c, t, box, job, job.NextIndex);
-                var observed = plw.Get<FolderRetention>(c, t, "retention-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.FolderKey(box, entry.Folder));
+                var entry = catalog.MailboxEntry(c, t, box, job, job.NextIndex);
+                var observed = catalog.Get<FolderRetention>(c, t, "retention-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.FolderKey(box, entry.Folder));
                 if (observed is not null) ProviderMailboxCatalog.ValidateRetention(box, entry.Folder, observed);
                 // A retention record from a different pass is treated as absent, so its counters
                 // become zero below.
@@ -70,7 +70,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     Failed = observed?.Failed ?? 0,
                     SourceChanged = observed?.Cursor?.SourceChanged == true
                 };
-                plw.Put(c, t, "mailbox-plan-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.ManifestKey(job.Id, job.NextIndex), folder);
+                catalog.Put(c, t, "mailbox-plan-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.ManifestKey(job.Id, job.NextIndex), folder);
                 job = job with
                 {
                     NextIndex = job.NextIndex + 1,
@@ -87,7 +87,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
             // after the outcome for index 4 of 5 folders.
             job = job with { Revision = checked(job.Revision + 1), Ended = cancel || job.NextIndex == job.FolderCount, Cancelled = cancel, StopCode = stopCode, UpdatedAt = DateTimeOffset.UtcNow };
             ProviderMailboxCatalog.ValidateMailboxRetention(box, job);
-            plw.Put(c, t, "mailbox-retention-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.Key(box.ConnectionId), job);
+            catalog.Put(c, t, "mailbox-retention-v1", ProviderMailboxCatalog.Key(box.Id), ProviderMailboxCatalog.Key(box.ConnectionId), job);
             // Cancellation is checked last, before commit. A cancelled token disposes the
             // transaction uncommitted and rolls back every write above.
             token.ThrowIfCancellationRequested();
@@ -260,7 +260,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         }
     }
 
-    private sealed partial class axw
+    private sealed partial class TrashScopeReview
     {
         public ProviderMailboxCatalog catalog;
         public ProviderMailbox box;

@@ -566,7 +566,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         CancellationToken token,
         FolderActionMembership? wire = null,
         IncomingPurgeChunk[] previousClaims = null) =>
-        RunRead(c => new axw
+        RunRead(c => new TrashScopeReview
         {
             catalog = this, box = box, folder = folder, resident = resident, token = token, wire = wire,
             previousClaims = previousClaims

@@ -19,7 +19,7 @@ public partial class MailWorkspacePage : UserControl
 #if SELVENEX_OLDER_FOLDER_MENU
     // The same refresh as the folder menu's Opened handler in CreateFolderContextMenu, which is the
     // built copy. Kept out of the build.
-    private sealed partial class gj
+    private sealed partial class FolderDatabaseMenuRefresh
     {
         internal async void RefreshDatabaseStatus(object sender, RoutedEventArgs e)
         {
@@ -27,10 +27,10 @@ public partial class MailWorkspacePage : UserControl
             {
                 // The refresh runs under the page lifetime token, so closing the page ends it
                 // through the cancellation branch without touching the menu.
-                SelveNex.ArchiveUpload.FolderDatabaseState state = await ggn.shell.RefreshFolderDatabaseAsync(ggn.id, ggn.folder.Path, ggn.gfz._lifetime.Token);
+                SelveNex.ArchiveUpload.FolderDatabaseState state = await menuScope.shell.RefreshFolderDatabaseAsync(menuScope.id, menuScope.folder.Path, menuScope.page._lifetime.Token);
                 // The menu may have closed while the refresh was awaited; its items are only
                 // rewritten while it is still open.
-                if (ggn.menu.IsOpen)
+                if (menuScope.menu.IsOpen)
                 {
                     status.Header = state.Summary + "…";
                     toggle.IsChecked = state.Enabled;
@@ -48,7 +48,7 @@ public partial class MailWorkspacePage : UserControl
 
             // Any failure other than cancellation falls through to here and leaves a generic label
             // instead of a stale summary.
-            if (ggn.menu.IsOpen)
+            if (menuScope.menu.IsOpen)
             {
                 status.Header = "Database archive · Check status…";
             }
