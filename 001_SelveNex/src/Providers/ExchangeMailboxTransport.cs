@@ -498,7 +498,7 @@ internal sealed class ExchangeMailboxTransport(
                   int read;
                   while((read=await reader.ReadElementContentAsBase64Async(
                      buffer,0,buffer.Length).ConfigureAwait(false))>0){
-                     if(raw.Length+read>67_108_864)
+                     if(raw.Length+read>WorkMailImapProvider.MaximumOriginal)
                         throw new ProviderMailboxException("unsupported_size");
                      await raw.WriteAsync(buffer.AsMemory(0,read),deadline.Token)
                         .ConfigureAwait(false);

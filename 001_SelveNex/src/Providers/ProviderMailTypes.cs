@@ -29,11 +29,11 @@ internal sealed record ProviderHeader(
     [JsonIgnore]
     public string ReceivedDisplay => ReceivedAt is { } instant ? instant.ToLocalTime().ToString("g") : "Unknown";
     [JsonIgnore]
-    internal long DownloadReservationBytes => SizeIsExact ? Size : 67108864;
+    internal long DownloadReservationBytes => SizeIsExact ? Size : WorkMailImapProvider.MaximumOriginal;
     // The lower bound rejects provider-generated zero-size placeholders that
     // were never public MIME messages and would otherwise look valid.
     [JsonIgnore]
-    internal bool CanDownload => !SizeIsExact || Size is > 0 and <= 67108864;
+    internal bool CanDownload => !SizeIsExact || Size is > 0 and <= WorkMailImapProvider.MaximumOriginal;
     /// <summary>A header that names its folder generation and message: folder, UIDVALIDITY and UID.</summary>
     [JsonIgnore]
     internal bool HasCurrentFolderIdentity => !string.IsNullOrEmpty(Folder) && UidValidity != 0 && Uid != 0;

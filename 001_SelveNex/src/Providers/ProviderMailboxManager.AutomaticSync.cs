@@ -386,7 +386,7 @@ namespace SelveNex.Providers
                     // (67,108,864 bytes). A single message larger than that never fits, so the
                     // loop ends with offset unchanged.
                     while (offset < missing.Count &&
-                           bytes + missing[offset].DownloadReservationBytes <= 64L * 1024 * 1024)
+                           bytes + missing[offset].DownloadReservationBytes <= WorkMailImapProvider.MaximumOriginal)
                     {
                         ProviderHeader next = missing[offset++];
                         group.Add(next);

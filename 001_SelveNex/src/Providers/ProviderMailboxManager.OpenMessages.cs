@@ -274,7 +274,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             // With an exact size, the byte count must match it. In every case the original must be
             // between 1 byte and 64 MiB (67,108,864 bytes).
             if (header.SizeIsExact && bytes.Length != (long)header.Size ||
-                bytes.Length is < 1 or > 67_108_864) throw new ProviderMailboxException("original_mismatch");
+                bytes.Length is < 1 or > WorkMailImapProvider.MaximumOriginal) throw new ProviderMailboxException("original_mismatch");
             // The session is checked again before anything is written, so bytes from a replaced
             // session are never imported.
             RequireSession(box, session);

@@ -80,7 +80,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         // MiB cap, so a batch is never empty. After that, a candidate that would
                         // push the running total past 64 * 1024 * 1024 bytes ends the batch, e.g.
                         // 40 MiB + 30 MiB stops before the second.
-                        if (batch.Count > 0 && batchBytes + candidate.DownloadReservationBytes > 64L * 1024 * 1024) break;
+                        if (batch.Count > 0 && batchBytes + candidate.DownloadReservationBytes > WorkMailImapProvider.MaximumOriginal) break;
                         batch.Add(candidate);
                         batchBytes += candidate.DownloadReservationBytes;
                         // A header that cannot be downloaded closes the batch, so it is the last

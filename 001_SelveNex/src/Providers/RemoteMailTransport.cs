@@ -225,7 +225,7 @@ internal sealed class Pop3MailboxTransport(CustomMailConnection settings, Func<I
             int read;
             while ((read = await stream.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
             {
-                if (result.Length + read > 64L * 1024 * 1024) throw new ProviderMailboxException("unsupported_size");
+                if (result.Length + read > WorkMailImapProvider.MaximumOriginal) throw new ProviderMailboxException("unsupported_size");
                 await result.WriteAsync(buffer.AsMemory(0, read), ct).ConfigureAwait(false);
             }
             return result.ToArray();
