@@ -88,7 +88,7 @@ internal sealed class ProtectedMailRefreshTokenStore : IMailRefreshTokenStore
             await File.WriteAllBytesAsync(staging, encrypted, cancellationToken).ConfigureAwait(false);
             cancellationToken.ThrowIfCancellationRequested();
             File.Move(staging, _path, overwrite: true);
-            return (SavedMailCredential?)null;
+            return null;
         }
         finally
         {

@@ -45,7 +45,7 @@ internal sealed class LocalSearchDocument
         d.Add(MailSearchField.To, h.Recipients); d.Add(MailSearchField.Cc, h.Cc); d.AddFolderAndState(h.Folder, h.Unread, h.Flagged);
         d.AddDate(MailSearchField.ReceivedDate, h.ReceivedAt); d.AddDate(MailSearchField.SentDate, h.SentAt);
         // An estimated size is not indexed, and it leaves Size null.
-        d.AddSize(h.SizeIsExact ? (long)h.Size : null); d.Add(MailSearchField.Mailbox, mailbox?.Name); d.Add(MailSearchField.Mailbox, mailbox?.Address);
+        d.AddSize(h.SizeIsExact ? h.Size : null); d.Add(MailSearchField.Mailbox, mailbox?.Name); d.Add(MailSearchField.Mailbox, mailbox?.Address);
         return d;
     }
     internal static LocalSearchDocument FromOriginal(StoredMailMessage message, string? mailboxName = null, string? mailboxAddress = null, string? folder = null, long? size = null)
@@ -87,7 +87,7 @@ internal sealed class LocalSearchDocument
         _fields.AddRange(metadata.Fields);
         // Blank header values keep the display text taken from the stored message.
         if (!string.IsNullOrWhiteSpace(header.Sender)) DisplaySender = header.Sender; if (!string.IsNullOrWhiteSpace(header.Subject)) DisplaySubject = header.Subject;
-        ReceivedAt = header.ReceivedAt ?? ReceivedAt; if (header.SizeIsExact) Size = (long)header.Size; return this;
+        ReceivedAt = header.ReceivedAt ?? ReceivedAt; if (header.SizeIsExact) Size = header.Size; return this;
     }
     internal LocalSearchDocument WithAttachmentText(IEnumerable<string>? texts) { AddMany(MailSearchField.AttachmentText, texts); return this; }
     internal LocalSearchDocument WithMimeHeaders(byte[] rawMime, CancellationToken token)

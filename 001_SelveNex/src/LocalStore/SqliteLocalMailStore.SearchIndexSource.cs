@@ -87,7 +87,7 @@ internal sealed partial class SqliteLocalMailStore
   var lookup=new OriginalIdLookup{sourceNamespace=sourceNamespace!,searchSnapshot=searchSnapshot!,account=account};
   lookup.keys=sourceIds.Distinct(StringComparer.Ordinal).ToDictionary(lookup.HashOriginalId,s=>s,StringComparer.Ordinal);
   return RunReadAsync<IReadOnlyDictionary<string,(Guid OriginalId,long Sequence,LocalMailFolder Folder)>>(
-   c=>(IReadOnlyDictionary<string,(Guid,long,LocalMailFolder)>)lookup.Lookup(c),token);
+   c=>lookup.Lookup(c),token);
  }
  internal Task<(long OriginalWatermark,long MessageWatermark)> SearchSnapshotAsync(
   Guid account,CancellationToken token) => RunReadAsync(c=>{

@@ -154,7 +154,7 @@ SELECT count(*) FROM sqlite_master WHERE type='table' AND name='archive_capture_
             var target = TargetKey(request.Target);
             var context = CaptureSizeContext(request.AccountId, target,
                 request.MessageId, request.ExpectedContentRevision);
-            var bytesProtected = Protect(new CaptureSizeDetail(name, (long)bytes), context);
+            var bytesProtected = Protect(new CaptureSizeDetail(name, bytes), context);
             // Keeps one row per account, target and message. A newer revision replaces the earlier
             // record instead of adding another.
             Execute(c, tx, """

@@ -288,7 +288,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
         var restored = new List<ProviderHeader>();
         // Without an observation time or any Gmail trash records, no restore can be shown, so the
         // per-header lookups are skipped.
-        if (!box.IsGmail || observedAt is null || !HasGmailTrashStates(c, tx, box)) return (IReadOnlyList<ProviderHeader>)restored;
+        if (!box.IsGmail || observedAt is null || !HasGmailTrashStates(c, tx, box)) return restored;
         foreach (ProviderHeader header in headers)
         {
             if (PendingFolderRemoval(c, tx, box, header) || header.GmailMessageId is not > 0) continue;

@@ -807,7 +807,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
             throw new ProviderMailboxException("local_original_missing");
         // The size must equal the header size exactly; a mismatched buffer is zeroed before the
         // throw.
-        if (raw.LongLength != (long)header.Size)
+        if (raw.LongLength != header.Size)
         {
             CryptographicOperations.ZeroMemory(raw);
             throw new ProviderMailboxException("original_mismatch");
@@ -848,7 +848,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         if (downloaded.TryGetValue(group.First().Uid, out var raw))
                             foreach (var header in group)
                             {
-                                if (raw.LongLength != (long)header.Size)
+                                if (raw.LongLength != header.Size)
                                     throw new ProviderMailboxException("original_mismatch");
                                 // Each UID gets its own copy, because the downloaded buffers are
                                 // zeroed in the finally below.

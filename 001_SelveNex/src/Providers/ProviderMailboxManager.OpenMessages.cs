@@ -273,7 +273,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
         {
             // With an exact size, the byte count must match it. In every case the original must be
             // between 1 byte and 64 MiB (67,108,864 bytes).
-            if (header.SizeIsExact && bytes.Length != (long)header.Size ||
+            if (header.SizeIsExact && bytes.Length != header.Size ||
                 bytes.Length is < 1 or > WorkMailImapProvider.MaximumOriginal) throw new ProviderMailboxException("original_mismatch");
             // The session is checked again before anything is written, so bytes from a replaced
             // session are never imported.

@@ -294,7 +294,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                 var lastUid = items.LastOrDefault()?.Uid ?? snapshotCursor.AfterUid;
                 // The page is finished when no snapshot header remains above the last UID taken
                 // and below UidNext.
-                page = new((IReadOnlyList<ProviderHeader>)items, snapshotCursor with { AfterUid = lastUid, IndexHint = snapshotCursor.IndexHint + items.Length }, !snapshot.Headers.Any(h => h.Uid > lastUid && h.Uid < snapshotCursor.UidNext));
+                page = new(items, snapshotCursor with { AfterUid = lastUid, IndexHint = snapshotCursor.IndexHint + items.Length }, !snapshot.Headers.Any(h => h.Uid > lastUid && h.Uid < snapshotCursor.UidNext));
             }
             else
             {

@@ -301,7 +301,7 @@ internal sealed class WorkMailImapProvider : IRecoverableActionConnection, IStar
         // The batch must hold 1 to PageSize distinct non-zero UIDs from one folder and epoch, each
         // within 1..MaximumOriginal, and the sizes must sum to at most MaximumOriginal. For
         // example, 50 messages of 2 MiB each total 100 MiB and are refused.
-        if (headers.Count is < 1 or > PageSize || headers.Sum(h => (long)h.Size) > MaximumOriginal || headers.Any(h => h.Size is < 1 or > MaximumOriginal || h.Uid == 0 || h.Folder != headers[0].Folder || h.UidValidity != headers[0].UidValidity) || headers.Select(h => h.Uid).Distinct().Count() != headers.Count)
+        if (headers.Count is < 1 or > PageSize || headers.Sum(h => h.Size) > MaximumOriginal || headers.Any(h => h.Size is < 1 or > MaximumOriginal || h.Uid == 0 || h.Folder != headers[0].Folder || h.UidValidity != headers[0].UidValidity) || headers.Select(h => h.Uid).Distinct().Count() != headers.Count)
             throw new ProviderMailboxException("invalid_page", null);
         var expected = headers.ToDictionary(h => h.Uid);
         var result = new Dictionary<uint, byte[]>();

@@ -397,7 +397,7 @@ public partial class MailWorkspacePage : UserControl
                                     return;
                                 }
 
-                                double num = page._tableScrolling?.EstimatedItemOffset(i) ?? ((double)i * page.MessageGrid.RowHeight);
+                                double num = page._tableScrolling?.EstimatedItemOffset(i) ?? (i * page.MessageGrid.RowHeight);
                                 double? topPosition = memory.TopPosition;
                                 if (topPosition.HasValue)
                                 {

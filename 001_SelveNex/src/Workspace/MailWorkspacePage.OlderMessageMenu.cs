@@ -114,7 +114,7 @@ public partial class MailWorkspacePage : UserControl
  {
   // The workspace can be swapped or the page deactivated across any await, so this is re-checked
   // after each await before UI or session work continues.
-  bool alive() => !_deactivated && source is not null && (object)source == _real && mailbox.HasValue;
+  bool alive() => !_deactivated && source is not null && source == _real && mailbox.HasValue;
   if (!alive()) return;
   // Only read and unread commands open a presentation scope; it is disposed in finally even when
   // the command returns early.

@@ -150,7 +150,7 @@ public partial class MailWorkspacePage : System.Windows.Controls.UserControl
       AllMailboxFolders.IsChecked = _layout.ShowAllMailboxes;
       RealMailboxPicker.Visibility = _layout.ShowAllMailboxes ? System.Windows.Visibility.Collapsed : System.Windows.Visibility.Visible;
       AllMailboxesLabel.Visibility = _layout.ShowAllMailboxes ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
-      var tree = (System.Collections.IEnumerable)(_layout.ShowAllMailboxes ? ((System.Collections.IEnumerable)_real.MailboxGroups) : _real.FolderTree);
+      var tree = _layout.ShowAllMailboxes ? (System.Collections.IEnumerable)_real.MailboxGroups : _real.FolderTree;
       // Key made of the mailbox id and the folder path. The tree selection is posted again only
       // when this key or the tree instance changes, which keeps repeated Changed events from
       // resetting the tree.

@@ -514,10 +514,10 @@ public partial class MailWorkspacePage
             expanded => { if (container is not null) container.IsExpanded = expanded; },
             SetStatus,
             mailbox is Guid searched
-                ? (Func<Task>)(() => { FolderSearchRequested?.Invoke(searched, folder.Path); return Task.CompletedTask; })
+                ? (() => { FolderSearchRequested?.Invoke(searched, folder.Path); return Task.CompletedTask; })
                 : null,
             mailbox is Guid deleted
-                ? (Func<Task>)(async () =>
+                ? (async () =>
                 {
                     if (await source!.FolderCommandsAsync(deleted, folder.Path, _lifetime.Token) is not { } session)
                     {

@@ -497,7 +497,7 @@ internal sealed class EmojiGradientFont
         uint count = ReadUInt32(offset);
         // The size is computed in 64 bits, so a large count times the record size cannot overflow.
         // The record array must fit between the header and the end of the table.
-        if (count > max || (long)count * recordSize > _paints.Length - offset - headerBytes)
+        if (count > max || count * recordSize > _paints.Length - offset - headerBytes)
         {
             throw new FormatException("Invalid COLR record count.");
         }
