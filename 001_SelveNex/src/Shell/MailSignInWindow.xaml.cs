@@ -31,14 +31,14 @@ public partial class MailSignInWindow : Window
     }
 
     internal MailSignInWindow(IMailResponderAuthorizationSession responder, string subject, string email)
-        : this(new ResponderAuthorizationDialogSession(responder, subject, email), accountForm: false,
+        : this(new AiPermissionAuthorizationDialogSession(responder, subject, email), accountForm: false,
             "Authorize AI responses",
             $"Enter the password for {email} to allow IxberexAI to prepare replies from the messages you choose.", email)
     {
     }
 
     internal MailSignInWindow(IMailRulesAuthorizationSession rules, string subject, string email)
-        : this(new ResponderAuthorizationDialogSession(rules, subject, email), accountForm: false,
+        : this(new AiPermissionAuthorizationDialogSession(rules, subject, email), accountForm: false,
             "Authorize AI rule assistance",
             $"Enter the password for {email} to allow IxberexAI to suggest rules from the descriptions you write.", email)
     {

@@ -20,7 +20,7 @@ public sealed class RuleAssistantTests
         var rules = new SharedMailRulesSession(account, new MailOAuthTransport(rulesChoice: true),
             new ProtectedMailRefreshTokenStore(temp["rules-refresh-v1.protected"], rulesChoice: true));
         var subject = account.Profile!.Subject;
-        if (authorize) await new ResponderAuthorizationDialogSession(rules, subject, email).SignInWithPasswordAsync(email, password);
+        if (authorize) await new AiPermissionAuthorizationDialogSession(rules, subject, email).SignInWithPasswordAsync(email, password);
         async Task Subscribe()
         {
             using var http = new HttpClient();

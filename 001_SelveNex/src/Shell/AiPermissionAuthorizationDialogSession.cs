@@ -8,19 +8,19 @@ namespace SelveNex.Shell;
 /// signed-in account, shown by MailSignInWindow; the counterpart of
 /// CaptureAuthorizationDialogSession.
 /// </summary>
-internal sealed class ResponderAuthorizationDialogSession(
+internal sealed class AiPermissionAuthorizationDialogSession(
     Func<string, SecureString, CancellationToken, Task> authorize,
     Func<CancellationToken, Task<string?>> accessSubject,
     string expectedSubject, string accountEmail, string permission) : IMailAccountSession
 {
-    internal ResponderAuthorizationDialogSession(IMailResponderAuthorizationSession responder, string expectedSubject, string accountEmail)
+    internal AiPermissionAuthorizationDialogSession(IMailResponderAuthorizationSession responder, string expectedSubject, string accountEmail)
         : this((userId, password, token) => responder.AuthorizeAsync(userId, password, expectedSubject, token),
             async token => (await responder.GetAccessAsync(expectedSubject, token))?.Subject,
             expectedSubject, accountEmail, "AI responses")
     {
     }
 
-    internal ResponderAuthorizationDialogSession(IMailRulesAuthorizationSession rules, string expectedSubject, string accountEmail)
+    internal AiPermissionAuthorizationDialogSession(IMailRulesAuthorizationSession rules, string expectedSubject, string accountEmail)
         : this((userId, password, token) => rules.AuthorizeAsync(userId, password, expectedSubject, token),
             async token => (await rules.GetAccessAsync(expectedSubject, token))?.Subject,
             expectedSubject, accountEmail, "AI rule assistance")
