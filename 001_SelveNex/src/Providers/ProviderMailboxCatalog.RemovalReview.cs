@@ -22,8 +22,8 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
     {
         internal (RemovalIdentityScope Scope, IncomingPurgeChunk[] Batches, FolderRemovalSyncState? FolderState, bool DestinationChanged) ReviewFolderRemoval(SqliteConnection c)
         {
-            RemovalReviewScope a = new RemovalReviewScope();
-            a.review = this;
+            RemovalReviewScope reviewScope = new RemovalReviewScope();
+            reviewScope.review = this;
             using (SqliteTransaction tx = c.BeginTransaction(true))
             {
                 catalog.RequireActiveProfile(c, tx, box);
@@ -55,11 +55,11 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     resident = new LocalFolderHeaderSnapshot(box, folder, epoch is 0 ? 1 : epoch, 1, DateTimeOffset.UtcNow, Array.Empty<ProviderHeader>(), false);
                 }
                 List<FolderRemovalJob> jobs = catalog.ReadRemovalJobs(c, tx, box);
-                a.overlap = new HashSet<uint>();
+                reviewScope.overlap = new HashSet<uint>();
                 // Claims already taken by an earlier pass are passed as keys so the same chunks
                 // are not claimed twice.
                 HashSet<(Guid Operation, int Index, Guid Receipt)> keys = previousClaims?.Select(x => (x.Operation, x.Index, x.Receipt)).ToHashSet();
-                IncomingPurgeChunk[] claims = catalog.ReviewIncomingPurgeChunks(c, tx, box, folder, wire?.UidValidity ?? resident.UidValidity, jobs, a.overlap, token, keys);
+                IncomingPurgeChunk[] claims = catalog.ReviewIncomingPurgeChunks(c, tx, box, folder, wire?.UidValidity ?? resident.UidValidity, jobs, reviewScope.overlap, token, keys);
                 HeaderSnapshotManifest capture = catalog.Get<HeaderSnapshotManifest>(c, tx, SnapshotKind, owner, folderKey);
                 // The local list counts as verified only without a transferred plan, outside
                 // Gmail, when the capture's epoch matches and postdates the last unread
@@ -68,7 +68,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     (current.UnreadObservedAt is null || current.UnreadObservedAt < capture.CapturedAt) &&
                     catalog.HasPendingDestinationUnread(c, tx, box, folderKey) && !catalog.HasUnspentDestinationUnread(c, tx, box, folderKey);
                 ProviderFolder listOnlyFolder = current;
-                RemovalIdentityScope? scope = wire is not null || verified ? null : catalog.TryReviewManifestIds(c, tx, box, folder, resident.UidValidity, current.UnreadCount, claims, a.overlap, token);
+                RemovalIdentityScope? scope = wire is not null || verified ? null : catalog.TryReviewManifestIds(c, tx, box, folder, resident.UidValidity, current.UnreadCount, claims, reviewScope.overlap, token);
                 bool destinationUncertain = false;
                 uint[]? planned = wire?.UnreadUids;
                 if (planned is not null)
@@ -94,7 +94,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                     // left out so one message is not counted twice.
                     if (catalog.PendingRemovals(c, tx, box).Uids.TryGetValue((folder, wire.UidValidity), out HashSet<uint> pendingPlan))
                         promised.ExceptWith(pendingPlan);
-                    promised.ExceptWith(a.overlap);
+                    promised.ExceptWith(reviewScope.overlap);
                     // When trash receipts are unsettled the scope is marked incomplete and the
                     // action state becomes NeedsAttention.
                     destinationUncertain = catalog.ExcludeUnsettledTrashReceipts(c, tx, box, folder, wire.UidValidity, promised, token);
@@ -115,12 +115,12 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                         reconciled = reconciled with { Headers = Array.AsReadOnly(retained), UidNext = resident.UidNext,
                             Complete = reconciled.Complete && reconciled.Headers.Count == retained.Length };
                     }
-                    if (a.overlap.Count > 0)
-                        reconciled = reconciled with { Headers = Array.AsReadOnly(reconciled.Headers.Where(a.IsOutsideOverlap).ToArray()) };
+                    if (reviewScope.overlap.Count > 0)
+                        reconciled = reconciled with { Headers = Array.AsReadOnly(reconciled.Headers.Where(reviewScope.IsOutsideOverlap).ToArray()) };
                     scope = RemovalIdentityScope.From(reconciled);
                     // The list-only unread count is trusted only when the verified snapshot is
                     // complete, shares nothing with incoming claims, and every header is unread.
-                    if (verified && reconciled.Complete && a.overlap.Count is 0 && reconciled.Headers.All(h => h.Unread))
+                    if (verified && reconciled.Complete && reviewScope.overlap.Count is 0 && reconciled.Headers.All(h => h.Unread))
                         listOnlyFolder = current with { UnreadCount = scope.ListedUnread, UnreadObservedAt = capture!.CapturedAt };
                 }
                 // Scope members and claimed keys together are capped at one million; the sum is
@@ -134,14 +134,14 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 FolderRemovalSyncState? actionState = destinationUncertain ? FolderRemovalSyncState.NeedsAttention
                     : activeActions.Length > 0 ? activeActions.Any(j => j.Action == MailMessageAction.EmptyFolder) ? FolderRemovalSyncState.Working : FolderRemovalSyncState.NeedsAttention : null;
                 DateTimeOffset? unmapped = catalog.Get<DateTimeOffset?>(c, tx, UnmappedTrashObservationKind, owner, folderKey);
-                DateTimeOffset? lastSnapshot = a.lastSnapshot = capture?.CapturedAt;
+                DateTimeOffset? lastSnapshot = reviewScope.lastSnapshot = capture?.CapturedAt;
                 // The destination counts as changed when anything is uncertain, claimed, seen
                 // after the last snapshot, undercounted against the folder's unread count, or
                 // touched by a newer delete into this folder.
                 bool destinationChanged = !scope.Complete || claims.Length > 0 || actionState == FolderRemovalSyncState.NeedsAttention ||
                     unmapped is not null && (lastSnapshot is null || unmapped > lastSnapshot) ||
                     current.UnreadCount > scope.Members.Length + claims.Sum(x => (long)x.Count) ||
-                    jobs.Any(a.IsNewerDestinationDelete);
+                    jobs.Any(reviewScope.IsNewerDestinationDelete);
                 // An empty scope with no claims also counts as changed since capture, unlike the
                 // destination check.
                 bool changedSinceCapture = !scope.Complete || scope.Members.Length == 0 && claims.Length == 0 ||
@@ -150,7 +150,7 @@ internal sealed partial class ProviderMailboxCatalog : IAsyncDisposable
                 // A transferred plan updates the unread observation only when nothing observed
                 // later, no overlap, and no pending reads or unspent destination unread could
                 // contradict it.
-                if (wire is not null && !destinationUncertain && a.overlap.Count is 0 && (current.UnreadObservedAt is null || current.UnreadObservedAt <= wire.CapturedAt) &&
+                if (wire is not null && !destinationUncertain && reviewScope.overlap.Count is 0 && (current.UnreadObservedAt is null || current.UnreadObservedAt <= wire.CapturedAt) &&
                     !catalog.HasUnspentDestinationUnread(c, tx, box, folderKey) && !catalog.HasPendingFolderRead(c, tx, box, folderKey))
                     listOnlyFolder = current with { UnreadCount = scope.ListedUnread, UnreadObservedAt = wire.CapturedAt };
                 // Membership is dated by the plan, else the snapshot capture, else the resident

@@ -397,17 +397,17 @@ public partial class MailWorkspacePage : UserControl
                                     return;
                                 }
 
-                                double num = page._tableScrolling?.EstimatedItemOffset(i) ?? (i * page.MessageGrid.RowHeight);
+                                double rowOffset = page._tableScrolling?.EstimatedItemOffset(i) ?? (i * page.MessageGrid.RowHeight);
                                 double? topPosition = memory.TopPosition;
                                 if (topPosition.HasValue)
                                 {
                                     double valueOrDefault = topPosition.GetValueOrDefault();
-                                    if (double.IsFinite(num) && double.IsFinite(valueOrDefault))
+                                    if (double.IsFinite(rowOffset) && double.IsFinite(valueOrDefault))
                                     {
                                         // The saved offset is shifted by how far the top row
                                         // moved: saved at 400 with the row estimated at 1200
                                         // instead of 1000 gives 600.
-                                        value += num - valueOrDefault;
+                                        value += rowOffset - valueOrDefault;
                                     }
                                 }
 
