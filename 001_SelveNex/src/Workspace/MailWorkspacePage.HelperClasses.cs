@@ -268,7 +268,7 @@ public partial class MailWorkspacePage : UserControl
                 // displayed document.
                 if (displayedHtml != null && updated.RemoteImages.Count < displayedHtml.RemoteImages.Count)
                 {
-                    bool flag = await htmlReader.UpdateImagesAsync(displayedHtml, updated);
+                    bool applied = await htmlReader.UpdateImagesAsync(displayedHtml, updated);
                     // The page may have moved on during the await, so currency is checked again
                     // before the result is used.
                     if (!IsCurrent())
@@ -276,7 +276,7 @@ public partial class MailWorkspacePage : UserControl
                         return;
                     }
 
-                    if (!flag)
+                    if (!applied)
                     {
                         // A false result from the reader is raised as an error rather than
                         // recording the update as displayed.
@@ -401,13 +401,13 @@ public partial class MailWorkspacePage : UserControl
                                 double? topPosition = memory.TopPosition;
                                 if (topPosition.HasValue)
                                 {
-                                    double valueOrDefault = topPosition.GetValueOrDefault();
-                                    if (double.IsFinite(rowOffset) && double.IsFinite(valueOrDefault))
+                                    double savedTop = topPosition.GetValueOrDefault();
+                                    if (double.IsFinite(rowOffset) && double.IsFinite(savedTop))
                                     {
                                         // The saved offset is shifted by how far the top row
                                         // moved: saved at 400 with the row estimated at 1200
                                         // instead of 1000 gives 600.
-                                        value += rowOffset - valueOrDefault;
+                                        value += rowOffset - savedTop;
                                     }
                                 }
 
