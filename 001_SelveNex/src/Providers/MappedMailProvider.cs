@@ -84,7 +84,7 @@ internal sealed class MappedMailProvider : IReadOnlyMailProvider, IAsyncDisposab
  /// reserved.
  /// </summary>
  public async Task<IReadOnlyDictionary<uint,byte[]>> ReadOriginalBatchAsync(IReadOnlyList<ProviderHeader> headers,CancellationToken token){if(headers.Count<1||headers.Count>50||headers.Select(h=>h.Uid).Distinct().Count()!=headers.Count||headers.Any(h=>h.Folder!=headers[0].Folder||h.UidValidity!=headers[0].UidValidity)||headers.Sum(h=>h.DownloadReservationBytes)>WorkMailImapProvider.MaximumOriginal)throw new ProviderMailboxException("invalid_page");
-  // Missing, oversized or unavailable messages are left out of the result, not failed. Any other
+  // Missing, mismatched, oversized or unavailable messages are left out of the result, not failed. Any other
   // failure zeroes every body already read. POP3 reads one at a time.
   var output=new System.Collections.Concurrent.ConcurrentDictionary<uint,byte[]>();try{await Parallel.ForEachAsync(headers,new ParallelOptions{MaxDegreeOfParallelism=mailbox.IsPop3?1:4,CancellationToken=token},async(h,ct)=>{try{output[h.Uid]=await ReadOriginalAsync(h,ct).ConfigureAwait(false);}catch(ProviderMailboxException ex) when(ex.Code is "original_missing" or "local_original_missing" or "original_mismatch" or "unsupported_size" or "source_unavailable"){}}).ConfigureAwait(false);return output;}catch{foreach(var payload in output.Values)System.Security.Cryptography.CryptographicOperations.ZeroMemory(payload);throw;}}
  public Task MarkReadAsync(ProviderHeader header,CancellationToken token)=>ExecuteAsync(header,MailMessageAction.MarkRead,null,token);
