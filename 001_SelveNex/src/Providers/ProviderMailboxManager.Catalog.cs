@@ -56,7 +56,7 @@ internal sealed partial class ProviderMailboxManager : IAsyncDisposable, IRetain
                         null,
                         null,
                         GmailIds: chunk.GmailIds,
-                        TrashFolder: job.Action == MailMessageAction.EmptyFolder ? job.Folder : "Trash",
+                        TrashFolder: job.Destination ?? (job.Action == MailMessageAction.EmptyFolder ? job.Folder : "Trash"),
                         IsPurge: job.Action == MailMessageAction.EmptyFolder);
                     var headers = await _catalog.KnownFolderMoveHeadersAsync(receipt, token).ConfigureAwait(false);
                     // A set, because a message can be found both through its header and through
