@@ -128,7 +128,7 @@ internal static partial class SearchDocumentWorker
                     // words do not merge in the index.
                     if (reader.LocalName is "p" or "si" or "c" && Append(output, "\n")) return true;
                 }
-                else if (blockedDepth >= 0 && reader.NodeType is XmlNodeType.Text or XmlNodeType.CDATA &&
+                else if (blockedDepth >= 0 && reader.NodeType is XmlNodeType.Text or XmlNodeType.CDATA or XmlNodeType.Whitespace or XmlNodeType.SignificantWhitespace &&
                     Append(output, reader.Value)) return true;
             }
             if (Append(output, "\n")) return true;

@@ -73,16 +73,19 @@ internal static class ReferenceDocumentReader
             .Select(entry => XmlText(entry.Open())));
     }
 
-    /// <summary>The text nodes of an XML part, with a line break after each paragraph or row.</summary>
+    /// <summary>The text nodes of an XML part (a run's lone space too), with a line break after each paragraph or row.</summary>
     private static string XmlText(Stream stream)
     {
         using var reader = XmlReader.Create(stream, new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
         var text = new StringBuilder();
+        string? opened = null;
         while (reader.Read())
         {
-            if (reader.NodeType is XmlNodeType.Text or XmlNodeType.SignificantWhitespace) text.Append(reader.Value);
+            if (reader.NodeType is XmlNodeType.Text or XmlNodeType.SignificantWhitespace ||
+                reader.NodeType == XmlNodeType.Whitespace && opened == "t") text.Append(reader.Value);
             else if (reader.NodeType == XmlNodeType.EndElement && reader.LocalName is "p" or "row" or "si" or "h") text.Append('\n');
             else if (reader.NodeType == XmlNodeType.Element && reader.LocalName is "tab" or "c") text.Append(reader.LocalName == "tab" ? '\t' : ' ');
+            opened = reader.NodeType == XmlNodeType.Element && !reader.IsEmptyElement ? reader.LocalName : null;
         }
         return text.ToString().Trim();
     }

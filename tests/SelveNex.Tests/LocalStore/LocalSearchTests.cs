@@ -144,14 +144,17 @@ public sealed class LocalSearchTests
         Assert.Equal(1, text.Unavailable);
     }
 
-    static byte[] Document(string extension, string words)
+    internal static byte[] Document(string extension, string words)
     {
         using var stream = new MemoryStream();
+        // In Word and slides the space between the words stands in a run of its own.
+        string[] parts = words.Split(' ', 2);
         switch (extension)
         {
             case ".docx":
                 using (var word = WordprocessingDocument.Create(stream, WordprocessingDocumentType.Document))
-                    word.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text(words)))));
+                    word.AddMainDocumentPart().Document = new W.Document(new W.Body(new W.Paragraph(new W.Run(new W.Text(parts[0])),
+                        new W.Run(new W.Text(" ") { Space = DocumentFormat.OpenXml.SpaceProcessingModeValues.Preserve }), new W.Run(new W.Text(parts[1])))));
                 break;
             case ".xlsx":
                 using (var book = SpreadsheetDocument.Create(stream, SpreadsheetDocumentType.Workbook))
@@ -170,7 +173,7 @@ public sealed class LocalSearchTests
                     part.Presentation = new P.Presentation();
                     var slide = part.AddNewPart<SlidePart>();
                     slide.Slide = new P.Slide(new P.CommonSlideData(new P.ShapeTree(new P.Shape(new P.TextBody(
-                        new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text(words))))))));
+                        new A.BodyProperties(), new A.Paragraph(new A.Run(new A.Text(parts[0])), new A.Run(new A.Text(" ")), new A.Run(new A.Text(parts[1]))))))));
                 }
                 break;
             case ".pdf":

@@ -99,7 +99,7 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
         var answer = await workspace.TestQuestionAsync(profile.Id, "How many days do refunds take?", authorizeContentProcessing: true);
         Assert.Equal(["business-facts"], answer.Sources);
 
-        var job = await workspace.GenerateAsync(conversation.Id);
+        var job = (await workspace.GenerateAsync(conversation.Id))!;
         Assert.Equal(ResponderJobState.AwaitingReview, job.State);
         Assert.Contains("The shop opens at nine on weekdays.", job.Draft);
         Assert.Equal(["document:" + document.Sha256, "message:m1"], job.Sources!);
@@ -107,6 +107,11 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
         await workspace.ApproveAsync(job.Id);
         var approved = (await workspace.SnapshotAsync()).Jobs.Single(j => j.Id == job.Id);
         Assert.Equal((ResponderJobState.Ready, true, "Hello Kim, we open at nine."), (approved.State, approved.ManuallyApproved, approved.Draft));
+
+        // Slides keep the space that stands in a run of its own.
+        var slides = _temp["deck.pptx"];
+        File.WriteAllBytes(slides, LocalStore.LocalSearchTests.Document(".pptx", "Parking is free"));
+        Assert.Equal("Parking is free", (await workspace.AddDocumentAsync(profile.Id, slides)).Documents.Single(d => d.Name == "deck.pptx").Text);
     }
 
     [Fact]
@@ -140,7 +145,7 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
         var renewed = await workspace.RenewConversationAsync(conversation.Id, authorizeContentProcessing: true, Subject);
         Assert.Equal((ResponderConversationState.Active, Subject), (renewed.State, renewed.MessageProcessingOwner));
         Assert.Equal(Now().AddDays(7).Date, renewed.ExpiresAt.Date);
-        var job = await workspace.GenerateAsync(conversation.Id);
+        var job = (await workspace.GenerateAsync(conversation.Id))!;
         Assert.StartsWith("Review this first reply before sending", job.Explanation);
     }
 
@@ -174,7 +179,7 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
         Assert.Equal("updated", Assert.Single(await polling.PollAsync(workspace, default)).Outcome);
         var linked = (await workspace.SnapshotAsync()).Conversations.Single();
         Assert.Equal(("verified", "The fix is live.", 1), (linked.WorkStatus![0].Status, linked.WorkStatus[0].Summary, linked.WorkBinding!.LastRevision));
-        var job = await workspace.GenerateAsync(conversation.Id);
+        var job = (await workspace.GenerateAsync(conversation.Id))!;
         Assert.Contains("The linked work is verified: The fix is live.", job.Draft);
         Assert.Contains("status:" + taskId.ToString("D"), job.Sources!);
     }
@@ -186,7 +191,7 @@ public sealed class ResponderWorkspaceTests : IAsyncLifetime
         await using (var workspace = await OpenAsync())
         {
             var (_, conversation) = await SetUpAsync(workspace);
-            jobId = (await workspace.GenerateAsync(conversation.Id)).Id;
+            jobId = (await workspace.GenerateAsync(conversation.Id))!.Id;
             await workspace.ApproveAsync(jobId);
         }
         var copy = _temp["copy/responders/workspace.dat"];
