@@ -119,7 +119,7 @@ interface IResponderWorkspace : IAsyncDisposable
 	/// Produces a reply job for the conversation; drafting, review, approval and sending follow as
 	/// separate calls on the job id.
 	/// </summary>
-	Task<ResponderReplyJob> GenerateAsync(Guid conversationId, CancellationToken token = default);
+	Task<ResponderReplyJob?> GenerateAsync(Guid conversationId, CancellationToken token = default);
 	Task EditDraftAsync(Guid jobId, string draft, CancellationToken token = default);
 	Task ApproveAsync(Guid jobId, CancellationToken token = default);
 	Task SendAsync(Guid jobId, CancellationToken token = default);

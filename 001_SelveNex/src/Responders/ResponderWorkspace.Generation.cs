@@ -11,10 +11,10 @@ namespace SelveNex.Responders;
 /// </remarks>
 internal sealed partial class ResponderWorkspace
 {
-    public Task<ResponderReplyJob> GenerateAsync(Guid conversationId, CancellationToken token = default) =>
+    public Task<ResponderReplyJob?> GenerateAsync(Guid conversationId, CancellationToken token = default) =>
         GenerateCoreAsync(conversationId, workTrigger: null, automatic: false, token);
 
-    private async Task<ResponderReplyJob> GenerateCoreAsync(Guid conversationId, string? workTrigger, bool automatic, CancellationToken token)
+    private async Task<ResponderReplyJob?> GenerateCoreAsync(Guid conversationId, string? workTrigger, bool automatic, CancellationToken token)
     {
         using CancellationTokenSource linked = CancellationTokenSource.CreateLinkedTokenSource(token, _lifetime.Token);
         token = linked.Token;
@@ -134,8 +134,9 @@ internal sealed partial class ResponderWorkspace
                 workTrigger is null && conversation.InitialReviewMessageId == latest.Id,
                 due.Any(c => c.State == ResponderConversationState.NeedsAttention)));
         }, token).ConfigureAwait(false);
-        // No request means an existing or skipped job was returned; Job is non-null on that path.
-        if (prepared.Job is null || prepared.Request is null) return prepared.Job!;
+        // No request means an existing or skipped job was returned, or none when there is no
+        // message to answer or the owner cancelled an automatic run's job.
+        if (prepared.Job is null || prepared.Request is null) return prepared.Job;
         try
         {
             ResponderGenerationResult result;
