@@ -1,3 +1,4 @@
+using MailKit;
 using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
@@ -49,6 +50,19 @@ public sealed class ProviderFactoryTests
         Assert.NotNull(found);
         var original = MimeMessage.Load(new MemoryStream(await provider.ReadOriginalAsync(found, None)));
         Assert.Equal(subject, original.Subject);
+
+        // An inbox of more than 50 messages: the first page leads on to the older ones.
+        using (var imap = await RawAsync("pia", "pia-pop3-pass"))
+        {
+            await imap.Inbox.OpenAsync(FolderAccess.ReadWrite);
+            for (var i = imap.Inbox.Count; i < 51; i++) await imap.Inbox.AppendAsync(Message("pia", "pia", "older-" + i));
+            await imap.DisconnectAsync(true);
+        }
+        var first = await provider.ReadPageAsync("INBOX", null, None);
+        Assert.Equal(50, first.Items.Count);
+        var older = await provider.ReadPageAsync("INBOX", Assert.IsType<ProviderPageCursor>(first.Next), None);
+        Assert.NotEmpty(older.Items);
+        Assert.Empty(older.Items.Select(h => h.Uid).Intersect(first.Items.Select(h => h.Uid)));
 
         var wrong = await Assert.ThrowsAsync<ProviderMailboxException>(() =>
             new WorkMailProviderFactory().Create(box, temp.Catalog, null).ConnectAsync(box.Address, Secret("wrong"), None));
